@@ -191,8 +191,9 @@ internal static class AddonBridge
             return true;
         }
         if(packet.Op is "addonbuy" or "addonsell"&&MerchantWorld.CanTrade(player)&&
-           GameApi.TryGetCustomItem(packet.Text,out ItemDefinition? item))
+           GameApi.TryGetCustomItem(packet.Text,out ItemDefinition? addon))
         {
+            ItemDefinition item=addon;
             bool transaction=false;
             if(packet.Op=="addonbuy"&&!GameApi.TryGetWeapon(item.Id,out _)&&
                item.PurchasePrice is int price)

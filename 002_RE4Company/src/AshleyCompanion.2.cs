@@ -220,7 +220,7 @@ public static partial class AshleyCompanion {
 			return transform.position;
 		}
 	}
-	public static bool Active => State.Mode != AshleyMode.None && State.Mode != AshleyMode.Dead;
+	public static bool Active => State.Mode != AshleyMode.Absent && State.Mode != AshleyMode.Dead;
 	public static bool Vulnerable => Active && State.Rescued && !pendingShipRestore;
 	public static void Clear() { ReleaseCarried(); if (hostRoot != null) UnityEngine.Object.Destroy(hostRoot); hostRoot = null; agent = null; ClearPlayerAvoidance(); rescueCallPending = rescueCalled = false; ClearTraversal(); ClearShipRestore(); ClearShipRoute(); ClearCollision(); ClearVoices(); ClearTurrets(); ClearSpawnTest(); ClearVisual(); ClearEnemies(); ClearNativeFocus(); ClearTarget(); ClearLadderState(); State = new AshleyFrame(); appliedRelease = 0; recovering = false; wasInShipPhase = rolled = wasLanded = wasLeaving = running = false; rescueAt = standUntil = nativeAt = routeAt = damageUntil = hurtUntil = commandAt = syncAt = tickAt = motionAt = 0; waitPoint = Vector3.zero; collect = null; inputFrame = -1; testUntil = 0; locateTest = false; testMessage = ""; motion = ""; spawnFailure = ""; entrances = Array.Empty<EntranceTeleport>(); }
 	public static SavedAshley Snapshot() => AshleyRules.Save(State);

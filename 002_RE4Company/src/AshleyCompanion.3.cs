@@ -93,7 +93,7 @@ namespace RE4Company
       // Traversal owns the body, so nothing else runs while it is in progress.
       if (State.Traversing) { TickTraversal(); Publish(); return; }
       if (State.RootMotion) TickBodyMotion();
-      if (State.PairStage != EmbracePairStage.None)
+      if (State.PairStage != AshleyPairStage.None)
       {
         // A paired enemy pose must not follow the ship parent. A true return means the pose
         // consumed this tick.
@@ -219,7 +219,7 @@ namespace RE4Company
       // Movement strategies are tried in this order, and the first that succeeds moves her this
       // tick.
       if (speed > 0 && (FollowShipPath(goal, speed) || ShipDirect(goal, speed) || Move(goal, speed) || DirectCrouch(goal, speed) || ShipStep(goal, speed) || StartShipPath(goal, speed)))
-        SetMotion(State.Crouching ? "crouch" : shipPath?.Status == ShipPathStatus.Searching ? "idle" : AshleyHealth.Wounded(State.NativeHealth) ? running ? "run_hurt" : "walk_hurt" : running ? "run" : "walk");
+        SetMotion(State.Crouching ? "crouch" : shipPath?.Status == ShipPathStatus.Waiting ? "idle" : AshleyHealth.Wounded(State.NativeHealth) ? running ? "run_hurt" : "walk_hurt" : running ? "run" : "walk");
       else
       {
         Stop();
@@ -397,7 +397,7 @@ namespace RE4Company
     public static bool Input(PlayerControllerB player)
     {
       if (ConsumedInput) return true;
-      if (!player || !player.gameplayCamera || player.isPlayerDead || !player.isPlayerControlled || player.isTypingChat || player.inTerminalMenu || player.inSpecialInteractAnimation || player.inAnimationWithEnemy || player.isClimbingLadder || Controller.Instance.InputOverlay || pendingShipRestore || !Active || State.Captured || State.Traversing || recovering || State.RootMotion || State.PairStage != EmbracePairStage.None || !ModBindings.Pressed("Voice")) return false;
+      if (!player || !player.gameplayCamera || player.isPlayerDead || !player.isPlayerControlled || player.isTypingChat || player.inTerminalMenu || player.inSpecialInteractAnimation || player.inAnimationWithEnemy || player.isClimbingLadder || Controller.Instance.InputOverlay || pendingShipRestore || !Active || State.Captured || State.Traversing || recovering || State.RootMotion || State.PairStage != AshleyPairStage.None || !ModBindings.Pressed("Voice")) return false;
       bool leader = State.Leader == player.actualClientId;
       bool sees = Sees(player, Position + Vector3.up * 1.5f);
       if (!AshleyRules.CanCommand(State.Mode, true, false, State.Inside == player.isInsideFactory, Vector3.Distance(Position, player.transform.position), sees, leader)) return false;
@@ -408,7 +408,7 @@ namespace RE4Company
     }
     public static string Prompt(PlayerControllerB player)
     {
-      if (pendingShipRestore || !Active || State.Captured || State.Traversing || recovering || State.RootMotion || State.PairStage != EmbracePairStage.None ||
+      if (pendingShipRestore || !Active || State.Captured || State.Traversing || recovering || State.RootMotion || State.PairStage != AshleyPairStage.None ||
         State.Inside != player.isInsideFactory || Vector3.Distance(Position, player.transform.position) > 5) return "";
       if (!Sees(player, Position + Vector3.up * 1.5f)) return "";
       return "[" + ModBindings.Label("Voice") + "] " + (State.Leader == player.actualClientId && State.Mode == AshleyMode.Following && State.FollowRequested ? "Wait" : "Follow me");
@@ -425,7 +425,7 @@ namespace RE4Company
     }
     internal static void CommandFromView(PlayerControllerB player, Vector3 direction, Vector3 origin)
     {
-      if (!Session.Host || pendingShipRestore || !Active || State.Captured || State.Traversing || recovering || State.RootMotion || State.PairStage != EmbracePairStage.None || Time.unscaledTime < commandAt || direction.sqrMagnitude < .5f || !Finite(direction) || !player.gameplayCamera) return;
+      if (!Session.Host || pendingShipRestore || !Active || State.Captured || State.Traversing || recovering || State.RootMotion || State.PairStage != AshleyPairStage.None || Time.unscaledTime < commandAt || direction.sqrMagnitude < .5f || !Finite(direction) || !player.gameplayCamera) return;
       // A client-supplied origin is used only if it is finite, within 6 m of the camera and
       // unobstructed; otherwise the camera position is used.
       if (!Finite(origin) || Vector3.Distance(origin, player.gameplayCamera.transform.position) > 6 || !CommandViewClear(player, origin)) origin = player.gameplayCamera.transform.position;

@@ -199,12 +199,12 @@ public static partial class AshleyCompanion
     public static bool EnemySourceReaction(EnemyAI enemy, int nativeDamage)
     {
         if (!Session.Host || !Vulnerable || enemy == null || enemy.isEnemyDead || nativeDamage <= 0 || Time.time < damageUntil
-            || !DamageNative(AshleyHealth.RankDamage(nativeDamage)))
+            || !DamageNative(AshleyHealth.RankDamage(nativeDamage), 2f))
             return false;
         PairResolver();
         State.RootMotion = false;
-        // She is held only while alive. A lethal hit plays StrongDrop instead of Drag.
-        State.PairStage = State.Health > 0 ? AshleyPairStage.Drag : AshleyPairStage.StrongDrop;
+        // She is held only while alive. A lethal hit plays RegeneratorFatal instead of RegeneratorHit.
+        State.PairStage = State.Health > 0 ? AshleyPairStage.RegeneratorHit : AshleyPairStage.RegeneratorFatal;
         State.PairStarted = EnemyNow;
         State.PairEnemy = ulong.MaxValue;
         State.PairAdjustment = Position;

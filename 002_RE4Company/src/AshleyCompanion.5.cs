@@ -375,7 +375,7 @@ namespace RE4Company
         }
         static void VisualTick()
         {
-            if (State.Mode == AshleyMode.Inactive || Session.Host && pendingShipRestore)
+            if (State.Mode == AshleyMode.Absent || Session.Host && pendingShipRestore)
             {
                 if (visual != null)
                 {

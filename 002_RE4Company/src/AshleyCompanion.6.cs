@@ -43,7 +43,7 @@ namespace RE4Company
             }
             // The search runs at most once per frame and expands 20 cells per call, so a long
             // search is spread over several frames.
-            if (shipPath.Status == ShipPathStatus.Pending && shipPathFrame != Time.frameCount)
+            if (shipPath.Status == ShipPathStatus.Waiting && shipPathFrame != Time.frameCount)
             {
                 shipPathFrame = Time.frameCount;
                 shipPath.Advance(20);
@@ -56,7 +56,7 @@ namespace RE4Company
             }
             // Returns true while the search is pending, so the caller holds her in place instead
             // of falling back to another mover.
-            if (shipPath.Status == ShipPathStatus.Pending) return true;
+            if (shipPath.Status == ShipPathStatus.Waiting) return true;
             if (shipPath.Status == ShipPathStatus.Failed)
             {
                 ShipPathReport(string.Format("no clear route: {0} towards {1}", Position, goal));

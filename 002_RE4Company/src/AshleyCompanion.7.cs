@@ -73,7 +73,7 @@ namespace RE4Company {
             } else if (!held && capturer == enemy) {
                 ReleaseEnemyPose(true);
                 // While a pair stage runs, the capture stays set even after the pose is released.
-                if (State.PairStage == PairStage.None) {
+                if (State.PairStage == AshleyPairStage.None) {
                     capturer = null;
                     State.Captured = false;
                 }
@@ -566,7 +566,7 @@ namespace RE4Company {
             if (Time.time < ambientAt) return;
             // The 5 s ambient timer advances even when a later gate returns without speaking.
             ambientAt = Time.time + 5f;
-            if (!Vulnerable || State.RootMotion || State.PairStage != PairStage.None) return;
+            if (!Vulnerable || State.RootMotion || State.PairStage != AshleyPairStage.None) return;
             // The help call needs an enemy within 10 m with a clear line to her, and a leader more
             // than 5 m away. With no leader found the distance is zero, so there is no call.
             if (State.Mode == AshleyMode.Waiting

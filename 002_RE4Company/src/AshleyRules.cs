@@ -42,7 +42,7 @@ public static class AshleyRules
 
     public static bool CanCommand(AshleyMode mode, bool alive, bool busy,
         bool sameArea, double distance, bool seen, bool owner)
-        => mode is AshleyMode.Waiting or AshleyMode.Following or AshleyMode.Hiding or AshleyMode.Collecting &&
+        => mode is AshleyMode.Waiting or AshleyMode.Following or AshleyMode.Cowering or AshleyMode.Collecting &&
             alive && !busy && sameArea &&
             (owner && mode != AshleyMode.Cowering ? distance <= 35d : distance <= 5d && seen);
 
@@ -52,7 +52,7 @@ public static class AshleyRules
             : !owner ? mode : AshleyMode.Collecting;
 
     public static bool TrackHead(AshleyFrame frame)
-        => frame.Mode is AshleyMode.Waiting or AshleyMode.Following or AshleyMode.Hiding or AshleyMode.Collecting
+        => frame.Mode is AshleyMode.Waiting or AshleyMode.Following or AshleyMode.Cowering or AshleyMode.Collecting
             && !frame.RootMotion
             && frame.PairStage == AshleyPairStage.None
             && frame.Motion is not "hurt" and not "death" and not "get_up" and not "cower_exit";

@@ -176,7 +176,7 @@ public static class CaseKeys // CASE KEY SELECTION FIX: native locked-door unloc
         {
             lastDoor = door.NetworkObjectId; lastBehaviour = door.NetworkBehaviourId; nextRequest = Time.unscaledTime + .4f;
             Plugin.Log($"Case key request: door {door.NetworkObjectId}/{door.NetworkBehaviourId}, carried keys {NativeInventory.Carried(player).Count(c => c.Item1 is KeyItem)}.");
-            Session.Request("casekey", door.NetworkBehaviourId, id: door.NetworkObjectId.ToString(CultureInfo.InvariantCulture));
+            Session.Request("casekey", door.NetworkBehaviourId, text: door.NetworkObjectId.ToString(CultureInfo.InvariantCulture));
         }
         return true;
     }

@@ -1,5 +1,3 @@
-using Addon;
-using Netcode;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;

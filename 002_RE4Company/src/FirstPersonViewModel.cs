@@ -98,7 +98,7 @@ internal static class FirstPersonViewModel
             mercArms = new();
             PrepareSuit(player);
         }
-        rig.Scene(WeaponSpec.All[Controller.Instance.State.Weapon].AnimationBank + "_idle");
+        rig.Scene(WeaponSpec.All[Controller.Instance.State.Weapon].AnimationBank + "_idle", 0);
     }
 
     public static void Tick()
@@ -183,7 +183,7 @@ internal static class FirstPersonViewModel
             // rig. The anchor moves the grip onto EmployeeViewPose.AimHand; with no grip bone it
             // falls back to a point 2 up.
             root.transform.localPosition = Vector3.zero;
-            rig.Scene(WeaponSpec.All[weaponIndex].AnimationBank + "_aim");
+            rig.Scene(WeaponSpec.All[weaponIndex].AnimationBank + "_aim", 0);
             // Derive the hand anchor once per weapon from the grip bone,
             // expressed in View-space.
             Transform grip = rig.Bone(HeldWeaponRules.For(weaponIndex).GripBone);
@@ -251,7 +251,7 @@ internal static class FirstPersonViewModel
         {
             nativeArms?.Tick(rig, knifeAction ? knife :
                     state.Grenade.Length > 0 ? projectile : weapon,
-                knifeAction || state.Grenade.Length > 0 ? 10 : HeldWeaponRules.For(state.Weapon).GripBone);
+                knifeAction || state.Grenade.Length > 0 ? 10 : HeldWeaponRules.For(state.Weapon).GripBone, true);
             if (mercArms != null)
             {
                 WeaponHands.Apply(root, character, state);

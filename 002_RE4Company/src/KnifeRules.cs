@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using RE4Company.API;
 
 namespace RE4Company
 {

@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using RE4Company.API;
 using UnityEngine;
 
 namespace RE4Company

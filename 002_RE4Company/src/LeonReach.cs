@@ -2,7 +2,6 @@ using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using RE4Company.API;
 
 namespace RE4Company
 {

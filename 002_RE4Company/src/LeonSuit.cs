@@ -3,7 +3,6 @@ using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using RE4Company.API;
 
 namespace RE4Company
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using RE4Company.API;
 using UnityEngine;
 
 namespace RE4Company

@@ -204,7 +204,7 @@ namespace RE4Company {
                     // The target sits 1.22672 m below the contact point, and Present raises the
                     // model by the same amount, so the model appears on the surface while the
                     // stored position stays lower.
-                    var contact = ray.point + ray.normal * 0.04f, target = contact - Vector3.up * 1.22672f;
+                    Vector3 contact = ray.point + ray.normal * 0.04f, target = contact - Vector3.up * 1.22672f;
                     // It must be at least 0.9 m above the floor, within 18 m of the eye, free of
                     // world geometry and visible.
                     if (target.y - node.y < 0.9f || Vector3.Distance(eye, target) > 18 ||

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ namespace RE4Company;
 
 internal sealed class NativeArmRetarget
 {
-    private readonly List<(Transform Tip, Vector3 Rest)> elbowHelpers = new();
+    private readonly List<(Transform Tip, Vector3 RestPosition)> elbowHelpers = new();
     private Transform upper, elbow, twist, hand, nativeUpper, nativeElbow, nativeHand, middle, thumb, shoulderHelper;
     private Vector3 elbowRest, twistRest, handRest;
     private float upperRatio, lowerRatio;

@@ -1,8 +1,5 @@
 using System;
-using RennoVex;
 using ResidentEvil;
-using ResidentEvil.NPCs;
-using ResidentEvil.Weapons;
 
 namespace RE4Company
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using RennoVex;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;

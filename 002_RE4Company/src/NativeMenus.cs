@@ -967,7 +967,7 @@ public sealed class NativeMenus
         else Button(p,shopPage==2?"Sell":"Buy",30,318,175,35,()=>ConfirmOffer(c,selectedOffer),selectedOffer.Available);
         int wi=Array.FindIndex(WeaponSpec.All,w=>w.Name==selectedOffer.Name);
         // Rocket refills carry the weapon's name but use the item description.
-        var desc=wi>=0&&selectedOffer.Action!="refill"?ShopDescriptions.Weapon(c.State,wi):ShopDescriptions.Item(selectedOffer.Name,selectedOffer.Action,selectedOffer.Count,c.State);
+        var desc=wi>=0&&selectedOffer.Action!="refill"?ShopDescriptions.Weapon(c.State,wi,DamageScale.GunMultiplier,DamageScale.DamageDivisor):ShopDescriptions.Item(selectedOffer.Name,selectedOffer.Action,selectedOffer.Count,c.State);
         // The tune page leaves the description empty; other pages show it beside the preview.
         var detail=Label(p,shopPage==1?"":desc,shopPage==1?40:260,shopPage==1?402:300,shopPage==1?550:335,shopPage==1?16:74,shopPage==1?12:14);
         detail.enableWordWrapping=true;detail.enableAutoSizing=true;detail.fontSizeMin=10;detail.fontSizeMax=14;detail.margin=new Vector4(8,5,8,5);detail.alignment=TextAlignmentOptions.TopLeft;

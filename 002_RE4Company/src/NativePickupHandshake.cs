@@ -1,4 +1,3 @@
-using RennoVex;
 using GameNetcodeStuff;
 using HarmonyLib;
 using ResidentEvil;

@@ -1,5 +1,4 @@
 using BepInEx;
-using RE4Company.Networking;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -11,7 +11,7 @@ namespace RE4Company
 {
     internal static class NativeBoneNames
     {
-        internal static readonly (int Index, string[] Names)[] All = new[]
+        internal static readonly (int Id, string[] Names)[] All = new[]
         {
             (0, new[] { "spine", "Hips", "hips" }), (1, new[] { "spine.001", "Spine" }),
             (2, new[] { "spine.003", "spine.002", "Chest", "Spine2" }), (3, new[] { "spine.003.001", "neck", "Neck" }),

@@ -30,6 +30,6 @@ public static class ScopeRules {
     /// <summary>
     /// Example: a height of 1080 gives a 1920 by 1080 mask.
     /// </summary>
-    public static (float Width,float Height) MaskSize(float screenHeight)=>(Math.Max(1,screenHeight)*16/9, Math.Max(1,screenHeight));
+    public static (float w,float h) MaskSize(float screenHeight)=>(Math.Max(1,screenHeight)*16/9, Math.Max(1,screenHeight));
 }
 }

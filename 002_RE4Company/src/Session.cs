@@ -108,7 +108,7 @@ public sealed class Session {
                 if (!action.Kick && KnifeRules.Active(state)?.CaseId != action.KnifeId) continue;
                 // Hit order: medallions, then crates (only if no medallion was hit), then enemies.
                 // Kicks skip medallions and crates.
-                var hitMedallion = !action.Kick && Medallions.Ray(action.Client, Controller.CombatOrigin(attacker), action.Direction);
+                var hitMedallion = !action.Kick && Medallions.Ray(action.Client, Controller.CombatOrigin(attacker), action.Direction, 2.2f);
                 var hitContainer = !action.Kick && !hitMedallion && Director.Instance.CrateKnife(attacker, action.Direction);
                 var hit = hitMedallion || hitContainer || Director.Instance.Melee(action.Client, attacker, action.Direction, action.Kick);
                 // Only knife hits that register a successful hit can break the knife. The state is

@@ -62,7 +62,7 @@ namespace RE4Company
         {
             if (!Allowed(p)) return;
             Open = true;
-            Controller.Instance.SetMenu(true);
+            Controller.Instance.SetMenu(true, false);
         }
         public static void Close() { Open = false; }
         public static void Accept(SharedStorageData data)
@@ -155,7 +155,7 @@ namespace RE4Company
                 var player = Controller.Player;
                 // Closes the menu once the player can no longer use the storage, for example after
                 // walking away.
-                if (!(player is null) && !Allowed(player)) Controller.Instance.SetMenu(false);
+                if (!(player is null) && !Allowed(player)) Controller.Instance.SetMenu(false, false);
             }
             if (equip != ulong.MaxValue)
             {

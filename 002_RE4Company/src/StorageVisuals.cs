@@ -43,7 +43,7 @@ namespace RE4Company
             var w=Positive(a.worldScale,1.3600354f); invalid |= w!=a.worldScale; a.worldScale=w;
             float[] d={1.625f,.997f,1.06f},t={.675f,.5f,.755f},p={.25f,1.002f,.06f};
             for(int i=0;i<3;i++){
-                var c=Positive(a.cabinet.size[i],d[i]),x=Positive(a.typewriter.size[i],t[i]),q=Coordinate(a.placement.position[i],p[i]);
+                float c=Positive(a.cabinet.size[i],d[i]),x=Positive(a.typewriter.size[i],t[i]),q=Coordinate(a.placement.position[i],p[i]);
                 invalid |= c!=a.cabinet.size[i] || x!=a.typewriter.size[i] || q!=a.placement.position[i];
                 a.cabinet.size[i]=c; a.typewriter.size[i]=x; a.placement.position[i]=q;
             }
