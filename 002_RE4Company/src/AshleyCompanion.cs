@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
-using Unity.Netcode.Components;
 using UnityEngine.AI;
 using UnityEngine.Audio;
 using Random = UnityEngine.Random;

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.Rendering;
 
 namespace RE4Company;

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.LowLevel;
+
+namespace RE4Company.Example;
+
+/// <summary>
+/// Does the host's part only: registers the plug-in as the loader does, builds the smallest game
+/// scene (one round, one local player in the ship, a single-player host network) and runs frames.
+/// </summary>
+public sealed class GameHost
+{
+    public readonly List<string> Log = new();
+    public readonly string Root;
+    public PlayerControllerB Player = null!;
+    public StartOfRound Round = null!;
+    public NetworkManager Network = null!;
+    public Plugin Plugin = null!;
+
+    public GameHost(string? root = null)
+    {
+        Root = root ?? Path.Combine(Path.GetTempPath(), "re4company-host-" + Guid.NewGuid().ToString("N"));
+        ManualLogSource.Written += Log.Add;
+    }
+
+    /// <summary>The loader's part: plug-in info, folders, the player loop, then AddComponent runs Awake.</summary>
+    public Plugin LoadPlugin(string? pluginLocation = null)
+    {
+        Paths.ConfigPath = Path.Combine(Root, "BepInEx", "config");
+        Paths.CachePath = Path.Combine(Root, "BepInEx", "cache");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        ES3.Directory = Path.Combine(Root, "saves");
+        Chainloader.PluginInfos = new Dictionary<string, PluginInfo>
+        { [Plugin.Id] = new PluginInfo { Location = pluginLocation ?? typeof(Plugin).Assembly.Location } };
+        PlayerLoop.SetPlayerLoop(new PlayerLoopSystem { subSystemList = new[] {
+            new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Update) },
+            new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate) } } });
+        Keyboard.current = new Keyboard(); Mouse.current = new Mouse();
+        Application.isPlaying = true; Application.isFocused = true;
+        return Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+    }
+
+    /// <summary>The game's part: a round in orbit with one controlled player in the ship, hosted alone.</summary>
+    public void BuildScene(string saveName = "")
+    {
+        Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        Network.IsListening = Network.IsHost = Network.IsServer = Network.IsClient = true;
+        Network.LocalClientId = 0; Network.ConnectedClientsIds = new List<ulong> { 0 };
+        NetworkManager.Singleton = Network;
+        var body = new GameObject("Player");
+        Player = body.AddComponent<PlayerControllerB>();
+        Player.isPlayerControlled = true; Player.actualClientId = 0; Player.playerClientId = 0; Player.isHostPlayerObject = true;
+        Player.isInHangarShipRoom = true; Player.health = 100; Player.ItemSlots = new GrabbableObject[4];
+        Player.thisPlayerBody = body.transform;
+        Player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
+        Player.gameplayCamera.transform.SetParent(body.transform, false);
+        Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
+        Player.playerBodyAnimator = body.AddComponent<Animator>();
+        Player.thisPlayerModel = Rig(body.transform, "ScavengerModel");
+        Player.thisPlayerModelArms = Rig(Player.gameplayCamera.transform, "ScavengerModelArms");
+        Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        StartOfRound.Instance = Round;
+        Round.localPlayerController = Player; Round.allPlayerScripts = new[] { Player };
+        Round.inShipPhase = true;
+        Round.elevatorTransform = new GameObject("Ship").transform;
+        Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+        Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit", unlockableType = 0, suitMaterial = new Material(Shader.Find("HDRP/Lit")) });
+        GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        GameNetworkManager.Instance.localPlayerController = Player;
+        GameNetworkManager.Instance.currentSaveFileName = saveName;
+        GameNetworkManager.Instance.isHostingGame = true;
+    }
+
+    /// <summary>The employee body's skinned mesh and its bone chain, as the game's player prefab has them.</summary>
+    static SkinnedMeshRenderer Rig(Transform parent, string name)
+    {
+        var model = new GameObject(name).AddComponent<SkinnedMeshRenderer>();
+        model.transform.SetParent(parent, false);
+        model.sharedMesh = new Mesh();
+        var bones = new List<Transform>();
+        Transform last = model.transform;
+        foreach (var bone in new[] { "spine", "spine.001", "spine.003", "spine.003.001", "spine.004", "arm.R_upper", "arm.R_lower",
+            "hand.R", "arm.L_upper", "arm.L_lower", "hand.L", "thigh.R", "shin.R", "foot.R", "thigh.L", "shin.L", "foot.L" })
+        {
+            var t = new GameObject(bone).transform;
+            t.SetParent(bone.StartsWith("spine") ? last : bones[2], false);
+            if (bone.StartsWith("spine")) last = t;
+            bones.Add(t);
+        }
+        model.bones = bones.ToArray(); model.rootBone = bones[0];
+        return model;
+    }
+
+    /// <summary>One frame: advance time, set input, play the Update then PreLateUpdate phases, then canvases.</summary>
+    public void Frame(params string[] keys)
+    {
+        Time.Step(1f / 60f);
+        var keyboard = Keyboard.current;
+        foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) keyboard.Press(key, false);
+        Mouse.current.leftButton.Press(keys.Contains("MouseLeft"));
+        Mouse.current.rightButton.Press(keys.Contains("MouseRight"));
+        foreach (var name in keys)
+            if (Enum.TryParse(name, true, out Key key) && key != Key.None) keyboard.Press(key, true);
+        if (keys.Contains("E")) Interact();
+        RunPhase(typeof(UnityEngine.PlayerLoop.Update));
+        RunPhase(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
+        Canvas.RaiseWillRenderCanvases();
+    }
+
+    /// <summary>The game's own input callback for E.</summary>
+    public void Interact() => typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!
+        .Invoke(Player, new object[] { new InputAction.CallbackContext { phase = InputActionPhase.Performed } });
+
+    public void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
+
+    public void Quit()
+    {
+        Application.RaiseQuitting();
+        ManualLogSource.Written -= Log.Add;
+    }
+
+    static void RunPhase(Type phase)
+    {
+        foreach (var system in PlayerLoop.GetCurrentPlayerLoop().subSystemList.Where(s => s.type == phase))
+            foreach (var child in system.subSystemList ?? Array.Empty<PlayerLoopSystem>()) child.updateDelegate?.Invoke();
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using RE4Company;
+using RE4Company.Example;
+
+// Starts the plug-in as the loader would, builds the smallest scene, then presses the keys named on
+// the command line on successive frames (e.g. `dotnet run --project example -- F6 Tab`; join keys
+// pressed together with '+', e.g. MouseRight+MouseLeft). The plug-in's log goes to the console.
+var host = new GameHost();
+host.LoadPlugin();
+host.BuildScene();
+host.Frames(3);
+// The first frame gives the local player the automatic character suit; switch back to a plain
+// suit so the current-outfit mode (F6) can be tried.
+host.Player.currentSuitID = 0;
+host.Frames(3);
+foreach (var arg in args) { host.Frame(arg.Split('+')); host.Frames(2); }
+Console.WriteLine("Status: " + Plugin.StartupStatus);
+Console.WriteLine("Controls: " + (Controller.Instance.BlockReason.Length == 0 ? "ready" : Controller.Instance.BlockReason));
+Console.WriteLine("Notice: " + Controller.Instance.Notice);
+host.Quit();

@@ -1,0 +1,224 @@
+// Stand-in for the game (GameNetcodeStuff): the player controller every player body carries.
+#nullable disable
+using System.Collections;
+using System.Runtime.CompilerServices;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace GameNetcodeStuff
+{
+    // Stands in for the game's player controller.
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public ulong actualClientId, playerClientId, playerSteamId;
+        public string playerUsername = "Player";
+        public bool isPlayerControlled, isPlayerDead, isHostPlayerObject, isInHangarShipRoom, isInsideFactory, isInElevator;
+        public int health = 100, currentSuitID, currentItemSlot;
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public GrabbableObject currentlyHeldObjectServer, ItemOnlySlot;
+        public bool isHoldingObject, twoHanded, activatingItem, isGrabbingObjectAnimation, queueDiscardObject;
+        public float grabDistance = 3f, grabObjectAnimationTime = 0.4f, carryWeight = 1f, movementSpeed = 4.6f, sprintMeter = 1f, sprintTime = 11f, lookSensitivity = 0.4f;
+        public bool isSprinting, isExhausted, isCrouching, isClimbingLadder, isFallingFromJump, isFallingNoJump, isTypingChat;
+        public bool inTerminalMenu, inSpecialInteractAnimation, inSpecialMenu, inAnimationWithEnemy, inVehicleAnimation, inShockingMinigame;
+        public bool enteringSpecialAnimation, specialCharacterAnimation, setVehicleAnimation, holdingWalkieTalkie, performingEmote;
+        public bool disableMoveInput, disableLookInput;
+        public Vector2 moveInputVector;
+        public Camera gameplayCamera, visorCamera;
+        public Transform thisPlayerBody, playerGlobalHead, upperSpine, localVisor, localItemHolder, serverItemHolder;
+        public Transform[] bodyParts;
+        public CharacterController thisController;
+        public Animator playerBodyAnimator;
+        public SkinnedMeshRenderer thisPlayerModel, thisPlayerModelLOD1, thisPlayerModelLOD2, thisPlayerModelArms;
+        public AudioSource itemAudio;
+        public Light helmetLight;
+        public DeadBodyInfo deadBody;
+        public QuickMenuManager quickMenuManager;
+        public InteractTrigger hoveringOverTrigger, currentTriggerInAnimationWith;
+        public TextMeshProUGUI cursorTip;
+        public Image cursorIcon, sprintMeterUI;
+
+        // Private state the plug-in reaches by name.
+        Vector3 walkForce, positionOfDeath;
+        float cameraUp, sprintMultiplier = 1f;
+        bool isJumping, throwingObject, waitingToDropItem, grabbedObjectValidated, grabInvalidated;
+        int interactableObjectsMask = 832;
+        GrabbableObject currentlyGrabbingObject;
+        Coroutine grabObjectCoroutine;
+
+        // Movement and sprint for one frame: five carryWeight reads, three isSprinting stores, one movementSpeed read.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Update()
+        {
+            if (!isPlayerControlled || isPlayerDead) { isSprinting = false; return; }
+            if (isExhausted || carryWeight > 2.5f) isSprinting = false;
+            else isSprinting = !disableMoveInput && !isCrouching && moveInputVector.y > 0f && sprintMeter > 0.3f && InputSystem.actions?.FindAction("Sprint")?.IsPressed() == true;
+            sprintMultiplier = Mathf.Lerp(sprintMultiplier, isSprinting ? 2.25f : 1f, Time.deltaTime);
+            float weightSlow = Mathf.Clamp(carryWeight - 1f, 0f, 1.5f);
+            float speed = movementSpeed / carryWeight * sprintMultiplier;
+            if (isSprinting) sprintMeter = Mathf.Clamp01(sprintMeter - Time.deltaTime / sprintTime * carryWeight);
+            else sprintMeter = Mathf.Clamp01(sprintMeter + Time.deltaTime / (sprintTime + 4f * weightSlow));
+            if (sprintMeter <= 0.05f * carryWeight) isExhausted = true;
+            walkForce = disableMoveInput ? Vector3.zero : new Vector3(moveInputVector.x, 0f, moveInputVector.y) * speed;
+            if (thisPlayerBody != null) thisPlayerBody.position += thisPlayerBody.rotation * walkForce * Time.deltaTime;
+        }
+
+        // Stamina recovers from exhaustion once the meter refills: one carryWeight read.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LateUpdate()
+        {
+            if (!isPlayerControlled || isPlayerDead) return;
+            if (isExhausted && sprintMeter > 0.2f * carryWeight) isExhausted = false;
+            if (!inTerminalMenu && gameplayCamera != null) PlayerLookInput();
+        }
+
+        // Turns the body and tilts the camera by the Look action: one Vector2 ReadValue.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void PlayerLookInput()
+        {
+            if (disableLookInput || quickMenuManager != null && quickMenuManager.isMenuOpen) return;
+            InputAction look = InputSystem.actions?.FindAction("Look");
+            if (look == null) return;
+            Vector2 delta = look.ReadValue<Vector2>() * lookSensitivity * 0.008f * 60f;
+            if (thisPlayerBody != null) thisPlayerBody.rotation *= Quaternion.Euler(0f, delta.x, 0f);
+            cameraUp = Mathf.Clamp(cameraUp - delta.y, -80f, 60f);
+            gameplayCamera.transform.localEulerAngles = new Vector3(cameraUp, 0f, 0f);
+        }
+
+        // Looks for a grabbable object in reach: one Raycast(Ray, out hit, float, int) and one Linecast(from, to, mask, query).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void BeginGrabObject()
+        {
+            if (!isPlayerControlled || isGrabbingObjectAnimation || inSpecialInteractAnimation || gameplayCamera == null) return;
+            Transform eye = gameplayCamera.transform;
+            if (!Physics.Raycast(new Ray(eye.position, eye.forward), out RaycastHit hit, grabDistance, interactableObjectsMask) || hit.collider.tag != "PhysicsProp") return;
+            GrabbableObject item = hit.collider.transform.gameObject.GetComponent<GrabbableObject>();
+            if (item == null || !item.grabbable || item.isHeld || Physics.Linecast(eye.position, item.transform.position, 1 << 8, QueryTriggerInteraction.Ignore)) return;
+            if (FirstEmptyItemSlot(item) < 0) return;
+            currentlyGrabbingObject = item;
+            grabbedObjectValidated = grabInvalidated = false;
+            isGrabbingObjectAnimation = true;
+            SetSpecialGrabAnimationBool(true, item);
+        }
+
+        // Picks the hover tip of what the player looks at: two Raycast(Ray, out hit, float, int) and one Linecast.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void SetHoverTipAndCurrentInteractTrigger()
+        {
+            hoveringOverTrigger = null;
+            if (isGrabbingObjectAnimation || gameplayCamera == null) return;
+            Transform eye = gameplayCamera.transform;
+            Ray interactRay = new Ray(eye.position, eye.forward);
+            if (Physics.Raycast(interactRay, out RaycastHit hit, grabDistance, interactableObjectsMask) && hit.collider.tag == "PhysicsProp"
+                && !Physics.Linecast(eye.position, hit.point, 1 << 8, QueryTriggerInteraction.Ignore))
+            {
+                GrabbableObject item = hit.collider.gameObject.GetComponent<GrabbableObject>();
+                if (cursorTip != null && item != null) cursorTip.text = "Grab : [E]";
+                return;
+            }
+            if (Physics.Raycast(interactRay, out hit, grabDistance, 1 << 9)) hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
+            if (cursorTip != null) cursorTip.text = hoveringOverTrigger != null ? hoveringOverTrigger.hoverTip : "";
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null) { if (playerBodyAnimator != null) playerBodyAnimator.SetBool("Grab", setTrue); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        int FirstEmptyItemSlot(GrabbableObject forItem = null)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == null) return i;
+            return -1;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            if (slot < 0 || slot >= ItemSlots.Length) return;
+            if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
+            currentItemSlot = slot;
+            currentlyHeldObjectServer = ItemSlots[slot];
+            isHoldingObject = currentlyHeldObjectServer != null;
+        }
+
+        // Health loss; the seventh argument is the push the hit gives.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        {
+            if (isPlayerDead || !isPlayerControlled) return;
+            health = Mathf.Clamp(health - damageNumber, 0, 100);
+            if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        {
+            if (isPlayerDead) return;
+            positionOfDeath = transform.position;
+            isPlayerDead = true;
+            health = 0;
+            if (spawnBody) SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0, Transform overridePosition = null) { }
+
+        public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount) => health = newHealthAmount;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
+        {
+            if (currentlyHeldObjectServer == null) return;
+            GrabbableObject item = currentlyHeldObjectServer;
+            if (placeObject) PlaceGrabbableObject(parentObjectTo != null ? parentObjectTo.transform : null, placePosition, matchRotationOfParent, item);
+            else SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, transform.position, item);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1) => Release(dropObject);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlaceGrabbableObject(Transform parentObject, Vector3 positionOffset, bool matchRotationOfParent, GrabbableObject placeObject) => Release(placeObject);
+
+        void Release(GrabbableObject item)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == item) ItemSlots[i] = null;
+            if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
+            isHoldingObject = currentlyHeldObjectServer != null;
+            twoHanded = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
+        {
+            foreach (GrabbableObject item in ItemSlots) if (item != null) SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, transform.position, item);
+        }
+
+        public void DestroyItemInSlotAndSync(int itemSlot) { if (itemSlot >= 0 && itemSlot < ItemSlots.Length) Release(ItemSlots[itemSlot]); }
+        public void MakeCriticallyInjured(bool enable) { }
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f)
+            => Vector3.Distance(transform.position, pos) < range && !Physics.Linecast(playerGlobalHead != null ? playerGlobalHead.position : transform.position, pos, 1 << 8, QueryTriggerInteraction.Ignore);
+
+        [MethodImpl(MethodImplOptions.NoInlining)] void PlayerHitGroundEffects() { isFallingFromJump = isFallingNoJump = false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] IEnumerator PlayerJump() { isJumping = true; yield return null; isJumping = false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ClickHoldInteraction() { }
+
+        // Input callbacks the game binds to its actions.
+        [MethodImpl(MethodImplOptions.NoInlining)] void Interact_performed(InputAction.CallbackContext context) { if (context.performed && !isGrabbingObjectAnimation) BeginGrabObject(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void Look_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void Jump_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void Crouch_performed(InputAction.CallbackContext context) { if (context.performed) isCrouching = !isCrouching; }
+        [MethodImpl(MethodImplOptions.NoInlining)] void Discard_performed(InputAction.CallbackContext context) { if (context.performed) DiscardHeldObject(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void UseUtilitySlot_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ActivateItem_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ItemSecondaryUse_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ItemTertiaryUse_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ScrollMouse_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void SpeedCheat_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void OpenMenu_performed(InputAction.CallbackContext context) { if (context.performed && quickMenuManager != null) quickMenuManager.OpenQuickMenu(); }
+    }
+}
+
+// Stands in for the game's causes of death.
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast }

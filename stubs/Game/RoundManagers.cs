@@ -1,0 +1,97 @@
+// Stand-in for the game (global namespace): the round, level and session managers.
+#nullable disable
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+// Stands in for the game's ship-and-round state.
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance { get; set; }
+    public PlayerControllerB localPlayerController;
+    public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
+    public UnlockablesList unlockablesList;
+    public AllItemsList allItemsList;
+    public bool inShipPhase = true, shipIsLeaving, shipHasLanded, isChallengeFile, hangarDoorsClosed = true;
+    public Transform elevatorTransform, propsContainer, middleOfShipNode;
+    public Dictionary<ulong, int> ClientPlayerList = new();
+    public Collider shipInnerRoomBounds;
+    public int collidersAndRoomMaskAndDefault = 2305, collidersAndRoomMask = 2304, randomMapSeed;
+    public SelectableLevel currentLevel;
+    public SelectableLevel[] levels = new SelectableLevel[0];
+    public EndOfGameStats gameStats = new();
+    public GameObject explosionPrefab;
+
+    [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { Instance = this; }
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadShipGrabbableItems() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] void LoadUnlockables() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerDC(int playerObjectNumber, ulong clientId) { }
+    void SpawnUnlockable(int unlockableIndex, bool spawnBelowShip = false) { }
+    void PositionSuitsOnRack() { }
+    public void SendChangedWeightEvent() { }
+}
+
+// Stands in for the game's list of everything the ship can unlock.
+public class UnlockablesList : ScriptableObject
+{
+    public List<UnlockableItem> unlockables = new();
+}
+
+// Stands in for the game's unlockable entry: suits (type 0) and ship furniture.
+[System.Serializable]
+public class UnlockableItem
+{
+    public string unlockableName;
+    public int unlockableType;
+    public Material suitMaterial;
+    public GameObject prefabObject;
+    public TerminalNode shopSelectionNode;
+    public bool alreadyUnlocked, hasBeenUnlockedByPlayer, hasBeenMoved, IsPlaceable, spawnPrefab, alwaysInStock, canBeStored;
+    public int maxNumber = 1;
+}
+
+// Stands in for the game's per-save statistics.
+public class EndOfGameStats
+{
+    public int daysSpent;
+}
+
+// Stands in for the game's moon description.
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName, sceneName;
+    public int levelID, minScrap, maxScrap;
+    public bool spawnEnemiesAndScrap = true;
+    public float factorySizeMultiplier = 1f;
+}
+
+// Stands in for the game's level generation and enemy bookkeeping.
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; set; }
+    public List<EnemyAI> SpawnedEnemies = new();
+    public bool dungeonIsGenerating;
+    public float mapSizeMultiplier = 1f, scrapAmountMultiplier = 1f, currentMaxInsidePower, currentMaxOutsidePower;
+    public GameObject[] insideAINodes = new GameObject[0];
+    public GameObject mapPropsContainer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadNewLevel(int randomSeed, SelectableLevel newLevel) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SyncScrapValuesClientRpc(NetworkObjectReference[] spawnedScrap, int[] allScrapValue) { }
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) { }
+}
+
+// Stands in for the game's session manager: the local player and the current save file.
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance { get; set; }
+    public PlayerControllerB localPlayerController;
+    public string currentSaveFileName = "LCSaveFile1";
+    public bool isHostingGame;
+
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveGame() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ResetSavedGameValues() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] void Singleton_OnClientDisconnectCallback(ulong clientId) { }
+}
