@@ -123,10 +123,13 @@ public sealed class GameHost
 
     public void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
 
+    /// <summary>The application quits: the plug-in shuts down, then the scene and the game's singletons go.</summary>
     public void Quit()
     {
         Application.RaiseQuitting();
         ManualLogSource.Written -= Log.Add;
+        foreach (var gameObject in UnityEngine.Object.FindObjectsOfType<GameObject>(true)) UnityEngine.Object.DestroyImmediate(gameObject);
+        NetworkManager.Singleton = null!; StartOfRound.Instance = null!; GameNetworkManager.Instance = null!;
     }
 
     static void RunPhase(Type phase)
