@@ -28,7 +28,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadShipGrabbableItems() { }
     [MethodImpl(MethodImplOptions.NoInlining)] void LoadUnlockables() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerDC(int playerObjectNumber, ulong clientId) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerDC(int playerObjectNumber, ulong clientId) { ClientPlayerList.Remove(clientId); }
     void SpawnUnlockable(int unlockableIndex, bool spawnBelowShip = false) { }
     void PositionSuitsOnRack() { }
     public void SendChangedWeightEvent() { }

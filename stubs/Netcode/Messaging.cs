@@ -16,13 +16,16 @@ namespace Unity.Netcode
     public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     /// <summary>
-    /// Named messages in one process: there is no transport, so a message sent to any client is delivered straight
-    /// to the handler registered under its name on this same manager, with the sending manager's LocalClientId as
-    /// the sender and a new reader over a copy of the written bytes. Unknown names are dropped.
+    /// Named messages in one process: there is no transport. A message sent to this manager's own client id goes
+    /// to its own handler; one sent to another client goes to the manager the host put in Peers under that id
+    /// (dropped when there is none), always with the sending manager's LocalClientId as the sender and a new
+    /// reader over a copy of the written bytes. Unknown names are dropped.
     /// </summary>
     public class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+        /// <summary>The other peers reachable in this process, by client id.</summary>
+        public static readonly Dictionary<ulong, CustomMessagingManager> Peers = new();
         readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
         internal NetworkManager Manager;
 
@@ -31,9 +34,11 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            if (!handlers.TryGetValue(messageName, out var handler)) return;
+            ulong sender = Manager != null ? Manager.LocalClientId : NetworkManager.ServerClientId;
+            var target = clientId == sender ? this : Peers.TryGetValue(clientId, out var peer) ? peer : null;
+            if (target == null || !target.handlers.TryGetValue(messageName, out var handler)) return;
             using var reader = new FastBufferReader(messageStream, Allocator.Temp);
-            handler(Manager != null ? Manager.LocalClientId : NetworkManager.ServerClientId, reader);
+            handler(sender, reader);
         }
 
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)

@@ -35,7 +35,7 @@ public class StartupTests
         Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
         Assert.True(LoopHoldsPlugin());
         host.Quit();
-        Assert.Empty(Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m)!.Owners.Contains(Plugin.Id)));
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m)!.Owners.Contains(Plugin.Id));
         Assert.False(LoopHoldsPlugin());
     }
 
@@ -49,7 +49,7 @@ public class StartupTests
         host.LoadPlugin(Path.Combine(dir, "RE4Company.dll"));
         Assert.False(Plugin.Active);
         Assert.StartsWith("STARTUP FAILED", Plugin.StartupStatus);
-        Assert.Empty(Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m)!.Owners.Contains(Plugin.Id)));
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m)!.Owners.Contains(Plugin.Id));
         host.Quit();
     }
 

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using GameNetcodeStuff;
+using RE4Company.Example;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace RE4Company.Tests;
+
+/// <summary>J30–J32: checkpoint saves, the network session with a second peer, and a peer leaving.</summary>
+public class J30SessionTests
+{
+    const string Request = "re4company.overhaul.request.v2", Reply = "re4company.overhaul.reply.v2";
+
+    static GameHost Start(string save = "", string? root = null)
+    {
+        var host = new GameHost(root);
+        host.LoadPlugin(); host.BuildScene(save); host.Frames(3);
+        return host;
+    }
+
+    static FastBufferWriter Wire(string json)
+    {
+        var bytes = Encoding.UTF8.GetBytes(json);
+        var writer = new FastBufferWriter(bytes.Length + 8, Allocator.Temp, -1);
+        int length = bytes.Length; writer.WriteValueSafe(in length); writer.WriteBytesSafe(bytes);
+        return writer;
+    }
+
+    static Packet Read(FastBufferReader reader)
+    {
+        reader.ReadValueSafe(out int length);
+        var bytes = new byte[length]; reader.ReadBytes(ref bytes, length);
+        return UiDataJson.Read<Packet>(Encoding.UTF8.GetString(bytes), "test");
+    }
+
+    /// <summary>A second player, client 1, reachable through its own in-process messaging manager.</summary>
+    static (PlayerControllerB player, CustomMessagingManager peer, List<Packet> received) Join(GameHost host)
+    {
+        var player = new GameObject("Peer").AddComponent<PlayerControllerB>();
+        player.isPlayerControlled = true; player.actualClientId = 1; player.playerClientId = 1; player.playerUsername = "Peer";
+        player.thisPlayerBody = player.transform; player.health = 100;
+        host.Round.allPlayerScripts = new[] { host.Player, player };
+        host.Round.ClientPlayerList = new Dictionary<ulong, int> { [0] = 0, [1] = 1 };
+        host.Network.ConnectedClientsIds = new List<ulong> { 0, 1 };
+        var peerNetwork = new GameObject("PeerNetwork").AddComponent<NetworkManager>();
+        peerNetwork.LocalClientId = 1;
+        var peer = peerNetwork.CustomMessagingManager;
+        var received = new List<Packet>();
+        peer.RegisterNamedMessageHandler(Reply, (sender, reader) => received.Add(Read(reader)));
+        CustomMessagingManager.Peers[0] = host.Network.CustomMessagingManager; CustomMessagingManager.Peers[1] = peer;
+        return (player, peer, received);
+    }
+
+    static void Leave() => CustomMessagingManager.Peers.Clear();
+
+    [Fact]
+    public void J30_CheckpointIsWrittenRestoredAndReset()
+    {
+        var host = Start("LCSaveFile1");
+        try
+        {
+            Session.Instance.Players[0].Pesetas = 4321;
+            GameNetworkManager.Instance.SaveGame();
+            Assert.Contains(host.Log, l => l.Contains("Merc checkpoint written"));
+            Assert.Contains("4321", ES3.Load<string>(MercSaves.Key, "LCSaveFile1"));
+        }
+        finally { host.Quit(); }
+        var again = Start("LCSaveFile1", host.Root);
+        try
+        {
+            Assert.Contains(again.Log, l => l.Contains("Merc checkpoint loaded"));
+            Assert.Equal(4321, Session.Instance.Players[0].Pesetas);
+            GameNetworkManager.Instance.ResetSavedGameValues();
+            Assert.False(ES3.KeyExists(MercSaves.Key, "LCSaveFile1"));
+            Assert.Equal(0, Session.Instance.Players[0].Pesetas);
+            // A challenge file is never written.
+            again.Round.isChallengeFile = true;
+            GameNetworkManager.Instance.SaveGame();
+            Assert.False(ES3.KeyExists(MercSaves.Key, "LCSaveFile1"));
+        }
+        finally { again.Quit(); }
+    }
+
+    [Fact]
+    public void J31_SecondPeerIsAnsweredOverTheWire()
+    {
+        var host = Start();
+        try
+        {
+            var (_, peer, received) = Join(host);
+            peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 7 })));
+            var ops = received.Select(p => p.Op).ToList();
+            Assert.Equal("helloack", ops.Last());
+            Assert.Equal(7, received.Last().Index);
+            Assert.True(ops.IndexOf("settings") < ops.IndexOf("state") && ops.IndexOf("state") < ops.IndexOf("world"));
+            Assert.Contains("addoncompat", ops);
+
+            // More than 80 messages in a second: the excess is dropped before it is parsed.
+            host.Log.Clear(); Time.Step(1f);
+            for (int i = 0; i < 100; i++) peer.SendNamedMessage(Request, 0, Wire("{"));
+            Assert.Equal(80, host.Log.Count(l => l.Contains("Rejected malformed RE4 request")));
+
+            // An oversized state goes out in parts, which a client joins again.
+            received.Clear();
+            Session.Instance.Players[1].SeenPickups.AddRange(Enumerable.Range(0, 3000).Select(i => "pickup-" + i + new string('x', 20)));
+            Session.Instance.Reply(1);
+            Assert.True(received.Count > 1 && received.All(p => p.Op == "replypart"));
+            host.Network.IsHost = false;
+            foreach (var part in received) host.Network.CustomMessagingManager.SendNamedMessage(Reply, 0, Wire(UiDataJson.Write(part)));
+            Assert.Equal(3000, Controller.Instance.State.SeenPickups.Count(s => s.StartsWith("pickup-")));
+
+            // A reply that does not come from the server is ignored.
+            peer.SendNamedMessage(Reply, 0, Wire(UiDataJson.Write(new Packet { Op = "state", State = new Loadout { Pesetas = 999 } })));
+            Assert.NotEqual(999, Controller.Instance.State.Pesetas);
+        }
+        finally { Leave(); host.Quit(); }
+    }
+
+    [Fact]
+    public void J31_RequestWithoutASessionAsksForALobby()
+    {
+        var host = Start();
+        try
+        {
+            host.Network.IsListening = false;
+            host.Frames(2);
+            Session.Request("autosort");
+            Assert.Equal("Host a lobby with RE4 Gameplay installed to start.", Controller.Instance.Notice);
+            Assert.Empty(Session.Instance.Players);
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void J32_LeavingPeerIsDroppedButKeepsMedallionsForTheSave()
+    {
+        var host = Start("LCSaveFile1");
+        try
+        {
+            var (player, peer, _) = Join(host);
+            peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
+            Assert.True(Session.Instance.Players.ContainsKey(1));
+            Session.Instance.Players[1].Medallions.Count = 5;
+            host.Round.OnPlayerDC(1, 1);
+            Assert.False(Session.Instance.Players.ContainsKey(1));
+            GameNetworkManager.Instance.SaveGame();
+            Assert.Contains("\"Count\":5", ES3.Load<string>(MercSaves.Key, "LCSaveFile1"));
+            // A player still listed in the round is not retired.
+            host.Round.ClientPlayerList[0] = 0;
+            PeerLifecycle.Retire(host.Round, 0, host.Player);
+            Assert.True(Session.Instance.Players.ContainsKey(0));
+        }
+        finally { Leave(); host.Quit(); }
+    }
+}
