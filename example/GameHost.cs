@@ -105,6 +105,7 @@ public sealed class GameHost
     public void Frame(params string[] keys)
     {
         Time.Step(1f / 60f);
+        if (Network != null) Network.ServerTime = new NetworkTime(Time.timeAsDouble);
         var keyboard = Keyboard.current;
         foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) keyboard.Press(key, false);
         Mouse.current.leftButton.Press(keys.Contains("MouseLeft"));

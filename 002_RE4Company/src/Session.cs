@@ -423,7 +423,7 @@ public sealed class Session {
             AddonBridge.Updated(updatedPeer.actualClientId);
         // No toast for ops whose Text carries data rather than a message: grenade kinds, JSON,
         // case ids, action names.
-        if (p.Op != "flashequipment" && p.Op != "anim" && p.Op != "pose" && p.Op != "mixed" && p.Op != "grenadeselect" && p.Op != "maskedrelease" && !string.IsNullOrEmpty(p.Text)) controller.Toast(p.Text);
+        if (p.Op != "flashequipment" && p.Op != "anim" && p.Op != "pose" && p.Op != "mixed" && p.Op != "treasuremixed" && p.Op != "grenadeselect" && p.Op != "maskedrelease" && p.Op != "nativeflinch" && p.Op != "trail" && p.Op != "beamfx" && p.Op != "restorecarry" && !string.IsNullOrEmpty(p.Text)) controller.Toast(p.Text);
         if (p.Op == "discover") PickupReveal.Enqueue(p.Text, p.Amount, p.Client, p.Index == 1);
         if (p.Op == "heal" && Controller.Player != null && !Controller.Player.isPlayerDead) {
             var healed = Controller.Player;

@@ -90,6 +90,13 @@ public class CentipedeAI : EnemyAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdatePositionToClingingPlayerHead() { }
 
+    // A hit while clinging makes it let go.
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        if (clingingToPlayer != null && !isEnemyDead) StartCoroutine(UnclingFromPlayer(clingingToPlayer));
+    }
+
     // Lets go of the player over a coroutine.
     [MethodImpl(MethodImplOptions.NoInlining)]
     IEnumerator UnclingFromPlayer(PlayerControllerB playerBeingKilled, bool justDamage = false)

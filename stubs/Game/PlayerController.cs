@@ -101,6 +101,19 @@ namespace GameNetcodeStuff
             grabbedObjectValidated = grabInvalidated = false;
             isGrabbingObjectAnimation = true;
             SetSpecialGrabAnimationBool(true, item);
+            grabObjectCoroutine = StartCoroutine(GrabObject(item));
+        }
+
+        // The server takes the grab at once: the grabber owns the item and holds it in the first empty slot; the animation ends after grabObjectAnimationTime.
+        IEnumerator GrabObject(GrabbableObject item)
+        {
+            item.NetworkObject?.ChangeOwnership(actualClientId);
+            SwitchToItemSlot(FirstEmptyItemSlot(item), item);
+            item.playerHeldBy = this; item.isHeld = item.heldByPlayerOnServer = true; item.isPocketed = false; item.parentObject = localItemHolder;
+            grabbedObjectValidated = true;
+            yield return new WaitForSeconds(grabObjectAnimationTime);
+            isGrabbingObjectAnimation = false; currentlyGrabbingObject = null; grabObjectCoroutine = null;
+            SetSpecialGrabAnimationBool(false, item);
         }
 
         // Picks the hover tip of what the player looks at: two Raycast(Ray, out hit, float, int) and one Linecast.
@@ -184,6 +197,7 @@ namespace GameNetcodeStuff
         void Release(GrabbableObject item)
         {
             for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == item) ItemSlots[i] = null;
+            if (item != null && item.playerHeldBy == this) { item.playerHeldBy = null; item.isHeld = item.heldByPlayerOnServer = item.isPocketed = false; item.parentObject = null; }
             if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
             isHoldingObject = currentlyHeldObjectServer != null;
             twoHanded = false;
@@ -195,7 +209,7 @@ namespace GameNetcodeStuff
             foreach (GrabbableObject item in ItemSlots) if (item != null) SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, transform.position, item);
         }
 
-        public void DestroyItemInSlotAndSync(int itemSlot) { if (itemSlot >= 0 && itemSlot < ItemSlots.Length) Release(ItemSlots[itemSlot]); }
+        public void DestroyItemInSlotAndSync(int itemSlot) { if (itemSlot >= 0 && itemSlot < ItemSlots.Length && ItemSlots[itemSlot] is { } item) { Release(item); item.NetworkObject?.Despawn(); } }
         public void MakeCriticallyInjured(bool enable) { }
         public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f)
             => Vector3.Distance(transform.position, pos) < range && !Physics.Linecast(playerGlobalHead != null ? playerGlobalHead.position : transform.position, pos, 1 << 8, QueryTriggerInteraction.Ignore);

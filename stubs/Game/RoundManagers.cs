@@ -29,7 +29,15 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadShipGrabbableItems() { }
     [MethodImpl(MethodImplOptions.NoInlining)] void LoadUnlockables() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerDC(int playerObjectNumber, ulong clientId) { ClientPlayerList.Remove(clientId); }
-    void SpawnUnlockable(int unlockableIndex, bool spawnBelowShip = false) { }
+    // A suit (type 0) hangs in the ship as an UnlockableSuit of that index, with the trigger a player points at.
+    void SpawnUnlockable(int unlockableIndex, bool spawnBelowShip = false)
+    {
+        UnlockableItem item = unlockablesList.unlockables[unlockableIndex];
+        if (item.unlockableType != 0) return;
+        var suit = new GameObject(item.unlockableName).AddComponent<UnlockableSuit>();
+        suit.suitID = suit.syncedSuitID.Value = unlockableIndex;
+        new GameObject("Trigger").AddComponent<InteractTrigger>().transform.SetParent(suit.transform, false);
+    }
     void PositionSuitsOnRack() { }
     public void SendChangedWeightEvent() { }
 }

@@ -67,11 +67,22 @@ namespace UnityEngine
             if (source == null) { var copy = (Object)original.MemberwiseClone(); copy.destroyed = false; copy.Register(); copy.name = original.name + "(Clone)"; return copy; }
             var map = new Dictionary<Component, Component>();
             var root = CopyTree(source, map);
+            Remap(map);
             root.name = source.name + "(Clone)";
             root.transform.SetParentRaw(parent);
             if (position.HasValue) root.transform.SetPositionAndRotation(position.Value, rotation.Value);
             GameObject.Wake(root);
             return original is Component oc ? map[oc] : root;
+        }
+        // As the engine does, a copied script's fields that pointed into the original tree point at the copies.
+        static void Remap(Dictionary<Component, Component> map)
+        {
+            var objects = new Dictionary<Object, Object>();
+            foreach (var pair in map) { objects[pair.Key] = pair.Value; objects[pair.Key.gameObject] = pair.Value.gameObject; }
+            foreach (var copy in map.Values.OfType<MonoBehaviour>())
+                for (var t = copy.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (f.GetValue(copy) is Object o && objects.TryGetValue(o, out var mapped)) f.SetValue(copy, mapped);
         }
         static GameObject CopyTree(GameObject src, Dictionary<Component, Component> map)
         {

@@ -1,0 +1,98 @@
+using System.Linq;
+using System.Reflection;
+using RE4Company.Example;
+using Xunit;
+
+namespace RE4Company.Tests;
+
+/// <summary>J4: character suits on the rack, the automatic suit on joining, and outfit mode (F6).</summary>
+public class J04CharacterTests
+{
+    static GameHost Start(string save = "", string? root = null)
+    {
+        var host = new GameHost(root);
+        host.LoadPlugin(); host.BuildScene(save); host.Frames(3);
+        return host;
+    }
+
+    /// <summary>The engine's frame call on a rack suit.</summary>
+    static void EngineUpdate(UnlockableSuit suit) =>
+        typeof(UnlockableSuit).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(suit, null);
+
+    [Fact]
+    public void JoinerWearsLeonRackOffersCharactersAndF6KeepsTheOutfit()
+    {
+        var host = Start();
+        try
+        {
+            Assert.Contains(host.Log, l => l.Contains("Ada suit registered at slot 2"));
+            Assert.Equal("Leon", PlayableCharacters.For(host.Player)!.Name);
+            Assert.Equal(PlayableCharacters.All[0].SuitId, host.Player.currentSuitID);
+
+            var rack = UnityEngine.Object.FindObjectsOfType<UnlockableSuit>();
+            Assert.Equal(PlayableCharacters.All.Select(c => c.SuitId).OrderBy(i => i), rack.Select(s => s.suitID).OrderBy(i => i));
+            var ada = rack.Single(s => s.suitID == PlayableCharacters.All[1].SuitId);
+            EngineUpdate(ada);
+            Assert.Equal("Change to Ada : [E]", ada.GetComponentInChildren<InteractTrigger>().hoverTip);
+
+            // A vanilla suit leaves the mode until F6 turns on current-outfit mode.
+            UnlockableSuit.SwitchSuitForPlayer(host.Player, 0);
+            host.Frames(2);
+            Assert.Equal("normal suit equipped", Controller.Instance.BlockReason);
+            host.Frame("F6"); host.Frame();
+            Assert.Equal("RE4 mode — current outfit", Controller.Instance.Notice);
+            Assert.Equal(0, host.Player.currentSuitID);
+            Assert.Equal("", Controller.Instance.BlockReason);
+
+            // Taking Ada from the rack ends outfit mode: the character is played instead.
+            UnlockableSuit.SwitchSuitForPlayer(host.Player, ada.suitID);
+            Assert.False(OutfitMode.Enabled(0UL));
+            Assert.Equal("Ada", PlayableCharacters.For(host.Player)!.Name);
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void OutfitModeToggleNeedsTheShipAndAVanillaSuit()
+    {
+        var host = Start();
+        try
+        {
+            // A character suit has no outfit mode: F6 does nothing.
+            host.Frames(2);
+            host.Frame("F6"); host.Frame();
+            Assert.False(OutfitMode.Enabled(0UL));
+
+            UnlockableSuit.SwitchSuitForPlayer(host.Player, 0);
+            host.Player.isInHangarShipRoom = false;
+            host.Frames(2);
+            host.Frame("F6"); host.Frame();
+            Assert.Equal("Return to the ship to change RE4 outfit mode", Controller.Instance.Notice);
+            Assert.False(LeonSuit.IsLeon(host.Player));
+
+            host.Player.isInHangarShipRoom = true;
+            host.Frame("F6"); host.Frame();
+            Assert.True(LeonSuit.IsLeon(host.Player));
+            host.Frames(2);
+            host.Frame("F6"); host.Frame();
+            Assert.Equal("Current-outfit RE4 mode disabled", Controller.Instance.Notice);
+            Assert.False(LeonSuit.IsLeon(host.Player));
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void SavedCharacterIsWornAgainOnJoin()
+    {
+        var host = Start("LCSaveFile1");
+        try
+        {
+            UnlockableSuit.SwitchSuitForPlayer(host.Player, PlayableCharacters.All[2].SuitId);
+            GameNetworkManager.Instance.SaveGame();
+        }
+        finally { host.Quit(); }
+        var again = Start("LCSaveFile1", host.Root);
+        try { Assert.Equal("HUNK", PlayableCharacters.For(again.Player)!.Name); }
+        finally { again.Quit(); }
+    }
+}

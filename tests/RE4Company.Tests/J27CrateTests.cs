@@ -1,0 +1,106 @@
+using System.Linq;
+using RE4Company.Example;
+using UnityEngine;
+using Xunit;
+
+namespace RE4Company.Tests;
+
+/// <summary>J27: shots, knives, shovels and blasts break supply crates and knock hanging treasure down.</summary>
+public class J27CrateTests
+{
+    static RoundManager Supplied(GameHost host)
+    {
+        var manager = J24Facility.Land(host);
+        J26LootTests.Furnish(host, manager);
+        J26LootTests.WaitForSupplies(host);
+        return manager;
+    }
+
+    /// <summary>The player stands across the hall from the crate (markers line both walls) and looks at it.</summary>
+    static void Face(GameHost host, Vector3 point, float distance)
+    {
+        var side = point.x < 0 ? 1 : -1;
+        J24Facility.Stand(host, new Vector3(point.x + side * distance, -50, point.z), point);
+    }
+
+    [Fact]
+    public void ShotBreaksACrateAndAShovelKnocksTreasureDown()
+    {
+        var host = new GameHost();
+        host.LoadPlugin();
+        host.BuildScene();
+        try
+        {
+            Supplied(host);
+            var crate = Director.Instance.World.Crates[0];
+            Face(host, crate.Position + Vector3.up * .35f, 3);
+            host.Frame("MouseRight"); host.Frame("MouseRight"); host.Frame("MouseRight", "MouseLeft");
+            Assert.True(crate.Broken);
+            Assert.DoesNotContain(Object.FindObjectsOfType<Re4CrateTarget>(), t => t.Id == crate.Id);
+            Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name == "RE4 fractured plank");
+
+            var treasure = Director.Instance.World.Loot.First(l => l.Hanging);
+            Face(host, treasure.Position, 1.2f);
+            IHittable glint = Object.FindObjectsOfType<Re4HangingTreasureTarget>().First(t => t.Id == treasure.Id);
+            Assert.True(glint.Hit(1, Vector3.up, host.Player));
+            Assert.False(treasure.Hanging);
+            host.Frames(90);
+            Assert.False(treasure.Falling);
+            Assert.True(treasure.Position.y < -49.9f, "on the floor: " + treasure.Position);
+            Assert.Contains(Object.FindObjectsOfType<Re4PickupTarget>(), t => t.Id == treasure.Id);
+            Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void MeleeBreaksOnlyWithinReach()
+    {
+        var host = new GameHost();
+        host.LoadPlugin();
+        host.BuildScene();
+        try
+        {
+            Supplied(host);
+            var far = Director.Instance.World.Crates[0];
+            Face(host, far.Position + Vector3.up * .35f, 4);
+            IHittable box = Object.FindObjectsOfType<Re4CrateTarget>().First(t => t.Id == far.Id);
+            Assert.False(box.Hit(1, Vector3.forward, host.Player));
+            Assert.False(box.Hit(0, Vector3.forward, host.Player));
+            Face(host, far.Position + Vector3.up * .35f, 1.5f);
+            Assert.True(box.Hit(1, Vector3.forward, host.Player));
+            Assert.True(far.Broken);
+
+            var knifed = Director.Instance.World.Crates.First(c => !c.Broken);
+            Face(host, knifed.Position + Vector3.up * .35f, 1.3f);
+            host.Frame("MouseLeft");
+            host.Frames(40);
+            Assert.True(knifed.Broken);
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void BlastsReachOnlyWhatNoWallShields()
+    {
+        var host = new GameHost();
+        host.LoadPlugin();
+        host.BuildScene();
+        try
+        {
+            Supplied(host);
+            var crates = Director.Instance.World.Crates;
+            var (crate, shielded) = crates.SelectMany(a => crates.Where(b => b.Position.x == a.Position.x && b.Position.z > a.Position.z).Select(b => (a, b)))
+                .OrderBy(p => p.b.Position.z - p.a.Position.z).First();
+            var gap = shielded.Position.z - crate.Position.z;
+            J24Facility.Box("Blast wall", new Vector3(crate.Position.x, -48.5f, crate.Position.z + gap / 2), new Vector3(2, 3, .2f));
+            var treasure = Director.Instance.World.Loot.First(l => l.Hanging);
+            Director.Instance.BlastCrates(crate.Position + Vector3.up * .35f, gap + .3f);
+            Director.Instance.BlastCrates(treasure.Position + Vector3.down, 1.5f);
+            Assert.True(crate.Broken);
+            Assert.False(treasure.Hanging);
+            Assert.False(shielded.Broken);
+        }
+        finally { host.Quit(); }
+    }
+}

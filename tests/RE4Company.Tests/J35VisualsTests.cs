@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using RE4Company.Example;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Xunit;
+
+namespace ModelReplacement
+{
+    /// <summary>The parts of the optional ModelReplacementAPI plug-in that the mod looks up by name.</summary>
+    public enum ViewState { None, FirstPerson, ThirdPerson }
+
+    public class BodyReplacementBase : MonoBehaviour { }
+
+    public class ViewStateManager : MonoBehaviour
+    {
+        public PlayerControllerB controller = null!;
+        [MethodImpl(MethodImplOptions.NoInlining)] public ViewState GetViewState() => ViewState.FirstPerson;
+    }
+}
+
+namespace RE4Company.Tests
+{
+    /// <summary>What J35 needs from the game: bodies with the employee skeleton (corpses, Masked) and an eye-height camera.</summary>
+    static class J35Scene
+    {
+        static readonly string[] Bones = { "spine", "spine.001", "spine.003", "spine.003.001", "spine.004", "arm.R_upper", "arm.R_lower",
+            "hand.R", "arm.L_upper", "arm.L_lower", "hand.L", "thigh.R", "shin.R", "foot.R", "thigh.L", "shin.L", "foot.L" };
+
+        /// <summary>A body carrying the employee mesh, as the game's ragdoll and Masked prefabs do.</summary>
+        public static T Body<T>(string name, bool skeleton = true) where T : Component
+        {
+            var root = new GameObject(name);
+            var owner = root.AddComponent<T>();
+            var skin = new GameObject("LOD1").AddComponent<SkinnedMeshRenderer>();
+            skin.transform.SetParent(root.transform, false);
+            skin.sharedMesh = new Mesh();
+            skin.bones = (skeleton ? Bones : Bones.Take(3)).Select(n => { var t = new GameObject(n).transform; t.SetParent(root.transform, false); return t; }).ToArray();
+            skin.rootBone = skin.bones[0];
+            return owner;
+        }
+
+        /// <summary>The camera at eye height, inside the 0.65 first-person radius around the combat origin (2.25 up).</summary>
+        public static void Eyes(GameHost host) => host.Player.gameplayCamera.transform.localPosition = new Vector3(0, 2.2f, 0);
+
+        public static Transform Suit(Component owner) => owner.transform.Cast<Transform>().FirstOrDefault(t => t.name == "RE4 suit body: Leon")!;
+
+        public static int LeonSuit => PlayableCharacters.All[0].SuitId;
+    }
+
+    /// <summary>J35: original-game models, first-person weapon, corpses, Masked and ModelReplacementAPI.</summary>
+    public class J35VisualsTests
+    {
+        [Fact]
+        public void J35_LeonIsDrawnAsTheOriginalModelInBothViewsAndOnHisCorpse()
+        {
+            var host = new GameHost();
+            host.LoadPlugin(); host.BuildScene();
+            try
+            {
+                J35Scene.Eyes(host);
+                host.Player.transform.rotation = Quaternion.Euler(0, 30, 0);
+                host.Frames(3); host.Player.LateUpdate();
+                var avatar = GameObject.Find("Original RE4 Leon");
+                Assert.True(avatar.activeSelf && avatar.GetComponent<Re4Rig>() != null);
+                Assert.Equal(210, avatar.transform.rotation.eulerAngles.y, 2);
+                Assert.True(avatar.transform.Find("RE4 handgun").gameObject.activeSelf);
+                Assert.True(host.Player.thisPlayerModel.forceRenderingOff && host.Player.thisPlayerModelArms.forceRenderingOff);
+                Assert.Equal(AnimatorCullingMode.AlwaysAnimate, host.Player.playerBodyAnimator.cullingMode);
+
+                // First person: the held weapon is drawn for the gameplay camera only, the body not at all.
+                host.Frame("F5"); host.Player.LateUpdate(); host.Frame(); host.Player.LateUpdate();
+                var gun = host.Player.gameplayCamera.transform.Find("RE4 invisible first-person motion driver/RE4 handgun").GetComponentInChildren<Renderer>();
+                bool gunDrawn = false, bodyDrawn = true;
+                Action<ScriptableRenderContext, Camera> drawing = (_, _) => { gunDrawn = !gun.forceRenderingOff; bodyDrawn = avatar.GetComponentsInChildren<Renderer>().Any(r => !r.forceRenderingOff); };
+                RenderPipelineManager.beginCameraRendering += drawing;
+                RenderPipelineManager.RenderFrame(host.Player.gameplayCamera);
+                RenderPipelineManager.beginCameraRendering -= drawing;
+                Assert.True(gunDrawn);
+                Assert.False(bodyDrawn);
+                Assert.True(gun.forceRenderingOff);
+
+                // The corpse the game spawns wears the original body.
+                host.Player.KillPlayer(Vector3.zero);
+                var corpse = J35Scene.Body<DeadBodyInfo>("Corpse");
+                corpse.playerScript = host.Player; host.Player.deadBody = corpse;
+                host.Frame();
+                Assert.NotNull(J35Scene.Suit(corpse));
+                Assert.True(corpse.GetComponentInChildren<SkinnedMeshRenderer>().forceRenderingOff);
+            }
+            finally { host.Quit(); }
+        }
+
+        [Fact]
+        public void J35_MaskedWearsTheSuitItTookAndAvatarsCanBeTurnedOff()
+        {
+            var host = new GameHost();
+            host.LoadPlugin(); host.BuildScene();
+            RoundManager.Instance = new GameObject("RoundManager").AddComponent<RoundManager>();
+            try
+            {
+                host.Frames(3);
+                var masked = J35Scene.Body<MaskedPlayerEnemy>("MaskedPlayerEnemy");
+                RoundManager.Instance.SpawnedEnemies.Add(masked);
+                masked.SetSuit(J35Scene.LeonSuit);
+                host.Frame();
+                Assert.NotNull(J35Scene.Suit(masked));
+                masked.SetSuit(0);
+                host.Frame();
+                Assert.Null(J35Scene.Suit(masked));
+                Assert.False(masked.GetComponentInChildren<SkinnedMeshRenderer>().forceRenderingOff);
+
+                // A body without the employee skeleton keeps its own look, and says so once.
+                var odd = J35Scene.Body<MaskedPlayerEnemy>("OddMasked", skeleton: false);
+                RoundManager.Instance.SpawnedEnemies.Add(odd);
+                odd.SetSuit(J35Scene.LeonSuit);
+                host.Frames(2);
+                Assert.Null(J35Scene.Suit(odd));
+                Assert.Single(host.Log, l => l.Contains("RE4 suit body has no supported native skeleton yet: OddMasked; will retry twice, then keep the native body."));
+
+                // With the Leon avatars option off the player's own model comes back.
+                Plugin.LeonAvatars.Value = false;
+                host.Frame();
+                Assert.Null(GameObject.Find("Original RE4 Leon"));
+                Assert.False(host.Player.thisPlayerModel.forceRenderingOff);
+            }
+            finally { Plugin.LeonAvatars.Value = true; host.Quit(); RoundManager.Instance = null!; }
+        }
+
+        [Fact]
+        public void J35_ModelReplacementViewIsThirdPersonOnlyInOutfitMode()
+        {
+            var host = new GameHost();
+            host.LoadPlugin(); host.BuildScene();
+            try
+            {
+                Assert.Contains(host.Log, l => l.Contains("Optional ModelReplacementAPI view-state and avatar integration enabled."));
+                J35Scene.Eyes(host);
+                var view = host.Player.gameObject.AddComponent<ModelReplacement.ViewStateManager>();
+                view.controller = host.Player;
+                host.Frames(3);
+                Assert.Equal(ModelReplacement.ViewState.FirstPerson, view.GetViewState());
+                host.Player.currentSuitID = 0;
+                host.Frames(2); host.Frame("F6"); host.Frame(); host.Player.LateUpdate();
+                Assert.True(OutfitMode.Enabled(host.Player));
+                Assert.Equal(ModelReplacement.ViewState.ThirdPerson, view.GetViewState());
+                host.Frame("F5"); host.Player.LateUpdate();
+                Assert.Equal(ModelReplacement.ViewState.FirstPerson, view.GetViewState());
+            }
+            finally { host.Quit(); }
+        }
+    }
+}

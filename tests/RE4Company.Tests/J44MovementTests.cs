@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using GameNetcodeStuff;
+using RE4Company.Example;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace RE4Company.Tests;
+
+/// <summary>J44: movement rules in mod mode and the game's interactions under them.</summary>
+public class J44MovementTests
+{
+    static GameHost Start()
+    {
+        var host = new GameHost();
+        host.LoadPlugin(); host.BuildScene(); host.Frames(3);
+        return host;
+    }
+
+    /// <summary>A facility door or exit with its interact trigger, 1.2 m in front of the player's eyes.</summary>
+    static InteractTrigger Door<T>(System.Action<T>? set = null) where T : Component
+    {
+        var door = new GameObject(typeof(T).Name).AddComponent<T>();
+        set?.Invoke(door);
+        var trigger = new GameObject("Trigger", typeof(BoxCollider), typeof(InteractTrigger));
+        trigger.tag = "InteractTrigger";
+        trigger.transform.SetParent(door.transform, false);
+        trigger.transform.position = new Vector3(0, 1.8f, 1.2f);
+        trigger.GetComponent<BoxCollider>().size = new Vector3(1, 2, .2f);
+        return trigger.GetComponent<InteractTrigger>();
+    }
+
+    [Fact]
+    public void CarriedWeightLengthensFacilityDoorHolds()
+    {
+        var host = Start();
+        try
+        {
+            host.Player.isInsideFactory = true;
+            host.Player.carryWeight = 1.2f;   // 21 lb
+            var door = Door<DoorLock>();
+            host.Frame();
+            Assert.True(door.holdInteraction);
+            Assert.Equal(0.825f, door.timeToHold, 3);
+
+            // An exit to the outside: 0.3 s + 0.1 s per lb, at most 15 s added.
+            Object.Destroy(door.transform.parent.gameObject);
+            var exit = Door<EntranceTeleport>(e => e.isEntranceToBuilding = false);
+            host.Frame();
+            Assert.Equal(2.4f, exit.timeToHold, 3);
+            host.Player.carryWeight = 3f;
+            host.Frame();
+            Assert.Equal(15.3f, exit.timeToHold, 3);
+
+            // The host setting off restores the game's own timing.
+            Plugin.WeightDoorDelay.Value = false;
+            host.Frame();
+            Assert.False(exit.holdInteraction);
+            Assert.Equal(0.5f, exit.timeToHold);
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void DoorRulesSkipEntrancesLockedDoorsAndVanillaSuits()
+    {
+        var host = Start();
+        try
+        {
+            host.Player.isInsideFactory = true;
+            host.Player.carryWeight = 1.2f;
+            var entrance = Door<EntranceTeleport>(e => e.isEntranceToBuilding = true);
+            host.Frame();
+            Assert.False(entrance.holdInteraction);
+            Object.Destroy(entrance.transform.parent.gameObject);
+            var locked = Door<DoorLock>(d => d.isLocked = true);
+            host.Frame();
+            Assert.False(locked.holdInteraction);
+            locked.GetComponentInParent<DoorLock>().isLocked = false;
+            host.Frame();
+            Assert.True(locked.holdInteraction);
+            UnlockableSuit.SwitchSuitForPlayer(host.Player, 0);
+            host.Frame();
+            Assert.False(locked.holdInteraction);
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void LeverHoldAndPullAreShownToOtherPlayers()
+    {
+        var host = Start();
+        try
+        {
+            var received = new List<Packet>();
+            var peer = new GameObject("Peer machine").AddComponent<NetworkManager>();
+            peer.LocalClientId = 1;
+            peer.CustomMessagingManager.RegisterNamedMessageHandler("re4company.overhaul.reply.v2", (_, reader) =>
+            {
+                reader.ReadValueSafe(out int length); var bytes = new byte[length]; reader.ReadBytes(ref bytes, length);
+                var packet = UiDataJson.Read<Packet>(Encoding.UTF8.GetString(bytes), "test");
+                if (packet.Op == "anim") received.Add(packet);
+            });
+            CustomMessagingManager.Peers[1] = peer.CustomMessagingManager;
+            host.Network.ConnectedClientsIds = new List<ulong> { 0, 1 };
+
+            var lever = new GameObject("StartGameLever").AddComponent<StartMatchLever>();
+            lever.transform.position = new Vector3(0, 1, 1.5f);
+            lever.triggerScript = new GameObject("LeverTrigger").AddComponent<InteractTrigger>();
+            lever.triggerScript.transform.SetParent(lever.transform, false);
+            host.Player.hoveringOverTrigger = lever.triggerScript;
+            lever.triggerScript.HoldInteractNotFilled();
+            host.Frames(30);
+            lever.LeverAnimation();
+            Assert.Equal(new[] { ("lever", 650), ("leverpull", 1200) }, received.Select(p => (p.Text, p.Amount)));
+            Assert.All(received, p => Assert.Equal(0UL, p.Client));
+
+            // Out of reach of the lever nothing is shown.
+            received.Clear();
+            lever.transform.position = new Vector3(0, 1, 8);
+            host.Frames(30);
+            lever.LeverAnimation();
+            Assert.Empty(received);
+        }
+        finally { CustomMessagingManager.Peers.Clear(); host.Quit(); }
+    }
+
+    [Fact]
+    public void SprintSlowsWithWeightAndLandingStopsIt()
+    {
+        Assert.Equal(21f, MercTraversalRules.Pounds(1.2f), 3);
+        Assert.Equal(0f, MercTraversalRules.Pounds(float.NaN));
+        Assert.Equal(0.96f, MercTraversalRules.SprintFactor(400, 0.1f, true), 3);
+        Assert.Equal(0.5f, MercTraversalRules.SprintFactor(5000, 1f, true), 3);
+        Assert.Equal(1f, MercTraversalRules.SprintFactor(5000, 1f, false));
+        Assert.Equal(5.3f, MercTraversalRules.InteriorDoorSeconds(900), 3);
+        Assert.False(MercTraversalRules.CanSprint(0f, 5f, 0f));
+        Assert.False(MercTraversalRules.CanSprint(1f, 5f, 5.1f));
+
+        var host = Start();
+        try
+        {
+            host.Player.isSprinting = true; host.Player.isFallingFromJump = true;
+            typeof(PlayerControllerB).GetMethod("PlayerHitGroundEffects", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(host.Player, null);
+            Assert.False(host.Player.isSprinting);
+            host.Player.isSprinting = true;
+            host.Player.DamagePlayer(5, causeOfDeath: CauseOfDeath.Gravity);
+            Assert.False(host.Player.isSprinting);
+            host.Player.isSprinting = true;
+            host.Player.DamagePlayer(5, causeOfDeath: CauseOfDeath.Bludgeoning);
+            Assert.True(host.Player.isSprinting);
+        }
+        finally { host.Quit(); }
+    }
+}
