@@ -110,6 +110,7 @@ public sealed class GameHost
         foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) keyboard.Press(key, false);
         Mouse.current.leftButton.Press(keys.Contains("MouseLeft"));
         Mouse.current.rightButton.Press(keys.Contains("MouseRight"));
+        Mouse.current.scroll.Set(new Vector2(0, keys.Contains("WheelUp") ? 120 : keys.Contains("WheelDown") ? -120 : 0));
         foreach (var name in keys)
             if (Enum.TryParse(name, true, out Key key) && key != Key.None) keyboard.Press(key, true);
         if (keys.Contains("E")) Interact();

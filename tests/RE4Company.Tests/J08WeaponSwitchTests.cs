@@ -15,19 +15,8 @@ namespace RE4Company.Tests;
 /// <summary>J8: the scroll wheel steps through the shortcut slots and equips the weapon or native item there.</summary>
 public class J08WeaponSwitchTests
 {
-    /// <summary>One frame in which the mouse wheel turns (GameHost.Frame has no wheel input).</summary>
-    internal static void Wheel(float y, params string[] keys)
-    {
-        Time.Step(1f / 60f);
-        foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) Keyboard.current.Press(key, keys.Contains(key.ToString()));
-        Mouse.current.rightButton.Press(keys.Contains("MouseRight"));
-        Mouse.current.leftButton.Press(false);
-        Mouse.current.scroll.Set(new Vector2(0, y));
-        foreach (var phase in new[] { typeof(UnityEngine.PlayerLoop.Update), typeof(UnityEngine.PlayerLoop.PreLateUpdate) })
-            foreach (var system in PlayerLoop.GetCurrentPlayerLoop().subSystemList.Where(s => s.type == phase))
-                foreach (var child in system.subSystemList ?? Array.Empty<PlayerLoopSystem>()) child.updateDelegate?.Invoke();
-        Canvas.RaiseWillRenderCanvases();
-    }
+    /// <summary>One frame in which the mouse wheel turns one notch up (y &gt; 0) or down.</summary>
+    internal static void Wheel(GameHost host, float y, params string[] keys) => host.Frame(keys.Append(y > 0 ? "WheelUp" : "WheelDown").ToArray());
 
     static GameHost Start(params string[] weapons)
     {
@@ -48,11 +37,11 @@ public class J08WeaponSwitchTests
         try
         {
             Assert.Equal(0, Controller.Instance.State.Weapon);
-            Wheel(-120);                       // NextWeapon = WheelDown
+            Wheel(host, -120);                       // NextWeapon = WheelDown
             host.Frames(2);
             Assert.Equal(1, Controller.Instance.State.Weapon);
             Assert.True(Controller.Instance.Armed);
-            Wheel(120);                        // PreviousWeapon = WheelUp
+            Wheel(host, 120);                        // PreviousWeapon = WheelUp
             host.Frames(2);
             Assert.Equal(0, Controller.Instance.State.Weapon);
         }
@@ -78,11 +67,11 @@ public class J08WeaponSwitchTests
             Assert.Equal("Shovel", QuickSlots.Name(4));
             Assert.Contains("Slot5 = native:Shovel", File.ReadAllText(Path.Combine(Paths.ConfigPath, "re4gameplay.client.cfg")));
 
-            Wheel(-120);                       // Handgun -> Shovel
+            Wheel(host, -120);                       // Handgun -> Shovel
             host.Frames(2);
             Assert.Same(shovel, host.Player.currentlyHeldObjectServer);
             Assert.False(Controller.Instance.Armed);
-            Wheel(-120);                       // Shovel -> Handgun: the native item is holstered
+            Wheel(host, -120);                       // Shovel -> Handgun: the native item is holstered
             host.Frames(2);
             Assert.True(Controller.Instance.Armed);
             Assert.Null(host.Player.currentlyHeldObjectServer);
@@ -115,7 +104,7 @@ public class J08WeaponSwitchTests
             host.Frame("MouseRight", "R");             // reload while aiming
             host.Frame("MouseRight");
             Assert.True(Time.time < Controller.Instance.ReloadUntil);
-            Wheel(-120, "MouseRight");
+            Wheel(host, -120, "MouseRight");
             host.Frame("MouseRight");
             Assert.Equal(0, Controller.Instance.State.Weapon);
             Session.Request("unequip", 0, default, Controller.Instance.State.Items.First(i => i.Kind == "Handgun").CaseId);  // case "Unequip"

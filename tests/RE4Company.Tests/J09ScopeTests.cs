@@ -47,7 +47,7 @@ public class J09ScopeTests
             Aim(host, 2);
             Assert.True(ScopeView.Active);
             Assert.Equal("2.0x", Caption);
-            J08WeaponSwitchTests.Wheel(120, "MouseRight");   // ScopeZoomIn, not PreviousWeapon
+            J08WeaponSwitchTests.Wheel(host, 120, "MouseRight");   // ScopeZoomIn, not PreviousWeapon
             Aim(host, 30);
             RenderPipelineManager.RenderFrame(host.Player.gameplayCamera);
             Assert.Equal("3.0x", Caption);

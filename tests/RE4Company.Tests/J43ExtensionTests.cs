@@ -1,0 +1,47 @@
+using RE4Company.Example;
+using ResidentEvil.API;
+using Xunit;
+
+namespace RE4Company.Tests;
+
+/// <summary>J43: the plug-in's extension points, driven as the game and the add-on drive them.</summary>
+public class J43ExtensionTests
+{
+    /// <summary>Scroll the offer list down to the row, select it, confirm it, then "Yes".</summary>
+    static void Trade(GameHost host, string label)
+    {
+        for (int i = 0; i < 80 && Company.Button(label) == null; i++) Company.Click(host, "▼");
+        Company.Click(host, label); Company.Click(host, label); Company.Click(host, "Yes");
+    }
+
+    [Fact]
+    public void AddonItemIsBoughtUsedFromTheCaseAndSold()
+    {
+        GameApi.ResetForTests(); SampleAddon.Register();
+        var host = Company.Land();
+        try
+        {
+            Company.State.Pesetas = 5000;
+            Company.Open(host);
+            Company.Page(host, 0);
+            Trade(host, "Bandage");
+            Assert.Equal("Thank you!", Controller.Instance.Notice);
+            Assert.Equal(4000, Company.State.Pesetas);
+            Assert.True(GameApi.GiveItem(0, "sample:bandage", 1).Success);
+            var bandage = Company.State.Items.Find(i => i.Kind == "sample:bandage")!;
+            host.Player.health = 50;
+            Session.Request("addonuse", 0, default, bandage.CaseId); host.Frames(2);
+            Assert.Equal("Bandage applied", Controller.Instance.Notice);
+            Assert.Equal(1, Company.State.Count("sample:bandage"));
+            Company.Click(host, "[Esc] Back");
+            Company.Page(host, 2);
+            Trade(host, "Bandage ×1");
+            Assert.Equal(0, Company.State.Count("sample:bandage"));
+            Assert.Equal(4000 + ContentRules.SalePrice(300, 0, true), Company.State.Pesetas);
+            // An add-on item with nothing left to use is refused without a change.
+            Session.Request("addonuse", 0, default, bandage.CaseId); host.Frames(2);
+            Assert.Equal(4000 + ContentRules.SalePrice(300, 0, true), Company.State.Pesetas);
+        }
+        finally { host.Quit(); GameApi.ResetForTests(); }
+    }
+}
