@@ -101,7 +101,7 @@ public sealed class GameHost
         return model;
     }
 
-    /// <summary>One frame: advance time, set input, play the Update then PreLateUpdate phases, then canvases.</summary>
+    /// <summary>One frame: advance time, set input, play the Update phase, move the navigation agents, play PreLateUpdate, then canvases.</summary>
     public void Frame(params string[] keys)
     {
         Time.Step(1f / 60f);
@@ -115,6 +115,7 @@ public sealed class GameHost
             if (Enum.TryParse(name, true, out Key key) && key != Key.None) keyboard.Press(key, true);
         if (keys.Contains("E")) Interact();
         RunPhase(typeof(UnityEngine.PlayerLoop.Update));
+        UnityEngine.AI.NavMeshAgent.TickAll(Time.deltaTime);
         RunPhase(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
         Canvas.RaiseWillRenderCanvases();
     }

@@ -11,7 +11,7 @@ namespace RE4Company.Tests;
 /// <summary>J12: the attaché case opens with Tab and its items are moved, sorted and split with the mouse.</summary>
 public class J12CaseTests
 {
-    /// <summary>The player's part: the pointer moves over a screen point, presses for one frame, releases the next.</summary>
+    /// <summary>The player's part: the pointer moves over a screen point, presses for one frame, releases, then looks.</summary>
     internal static void ClickAt(GameHost host, Vector2 point)
     {
         Mouse.current.position.Set(point);
@@ -30,8 +30,7 @@ public class J12CaseTests
         Mouse.current.position.Set(Center((RectTransform)button.transform));
         host.Frame("MouseLeft");
         button.OnPointerClick(new PointerEventData(EventSystem.current) { position = Mouse.current.position.ReadValue() });
-        host.Frame();
-        host.Frames(2);
+        host.Frames(3);
     }
 
     /// <summary>Screen point of an item as the case board shows it.</summary>

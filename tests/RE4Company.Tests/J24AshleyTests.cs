@@ -1,5 +1,4 @@
 using System.Linq;
-using GameNetcodeStuff;
 using RE4Company.Example;
 using Unity.Netcode;
 using UnityEngine;
@@ -58,7 +57,7 @@ static class J24Facility
     /// <summary>Frames with the engine's navigation step, which moves every enabled agent.</summary>
     public static void Run(GameHost host, int frames)
     {
-        for (int i = 0; i < frames; i++) { host.Frame(); NavMeshAgent.TickAll(1 / 60f); }
+        host.Frames(frames);
     }
 
     public static T Enemy<T>(RoundManager manager, Vector3 at, Vector3 facing) where T : EnemyAI

@@ -10,7 +10,7 @@ namespace RE4Company.Tests;
 public class J26LootTests
 {
     /// <summary>The level's scrap markers along both walls, and the scrap the level generated (the game's manifest call).</summary>
-    public static void Furnish(GameHost host, RoundManager manager, int markers = 30)
+    internal static void Furnish(GameHost host, RoundManager manager, int markers = 30)
     {
         manager.LoadNewLevel(host.Round.randomMapSeed, host.Round.currentLevel);
         manager.SyncScrapValuesClientRpc(Enumerable.Range(0, 20).Select(i => new NetworkObjectReference { NetworkObjectId = (ulong)(100 + i) }).ToArray(), new int[20]);
@@ -19,7 +19,7 @@ public class J26LootTests
     }
 
     /// <summary>The supplies are placed 12 s after landing.</summary>
-    public static void WaitForSupplies(GameHost host) { Time.Step(12); host.Frames(30); }
+    internal static void WaitForSupplies(GameHost host) { Time.Step(12); host.Frames(30); }
 
     [Fact]
     public void LandingFillsTheFacilityAndTakeoffClearsIt()

@@ -55,10 +55,13 @@ public class J33HudTests
         var host = new GameHost();
         host.LoadPlugin(); host.BuildScene();
         var hud = J33Scene.Hud(host);
+        Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
         try
         {
             host.Frames(3);
             Assert.True(GameObject.Find("RE4 original HUD").activeSelf);
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            Assert.False(Cursor.visible);
             // Full health: the three life-meter segments at 90, 0 and -90 degrees.
             Assert.Equal(90, J33Scene.Mark(7).transform.localRotation.eulerAngles.z, 2);
             Assert.Equal(0, J33Scene.Mark(8).transform.localRotation.eulerAngles.z, 2);
@@ -78,6 +81,7 @@ public class J33HudTests
             host.Frames(2);
             Assert.False(GameObject.Find("RE4 original HUD").activeSelf);
             Assert.True(hud.weightCounter.enabled && host.Player.sprintMeterUI.enabled);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
         }
         finally { J33Scene.Quit(host); }
     }

@@ -84,7 +84,7 @@ public class J36RebindTests
             Assert.Contains("Kick = K", ClientFile(host));
             Assert.Equal("K", ModBindings.Label("Kick"));
         }
-        finally { host.Quit(); }
+        finally { host.Quit(); IngamePlayerSettings.Instance = null!; }
     }
 
     [Fact]
@@ -123,6 +123,6 @@ public class J36RebindTests
             IngamePlayerSettings.Instance.SaveChangedSettings();
             Assert.Contains("Kick = Q", ClientFile(host));
         }
-        finally { host.Quit(); }
+        finally { host.Quit(); IngamePlayerSettings.Instance = null!; }
     }
 }
