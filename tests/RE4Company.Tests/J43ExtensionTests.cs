@@ -1,4 +1,6 @@
+using System;
 using RE4Company.Example;
+using UnityEngine;
 using ResidentEvil.API;
 using Xunit;
 
@@ -43,5 +45,31 @@ public class J43ExtensionTests
             Assert.Equal(4000 + ContentRules.SalePrice(300, 0, true), Company.State.Pesetas);
         }
         finally { host.Quit(); GameApi.ResetForTests(); }
+    }
+
+    [Fact]
+    public void AshleyEnemyAdapterDecidesWhetherAnEnemyHuntsHer()
+    {
+        var host = new GameHost();
+        host.LoadPlugin(); host.BuildScene();
+        int asked = 0;
+        try
+        {
+            var manager = J24Facility.Land(host, insidePower: 100);
+            J24Facility.Stand(host, J24Facility.Node + new Vector3(0, 0, -4.5f), J24Facility.Node + Vector3.up * 1.5f);
+            host.Frame("B");
+            J24Facility.Run(host, 30);
+            AshleyCompanion.RegisterEnemyAdapter(typeof(CrawlerAI), enemy => ++asked > 0);
+            var crawler = J24Facility.Enemy<CrawlerAI>(manager, AshleyCompanion.Position + new Vector3(4, 0, 0), Vector3.left);
+            J24Facility.Run(host, 15);
+            Assert.True(asked > 0);
+            Assert.False(AshleyCompanion.NativeTracking(crawler));
+            // An adapter that fails is reported, and the enemy keeps its own profile.
+            AshleyCompanion.RegisterEnemyAdapter(typeof(CrawlerAI), enemy => throw new InvalidOperationException("broken"));
+            J24Facility.Run(host, 15);
+            Assert.Contains(host.Log, l => l.Contains("Ashley custom enemy adapter failed for CrawlerAI: broken"));
+            Assert.True(AshleyCompanion.NativeTracking(crawler));
+        }
+        finally { AshleyCompanion.UnregisterEnemyAdapter(typeof(CrawlerAI)); host.Quit(); }
     }
 }
