@@ -62,4 +62,31 @@ public class RuleTests
         Assert.Equal(0, state.Count("Red herb"));
         Assert.False(state.Mix());
     }
+
+    [Fact]
+    public void AimAlignmentTurnsTheMuzzleRayOntoTheTarget()
+    {
+        var hand = new System.Numerics.Vector3(0, 1, 0);
+        var target = new System.Numerics.Vector3(0, 1, -5);   // straight behind a weapon that points along +z
+        var muzzle = new System.Numerics.Vector3(.05f, .1f, .3f);
+        var rotation = AimMath.Align(hand, target, muzzle, System.Numerics.Vector3.Zero, System.Numerics.Quaternion.Identity, 1f);
+        var origin = hand + System.Numerics.Vector3.Transform(new System.Numerics.Vector3(muzzle.X, muzzle.Y, 0), rotation);
+        var forward = System.Numerics.Vector3.Transform(System.Numerics.Vector3.UnitZ, rotation);
+        Assert.True(System.Numerics.Vector3.Dot(forward, System.Numerics.Vector3.Normalize(target - origin)) > .9999f);
+    }
+
+    [Fact]
+    public void MotionAndScopeRulesStayInRange()
+    {
+        Assert.Equal(7.5f, MotionRules.AdvanceLadder(0, .5f, 2, 30), 3);
+        Assert.Equal(5.5f, MotionRules.AdvanceLadder(28, .5f, 2, 30), 3);   // wraps at the last frame
+        Assert.Equal(28f, MotionRules.AdvanceLadder(28, 3f, 2, 30));        // a jump leaves the frame
+        Assert.Equal(2f, MotionRules.CrouchDrop(0, .5f));                   // clamped to full crouch
+        Assert.Equal(1f, MotionRules.Progress(5, 0, 0));
+        int rifle = System.Array.FindIndex(WeaponSpec.All, w => w.Name == "Rifle");
+        Assert.Equal(ScopeRules.Minimum(rifle), ScopeRules.Clamp(rifle, float.NaN));
+        Assert.Equal(ScopeRules.Maximum(rifle), ScopeRules.Step(rifle, ScopeRules.Maximum(rifle), 1));
+        Assert.Equal(50f, ScopeRules.FieldOfView(1), 3);
+        Assert.Equal(.5f, ScopeRules.Sensitivity(float.PositiveInfinity));
+    }
 }
