@@ -66,6 +66,8 @@ public sealed class GameHost
         Player.gameplayCamera.transform.SetParent(body.transform, false);
         Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
         Player.playerBodyAnimator = body.AddComponent<Animator>();
+        (Player.localItemHolder = new GameObject("LocalItemHolder").transform).SetParent(Player.gameplayCamera.transform, false);
+        (Player.serverItemHolder = new GameObject("ServerItemHolder").transform).SetParent(body.transform, false);
         Player.thisPlayerModel = Rig(body.transform, "ScavengerModel");
         Player.thisPlayerModelArms = Rig(Player.gameplayCamera.transform, "ScavengerModelArms");
         Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
@@ -73,6 +75,7 @@ public sealed class GameHost
         Round.localPlayerController = Player; Round.allPlayerScripts = new[] { Player };
         Round.inShipPhase = true;
         Round.elevatorTransform = new GameObject("Ship").transform;
+        (Round.middleOfShipNode = new GameObject("MiddleOfShip").transform).SetParent(Round.elevatorTransform, false);
         Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit", unlockableType = 0, suitMaterial = new Material(Shader.Find("HDRP/Lit")) });
         GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
@@ -101,7 +104,7 @@ public sealed class GameHost
         return model;
     }
 
-    /// <summary>One frame: advance time, set input, play the Update phase, move the navigation agents, play PreLateUpdate, then canvases.</summary>
+    /// <summary>One frame: advance time, set input, play the Update phase, move the navigation agents, play PreLateUpdate, step coroutines, then canvases.</summary>
     public void Frame(params string[] keys)
     {
         Time.Step(1f / 60f);
@@ -117,6 +120,7 @@ public sealed class GameHost
         RunPhase(typeof(UnityEngine.PlayerLoop.Update));
         UnityEngine.AI.NavMeshAgent.TickAll(Time.deltaTime);
         RunPhase(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
+        MonoBehaviour.StepCoroutines();
         Canvas.RaiseWillRenderCanvases();
     }
 

@@ -24,19 +24,16 @@ public class J16NativeCarryTests
         return item;
     }
 
-    /// <summary>Frames with the engine's coroutines stepped, as the game's grab animation runs.</summary>
+    /// <summary>Frames, with the keys pressed on the first.</summary>
     internal static void Run(GameHost host, int frames, params string[] keys)
     {
-        for (int i = 0; i < frames; i++) { host.Frame(i == 0 ? keys : new string[0]); MonoBehaviour.StepCoroutines(); }
+        for (int i = 0; i < frames; i++) host.Frame(i == 0 ? keys : new string[0]);
     }
 
     internal static GameHost Start(System.Action<GameHost>? scene = null)
     {
         var host = new GameHost();
         host.LoadPlugin(); host.BuildScene();
-        // The player prefab's item holders: the hand in first person, the body for other players.
-        (host.Player.localItemHolder = new GameObject("LocalItemHolder").transform).SetParent(host.Player.gameplayCamera.transform, false);
-        (host.Player.serverItemHolder = new GameObject("ServerItemHolder").transform).SetParent(host.Player.transform, false);
         scene?.Invoke(host);
         host.Frames(3);
         return host;

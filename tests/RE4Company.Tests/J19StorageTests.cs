@@ -34,7 +34,6 @@ public class J19StorageTests
     /// <summary>The lobby is hosted through the network manager's StartHost, with the game's network config.</summary>
     static GameHost StartInShip() => Start(host =>
     {
-        (host.Round.middleOfShipNode = new GameObject("MiddleOfShip").transform).SetParent(host.Round.elevatorTransform, false);
         host.Network.NetworkConfig = new NetworkConfig(); host.Network.IsListening = false;
         host.Network.StartHost();
     });
