@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using RE4Company.Example;
 using UnityEngine;
 using ResidentEvil.API;
@@ -71,5 +72,37 @@ public class J43ExtensionTests
             Assert.True(AshleyCompanion.NativeTracking(crawler));
         }
         finally { AshleyCompanion.UnregisterEnemyAdapter(typeof(CrawlerAI)); host.Quit(); }
+    }
+
+    /// <summary>A third-party lantern whose light and battery the plug-in does not know.</summary>
+    sealed class LanternItem : GrabbableObject { public Light Glow = null!; public bool Lit; }
+
+    sealed class LanternAdapter : IMercenaryFlashlightAdapter
+    {
+        public bool Supports(GrabbableObject item) => item is LanternItem;
+        public float? Charge(GrabbableObject item) => null;
+        public bool CanActivate(GrabbableObject item) => true;
+        public bool CanCharge(GrabbableObject item) => false;
+        public void SetActive(GrabbableObject item, bool active) { var lantern = (LanternItem)item; lantern.Lit = lantern.Glow.enabled = active; }
+        public void Recharge(GrabbableObject item) { }
+        public Light[] Beams(GrabbableObject item) => new[] { ((LanternItem)item).Glow };
+    }
+
+    [Fact]
+    public void RegisteredFlashlightAdapterMakesItsDeviceUsableInTheFlashlightSlot()
+    {
+        FlashlightAdapters.Register(new LanternAdapter());
+        var host = J16NativeCarryTests.Start();
+        try
+        {
+            var lantern = J16NativeCarryTests.Prop<LanternItem>("Lantern", new Vector3(0, 1.4f, 1f));
+            lantern.Glow = new GameObject("Glow").AddComponent<Light>();
+            lantern.Glow.transform.SetParent(lantern.transform, false);
+            J16NativeCarryTests.Run(host, 40, "E");
+            // Grabbed, it goes straight into the flashlight slot and lights through its adapter.
+            Assert.Equal(lantern.NetworkObjectId, Controller.Instance.State.Flashlight?.NativeId);
+            Assert.True(lantern.Lit);
+        }
+        finally { host.Quit(); }
     }
 }
