@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using GameNetcodeStuff;
 using RE4Company.Example;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -15,20 +13,7 @@ public class J03SettingsTests
 {
     const string RequestChannel = "re4company.overhaul.request.v2", ReplyChannel = "re4company.overhaul.reply.v2";
 
-    static FastBufferWriter Wire(Packet packet)
-    {
-        var bytes = Encoding.UTF8.GetBytes(UiDataJson.Write(packet));
-        var writer = new FastBufferWriter(bytes.Length + 8, Allocator.Temp, -1);
-        int length = bytes.Length; writer.WriteValueSafe(in length); writer.WriteBytesSafe(bytes);
-        return writer;
-    }
-
-    static Packet Read(FastBufferReader reader)
-    {
-        reader.ReadValueSafe(out int length);
-        var bytes = new byte[length]; reader.ReadBytes(ref bytes, length);
-        return UiDataJson.Read<Packet>(Encoding.UTF8.GetString(bytes), "test");
-    }
+    static FastBufferWriter Wire(Packet packet) => J30SessionTests.Wire(UiDataJson.Write(packet));
 
     /// <summary>Another machine in this process: its own messaging manager, reachable under its client id.</summary>
     static (CustomMessagingManager peer, List<Packet> received) Machine(ulong id, string listensOn, GameHost host)
@@ -36,7 +21,7 @@ public class J03SettingsTests
         var network = new GameObject("Machine " + id).AddComponent<NetworkManager>();
         network.LocalClientId = id;
         var received = new List<Packet>();
-        network.CustomMessagingManager.RegisterNamedMessageHandler(listensOn, (_, reader) => received.Add(Read(reader)));
+        network.CustomMessagingManager.RegisterNamedMessageHandler(listensOn, (_, reader) => received.Add(J30SessionTests.Read(reader)));
         CustomMessagingManager.Peers[id] = network.CustomMessagingManager;
         CustomMessagingManager.Peers[host.Network.LocalClientId] = host.Network.CustomMessagingManager;
         return (network.CustomMessagingManager, received);

@@ -23,7 +23,8 @@ public class J30SessionTests
         return host;
     }
 
-    static FastBufferWriter Wire(string json)
+    /// <summary>A packet as Session puts it on the wire: its length, then its UTF-8 JSON.</summary>
+    internal static FastBufferWriter Wire(string json)
     {
         var bytes = Encoding.UTF8.GetBytes(json);
         var writer = new FastBufferWriter(bytes.Length + 8, Allocator.Temp, -1);
@@ -31,7 +32,7 @@ public class J30SessionTests
         return writer;
     }
 
-    static Packet Read(FastBufferReader reader)
+    internal static Packet Read(FastBufferReader reader)
     {
         reader.ReadValueSafe(out int length);
         var bytes = new byte[length]; reader.ReadBytes(ref bytes, length);

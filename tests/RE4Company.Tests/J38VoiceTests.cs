@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using GameNetcodeStuff;
 using RE4Company.Example;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -22,7 +20,7 @@ public class J38VoiceTests
         var wire = new GameObject("PeerNetwork").AddComponent<NetworkManager>();
         wire.LocalClientId = 1;
         var received = new List<Packet>();
-        wire.CustomMessagingManager.RegisterNamedMessageHandler(Reply, (_, reader) => received.Add(Read(reader)));
+        wire.CustomMessagingManager.RegisterNamedMessageHandler(Reply, (_, reader) => received.Add(J30SessionTests.Read(reader)));
         CustomMessagingManager.Peers[0] = host.Network.CustomMessagingManager; CustomMessagingManager.Peers[1] = wire.CustomMessagingManager;
         return (wire, received);
     }
@@ -65,7 +63,7 @@ public class J38VoiceTests
             host.Round.allPlayerScripts = new[] { host.Player, peer };
             host.Round.ClientPlayerList = new Dictionary<ulong, int> { [0] = 0, [1] = 1 };
             var (wire, received) = Listen(host);
-            void Send(Packet p) => wire.CustomMessagingManager.SendNamedMessage(Request, 0, Write(UiDataJson.Write(p)));
+            void Send(Packet p) => wire.CustomMessagingManager.SendNamedMessage(Request, 0, J30SessionTests.Wire(UiDataJson.Write(p)));
             Send(new Packet { Op = "hello", Index = 1 });
             host.Frames(2);
 
@@ -87,20 +85,5 @@ public class J38VoiceTests
             Assert.Equal(35, voice.maxDistance);
         }
         finally { CustomMessagingManager.Peers.Clear(); host.Quit(); }
-    }
-
-    static FastBufferWriter Write(string json)
-    {
-        var bytes = Encoding.UTF8.GetBytes(json);
-        var writer = new FastBufferWriter(bytes.Length + 8, Allocator.Temp, -1);
-        int length = bytes.Length; writer.WriteValueSafe(in length); writer.WriteBytesSafe(bytes);
-        return writer;
-    }
-
-    static Packet Read(FastBufferReader reader)
-    {
-        reader.ReadValueSafe(out int length);
-        var bytes = new byte[length]; reader.ReadBytes(ref bytes, length);
-        return UiDataJson.Read<Packet>(Encoding.UTF8.GetString(bytes), "test");
     }
 }
