@@ -1,3 +1,4 @@
+// Besides the J35 tests, this file holds a stand-in for the optional ModelReplacementAPI plug-in (namespace ModelReplacement): the three types the plug-in looks up by name.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
