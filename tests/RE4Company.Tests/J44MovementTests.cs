@@ -155,4 +155,51 @@ public class J44MovementTests
         }
         finally { host.Quit(); }
     }
+
+    [Fact]
+    public void WalkingSpeedComesFromTheCharactersMotion()
+    {
+        var host = new GameHost();
+        var assets = J33Scene.CopyAssets(host);
+        // The handgun bank's walk: a root track (kind 1) moving 3 units over 30 frames. Header, padding to 8, one
+        // skipped word, the track offset, then per axis two plain-float keys (format 15).
+        var clip = new List<byte>();
+        void U16(int v) => clip.AddRange(System.BitConverter.GetBytes((ushort)v));
+        U16(30); clip.Add(1); U16(0xF001); clip.Add(0); clip.AddRange(new byte[6]); clip.AddRange(System.BitConverter.GetBytes(16u));
+        foreach (float end in new[] { 0f, 0f, 3000f }) { U16(2); U16(0); U16(30); clip.AddRange(System.BitConverter.GetBytes(0f)); clip.AddRange(System.BitConverter.GetBytes(end)); }
+        System.IO.File.WriteAllBytes(System.IO.Path.Combine(assets, "motions", "wep02_walk.fcv"), clip.ToArray());
+        host.LoadPlugin(System.IO.Path.Combine(host.Root, "plugin", "RE4Company.dll")); host.BuildScene(); host.Frames(3);
+        try
+        {
+            float native = host.Player.movementSpeed;
+            host.Player.moveInputVector = new Vector2(0, 1);
+            host.Player.Update();                                  // the engine's call
+            var walk = (Vector3)typeof(PlayerControllerB).GetField("walkForce", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(host.Player)!;
+            Assert.Equal(3f * OriginalCamera.ModelScale, walk.magnitude, 3);
+            Assert.Equal(native, host.Player.movementSpeed);      // restored after the frame
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void InteractPrefersANearbyNativeItemOverLooseLoot()
+    {
+        var host = new GameHost();
+        host.LoadPlugin(); host.BuildScene();
+        J14DropTests.BuildShipFloor(host);
+        host.Frames(3);
+        host.Frame("G");                                           // the handgun lies on the floor as loot
+        host.Frames(60);
+        try
+        {
+            var horn = J16NativeCarryTests.Prop<GrabbableObject>("Airhorn", new Vector3(0, 1.4f, 1f));
+            J16NativeCarryTests.Run(host, 40, "E");
+            Assert.Equal(horn, host.Player.currentlyHeldObjectServer);
+            Assert.Single(Director.Instance.World.Loot);
+            host.Frame("E");
+            Assert.Equal("Picked up Handgun ×1", Controller.Instance.Notice);
+            Assert.Empty(Director.Instance.World.Loot);
+        }
+        finally { host.Quit(); }
+    }
 }
