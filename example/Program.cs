@@ -3,9 +3,10 @@ using RE4Company;
 using RE4Company.Example;
 
 // Starts the plug-in as the loader would, builds the smallest scene, then presses the keys named on
-// the command line on successive frames (e.g. `dotnet run --project example -- F6 Tab`; join keys
-// pressed together with '+', e.g. MouseRight+MouseLeft; WheelUp and WheelDown turn the wheel). With --addon, the sample add-on registers
-// its content first, as another plug-in would. The plug-in's log goes to the console.
+// the command line on successive frames (e.g. `dotnet run --project example -- F6 Tab`). Keys pressed
+// together are joined with '+' (MouseRight+MouseLeft); WheelUp and WheelDown turn the wheel. With
+// --addon, the sample add-on registers its content first, as another plug-in would. The plug-in's
+// log goes to the console.
 if (Array.IndexOf(args, "--addon") >= 0) { SampleAddon.Register(); args = Array.FindAll(args, a => a != "--addon"); }
 var host = new GameHost();
 host.LoadPlugin();

@@ -86,6 +86,25 @@ public class J12CaseTests
     }
 
     [Fact]
+    public void WithWikiIconsOffTheCaseShowsANativeItemWithoutAWebRequest()
+    {
+        var host = J16NativeCarryTests.Start();
+        try
+        {
+            Assert.False(Plugin.EnableWikiItemIcons.Value);     // the default
+            J16NativeCarryTests.Prop<GrabbableObject>("Airhorn", new Vector3(0, 1.4f, 1f));
+            J16NativeCarryTests.Run(host, 40, "E");
+            host.Frame("Tab");
+            host.Frames(30);
+            Assert.True(Controller.Instance.CaseOpen);
+            Assert.NotNull(GameObject.Find("Case item " + Controller.Instance.State.Items.FindIndex(i => i.IsNative)));
+            // A sent request fails at once in the stand-in and the plug-in logs "Wiki icon unavailable: …".
+            Assert.DoesNotContain(host.Log, l => l.Contains("Wiki icon"));
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
     public void TheSplitDialogHalvesAmmoAndTheHostRefusesAWholeStack()
     {
         var host = OpenCase();

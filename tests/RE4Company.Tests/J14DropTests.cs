@@ -33,6 +33,13 @@ public class J14DropTests
             BuildShipFloor(host);
             host.Frames(3);
             Assert.True(Controller.Instance.Armed);
+            Session.Instance.Players[0].Loaded[0] = 5;
+            host.Frame("MouseRight", "R");
+            host.Frame("G");                                  // refused mid-reload; the case shows why
+            Assert.Empty(Director.Instance.World.Loot);
+            host.Frame("Tab"); host.Frames(30);
+            Assert.Contains(Object.FindObjectsOfType<TextMeshProUGUI>(), t => t.text == "Wait for this weapon to finish reloading");
+            host.Frame("Tab"); host.Frames(90);
             host.Frame("G");
             var loot = Director.Instance.World.Loot.Single();
             Assert.Equal(("Handgun", true), (loot.Kind, loot.InShip));

@@ -90,6 +90,11 @@ public class J16NativeCarryTests
             Assert.Equal("Attache case is full", Controller.Instance.Notice);
             Assert.False(ladder.isHeld);
             Assert.Equal(2, Controller.Instance.State.Items.Count(i => i.IsNative));
+            var slots = host.Player.ItemSlots;                // every native slot taken (a 15x8 case holds 48 eggs)
+            for (int i = 0; i < slots.Length; i++) slots[i] ??= Prop<GrabbableObject>("Easter egg", new Vector3(0, -20, 0));
+            Run(host, 40, "E");
+            Assert.Equal("Native carry slots are full", Controller.Instance.Notice);
+            Assert.False(ladder.isHeld);
         }
         finally { host.Quit(); }
     }

@@ -88,6 +88,10 @@ public class J19StorageTests
             Assert.Equal("The Typewriter only stores Resident Evil items", Controller.Instance.Notice);
             Assert.Contains(Controller.Instance.State.Items, i => i.CaseId == horn.CaseId);
             Assert.Empty(SharedStorage.Data.Items);
+            for (int i = 0; i < SharedStorage.Limit; i++) SharedStorage.Data.Items.Add(new StorageEntry());
+            Session.Request("storageput", 0, default, Controller.Instance.State.Items.First(i => !i.IsNative && !i.Locked).CaseId); host.Frames(2);
+            Assert.Equal("Storage is full or inventory changed; try again", Controller.Instance.Notice);
+            Assert.Equal(SharedStorage.Limit, SharedStorage.Data.Items.Count);
             Session.Request("storageget", 0, default, "gone"); host.Frames(2);
             Assert.Equal("Another player already took that item", Controller.Instance.Notice);
             host.Player.transform.position = new Vector3(0, 0, -5f); host.Frames(12);

@@ -13,8 +13,15 @@ public class J21BuyTests
     {
         Company.Open(host);
         Company.Page(host, 0);
-        Company.Click(host, "Shotgun");
-        Company.Click(host, "Shotgun");
+        Buy(host, "Shotgun");
+    }
+
+    /// <summary>On the open Buy page: scroll down with ▼ until the offer shows, select it, ask the price, "Yes".</summary>
+    static void Buy(Example.GameHost host, string label)
+    {
+        for (int i = 0; i < 40 && Company.Button(label) == null; i++) Company.Click(host, "▼");
+        Company.Click(host, label);
+        Company.Click(host, label);
         Company.Click(host, "Yes");
     }
 
@@ -33,6 +40,27 @@ public class J21BuyTests
             Assert.Equal("bio4evt_005", Company.Voice);          // the thanks line
             Assert.False(Company.Button("Shotgun")!.interactable); // owned: no longer offered for sale
             Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
+    public void BuysAHerbAndTheTacticalVest()
+    {
+        var host = Company.Land();
+        try
+        {
+            var state = Company.State;
+            state.Pesetas = 15000 + 60000;
+            int herbs = state.Count("Yellow herb");
+            Company.Open(host);
+            Company.Page(host, 0);
+            Buy(host, "Yellow Herb");
+            Assert.Equal((herbs + 1, 60000), (state.Count("Yellow herb"), state.Pesetas));
+            Buy(host, "Tactical Vest");
+            Assert.Equal("Thank you!", Controller.Instance!.Notice);
+            Assert.Equal((true, 0), (state.TacticalVest, state.Pesetas));
+            Assert.Null(Company.Button("Tactical Vest"));          // bought once: no longer offered
         }
         finally { host.Quit(); }
     }

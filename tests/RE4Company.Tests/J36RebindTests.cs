@@ -65,6 +65,11 @@ public class J36RebindTests
             Assert.Equal(18, panel.keySlots.Count(g => g.name.StartsWith("RE4 binding ")));
             Tab(panel, "RE4 controls");
             Assert.Equal("RE4 controls 1/5", panel.keySlots.Select(g => g.GetComponentInChildren<TextMeshProUGUI>()?.text).First(t => t?.StartsWith("RE4 controls") == true));
+            var inventory = Row(panel, "Inventory");         // staged with Kick, saved below
+            inventory.StartRebindKey();
+            host.Frame();
+            host.Frame("I");
+            Assert.Equal("I", inventory.currentlyUsedKeyText.text);
             var kick = Row(panel, "Kick");
             Assert.False(kick.gameObject.activeInHierarchy);
             Tab(panel, ">");
@@ -83,6 +88,11 @@ public class J36RebindTests
             IngamePlayerSettings.Instance.SaveChangedSettings();
             Assert.Contains("Kick = K", ClientFile(host));
             Assert.Equal("K", ModBindings.Label("Kick"));
+            host.Frames(2);                                  // Assign mutes bindings for the next frame
+            host.Frame("Tab"); host.Frames(30);
+            Assert.False(Controller.Instance.CaseOpen);
+            host.Frame("I"); host.Frames(30);
+            Assert.True(Controller.Instance.CaseOpen);
         }
         finally { host.Quit(); IngamePlayerSettings.Instance = null!; }
     }
