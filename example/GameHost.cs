@@ -33,6 +33,14 @@ public sealed class GameHost
         ManualLogSource.Written += Log.Add;
     }
 
+    /// <summary>The start as the example makes it: the loader loads the plug-in, the game builds its scene, the first frames run.</summary>
+    public static GameHost Start(string saveName = "", string? root = null)
+    {
+        var host = new GameHost(root);
+        host.LoadPlugin(); host.BuildScene(saveName); host.Frames(3);
+        return host;
+    }
+
     /// <summary>The loader's part: plug-in info, folders, the player loop, then AddComponent runs Awake.</summary>
     public Plugin LoadPlugin(string? pluginLocation = null)
     {

@@ -8,10 +8,7 @@ using RE4Company.Example;
 // --addon, the sample add-on registers its content first, as another plug-in would. The plug-in's
 // log goes to the console.
 if (Array.IndexOf(args, "--addon") >= 0) { SampleAddon.Register(); args = Array.FindAll(args, a => a != "--addon"); }
-var host = new GameHost();
-host.LoadPlugin();
-host.BuildScene();
-host.Frames(3);
+var host = GameHost.Start();
 // The first frame gives the local player the automatic character suit; switch back to a plain
 // suit so the current-outfit mode (F6) can be tried.
 host.Player.currentSuitID = 0;

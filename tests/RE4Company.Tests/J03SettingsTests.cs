@@ -30,10 +30,9 @@ public class J03SettingsTests
     [Fact]
     public void HostSendsItsSettingsOnHelloAndAgainWhenEdited()
     {
-        var host = new GameHost();
+        var host = GameHost.Start();
         try
         {
-            host.LoadPlugin(); host.BuildScene(); host.Frames(3);
             var client = new GameObject("Client").AddComponent<PlayerControllerB>();
             client.isPlayerControlled = true; client.actualClientId = 1; client.thisPlayerBody = client.transform;
             host.Round.allPlayerScripts = new[] { host.Player, client };

@@ -8,13 +8,6 @@ namespace RE4Company.Tests;
 /// <summary>J4: character suits on the rack, the automatic suit on joining, and outfit mode (F6).</summary>
 public class J04CharacterTests
 {
-    static GameHost Start(string save = "", string? root = null)
-    {
-        var host = new GameHost(root);
-        host.LoadPlugin(); host.BuildScene(save); host.Frames(3);
-        return host;
-    }
-
     /// <summary>The engine's frame call on a rack suit.</summary>
     static void EngineUpdate(UnlockableSuit suit) =>
         typeof(UnlockableSuit).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(suit, null);
@@ -22,7 +15,7 @@ public class J04CharacterTests
     [Fact]
     public void JoinerWearsLeonRackOffersCharactersAndF6KeepsTheOutfit()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             Assert.Contains(host.Log, l => l.Contains("Ada suit registered at slot 2"));
@@ -55,7 +48,7 @@ public class J04CharacterTests
     [Fact]
     public void OutfitModeToggleNeedsTheShipAndAVanillaSuit()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             // A character suit has no outfit mode: F6 does nothing.
@@ -84,14 +77,14 @@ public class J04CharacterTests
     [Fact]
     public void SavedCharacterIsWornAgainOnJoin()
     {
-        var host = Start("LCSaveFile1");
+        var host = GameHost.Start("LCSaveFile1");
         try
         {
             UnlockableSuit.SwitchSuitForPlayer(host.Player, PlayableCharacters.All[2].SuitId);
             GameNetworkManager.Instance.SaveGame();
         }
         finally { host.Quit(); }
-        var again = Start("LCSaveFile1", host.Root);
+        var again = GameHost.Start("LCSaveFile1", host.Root);
         try { Assert.Equal("HUNK", PlayableCharacters.For(again.Player)!.Name); }
         finally { again.Quit(); }
     }

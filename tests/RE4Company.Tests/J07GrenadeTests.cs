@@ -73,11 +73,9 @@ public class J07GrenadeTests
     [Fact]
     public void ThrowInOrbitIsRefused()
     {
-        var host = new GameHost();
-        host.LoadPlugin(); host.BuildScene();
+        var host = GameHost.Start();
         try
         {
-            host.Frames(3);
             var c = Controller.Instance!;
             Equip(host, "Hand grenade", 1);
             host.Frame("MouseRight", "MouseLeft");

@@ -20,10 +20,7 @@ public class J08WeaponSwitchTests
 
     static GameHost Start(params string[] weapons)
     {
-        var host = new GameHost();
-        host.LoadPlugin();
-        host.BuildScene();
-        host.Frames(3);
+        var host = GameHost.Start();
         foreach (var weapon in weapons) Session.Instance.Players[0].Add(weapon, 1);  // bought at the Merchant
         Session.Instance.Reply(0);
         host.Frames(3);

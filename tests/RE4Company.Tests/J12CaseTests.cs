@@ -52,10 +52,7 @@ public class J12CaseTests
     /// <summary>Starts the plug-in with the Leon suit and opens the case with Tab; the board takes input after 0.4 s.</summary>
     internal static GameHost OpenCase()
     {
-        var host = new GameHost();
-        host.LoadPlugin();
-        host.BuildScene();
-        host.Frames(3);
+        var host = GameHost.Start();
         host.Frame("Tab");
         host.Frames(30);
         return host;

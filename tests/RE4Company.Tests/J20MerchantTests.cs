@@ -13,10 +13,7 @@ internal static class Company
 {
     public static GameHost Land(bool floor = true)
     {
-        var host = new GameHost();
-        host.LoadPlugin();
-        host.BuildScene();
-        host.Frames(3);
+        var host = GameHost.Start();
         var level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.sceneName = "CompanyBuilding"; level.PlanetName = "71 Gordion";
         host.Round.currentLevel = level;

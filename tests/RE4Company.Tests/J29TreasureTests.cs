@@ -21,12 +21,9 @@ public class J29TreasureTests
     [Fact]
     public void CombinesABeersteinWithACatseyeInTheWallet()
     {
-        var host = new GameHost();
+        var host = GameHost.Start();
         try
         {
-            host.LoadPlugin();
-            host.BuildScene();
-            host.Frames(3);
             var state = Session.Instance.Players[0];
             state.Add("Beerstein", 1); state.Add("Green Catseye", 1);
             host.Frame("Tab");
@@ -48,12 +45,9 @@ public class J29TreasureTests
     [Fact]
     public void UnmatchedOrUnownedTreasuresStayApart()
     {
-        var host = new GameHost();
+        var host = GameHost.Start();
         try
         {
-            host.LoadPlugin();
-            host.BuildScene();
-            host.Frames(3);
             var state = Session.Instance.Players[0];
             state.Add("Beerstein", 1); state.Add("Crown Jewel", 1);
             Session.Request("treasurecombine", 0, default, "Beerstein|Crown Jewel");

@@ -16,13 +16,6 @@ public class J30SessionTests
 {
     const string Request = "re4company.overhaul.request.v2", Reply = "re4company.overhaul.reply.v2";
 
-    static GameHost Start(string save = "", string? root = null)
-    {
-        var host = new GameHost(root);
-        host.LoadPlugin(); host.BuildScene(save); host.Frames(3);
-        return host;
-    }
-
     /// <summary>A packet as Session puts it on the wire: its length, then its UTF-8 JSON.</summary>
     internal static FastBufferWriter Wire(string json)
     {
@@ -62,7 +55,7 @@ public class J30SessionTests
     [Fact]
     public void J30_CheckpointIsWrittenRestoredAndReset()
     {
-        var host = Start("LCSaveFile1");
+        var host = GameHost.Start("LCSaveFile1");
         try
         {
             Session.Instance.Players[0].Pesetas = 4321;
@@ -71,7 +64,7 @@ public class J30SessionTests
             Assert.Contains("4321", ES3.Load<string>(MercSaves.Key, "LCSaveFile1"));
         }
         finally { host.Quit(); }
-        var again = Start("LCSaveFile1", host.Root);
+        var again = GameHost.Start("LCSaveFile1", host.Root);
         try
         {
             Assert.Contains(again.Log, l => l.Contains("Merc checkpoint loaded"));
@@ -90,7 +83,7 @@ public class J30SessionTests
     [Fact]
     public void J31_SecondPeerIsAnsweredOverTheWire()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             var (_, peer, received) = Join(host);
@@ -125,7 +118,7 @@ public class J30SessionTests
     [Fact]
     public void J31_RequestWithoutASessionAsksForALobby()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             host.Network.IsListening = false;
@@ -140,7 +133,7 @@ public class J30SessionTests
     [Fact]
     public void J32_LeavingPeerIsDroppedButKeepsMedallionsForTheSave()
     {
-        var host = Start("LCSaveFile1");
+        var host = GameHost.Start("LCSaveFile1");
         try
         {
             var (player, peer, _) = Join(host);

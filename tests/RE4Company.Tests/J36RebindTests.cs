@@ -57,10 +57,9 @@ public class J36RebindTests
     [Fact]
     public void KickIsReboundFromTheKeybindPanelAndSaved()
     {
-        var host = new GameHost();
+        var host = GameHost.Start();
         try
         {
-            host.LoadPlugin(); host.BuildScene(); host.Frames(3);
             var panel = OpenPanel();
             Assert.Equal(18, panel.keySlots.Count(g => g.name.StartsWith("RE4 binding ")));
             Tab(panel, "RE4 controls");
@@ -100,10 +99,9 @@ public class J36RebindTests
     [Fact]
     public void EscapeCancelsCaptureWithoutClosingTheMenuAndStagedEditsCanBeDropped()
     {
-        var host = new GameHost();
+        var host = GameHost.Start();
         try
         {
-            host.LoadPlugin(); host.BuildScene(); host.Frames(3);
             var panel = OpenPanel();
             var menu = host.Player.quickMenuManager = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
             menu.OpenQuickMenu();

@@ -51,11 +51,9 @@ public class J38VoiceTests
     [Fact]
     public void J38_RemotePlayersHurtVoiceIsHeardWhereTheyStand()
     {
-        var host = new GameHost();
-        host.LoadPlugin(); host.BuildScene();
+        var host = GameHost.Start();
         try
         {
-            host.Frames(3);
             var peer = new GameObject("Peer").AddComponent<PlayerControllerB>();
             peer.isPlayerControlled = true; peer.actualClientId = 1; peer.playerClientId = 1; peer.health = 100;
             peer.thisPlayerBody = peer.transform; peer.transform.position = new Vector3(6, 0, 2);

@@ -14,9 +14,7 @@ public class J39AddonTests
     {
         GameApi.ResetForTests(); SampleAddon.Events.Clear();
         SampleAddon.Register();
-        var host = new GameHost();
-        host.LoadPlugin(); host.BuildScene(); host.Frames(3);
-        return host;
+        return GameHost.Start();
     }
 
     [Fact]

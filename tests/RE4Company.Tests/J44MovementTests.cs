@@ -13,13 +13,6 @@ namespace RE4Company.Tests;
 /// <summary>J44: movement rules in mod mode and the game's interactions under them.</summary>
 public class J44MovementTests
 {
-    static GameHost Start()
-    {
-        var host = new GameHost();
-        host.LoadPlugin(); host.BuildScene(); host.Frames(3);
-        return host;
-    }
-
     /// <summary>A facility door or exit with its interact trigger, 1.2 m in front of the player's eyes.</summary>
     static InteractTrigger Door<T>(System.Action<T>? set = null) where T : Component
     {
@@ -36,7 +29,7 @@ public class J44MovementTests
     [Fact]
     public void CarriedWeightLengthensFacilityDoorHolds()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             host.Player.isInsideFactory = true;
@@ -67,7 +60,7 @@ public class J44MovementTests
     [Fact]
     public void DoorRulesSkipEntrancesLockedDoorsAndVanillaSuits()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             host.Player.isInsideFactory = true;
@@ -92,7 +85,7 @@ public class J44MovementTests
     [Fact]
     public void LeverHoldAndPullAreShownToOtherPlayers()
     {
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             var received = new List<Packet>();
@@ -140,7 +133,7 @@ public class J44MovementTests
         Assert.False(MercTraversalRules.CanSprint(0f, 5f, 0f));
         Assert.False(MercTraversalRules.CanSprint(1f, 5f, 5.1f));
 
-        var host = Start();
+        var host = GameHost.Start();
         try
         {
             host.Player.isSprinting = true; host.Player.isFallingFromJump = true;

@@ -18,10 +18,7 @@ public class StartupTests
     [Fact]
     public void StartsFromTheHostRunsFramesAndShutsDown()
     {
-        var host = new GameHost();
-        host.LoadPlugin();
-        host.BuildScene();
-        host.Frames(3);
+        var host = GameHost.Start();
         Assert.StartsWith("ACTIVE", Plugin.StartupStatus);
         Assert.Contains(host.Log, l => l.Contains("applied Harmony methods, including player and round frame hooks."));
         Assert.Contains(host.Log, l => l.Contains("RE4 host network attached."));
