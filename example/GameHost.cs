@@ -50,10 +50,9 @@ public sealed class GameHost
         ES3.Directory = Path.Combine(Root, "saves");
         Chainloader.PluginInfos = new Dictionary<string, PluginInfo>
         { [Plugin.Id] = new PluginInfo { Location = pluginLocation ?? typeof(Plugin).Assembly.Location } };
-        PlayerLoop.SetPlayerLoop(new PlayerLoopSystem { subSystemList = new[] {
-            new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Update) },
-            new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate) } } });
+        PlayerLoop.SetPlayerLoop(PlayerLoop.GetDefaultPlayerLoop());
         Keyboard.current = new Keyboard(); Mouse.current = new Mouse();
+        InputSystem.actions = GameActions();
         Application.isPlaying = true; Application.isFocused = true;
         return Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
     }
@@ -62,9 +61,9 @@ public sealed class GameHost
     public void BuildScene(string saveName = "")
     {
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        Network.IsListening = Network.IsHost = Network.IsServer = Network.IsClient = true;
-        Network.LocalClientId = 0; Network.ConnectedClientsIds = new List<ulong> { 0 };
         NetworkManager.Singleton = Network;
+        Network.NetworkConfig = new NetworkConfig();
+        Network.StartHost();
         var body = new GameObject("Player");
         Player = body.AddComponent<PlayerControllerB>();
         Player.isPlayerControlled = true; Player.actualClientId = 0; Player.playerClientId = 0; Player.isHostPlayerObject = true;
@@ -92,6 +91,18 @@ public sealed class GameHost
         GameNetworkManager.Instance.isHostingGame = true;
     }
 
+    /// <summary>The game's input actions with their keyboard and mouse bindings.</summary>
+    static InputActionAsset GameActions()
+    {
+        var asset = new InputActionAsset();
+        InputAction Action(string name, string? path = null) { var a = new InputAction(name); if (path != null) a.AddBinding(path); asset.actions.Add(a); return a; }
+        Action("Move").AddCompositeBinding("2DVector").With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
+        Action("Look", "<Mouse>/delta"); Action("Sprint", "<Keyboard>/leftShift"); Action("Interact", "<Keyboard>/e");
+        Action("Discard", "<Keyboard>/g"); Action("OpenMenu", "<Keyboard>/escape"); Action("Crouch", "<Keyboard>/leftCtrl");
+        Action("Jump", "<Keyboard>/space"); Action("ActivateItem", "<Mouse>/leftButton");
+        return asset;
+    }
+
     /// <summary>The employee body's skinned mesh and its bone chain, as the game's player prefab has them.</summary>
     static SkinnedMeshRenderer Rig(Transform parent, string name)
     {
@@ -112,7 +123,7 @@ public sealed class GameHost
         return model;
     }
 
-    /// <summary>One frame: advance time, set input, play the Update phase, move the navigation agents, play PreLateUpdate, step coroutines, then canvases.</summary>
+    /// <summary>One frame: advance time, set the devices and update input, play the Update phase, move the navigation agents, play PreLateUpdate, step coroutines, canvases, then OnGUI.</summary>
     public void Frame(params string[] keys)
     {
         Time.Step(1f / 60f);
@@ -124,17 +135,14 @@ public sealed class GameHost
         Mouse.current.scroll.Set(new Vector2(0, keys.Contains("WheelUp") ? 120 : keys.Contains("WheelDown") ? -120 : 0));
         foreach (var name in keys)
             if (Enum.TryParse(name, true, out Key key) && key != Key.None) keyboard.Press(key, true);
-        if (keys.Contains("E")) Interact();
+        InputSystem.Update();
         RunPhase(typeof(UnityEngine.PlayerLoop.Update));
         UnityEngine.AI.NavMeshAgent.TickAll(Time.deltaTime);
         RunPhase(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
         MonoBehaviour.StepCoroutines();
         Canvas.RaiseWillRenderCanvases();
+        MonoBehaviour.RunOnGUI();
     }
-
-    /// <summary>The game's own input callback for E.</summary>
-    public void Interact() => typeof(PlayerControllerB).GetMethod("Interact_performed", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!
-        .Invoke(Player, new object[] { new InputAction.CallbackContext { phase = InputActionPhase.Performed } });
 
     public void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
 

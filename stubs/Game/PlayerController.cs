@@ -48,11 +48,28 @@ namespace GameNetcodeStuff
         GrabbableObject currentlyGrabbingObject;
         Coroutine grabObjectCoroutine;
 
+        // The local player's input callbacks are bound to the game's actions while it lives.
+        void Start() { if (GameNetworkManager.Instance?.localPlayerController == this) BindInput(true); }
+        void OnDestroy() => BindInput(false);
+        void BindInput(bool on)
+        {
+            void Bind(string action, System.Action<InputAction.CallbackContext> callback)
+            {
+                InputAction a = InputSystem.actions?.FindAction(action);
+                if (a == null) return;
+                if (on) a.performed += callback; else a.performed -= callback;
+            }
+            Bind("Interact", Interact_performed); Bind("Discard", Discard_performed); Bind("OpenMenu", OpenMenu_performed); Bind("Crouch", Crouch_performed);
+            Bind("Jump", Jump_performed); Bind("ActivateItem", ActivateItem_performed); Bind("ItemSecondaryUse", ItemSecondaryUse_performed);
+            Bind("ItemTertiaryUse", ItemTertiaryUse_performed); Bind("UseUtilitySlot", UseUtilitySlot_performed); Bind("ScrollMouse", ScrollMouse_performed);
+        }
+
         // Movement and sprint for one frame: five carryWeight reads, three isSprinting stores, one movementSpeed read.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
         {
             if (!isPlayerControlled || isPlayerDead) { isSprinting = false; return; }
+            if (IsOwner && GameNetworkManager.Instance?.localPlayerController == this) moveInputVector = InputSystem.actions?.FindAction("Move")?.ReadValue<Vector2>() ?? default;
             if (isExhausted || carryWeight > 2.5f) isSprinting = false;
             else isSprinting = !disableMoveInput && !isCrouching && moveInputVector.y > 0f && sprintMeter > 0.3f && InputSystem.actions?.FindAction("Sprint")?.IsPressed() == true;
             sprintMultiplier = Mathf.Lerp(sprintMultiplier, isSprinting ? 2.25f : 1f, Time.deltaTime);

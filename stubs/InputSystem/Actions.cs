@@ -1,7 +1,8 @@
-// Stand-in for Unity Input System (UnityEngine.InputSystem): actions, their asset and the UI input module.
+// Stand-in for Unity Input System (UnityEngine.InputSystem): actions with their bindings and callbacks, their asset, the input update and the UI input module.
 #nullable disable
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.InputSystem
 {
@@ -11,10 +12,56 @@ namespace UnityEngine.InputSystem
     {
         public InputAction(string name = null) => this.name = name;
         public string name { get; }
-        /// <summary>Host: the action's current value (bool/float for buttons, Vector2 for sticks/look).</summary>
+        /// <summary>The action's current value (float for buttons, Vector2 for sticks, look and composites); set from its bindings each input update, or by the host where it has none.</summary>
         public object value;
         public TValue ReadValue<TValue>() where TValue : struct => value is TValue v ? v : default;
         public bool IsPressed() => value is bool b ? b : value is float f && f >= 0.5f;
+        public InputActionPhase phase { get; private set; } = InputActionPhase.Waiting;
+        public event Action<CallbackContext> started, performed, canceled;
+
+        // Each binding is one control path, or the four parts of a 2D vector composite (up, down, left, right).
+        readonly List<string[]> bindings = new();
+        public void AddBinding(string path) => bindings.Add(new[] { path });
+        public CompositeSyntax AddCompositeBinding(string composite) { var parts = new string[4]; bindings.Add(parts); return new CompositeSyntax(parts); }
+        public readonly struct CompositeSyntax
+        {
+            readonly string[] parts;
+            internal CompositeSyntax(string[] parts) => this.parts = parts;
+            public CompositeSyntax With(string part, string path) { parts[Array.IndexOf(new[] { "up", "down", "left", "right" }, part.ToLowerInvariant())] = path; return this; }
+        }
+
+        static object Read(string path)
+        {
+            if (path == null) return null;
+            string device = path.Substring(1, path.IndexOf('>') - 1), control = path.Substring(path.IndexOf('/') + 1);
+            if (device == "Keyboard") return Keyboard.current != null && Enum.TryParse(control, true, out Key key) ? Keyboard.current[key].ReadValue() : 0f;
+            var mouse = Mouse.current;
+            if (mouse == null) return 0f;
+            return control switch
+            {
+                "leftButton" => mouse.leftButton.ReadValue(), "rightButton" => mouse.rightButton.ReadValue(), "middleButton" => mouse.middleButton.ReadValue(),
+                "delta" => mouse.delta.ReadValue(), "scroll" => mouse.scroll.ReadValue(), _ => 0f,
+            };
+        }
+
+        // Reads the bound controls; a button starts and performs when pressed and cancels when released, a value performs while it is non-zero.
+        internal void Refresh()
+        {
+            if (bindings.Count == 0) return;
+            object now = null;
+            foreach (var b in bindings)
+            {
+                object v = b.Length == 1 ? Read(b[0]) : new Vector2((float)(Read(b[3]) ?? 0f) - (float)(Read(b[2]) ?? 0f), (float)(Read(b[0]) ?? 0f) - (float)(Read(b[1]) ?? 0f));
+                if (now == null || Magnitude(v) > Magnitude(now)) now = v;
+            }
+            value = now;
+            bool actuated = Magnitude(now) >= (now is float ? 0.5f : 0.0001f);
+            if (actuated && phase != InputActionPhase.Performed) { Raise(started, InputActionPhase.Started); Raise(performed, InputActionPhase.Performed); }
+            else if (actuated && now is Vector2) Raise(performed, InputActionPhase.Performed);
+            else if (!actuated && phase == InputActionPhase.Performed) { Raise(canceled, InputActionPhase.Canceled); phase = InputActionPhase.Waiting; }
+        }
+        static float Magnitude(object v) => v is Vector2 v2 ? v2.magnitude : v is float f ? Math.Abs(f) : 0f;
+        void Raise(Action<CallbackContext> callbacks, InputActionPhase to) { phase = to; callbacks?.Invoke(new CallbackContext { action = this, phase = to }); }
 
         public struct CallbackContext
         {
@@ -42,6 +89,8 @@ namespace UnityEngine.InputSystem
     public static class InputSystem
     {
         public static InputActionAsset actions { get; set; }
+        /// <summary>The input update the engine runs at the start of each frame: every action reads its bound controls.</summary>
+        public static void Update() { if (actions != null) foreach (var a in actions.actions.ToArray()) a.Refresh(); }
     }
 }
 

@@ -112,7 +112,10 @@ namespace UnityEngine.LowLevel
     public static class PlayerLoop
     {
         static PlayerLoopSystem current = GetDefaultPlayerLoop();
-        public static PlayerLoopSystem GetDefaultPlayerLoop() => new() { subSystemList = new[] { new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update) }, new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.PreLateUpdate) } } };
+        // The engine's two phases, each running the scene's behaviours first.
+        public static PlayerLoopSystem GetDefaultPlayerLoop() => new() { subSystemList = new[] {
+            new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update), subSystemList = new[] { new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate), updateDelegate = MonoBehaviour.RunUpdate } } },
+            new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.PreLateUpdate), subSystemList = new[] { new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), updateDelegate = MonoBehaviour.RunLateUpdate } } } } };
         public static PlayerLoopSystem GetCurrentPlayerLoop() => current.Copy();
         public static void SetPlayerLoop(PlayerLoopSystem loop) => current = loop.Copy();
     }
@@ -120,8 +123,8 @@ namespace UnityEngine.LowLevel
 
 namespace UnityEngine.PlayerLoop
 {
-    public struct Update { }
-    public struct PreLateUpdate { }
+    public struct Update { public struct ScriptRunBehaviourUpdate { } }
+    public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } }
 }
 
 namespace UnityEngine.Events

@@ -93,7 +93,7 @@ namespace UnityEngine
             {
                 Component copy;
                 if (c is Transform) { if (c.GetType() != typeof(Transform)) g.AddComponentRaw(c.GetType()); copy = g.transform; }
-                else { copy = (Component)c.MemberwiseClone(); copy.destroyed = false; copy.Register(); copy.gameObject = g; if (copy is MonoBehaviour m) m.awoken = false; g.comps.Add(copy); }
+                else { copy = (Component)c.MemberwiseClone(); copy.destroyed = false; copy.Register(); copy.gameObject = g; if (copy is MonoBehaviour m) m.awoken = m.started = false; g.comps.Add(copy); }
                 map[c] = copy;
             }
             g.transform.SetLocal(st.localPosition, st.localRotation, st.localScale);
@@ -152,7 +152,17 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool awoken;
+        internal bool awoken, started;
+        static MonoBehaviour[] Running() => LiveOf<MonoBehaviour>(false).Where(m => m.enabled).ToArray();
+        /// <summary>The engine's script phases, which the host's player loop plays: Start once before a behaviour's first Update, then Update.</summary>
+        public static void RunUpdate()
+        {
+            var all = Running();
+            foreach (var m in all) if (!m.started && m.isActiveAndEnabled) { m.started = true; GameObject.Call(m, "Start", true); }
+            foreach (var m in all) if (m.started && m.isActiveAndEnabled) GameObject.Call(m, "Update", true);
+        }
+        public static void RunLateUpdate() { foreach (var m in Running()) if (m.started && m.isActiveAndEnabled) GameObject.Call(m, "LateUpdate", true); }
+        public static void RunOnGUI() { GUI.Drawn.Clear(); foreach (var m in Running()) if (m.started && m.isActiveAndEnabled) GameObject.Call(m, "OnGUI", true); }
         static readonly List<Coroutine> running = new();
         // Runs the routine eagerly to its first yield; the host advances it with StepCoroutines.
         public Coroutine StartCoroutine(IEnumerator routine)

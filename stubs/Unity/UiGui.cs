@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (immediate-mode GUI): GUI, GUIStyle, GUIStyleState, GUISkin, FontStyle. Drawing is a no-op; no click ever arrives.
+// Stand-in for UnityEngine (immediate-mode GUI): GUI, GUIStyle, GUIStyleState, GUISkin, FontStyle. Labels drawn in the last OnGUI pass are kept as the screen shows them; no click ever arrives.
 #nullable disable
 
 namespace UnityEngine
@@ -33,7 +33,9 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        /// <summary>The label texts drawn in the last OnGUI pass.</summary>
+        public static readonly System.Collections.Generic.List<string> Drawn = new();
+        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
         public static bool Button(Rect position, string text, GUIStyle style) => false;
         public static void DrawTexture(Rect position, Texture image) { }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
