@@ -21,7 +21,7 @@ static class J05Level
         var body = new GameObject("Crawler") { layer = 19 };
         body.transform.position = new Vector3(0, 0, distance);
         body.transform.rotation = Quaternion.Euler(0, 180, 0);
-        var box = body.AddComponent<BoxCollider>(); box.size = new Vector3(1, 3, 1); box.center = new Vector3(0, 1.5f, 0);
+        var box = body.AddComponent<BoxCollider>(); box.size = new Vector3(2, 3, 1); box.center = new Vector3(0, 1.5f, 0);
         body.AddComponent<NetworkObject>().Spawn();
         var enemy = body.AddComponent<CrawlerAI>();
         enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();

@@ -93,21 +93,18 @@ public class J09ScopeTests
         var host = Start();
         try
         {
-            InputSystem.actions = new InputActionAsset();
-            InputSystem.actions.actions.Add(new InputAction("Look") { value = new Vector2(10, 0) });
-            var look = typeof(PlayerControllerB).GetMethod("PlayerLookInput", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            float Turn() { float before = host.Player.transform.eulerAngles.y; look.Invoke(host.Player, null); return Mathf.DeltaAngle(before, host.Player.transform.eulerAngles.y); }
-            float free = Turn();
+            float Turn(params string[] keys) { float before = host.Player.transform.eulerAngles.y; host.Frame(keys); return Mathf.DeltaAngle(before, host.Player.transform.eulerAngles.y); }
+            float free = Turn("Look:10,0");
             Assert.NotEqual(0, free);
             Aim(host, 2);
-            Assert.Equal(free * ScopeRules.Sensitivity(2), Turn(), 3);
+            Assert.Equal(free * ScopeRules.Sensitivity(2), Turn("MouseRight", "Look:10,0"), 3);
             Assert.Equal(2, ScopeRules.Step(2, 2, -1));     // zoom stays within 2..6, 2..4 for the mine thrower
             Assert.Equal(4, ScopeRules.Step(15, 4, 1));
             Assert.Equal(2, ScopeRules.Clamp(2, float.NaN));
             Assert.False(ScopeRules.Eligible(0, true, true, true, false, false, false));  // the handgun has no scope
             Assert.False(ScopeRules.Eligible(2, true, true, true, false, true, false));   // nor while reloading
         }
-        finally { Stop(host); InputSystem.actions = null!; }
+        finally { Stop(host); }
     }
 
     [Fact]

@@ -62,7 +62,7 @@ public class J15PickupTests
             host.Frame("E");                      // out of reach
             Assert.Single(Director.Instance.World.Loot);
             host.Player.transform.position = Vector3.zero;
-            host.Frame("E");
+            host.Frame(); host.Frame("E");
             Assert.True(state.Owns(0));
             host.Frame();
             Assert.False(PickupReveal.Active);

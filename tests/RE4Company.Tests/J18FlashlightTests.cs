@@ -64,7 +64,7 @@ public class J18FlashlightTests
             coil.ChargeItem();
             Assert.Equal("Charging", MercenaryLights.ChargeLabel);
             Run(host, 60);
-            Assert.Equal(1f, light.insertedBattery.charge);
+            Assert.Equal(1f, light.insertedBattery.charge, 2);   // full, less the lit beam's drain since
             Assert.Equal("100%", MercenaryLights.ChargeLabel);
 
             Session.Request("flashlightunequip"); Run(host, 3);

@@ -13,13 +13,13 @@ public class J19StorageTests
 {
     static TerminalKeyword Word(string word) { var k = ScriptableObject.CreateInstance<TerminalKeyword>(); k.word = word; return k; }
 
-    /// <summary>The ship terminal with the game's buy/confirm/deny words; the engine calls its Start.</summary>
-    static Terminal ShipTerminal()
+    /// <summary>The ship terminal with the game's buy/confirm/deny words; the engine calls its Start on the next frame.</summary>
+    static Terminal ShipTerminal(GameHost host)
     {
         var terminal = new GameObject("Terminal").AddComponent<Terminal>();
         terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
         terminal.terminalNodes.allKeywords = new[] { Word("buy"), Word("confirm"), Word("deny") };
-        typeof(Terminal).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(terminal, null);
+        host.Frame();
         return terminal;
     }
 
@@ -31,20 +31,14 @@ public class J19StorageTests
         return furniture;
     }
 
-    /// <summary>The lobby is hosted through the network manager's StartHost, with the game's network config.</summary>
-    static GameHost StartInShip() => Start(host =>
-    {
-        host.Network.NetworkConfig = new NetworkConfig(); host.Network.IsListening = false;
-        host.Network.StartHost();
-    });
 
     [Fact]
     public void BoughtTypewriterStoresAndReturnsCaseItems()
     {
-        var host = StartInShip();
+        var host = Start();
         try
         {
-            var terminal = ShipTerminal();
+            var terminal = ShipTerminal(host);
             var noun = terminal.terminalNodes.allKeywords.Single(k => k.word == "typewriter");
             var order = noun.specialKeywordResult;
             Assert.Equal(100, order.itemCost);
@@ -75,7 +69,7 @@ public class J19StorageTests
     [Fact]
     public void TypewriterRefusesNativeItemsAndClosesWhenLeft()
     {
-        var host = StartInShip();
+        var host = Start();
         try
         {
             Prop<GrabbableObject>("Airhorn", new Vector3(0, 1.4f, 1f));

@@ -46,12 +46,19 @@ static class J24Facility
         door.isEntranceToBuilding = outside; door.entrancePoint = door.transform; door.transform.position = at;
     }
 
-    /// <summary>The player walks into the facility and looks at a point.</summary>
-    public static void Stand(GameHost host, Vector3 feet, Vector3 look)
+    /// <summary>The player walks into the facility and turns the mouse until the view's centre is on a point, holding the given keys.</summary>
+    public static void Stand(GameHost host, Vector3 feet, Vector3 look, params string[] hold)
     {
         host.Player.isInsideFactory = true;
         host.Player.transform.position = feet;
-        host.Player.gameplayCamera.transform.rotation = Quaternion.LookRotation(look - host.Player.gameplayCamera.transform.position);
+        for (int i = 0; i < 40; i++)
+        {
+            var eye = host.Player.gameplayCamera.transform;
+            var at = Quaternion.Inverse(eye.rotation) * (look - eye.position);
+            float yaw = Mathf.Atan2(at.x, at.z) * Mathf.Rad2Deg, pitch = Mathf.Atan2(at.y, new Vector2(at.x, at.z).magnitude) * Mathf.Rad2Deg;
+            if (i > 0 && Mathf.Abs(yaw) < .02f && Mathf.Abs(pitch) < .02f) return;
+            host.Frame(hold.Append(System.FormattableString.Invariant($"Look:{yaw / .192f},{pitch / .192f}")).ToArray());   // 0.192° a mouse count
+        }
     }
 
     /// <summary>Frames with the engine's navigation step, which moves every enabled agent.</summary>

@@ -17,10 +17,10 @@ public class J27CrateTests
     }
 
     /// <summary>The player stands across the hall from the crate (markers line both walls) and looks at it.</summary>
-    static void Face(GameHost host, Vector3 point, float distance)
+    static void Face(GameHost host, Vector3 point, float distance, params string[] hold)
     {
         var side = point.x < 0 ? 1 : -1;
-        J24Facility.Stand(host, new Vector3(point.x + side * distance, -50, point.z), point);
+        J24Facility.Stand(host, new Vector3(point.x + side * distance, -50, point.z), point, hold);
     }
 
     [Fact]
@@ -33,8 +33,8 @@ public class J27CrateTests
         {
             Supplied(host);
             var crate = Director.Instance.World.Crates[0];
-            Face(host, crate.Position + Vector3.up * .35f, 3);
-            host.Frame("MouseRight"); host.Frame("MouseRight"); host.Frame("MouseRight", "MouseLeft");
+            Face(host, crate.Position + Vector3.up * .35f, 3, "MouseRight");
+            host.Frame("MouseRight", "MouseLeft");
             Assert.True(crate.Broken);
             Assert.DoesNotContain(Object.FindObjectsOfType<Re4CrateTarget>(), t => t.Id == crate.Id);
             Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name == "RE4 fractured plank");

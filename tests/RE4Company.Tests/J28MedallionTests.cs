@@ -39,8 +39,8 @@ public class J28MedallionTests
             Assert.Equal(MedallionRules.TargetCount(Progress), Progress.Targets.Count);
             Assert.Equal(Progress.Targets.Count, Shown().Length);
             var medallion = Progress.Targets[0];
-            J24Facility.Stand(host, new Vector3(medallion.VX, medallion.VY, medallion.VZ), At(medallion));
-            host.Frame("MouseRight"); host.Frame("MouseRight"); host.Frame("MouseRight", "MouseLeft");
+            J24Facility.Stand(host, new Vector3(medallion.VX, medallion.VY, medallion.VZ), At(medallion), "MouseRight");
+            host.Frame("MouseRight", "MouseLeft");
             host.Frame();
             Assert.True(medallion.Collected);
             Assert.Equal(1, Controller.Instance.State.Medallions.Count);

@@ -7,8 +7,8 @@ namespace RE4Company.Tests;
 /// <summary>J34: the camera — over the shoulder from the original tables, first person, ADS, menu freeze, shake.</summary>
 public class J34CameraTests
 {
-    /// <summary>One frame, then the engine's LateUpdate of the player, where the game moves its camera.</summary>
-    static void Step(GameHost host, params string[] keys) { host.Frame(keys); host.Player.LateUpdate(); }
+    /// <summary>One frame; the engine's LateUpdate of the player moves the game's camera.</summary>
+    static void Step(GameHost host, params string[] keys) => host.Frame(keys);
     static void Hold(GameHost host, int frames, params string[] keys) { for (int i = 0; i < frames; i++) Step(host, keys); }
 
     /// <summary>Row 1 of the travel table ((-500, 1765, -1190) units, 0.0013600353 m each), mirrored in x.</summary>

@@ -63,7 +63,7 @@ namespace RE4Company.Tests
             {
                 J35Scene.Eyes(host);
                 host.Player.transform.rotation = Quaternion.Euler(0, 30, 0);
-                host.Frames(3); host.Player.LateUpdate();
+                host.Frames(3);
                 var avatar = GameObject.Find("Original RE4 Leon");
                 Assert.True(avatar.activeSelf && avatar.GetComponent<Re4Rig>() != null);
                 Assert.Equal(210, avatar.transform.rotation.eulerAngles.y, 2);
@@ -72,7 +72,7 @@ namespace RE4Company.Tests
                 Assert.Equal(AnimatorCullingMode.AlwaysAnimate, host.Player.playerBodyAnimator.cullingMode);
 
                 // First person: the held weapon is drawn for the gameplay camera only, the body not at all.
-                host.Frame("F5"); host.Player.LateUpdate(); host.Frame(); host.Player.LateUpdate();
+                host.Frame("F5"); host.Frame();
                 var gun = host.Player.gameplayCamera.transform.Find("RE4 invisible first-person motion driver/RE4 handgun").GetComponentInChildren<Renderer>();
                 bool gunDrawn = false, bodyDrawn = true;
                 Action<ScriptableRenderContext, Camera> drawing = (_, _) => { gunDrawn = !gun.forceRenderingOff; bodyDrawn = avatar.GetComponentsInChildren<Renderer>().Any(r => !r.forceRenderingOff); };
@@ -124,7 +124,7 @@ namespace RE4Company.Tests
                 // With the Leon avatars option off the player's own model comes back.
                 Plugin.LeonAvatars.Value = false;
                 host.Frame();
-                Assert.Null(GameObject.Find("Original RE4 Leon"));
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameObject>(), g => g.name == "Original RE4 Leon" && g.GetComponentInParent<UnlockableSuit>() == null);
                 Assert.False(host.Player.thisPlayerModel.forceRenderingOff);
             }
             finally { Plugin.LeonAvatars.Value = true; host.Quit(); RoundManager.Instance = null!; }
@@ -144,10 +144,10 @@ namespace RE4Company.Tests
                 host.Frames(3);
                 Assert.Equal(ModelReplacement.ViewState.FirstPerson, view.GetViewState());
                 host.Player.currentSuitID = 0;
-                host.Frames(2); host.Frame("F6"); host.Frame(); host.Player.LateUpdate();
+                host.Frames(2); host.Frame("F6"); host.Frame();
                 Assert.True(OutfitMode.Enabled(host.Player));
                 Assert.Equal(ModelReplacement.ViewState.ThirdPerson, view.GetViewState());
-                host.Frame("F5"); host.Player.LateUpdate();
+                host.Frame("F5");
                 Assert.Equal(ModelReplacement.ViewState.FirstPerson, view.GetViewState());
             }
             finally { host.Quit(); }

@@ -136,7 +136,9 @@ public class J44MovementTests
         var host = GameHost.Start();
         try
         {
-            host.Player.isSprinting = true; host.Player.isFallingFromJump = true;
+            host.Frame("W", "LeftShift"); host.Frame("W", "LeftShift");
+            Assert.True(host.Player.isSprinting);
+            host.Player.isFallingFromJump = true;
             typeof(PlayerControllerB).GetMethod("PlayerHitGroundEffects", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(host.Player, null);
             Assert.False(host.Player.isSprinting);
             host.Player.isSprinting = true;
@@ -161,12 +163,13 @@ public class J44MovementTests
         U16(30); clip.Add(1); U16(0xF001); clip.Add(0); clip.AddRange(new byte[6]); clip.AddRange(System.BitConverter.GetBytes(16u));
         foreach (float end in new[] { 0f, 0f, 3000f }) { U16(2); U16(0); U16(30); clip.AddRange(System.BitConverter.GetBytes(0f)); clip.AddRange(System.BitConverter.GetBytes(end)); }
         System.IO.File.WriteAllBytes(System.IO.Path.Combine(assets, "motions", "wep02_walk.fcv"), clip.ToArray());
+        // A new game process has loaded no motion yet (earlier tests in this process loaded the shipped placeholder).
+        ((IDictionary<string, FcvClip>)typeof(OriginalMotion).GetField("clips", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Clear();
         host.LoadPlugin(System.IO.Path.Combine(host.Root, "plugin", "RE4Company.dll")); host.BuildScene(); host.Frames(3);
         try
         {
             float native = host.Player.movementSpeed;
-            host.Player.moveInputVector = new Vector2(0, 1);
-            host.Player.Update();                                  // the engine's call
+            host.Frame("W"); host.Frame("W");
             var walk = (Vector3)typeof(PlayerControllerB).GetField("walkForce", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(host.Player)!;
             Assert.Equal(3f * OriginalCamera.ModelScale, walk.magnitude, 3);
             Assert.Equal(native, host.Player.movementSpeed);      // restored after the frame

@@ -13,7 +13,7 @@ namespace RE4Company.Tests;
 public class StartupTests
 {
     static bool LoopHoldsPlugin() => PlayerLoop.GetCurrentPlayerLoop().subSystemList
-        .SelectMany(s => s.subSystemList ?? Array.Empty<PlayerLoopSystem>()).Any(s => s.updateDelegate != null);
+        .SelectMany(s => s.subSystemList ?? Array.Empty<PlayerLoopSystem>()).Any(s => s.type.DeclaringType == typeof(LoopBridge));
 
     [Fact]
     public void StartsFromTheHostRunsFramesAndShutsDown()
@@ -47,6 +47,8 @@ public class StartupTests
         Assert.False(Plugin.Active);
         Assert.StartsWith("STARTUP FAILED", Plugin.StartupStatus);
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m)!.Owners.Contains(Plugin.Id));
+        host.Frame();
+        Assert.Contains(Plugin.StartupStatus, UnityEngine.GUI.Drawn);   // the status box
         host.Quit();
     }
 
