@@ -31,7 +31,8 @@ public class EnemyAI : NetworkBehaviour
     public AISearchRoutine currentSearch;
     public float stunNormalizedTimer, postStunInvincibilityTimer;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Update() { }
+    // A stun wears off: the timer counts down in seconds.
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void Update() { if (stunNormalizedTimer > 0f) stunNormalizedTimer = Mathf.Max(0f, stunNormalizedTimer - Time.deltaTime); }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void DoAIInterval() { }
 
     // Takes force from the HP; at none left an enemy that can die is killed.

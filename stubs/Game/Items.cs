@@ -100,6 +100,15 @@ public class StunGrenadeItem : GrabbableObject
     public bool hasExploded, spawnDamagingShockwave;
     public GameObject stunGrenadeExplosion;
     public AudioClip explodeSFX;
+
+    // Using it throws it: it leaves the thrower's hand and lands where they look, at most 10 m ahead.
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        Transform eye = playerHeldBy != null && playerHeldBy.gameplayCamera != null ? playerHeldBy.gameplayCamera.transform : null;
+        if (eye == null) return;
+        transform.position = Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 10f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) ? hit.point : eye.position + eye.forward * 10f;
+        playerHeldBy.DiscardHeldObject(true, null, transform.position);
+    }
 }
 
 // Stands in for the game's key item.

@@ -52,7 +52,21 @@ public class KepRemapPanel : MonoBehaviour
     public GameObject keyRemapSlotPrefab;
     public Transform keyRemapContainer;
     public List<GameObject> keySlots = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadKeybindsUI() { }
+    // Builds one row per game action from the slot prefab, titled with the action's name, stacked down the container by the prefab's height.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadKeybindsUI()
+    {
+        var actions = UnityEngine.InputSystem.InputSystem.actions?.actions;
+        if (actions == null || keyRemapSlotPrefab == null) return;
+        RectTransform prefab = keyRemapSlotPrefab.GetComponent<RectTransform>();
+        for (int i = 0; i < actions.Count; i++)
+        {
+            GameObject slot = Instantiate(keyRemapSlotPrefab, keyRemapContainer);
+            slot.GetComponent<RectTransform>().anchoredPosition = prefab.anchoredPosition - new Vector2(0f, prefab.sizeDelta.y * i);
+            slot.GetComponentInChildren<TextMeshProUGUI>(true).text = actions[i].name;
+            keySlots.Add(slot);
+        }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UnloadKeybindsUI() { }
 }
 

@@ -242,7 +242,7 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)] void Crouch_performed(InputAction.CallbackContext context) { if (context.performed) isCrouching = !isCrouching; }
         [MethodImpl(MethodImplOptions.NoInlining)] void Discard_performed(InputAction.CallbackContext context) { if (context.performed) DiscardHeldObject(); }
         [MethodImpl(MethodImplOptions.NoInlining)] void UseUtilitySlot_performed(InputAction.CallbackContext context) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] void ActivateItem_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ActivateItem_performed(InputAction.CallbackContext context) { if (context.performed && !isGrabbingObjectAnimation && currentlyHeldObjectServer != null) currentlyHeldObjectServer.UseItemOnClient(); }
         [MethodImpl(MethodImplOptions.NoInlining)] void ItemSecondaryUse_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void ItemTertiaryUse_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void ScrollMouse_performed(InputAction.CallbackContext context) { }

@@ -1,6 +1,7 @@
 // Stand-in for the game (global namespace): the round, level and session managers.
 #nullable disable
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -25,8 +26,28 @@ public class StartOfRound : NetworkBehaviour
     public GameObject explosionPrefab;
 
     [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { Instance = this; }
+    // The host puts the saved ship items back when the round starts.
+    void Start() { if (IsHost) LoadShipGrabbableItems(); }
     [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadShipGrabbableItems() { }
+
+    // Spawns the save's ship items in save order from their definitions' prefabs, at their saved places, with their scrap values.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadShipGrabbableItems()
+    {
+        string file = GameNetworkManager.Instance?.currentSaveFileName;
+        if (string.IsNullOrEmpty(file) || !ES3.KeyExists("shipGrabbableItemIDs", file)) return;
+        int[] ids = ES3.Load<int[]>("shipGrabbableItemIDs", file), scrap = ES3.Load("shipScrapValues", file, new int[0]);
+        Vector3[] positions = ES3.Load<Vector3[]>("shipGrabbableItemPos", file);
+        for (int i = 0, s = 0; i < ids.Length && i < positions.Length; i++)
+        {
+            if (ids[i] < 0 || ids[i] >= allItemsList.itemsList.Count) continue;
+            Item definition = allItemsList.itemsList[ids[i]];
+            var item = Instantiate(definition.spawnPrefab, positions[i], Quaternion.identity, elevatorTransform).GetComponent<GrabbableObject>();
+            item.isInShipRoom = item.isInElevator = true;
+            if (definition.isScrap && s < scrap.Length) item.scrapValue = scrap[s++];
+            item.NetworkObject.Spawn();
+        }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] void LoadUnlockables() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerDC(int playerObjectNumber, ulong clientId) { ClientPlayerList.Remove(clientId); }
     // A suit (type 0) hangs in the ship as an UnlockableSuit of that index, with the trigger a player points at.
@@ -99,7 +120,21 @@ public class GameNetworkManager : MonoBehaviour
     public string currentSaveFileName = "LCSaveFile1";
     public bool isHostingGame;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveGame() { }
+    // Saves the ship's items, lying in it or carried by a player in it: definition index and position of each, and the scrap values
+    // and saved data of the kinds that keep them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveGame()
+    {
+        StartOfRound round = StartOfRound.Instance;
+        if (!isHostingGame || round == null || string.IsNullOrEmpty(currentSaveFileName)) return;
+        List<Item> all = round.allItemsList.itemsList;
+        GrabbableObject[] ship = FindObjectsOfType<GrabbableObject>().Where(g => g.IsSpawned && all.Contains(g.itemProperties)
+            && (g.isInShipRoom || g.isInElevator || g.playerHeldBy != null && g.playerHeldBy.isInHangarShipRoom)).OrderBy(g => g.NetworkObjectId).ToArray();
+        ES3.Save("shipGrabbableItemIDs", ship.Select(g => all.IndexOf(g.itemProperties)).ToArray(), currentSaveFileName);
+        ES3.Save("shipGrabbableItemPos", ship.Select(g => g.transform.position).ToArray(), currentSaveFileName);
+        ES3.Save("shipScrapValues", ship.Where(g => g.itemProperties.isScrap).Select(g => g.scrapValue).ToArray(), currentSaveFileName);
+        ES3.Save("shipItemSaveData", ship.Where(g => g.itemProperties.saveItemVariable).Select(g => g.GetItemDataToSave()).ToArray(), currentSaveFileName);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ResetSavedGameValues() { }
     [MethodImpl(MethodImplOptions.NoInlining)] void Singleton_OnClientDisconnectCallback(ulong clientId) { }
 }

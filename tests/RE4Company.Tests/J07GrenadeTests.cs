@@ -44,7 +44,7 @@ public class J07GrenadeTests
     }
 
     [Fact]
-    public void LastFlashGrenadeStunsForAKickAndClearsTheSelection()
+    public void FlashStunsForAKickAgainOnceTheStunEndsAndTheLastClearsTheSelection()
     {
         var host = new GameHost();
         host.LoadPlugin(); host.BuildScene();
@@ -53,21 +53,45 @@ public class J07GrenadeTests
             var enemy = J05Level.Land(host, 2);
             host.Frames(3);
             var c = Controller.Instance!;
-            Equip(host, "Flash grenade", 1);
+            Equip(host, "Flash grenade", 2);
             Assert.False(KickAction.CanOffer(host.Player));
             host.Frame("MouseRight", "MouseLeft");
-            Assert.Equal("grenadelast", Presentation.Get(0).Action);
             host.Frames(60);
             Assert.Empty(Director.Instance.World.Grenades);  // flash fuses on the floor
-            Assert.Equal("", c.State.Grenade);
-            Assert.Equal(0, c.State.Count("Flash grenade"));
             Assert.True(enemy.stunNormalizedTimer > 0);
             Assert.Equal(KickAction.Prompt, StatusHud.ResolvePrompt(host.Player, c));
             host.Frame("Q");
             host.Frames(20);
             Assert.Equal(19, enemy.enemyHP);
+            host.Frames(120);                                // the 2 s stun wears off
+            Assert.Equal(0, enemy.stunNormalizedTimer);
+            host.Frame("MouseRight");
+            host.Frame("MouseRight", "MouseLeft");
+            Assert.Equal("grenadelast", Presentation.Get(0).Action);
+            host.Frames(60);
+            Assert.True(enemy.stunNormalizedTimer > 0);      // stunned again
+            Assert.Equal("", c.State.Grenade);
+            Assert.Equal(0, c.State.Count("Flash grenade"));
         }
         finally { J05Level.Quit(host); }
+    }
+
+    [Fact]
+    public void AttackThrowsAHeldStunGrenadeAndTheNextOneIsArmed()
+    {
+        var host = J16NativeCarryTests.Start();
+        try
+        {
+            var first = J16NativeCarryTests.Prop<StunGrenadeItem>("Stun grenade", new Vector3(0, 1.4f, 1f));
+            J16NativeCarryTests.Run(host, 40, "E");
+            var second = J16NativeCarryTests.Prop<StunGrenadeItem>("Stun grenade", new Vector3(.2f, 1.4f, 1f));
+            J16NativeCarryTests.Run(host, 40, "E");
+            Assert.Same(second, host.Player.currentlyHeldObjectServer);
+            J16NativeCarryTests.Run(host, 40, "MouseLeft");
+            Assert.False(second.isHeld);                     // thrown: it left the hand
+            Assert.Same(first, host.Player.currentlyHeldObjectServer);
+        }
+        finally { host.Quit(); }
     }
 
     [Fact]

@@ -62,7 +62,7 @@ public class J10BreakFreeTests
             Assert.Equal("[Q] Break Free", StatusHud.ResolvePrompt(host.Player, Controller.Instance));
             for (int i = 0; i < 4; i++) Kick(host, 6);
             Assert.Null(masked.inSpecialAnimationWithPlayer);          // the native grab let go
-            Assert.True(masked.stunNormalizedTimer >= 1);
+            Assert.True(masked.stunNormalizedTimer > .8f);         // stunned 1 s at the release, 6 frames ago
             Assert.True(MercRestraints.Escaping(0));
             Assert.Equal("kick", MercRestraints.Pose(0, new ActorPose()).Action);
             Assert.Equal("", StatusHud.ResolvePrompt(host.Player, Controller.Instance));

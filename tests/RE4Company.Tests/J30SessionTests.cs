@@ -80,6 +80,48 @@ public class J30SessionTests
         finally { again.Quit(); }
     }
 
+    /// <summary>A start on the save whose game knows one item, a scrap airhorn, spawned from its prefab.</summary>
+    static GameHost StartWithAirhorn(string? root = null)
+    {
+        var host = new GameHost(root);
+        host.LoadPlugin(); host.BuildScene("LCSaveFile1");
+        var prefabs = new GameObject("Prefabs"); prefabs.SetActive(false);
+        var body = new GameObject("Airhorn") { tag = "PhysicsProp", layer = 6 };
+        body.transform.SetParent(prefabs.transform, false);
+        body.AddComponent<NetworkObject>(); body.AddComponent<BoxCollider>().size = Vector3.one * .3f;
+        var horn = body.AddComponent<GrabbableObject>().itemProperties = ScriptableObject.CreateInstance<Item>();
+        horn.name = horn.itemName = "Airhorn"; horn.isScrap = true; horn.spawnPrefab = body;
+        host.Round.allItemsList.itemsList.Add(horn);
+        host.Round.enabled = false; host.Frame(); host.Round.enabled = true;   // the lobby is hosted before the round starts
+        host.Frames(3);
+        return host;
+    }
+
+    [Fact]
+    public void J30_GameItemCarriedInTheCaseIsBackInTheCaseAfterASaveAndANewStart()
+    {
+        var host = StartWithAirhorn();
+        try
+        {
+            var horn = UnityEngine.Object.Instantiate(host.Round.allItemsList.itemsList[0].spawnPrefab, new Vector3(0, 1.4f, 1f), Quaternion.identity).GetComponent<GrabbableObject>();
+            horn.scrapValue = 52; horn.isInShipRoom = true; horn.NetworkObject.Spawn();
+            J16NativeCarryTests.Run(host, 40, "E");
+            Assert.Contains(Controller.Instance.State.Items, i => i.IsNative && i.NativeId == horn.NetworkObjectId);
+            GameNetworkManager.Instance.SaveGame();
+        }
+        finally { host.Quit(); }
+        var again = StartWithAirhorn(host.Root);
+        try
+        {
+            again.Frames(60);
+            var horn = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Single(g => g.IsSpawned);
+            Assert.Equal(52, horn.scrapValue);
+            Assert.Contains(horn, again.Player.ItemSlots);
+            Assert.Contains(Controller.Instance.State.Items, i => i.IsNative && i.NativeId == horn.NetworkObjectId);
+        }
+        finally { again.Quit(); }
+    }
+
     [Fact]
     public void J31_SecondPeerIsAnsweredOverTheWire()
     {

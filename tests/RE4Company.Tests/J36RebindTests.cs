@@ -36,12 +36,7 @@ public class J36RebindTests
         panel.keyRemapContainer = new GameObject("Container").transform;
         panel.keyRemapContainer.SetParent(panel.transform, false);
         panel.keyRemapSlotPrefab = Slot("KeySlotPrefab", 0);
-        for (int i = 0; i < 4; i++)
-        {
-            var slot = Slot("Game slot " + i, -40 * i);
-            slot.transform.SetParent(panel.keyRemapContainer, false);
-            panel.keySlots.Add(slot);
-        }
+        panel.keyRemapSlotPrefab.GetComponent<RectTransform>().sizeDelta = new Vector2(300, 40);
         panel.LoadKeybindsUI();
         return panel;
     }
@@ -61,17 +56,22 @@ public class J36RebindTests
         try
         {
             var panel = OpenPanel();
+            Assert.Equal(new[] { "Move", "Look", "Sprint", "Interact", "Discard", "OpenMenu", "Crouch", "Jump", "ActivateItem", "RE4: Outfit mode (ship)" },
+                panel.keySlots.Take(10).Select(g => g.GetComponentInChildren<TextMeshProUGUI>(true).text));   // the game's rows, then the plug-in's
             Assert.Equal(18, panel.keySlots.Count(g => g.name.StartsWith("RE4 binding ")));
             Tab(panel, "RE4 controls");
-            Assert.Equal("RE4 controls 1/5", panel.keySlots.Select(g => g.GetComponentInChildren<TextMeshProUGUI>()?.text).First(t => t?.StartsWith("RE4 controls") == true));
+            Assert.Equal("RE4 controls 1/2", panel.keySlots.Select(g => g.GetComponentInChildren<TextMeshProUGUI>()?.text).First(t => t?.StartsWith("RE4 controls") == true));
             var inventory = Row(panel, "Inventory");         // staged with Kick, saved below
             inventory.StartRebindKey();
             host.Frame();
             host.Frame("I");
             Assert.Equal("I", inventory.currentlyUsedKeyText.text);
-            var kick = Row(panel, "Kick");
-            Assert.False(kick.gameObject.activeInHierarchy);
+            var voice = Row(panel, "Voice");                 // nine rows a page, as many as the game's
+            Assert.False(voice.gameObject.activeInHierarchy);
             Tab(panel, ">");
+            Assert.True(voice.gameObject.activeInHierarchy);
+            Tab(panel, "<");
+            var kick = Row(panel, "Kick");
             Assert.True(kick.gameObject.activeInHierarchy);
             Assert.Equal("RE4: Kick / break free", kick.transform.parent.GetComponentInChildren<TextMeshProUGUI>().text);
             Assert.Equal("Q", kick.currentlyUsedKeyText.text);
