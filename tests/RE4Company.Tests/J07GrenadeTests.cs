@@ -56,7 +56,7 @@ public class J07GrenadeTests
             Equip(host, "Flash grenade", 2);
             Assert.False(KickAction.CanOffer(host.Player));
             host.Frame("MouseRight", "MouseLeft");
-            host.Frames(60);
+            host.Frames(70);                                 // the throw takes 1 s with a grenade to spare
             Assert.Empty(Director.Instance.World.Grenades);  // flash fuses on the floor
             Assert.True(enemy.stunNormalizedTimer > 0);
             Assert.Equal(KickAction.Prompt, StatusHud.ResolvePrompt(host.Player, c));

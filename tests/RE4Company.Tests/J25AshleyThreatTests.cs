@@ -48,7 +48,7 @@ public class J25AshleyThreatTests
     }
 
     [Fact]
-    public void TurretLocksOnAndFiresAtHer()
+    public void TurretLocksOnAndFiresAtHerUnlessANearerPlayerTakesTheShot()
     {
         var host = new GameHost();
         host.LoadPlugin();
@@ -62,15 +62,20 @@ public class J25AshleyThreatTests
             turret.centerPoint = new GameObject("Center").transform; turret.aimPoint = turret.centerPoint;
             turret.centerPoint.position = AshleyCompanion.Position + new Vector3(5, 1, 0);
             turret.aimPoint.rotation = Quaternion.LookRotation(Vector3.left);
-            EngineUpdate(turret);
+            host.Frame();
             Assert.Equal("Ashley turret aim (NPC, not a player)", turret.targetTransform?.name);
             turret.turretMode = TurretMode.Firing;
-            Assert.Null(turret.CheckForPlayersInLineOfSight(3f));
+            host.Frame();                                    // the first shot
             Assert.True(AshleyCompanion.State.Health < 400);
-            J24Facility.Run(host, 20);
+            Assert.Equal(100, host.Player.health);
+            int health = AshleyCompanion.State.Health;
+            host.Player.transform.position = AshleyCompanion.Position + new Vector3(2.5f, 0, 0);   // into the beam, nearer the turret
+            J24Facility.Run(host, 15);                       // the next shot, 0.21 s later
+            Assert.True(host.Player.health < 100);
+            Assert.Equal(health, AshleyCompanion.State.Health);
             turret.turretMode = TurretMode.Berserk;
-            EngineUpdate(turret);
-            Assert.Null(turret.targetTransform);
+            J24Facility.Run(host, 20);
+            Assert.NotEqual("Ashley turret aim (NPC, not a player)", turret.targetTransform?.name);
         }
         finally { host.Quit(); }
     }
