@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using RE4Company.Example;
 using ResidentEvil.API;
 using TMPro;
@@ -38,10 +37,8 @@ public class AssetPlaceholderTests
                 host.Frame("MouseRight", "MouseLeft");
                 J05Level.Hold(host, 30, "MouseRight");
                 host.Frame("MouseRight", "R");
-                host.Player.moveInputVector = Vector2.up;
-                foreach (bool sprint in new[] { false, true }) { host.Player.isSprinting = sprint; host.Player.Update(); host.Frames(20); }
-                host.Player.moveInputVector = Vector2.zero;
-                host.Player.isCrouching = true; host.Frames(20); host.Player.isCrouching = false;
+                J05Level.Hold(host, 20, "W"); J05Level.Hold(host, 20, "W", "LeftShift");
+                host.Frame("LeftCtrl"); host.Frames(20); host.Frame("LeftCtrl"); host.Frame();
             }
             Assert.StartsWith("ACTIVE", Plugin.StartupStatus);
             Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
@@ -56,9 +53,6 @@ public class AssetPlaceholderTests
         {
             J05Level.Quit(host); GameApi.ResetForTests();
             TMP_Settings.defaultFontAsset = null!; GraphicsSettings.currentRenderPipeline = null!;
-            // The plug-in keeps loaded motions for the process; a later test that ships its own clip reads the disk again.
-            foreach (var cache in new[] { "clips", "motionExists" })
-                ((System.Collections.IDictionary)typeof(OriginalMotion).GetField(cache, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
         }
     }
 }
