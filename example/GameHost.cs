@@ -57,16 +57,18 @@ public sealed class GameHost
         return Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
     }
 
-    /// <summary>The game's part: a round in orbit with one controlled player in the ship, hosted alone.</summary>
-    public void BuildScene(string saveName = "")
+    /// <summary>The game's part: a round in orbit with one controlled player in the ship, hosted alone. A client id other than 0 joins the lobby as that client instead.</summary>
+    public void BuildScene(string saveName = "", ulong client = 0)
     {
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         NetworkManager.Singleton = Network;
         Network.NetworkConfig = new NetworkConfig();
-        Network.StartHost();
+        if (client == 0) Network.StartHost();
+        else { Network.LocalClientId = client; Network.StartClient(); Network.ConnectedClientsIds = new List<ulong> { client }; }
+        Frame();   // the lobby is hosted, or joined, before the round's scene loads
         var body = new GameObject("Player");
         Player = body.AddComponent<PlayerControllerB>();
-        Player.isPlayerControlled = true; Player.actualClientId = 0; Player.playerClientId = 0; Player.isHostPlayerObject = true;
+        Player.isPlayerControlled = true; Player.actualClientId = client; Player.playerClientId = client; Player.isHostPlayerObject = client == 0;
         Player.isInHangarShipRoom = true; Player.health = 100; Player.ItemSlots = new GrabbableObject[4];
         Player.thisPlayerBody = body.transform;
         Player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
@@ -89,7 +91,7 @@ public sealed class GameHost
         GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         GameNetworkManager.Instance.localPlayerController = Player;
         GameNetworkManager.Instance.currentSaveFileName = saveName;
-        GameNetworkManager.Instance.isHostingGame = true;
+        GameNetworkManager.Instance.isHostingGame = client == 0;
     }
 
     /// <summary>The game's input actions with their keyboard and mouse bindings.</summary>

@@ -59,10 +59,7 @@ public class J03SettingsTests
         var host = new GameHost();
         try
         {
-            host.LoadPlugin(); host.BuildScene();
-            host.Network.IsHost = host.Network.IsServer = false;
-            host.Network.LocalClientId = 1; host.Network.ConnectedClientsIds = new List<ulong> { 1 };
-            host.Player.actualClientId = host.Player.playerClientId = 1; host.Player.isHostPlayerObject = false;
+            host.LoadPlugin(); host.BuildScene(client: 1);
             var (server, requests) = Machine(0, RequestChannel, host);
             host.Frames(3);
             Assert.Contains(host.Log, l => l.Contains("RE4 client network attached."));

@@ -92,7 +92,6 @@ public class J30SessionTests
         var horn = body.AddComponent<GrabbableObject>().itemProperties = ScriptableObject.CreateInstance<Item>();
         horn.name = horn.itemName = "Airhorn"; horn.isScrap = true; horn.spawnPrefab = body;
         host.Round.allItemsList.itemsList.Add(horn);
-        host.Round.enabled = false; host.Frame(); host.Round.enabled = true;   // the lobby is hosted before the round starts
         host.Frames(3);
         return host;
     }

@@ -79,7 +79,7 @@ public class J39AddonTests
             Assert.True(reply.Result.Success);
             Assert.Equal("Hello re4:leon, stranger", reply.Result.Message);
             GameApi.SendCommand(module, "missing");
-            host.Frames(2);
+            host.Frames(15);                                  // the mode scan runs four times a second
             Assert.Equal("Unknown add-on command", reply.Result.Message);
             Assert.Contains(ApiEventKind.ConnectionStarted, SampleAddon.Events);
             Assert.Contains(ApiEventKind.Update, SampleAddon.Events);
