@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Events;
 
 // Stands in for the game's interact trigger (buttons, ladders, levers, doors).
 public class InteractTrigger : NetworkBehaviour
@@ -12,9 +13,24 @@ public class InteractTrigger : NetworkBehaviour
     public bool interactable = true, holdInteraction, isLadder, usingLadder, specialCharacterAnimation, setVehicleAnimation;
     public float timeToHold = 0.5f, timeToHoldSpeedMultiplier = 1f;
     public Transform topOfLadderPosition, bottomOfLadderPosition, ladderPlayerPositionNode;
+    public UnityEvent<PlayerControllerB> onInteract = new();
+    public UnityEvent holdingInteractEvent = new();
+    float timeHeld;
+    int heldFrame;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Interact(Transform playerTransform) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void HoldInteractNotFilled() { }
+    // Used by a player: an interactable trigger fires its interact event with that player; the hold starts empty again.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Interact(Transform playerTransform) { timeHeld = 0f; if (interactable) onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>()); }
+
+    // One frame of a player's hold (empty again after a frame without one): fills by timeToHold and fires the holding event; true while not full.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HoldInteractNotFilled()
+    {
+        if (heldFrame < Time.frameCount - 1) timeHeld = 0f;
+        heldFrame = Time.frameCount;
+        timeHeld += Time.deltaTime * timeToHoldSpeedMultiplier;
+        holdingInteractEvent.Invoke();
+        return timeHeld < timeToHold;
+    }
 }
 
 // Stands in for the game's lockable facility door.
@@ -23,6 +39,13 @@ public class DoorLock : NetworkBehaviour
     public bool isLocked, isPickingLock;
     bool isDoorOpened;
 
+    // As the door prefab wires its trigger: holding it on the locked door reaches OnHoldInteract, using it opens or closes the unlocked door.
+    void Start()
+    {
+        InteractTrigger trigger = GetComponentInChildren<InteractTrigger>();
+        trigger?.holdingInteractEvent.AddListener(() => { if (isLocked) OnHoldInteract(); });
+        trigger?.onInteract.AddListener(_ => { if (!isLocked) isDoorOpened = !isDoorOpened; });
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnHoldInteract() { }
     public void UnlockDoorSyncWithServer() => isLocked = false;
     public void OpenDoorAsEnemyServerRpc() { if (!isLocked) isDoorOpened = true; }

@@ -1,6 +1,8 @@
 // Stand-in for the game (GameNetcodeStuff): the player controller every player body carries.
 #nullable disable
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using Unity.Netcode;
@@ -70,6 +72,7 @@ namespace GameNetcodeStuff
         {
             if (!isPlayerControlled || isPlayerDead) { isSprinting = false; return; }
             if (IsOwner && GameNetworkManager.Instance?.localPlayerController == this) moveInputVector = InputSystem.actions?.FindAction("Move")?.ReadValue<Vector2>() ?? default;
+            if (IsOwner && GameNetworkManager.Instance?.localPlayerController == this) { SetHoverTipAndCurrentInteractTrigger(); if (InputSystem.actions?.FindAction("Interact")?.IsPressed() == true) ClickHoldInteraction(); }
             if (isExhausted || carryWeight > 2.5f) isSprinting = false;
             else isSprinting = !disableMoveInput && !isCrouching && moveInputVector.y > 0f && sprintMeter > 0.3f && InputSystem.actions?.FindAction("Sprint")?.IsPressed() == true;
             sprintMultiplier = Mathf.Lerp(sprintMultiplier, isSprinting ? 2.25f : 1f, Time.deltaTime);
@@ -126,6 +129,7 @@ namespace GameNetcodeStuff
         {
             item.NetworkObject?.ChangeOwnership(actualClientId);
             SwitchToItemSlot(FirstEmptyItemSlot(item), item);
+            AddWeight(item, 1f);
             item.playerHeldBy = this; item.isHeld = item.heldByPlayerOnServer = true; item.isPocketed = false; item.parentObject = localItemHolder;
             grabbedObjectValidated = true;
             yield return new WaitForSeconds(grabObjectAnimationTime);
@@ -133,7 +137,7 @@ namespace GameNetcodeStuff
             SetSpecialGrabAnimationBool(false, item);
         }
 
-        // Picks the hover tip of what the player looks at: two Raycast(Ray, out hit, float, int) and one Linecast.
+        // Picks what the player looks at — an item to grab or an interact trigger — and its hover tip: two Raycast(Ray, out hit, float, int) and one Linecast.
         [MethodImpl(MethodImplOptions.NoInlining)]
         void SetHoverTipAndCurrentInteractTrigger()
         {
@@ -141,14 +145,16 @@ namespace GameNetcodeStuff
             if (isGrabbingObjectAnimation || gameplayCamera == null) return;
             Transform eye = gameplayCamera.transform;
             Ray interactRay = new Ray(eye.position, eye.forward);
-            if (Physics.Raycast(interactRay, out RaycastHit hit, grabDistance, interactableObjectsMask) && hit.collider.tag == "PhysicsProp"
-                && !Physics.Linecast(eye.position, hit.point, 1 << 8, QueryTriggerInteraction.Ignore))
+            bool pointed = Physics.Raycast(interactRay, out RaycastHit hit, grabDistance, interactableObjectsMask);
+            if (pointed && hit.collider.tag == "PhysicsProp" && !Physics.Linecast(eye.position, hit.point, 1 << 8, QueryTriggerInteraction.Ignore))
             {
                 GrabbableObject item = hit.collider.gameObject.GetComponent<GrabbableObject>();
                 if (cursorTip != null && item != null) cursorTip.text = "Grab : [E]";
                 return;
             }
-            if (Physics.Raycast(interactRay, out hit, grabDistance, 1 << 9)) hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
+            if (pointed && hit.collider.tag == "InteractTrigger") hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
+            // A trigger behind an item out of sight is still found on the trigger layer.
+            else if (Physics.Raycast(interactRay, out hit, grabDistance, 1 << 9)) hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
             if (cursorTip != null) cursorTip.text = hoveringOverTrigger != null ? hoveringOverTrigger.hoverTip : "";
         }
 
@@ -191,8 +197,24 @@ namespace GameNetcodeStuff
             if (spawnBody) SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation);
         }
 
+        // The player's ragdoll stays where they died: the body's mesh on bones of its own, one rigid part per body part.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0, Transform overridePosition = null) { }
+        void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0, Transform overridePosition = null)
+        {
+            PlayerControllerB p = deadPlayerController;
+            DeadBodyInfo body = p.deadBody = new GameObject("PlayerRagdoll").AddComponent<DeadBodyInfo>();
+            body.playerScript = p;
+            body.transform.SetPositionAndRotation(overridePosition != null ? overridePosition.position : p.transform.position, p.transform.rotation);
+            body.bodyParts = (p.bodyParts ?? new Transform[0]).Select(part => { Rigidbody r = new GameObject(part.name).AddComponent<Rigidbody>(); r.transform.SetParent(body.transform, false); r.transform.position = part.position; return r; }).ToArray();
+            if (p.thisPlayerModel == null) return;
+            SkinnedMeshRenderer model = p.thisPlayerModel, skin = new GameObject(model.name).AddComponent<SkinnedMeshRenderer>();
+            skin.transform.SetParent(body.transform, false);
+            skin.sharedMesh = model.sharedMesh;
+            Dictionary<Transform, Transform> bones = model.bones.Where(b => b != null).ToDictionary(b => b, b => new GameObject(b.name).transform);
+            foreach (var pair in bones) { pair.Value.SetParent(pair.Key.parent != null && bones.TryGetValue(pair.Key.parent, out Transform up) ? up : skin.transform, false); pair.Value.localPosition = pair.Key.localPosition; pair.Value.localRotation = pair.Key.localRotation; }
+            skin.bones = model.bones.Select(b => b != null ? bones[b] : null).ToArray();
+            skin.rootBone = model.rootBone != null && bones.TryGetValue(model.rootBone, out Transform root) ? root : null;
+        }
 
         public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount) => health = newHealthAmount;
 
@@ -213,12 +235,15 @@ namespace GameNetcodeStuff
 
         void Release(GrabbableObject item)
         {
-            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == item) ItemSlots[i] = null;
+            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == item) { ItemSlots[i] = null; AddWeight(item, -1f); }
             if (item != null && item.playerHeldBy == this) { item.playerHeldBy = null; item.isHeld = item.heldByPlayerOnServer = item.isPocketed = false; item.parentObject = null; }
             if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
             isHoldingObject = currentlyHeldObjectServer != null;
             twoHanded = false;
         }
+
+        // Each item carried adds its weight above 1 (clamped to 1..10).
+        void AddWeight(GrabbableObject item, float sign) { if (item?.itemProperties != null) carryWeight = Mathf.Clamp(carryWeight + sign * (item.itemProperties.weight - 1f), 1f, 10f); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
@@ -228,15 +253,27 @@ namespace GameNetcodeStuff
 
         public void DestroyItemInSlotAndSync(int itemSlot) { if (itemSlot >= 0 && itemSlot < ItemSlots.Length && ItemSlots[itemSlot] is { } item) { Release(item); item.NetworkObject?.Despawn(); } }
         public void MakeCriticallyInjured(bool enable) { }
+        // Sees a point in range, at most `width` degrees off where the camera looks, with no wall in between.
         public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f)
-            => Vector3.Distance(transform.position, pos) < range && !Physics.Linecast(playerGlobalHead != null ? playerGlobalHead.position : transform.position, pos, 1 << 8, QueryTriggerInteraction.Ignore);
+        {
+            Transform eye = gameplayCamera != null ? gameplayCamera.transform : transform;
+            return Vector3.Distance(eye.position, pos) < range && Vector3.Angle(eye.forward, pos - eye.position) <= width && !Physics.Linecast(eye.position, pos, 1 << 8, QueryTriggerInteraction.Ignore);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)] void PlayerHitGroundEffects() { isFallingFromJump = isFallingNoJump = false; }
         [MethodImpl(MethodImplOptions.NoInlining)] IEnumerator PlayerJump() { isJumping = true; yield return null; isJumping = false; }
-        [MethodImpl(MethodImplOptions.NoInlining)] void ClickHoldInteraction() { }
+        // While Interact is held on a hold trigger, the hold fills; once full, the trigger is used.
+        [MethodImpl(MethodImplOptions.NoInlining)] void ClickHoldInteraction() { if (hoveringOverTrigger != null && hoveringOverTrigger.holdInteraction && !hoveringOverTrigger.HoldInteractNotFilled()) hoveringOverTrigger.Interact(thisPlayerBody); }
 
         // Input callbacks the game binds to its actions.
-        [MethodImpl(MethodImplOptions.NoInlining)] void Interact_performed(InputAction.CallbackContext context) { if (context.performed && !isGrabbingObjectAnimation) BeginGrabObject(); }
+        // Interact grabs the item pointed at; with none, it uses the trigger pointed at unless that needs a hold.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void Interact_performed(InputAction.CallbackContext context)
+        {
+            if (!context.performed || isGrabbingObjectAnimation) return;
+            BeginGrabObject();
+            if (!isGrabbingObjectAnimation && hoveringOverTrigger != null && !hoveringOverTrigger.holdInteraction) hoveringOverTrigger.Interact(thisPlayerBody);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] void Look_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void Jump_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void Crouch_performed(InputAction.CallbackContext context) { if (context.performed) isCrouching = !isCrouching; }

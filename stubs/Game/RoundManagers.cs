@@ -36,9 +36,18 @@ public class StartOfRound : NetworkBehaviour
         if (item.unlockableType != 0) return;
         var suit = new GameObject(item.unlockableName).AddComponent<UnlockableSuit>();
         suit.suitID = suit.syncedSuitID.Value = unlockableIndex;
-        new GameObject("Trigger").AddComponent<InteractTrigger>().transform.SetParent(suit.transform, false);
+        var trigger = new GameObject("Trigger", typeof(BoxCollider)) { tag = "InteractTrigger", layer = 9 }.AddComponent<InteractTrigger>();
+        trigger.transform.SetParent(suit.transform, false);
+        trigger.GetComponent<BoxCollider>().size = new Vector3(.3f, 1.2f, .3f);
+        trigger.onInteract.AddListener(player => UnlockableSuit.SwitchSuitForPlayer(player, suit.suitID));
     }
-    void PositionSuitsOnRack() { }
+    // The rack at the back of the ship hangs the suits side by side in unlockable order.
+    void PositionSuitsOnRack()
+    {
+        int i = 0;
+        foreach (UnlockableSuit suit in System.Linq.Enumerable.OrderBy(FindObjectsOfType<UnlockableSuit>(), s => s.suitID))
+            suit.transform.position = elevatorTransform.TransformPoint(new Vector3(.4f * i++ - 1.6f, 1.5f, -3f));
+    }
     public void SendChangedWeightEvent() { }
 }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using RE4Company.Example;
 using Xunit;
 
@@ -8,10 +7,6 @@ namespace RE4Company.Tests;
 /// <summary>J4: character suits on the rack, the automatic suit on joining, and outfit mode (F6).</summary>
 public class J04CharacterTests
 {
-    /// <summary>The engine's frame call on a rack suit.</summary>
-    static void EngineUpdate(UnlockableSuit suit) =>
-        typeof(UnlockableSuit).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(suit, null);
-
     [Fact]
     public void JoinerWearsLeonRackOffersCharactersAndF6KeepsTheOutfit()
     {
@@ -25,7 +20,6 @@ public class J04CharacterTests
             var rack = UnityEngine.Object.FindObjectsOfType<UnlockableSuit>();
             Assert.Equal(PlayableCharacters.All.Select(c => c.SuitId).OrderBy(i => i), rack.Select(s => s.suitID).OrderBy(i => i));
             var ada = rack.Single(s => s.suitID == PlayableCharacters.All[1].SuitId);
-            EngineUpdate(ada);
             Assert.Equal("Change to Ada : [E]", ada.GetComponentInChildren<InteractTrigger>().hoverTip);
 
             // A vanilla suit leaves the mode until F6 turns on current-outfit mode.
@@ -37,8 +31,9 @@ public class J04CharacterTests
             Assert.Equal(0, host.Player.currentSuitID);
             Assert.Equal("", Controller.Instance.BlockReason);
 
-            // Taking Ada from the rack ends outfit mode: the character is played instead.
-            UnlockableSuit.SwitchSuitForPlayer(host.Player, ada.suitID);
+            // Taking Ada from the rack (E facing her suit) ends outfit mode: the character is played instead.
+            host.Player.transform.SetPositionAndRotation(ada.transform.position + new UnityEngine.Vector3(0, -1.5f, 2), UnityEngine.Quaternion.Euler(0, 180, 0));
+            host.Frame(); host.Frame("E");
             Assert.False(OutfitMode.Enabled(0UL));
             Assert.Equal("Ada", PlayableCharacters.For(host.Player)!.Name);
         }

@@ -51,6 +51,8 @@ public class J16NativeCarryTests
             var record = Assert.Single(Controller.Instance.State.Items, i => i.IsNative);
             Assert.Equal((horn.NetworkObjectId, "Airhorn", 2, 2), (record.NativeId, record.Kind, record.NativeWidth, record.NativeHeight));
             Assert.Equal(48, host.Player.ItemSlots.Length);
+            Run(host, 40, "Tab");                                 // the open case shows the weight carried
+            Assert.Contains(Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(), t => t.text == "5 lb");
         }
         finally { host.Quit(); }
     }

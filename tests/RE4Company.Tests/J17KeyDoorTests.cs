@@ -1,8 +1,5 @@
-using System.Reflection;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using static RE4Company.Tests.J16NativeCarryTests;
 
@@ -24,16 +21,10 @@ public class J17KeyDoorTests
         return door;
     }
 
-    /// <summary>The game's Update calls this every frame while the Interact action is held.</summary>
-    static void HoldInteract(PlayerControllerB player) =>
-        typeof(PlayerControllerB).GetMethod("ClickHoldInteraction", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(player, null);
-
     [Fact]
     public void HoldingInteractOnALockedDoorSpendsACarriedKey()
     {
         var host = Start();
-        var interact = new InputAction("Interact");
-        InputSystem.actions = new InputActionAsset { actions = { interact } };
         try
         {
             var key = Prop<KeyItem>("Key", new Vector3(0, 1.4f, 1f));
@@ -41,27 +32,25 @@ public class J17KeyDoorTests
             ulong id = key.NetworkObjectId;
             Assert.Contains(Controller.Instance.State.Items, i => i.IsNative && i.NativeId == id);
             var door = Door(new Vector3(0, 1.6f, 1.5f));
-            interact.value = true;
-            for (int i = 0; i < 5; i++) { host.Frame(); HoldInteract(host.Player); }
+            for (int i = 0; i < 5; i++) host.Frame("E");
             Assert.False(door.isLocked);
             Assert.Equal("Used key", Controller.Instance.Notice);
             Assert.True(key == null);
             Run(host, 20);
             Assert.DoesNotContain(Controller.Instance.State.Items, i => i.IsNative && i.NativeId == id);
         }
-        finally { InputSystem.actions = null!; host.Quit(); }
+        finally { host.Quit(); }
     }
 
     [Fact]
     public void WithoutAKeyOrALockedDoorNothingIsSpent()
     {
         var host = Start();
-        var interact = new InputAction("Interact") { value = true };
-        InputSystem.actions = new InputActionAsset { actions = { interact } };
         try
         {
             var door = Door(new Vector3(0, 1.6f, 1.5f));
-            for (int i = 0; i < 3; i++) { host.Frame(); HoldInteract(host.Player); }
+            for (int i = 0; i < 40; i++) host.Frame("E");        // the hold fills: the locked door gets it, no key to spend
+            host.Frame();
             Assert.True(door.isLocked);
             Assert.DoesNotContain(host.Log, l => l.Contains("Case key request"));
             door.transform.position = new Vector3(0, 1.6f, 6f);
@@ -73,6 +62,6 @@ public class J17KeyDoorTests
             Assert.Contains(host.Log, l => l.Contains("Case key interaction: carried key found, but no eligible locked door in reach."));
             Assert.Contains(key, host.Player.ItemSlots);
         }
-        finally { InputSystem.actions = null!; host.Quit(); }
+        finally { host.Quit(); }
     }
 }

@@ -85,8 +85,7 @@ namespace RE4Company.Tests
 
                 // The corpse the game spawns wears the original body.
                 host.Player.KillPlayer(Vector3.zero);
-                var corpse = J35Scene.Body<DeadBodyInfo>("Corpse");
-                corpse.playerScript = host.Player; host.Player.deadBody = corpse;
+                var corpse = host.Player.deadBody;
                 host.Frame();
                 Assert.NotNull(J35Scene.Suit(corpse));
                 Assert.True(corpse.GetComponentInChildren<SkinnedMeshRenderer>().forceRenderingOff);

@@ -19,11 +19,18 @@ public class J44MovementTests
         var door = new GameObject(typeof(T).Name).AddComponent<T>();
         set?.Invoke(door);
         var trigger = new GameObject("Trigger", typeof(BoxCollider), typeof(InteractTrigger));
-        trigger.tag = "InteractTrigger";
+        trigger.tag = "InteractTrigger"; trigger.layer = 9;
         trigger.transform.SetParent(door.transform, false);
         trigger.transform.position = new Vector3(0, 1.8f, 1.2f);
         trigger.GetComponent<BoxCollider>().size = new Vector3(1, 2, .2f);
         return trigger.GetComponent<InteractTrigger>();
+    }
+
+    /// <summary>The player grabs (E) a scrap item of that weight from in front of them.</summary>
+    static void Carry(GameHost host, float weight)
+    {
+        J16NativeCarryTests.Prop<GrabbableObject>("Scrap", new Vector3(0, 1.4f, 1f), weight);
+        J16NativeCarryTests.Run(host, 40, "E");
     }
 
     [Fact]
@@ -33,18 +40,25 @@ public class J44MovementTests
         try
         {
             host.Player.isInsideFactory = true;
-            host.Player.carryWeight = 1.2f;   // 21 lb
+            Carry(host, 1.2f);   // 21 lb
             var door = Door<DoorLock>();
             host.Frame();
             Assert.True(door.holdInteraction);
             Assert.Equal(0.825f, door.timeToHold, 3);
+            // Holding E opens the door once that hold has filled; open, it has the game's own timing back.
+            for (int i = 0; i < 45; i++) host.Frame("E");
+            Assert.True(door.holdInteraction);
+            for (int i = 0; i < 10; i++) host.Frame("E");
+            Assert.False(door.holdInteraction);
 
             // An exit to the outside: 0.3 s + 0.1 s per lb, at most 15 s added.
             Object.Destroy(door.transform.parent.gameObject);
             var exit = Door<EntranceTeleport>(e => e.isEntranceToBuilding = false);
             host.Frame();
             Assert.Equal(2.4f, exit.timeToHold, 3);
-            host.Player.carryWeight = 3f;
+            Object.Destroy(exit.transform.parent.gameObject);
+            Carry(host, 2.8f);   // 210 lb in all
+            exit = Door<EntranceTeleport>(e => e.isEntranceToBuilding = false);
             host.Frame();
             Assert.Equal(15.3f, exit.timeToHold, 3);
 
@@ -64,7 +78,7 @@ public class J44MovementTests
         try
         {
             host.Player.isInsideFactory = true;
-            host.Player.carryWeight = 1.2f;
+            Carry(host, 1.2f);
             var entrance = Door<EntranceTeleport>(e => e.isEntranceToBuilding = true);
             host.Frame();
             Assert.False(entrance.holdInteraction);
@@ -101,12 +115,11 @@ public class J44MovementTests
             host.Network.ConnectedClientsIds = new List<ulong> { 0, 1 };
 
             var lever = new GameObject("StartGameLever").AddComponent<StartMatchLever>();
-            lever.transform.position = new Vector3(0, 1, 1.5f);
-            lever.triggerScript = new GameObject("LeverTrigger").AddComponent<InteractTrigger>();
+            lever.transform.position = new Vector3(0, 1.8f, 1.5f);
+            lever.triggerScript = new GameObject("LeverTrigger", typeof(BoxCollider)) { tag = "InteractTrigger", layer = 9 }.AddComponent<InteractTrigger>();
+            lever.triggerScript.holdInteraction = true;
             lever.triggerScript.transform.SetParent(lever.transform, false);
-            host.Player.hoveringOverTrigger = lever.triggerScript;
-            lever.triggerScript.HoldInteractNotFilled();
-            host.Frames(30);
+            host.Frame(); host.Frame("E"); host.Frames(29);       // pointing at the lever, the player starts holding E
             lever.LeverAnimation();
             Assert.Equal(new[] { ("lever", 650), ("leverpull", 1200) }, received.Select(p => (p.Text, p.Amount)));
             Assert.All(received, p => Assert.Equal(0UL, p.Client));
