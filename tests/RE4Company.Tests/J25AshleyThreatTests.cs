@@ -137,9 +137,12 @@ public class J25AshleyThreatTests
             var coil = J24Facility.Enemy<SpringManAI>(manager, her + (host.Player.transform.position - her).normalized * 8, her - host.Player.transform.position);
             coil.transform.position = new Vector3(coil.transform.position.x, her.y, coil.transform.position.z);
             J24Facility.Run(host, 30);
-            EngineUpdate(coil);
             Assert.True(AshleyCompanion.Watches(coil));
             Assert.True(coil.agent.isStopped);
+            // At her side, out of her sight and of the player's, it keeps coming.
+            coil.transform.position = her + Vector3.left * 8;
+            J24Facility.Run(host, 30);
+            Assert.False(coil.agent.isStopped);
         }
         finally { host.Quit(); }
     }
