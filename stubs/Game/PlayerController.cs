@@ -261,7 +261,8 @@ namespace GameNetcodeStuff
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)] void PlayerHitGroundEffects() { isFallingFromJump = isFallingNoJump = false; }
-        [MethodImpl(MethodImplOptions.NoInlining)] IEnumerator PlayerJump() { isJumping = true; yield return null; isJumping = false; }
+        // A jump rises for a quarter second, falls for another, then lands.
+        [MethodImpl(MethodImplOptions.NoInlining)] IEnumerator PlayerJump() { isJumping = true; yield return new WaitForSeconds(.25f); isJumping = false; isFallingFromJump = true; yield return new WaitForSeconds(.25f); PlayerHitGroundEffects(); }
         // While Interact is held on a hold trigger, the hold fills; once full, the trigger is used.
         [MethodImpl(MethodImplOptions.NoInlining)] void ClickHoldInteraction() { if (hoveringOverTrigger != null && hoveringOverTrigger.holdInteraction && !hoveringOverTrigger.HoldInteractNotFilled()) hoveringOverTrigger.Interact(thisPlayerBody); }
 
@@ -275,7 +276,7 @@ namespace GameNetcodeStuff
             if (!isGrabbingObjectAnimation && hoveringOverTrigger != null && !hoveringOverTrigger.holdInteraction) hoveringOverTrigger.Interact(thisPlayerBody);
         }
         [MethodImpl(MethodImplOptions.NoInlining)] void Look_performed(InputAction.CallbackContext context) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] void Jump_performed(InputAction.CallbackContext context) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] void Jump_performed(InputAction.CallbackContext context) { if (context.performed && !isJumping && !isFallingFromJump && !isCrouching && !inSpecialInteractAnimation) StartCoroutine(PlayerJump()); }
         [MethodImpl(MethodImplOptions.NoInlining)] void Crouch_performed(InputAction.CallbackContext context) { if (context.performed) isCrouching = !isCrouching; }
         [MethodImpl(MethodImplOptions.NoInlining)] void Discard_performed(InputAction.CallbackContext context) { if (context.performed) DiscardHeldObject(); }
         [MethodImpl(MethodImplOptions.NoInlining)] void UseUtilitySlot_performed(InputAction.CallbackContext context) { }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using RE4Company.Example;
 using Unity.Netcode;
 using UnityEngine;
@@ -18,9 +17,6 @@ public class J25AshleyThreatTests
         J24Facility.Run(host, 30);
         return manager;
     }
-
-    static void EngineUpdate(object component) =>
-        component.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(component, null);
 
     [Fact]
     public void EnemyHuntsAndHurtsHerAndAMineKillsHer()
@@ -130,7 +126,6 @@ public class J25AshleyThreatTests
             J24Facility.Run(host, 120);
             Assert.Equal(light.GetComponent<NetworkObject>().NetworkObjectId, AshleyCompanion.State.Item);
             Assert.True(flashlight.isBeingUsed);
-            EngineUpdate(flashlight);
             Assert.Equal(1f, flashlight.insertedBattery.charge);
 
             var her = AshleyCompanion.Position;

@@ -151,8 +151,9 @@ public class J44MovementTests
         {
             host.Frame("W", "LeftShift"); host.Frame("W", "LeftShift");
             Assert.True(host.Player.isSprinting);
-            host.Player.isFallingFromJump = true;
-            typeof(PlayerControllerB).GetMethod("PlayerHitGroundEffects", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(host.Player, null);
+            host.Frame("W", "LeftShift", "Space");
+            for (int i = 0; i < 40; i++) host.Frame("W", "LeftShift");   // up, down, and within 0.3 s of landing
+            Assert.False(host.Player.isFallingFromJump);
             Assert.False(host.Player.isSprinting);
             host.Player.isSprinting = true;
             host.Player.DamagePlayer(5, causeOfDeath: CauseOfDeath.Gravity);
