@@ -1,4 +1,4 @@
-// Stand-in for Unity Input System (UnityEngine.InputSystem): actions with their bindings and callbacks, their asset, the input update and the UI input module.
+// Stand-in for Unity Input System (UnityEngine.InputSystem): actions with their bindings and callbacks, their asset, the input update and the UI input module (clicks and Enter).
 #nullable disable
 using System;
 using System.Collections.Generic;
@@ -96,8 +96,47 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.UI
 {
+    using UnityEngine.EventSystems;
+    using UnityEngine.UI;
+
+    /// <summary>The event system's UI input, processed each frame while its event system is current: a left click pressed and released over the same
+    /// handler clicks it (the press moves the selection), and Enter submits to the selected object.</summary>
     public class InputSystemUIInputModule : MonoBehaviour
     {
+        readonly List<RaycastResult> hits = new();
+        GameObject pressed;
         public void AssignDefaultActions() { }
+
+        void Update()
+        {
+            var events = GetComponent<EventSystem>(); var mouse = Mouse.current; var keyboard = Keyboard.current;
+            if (events == null || EventSystem.current != events) return;
+            if (mouse != null && (mouse.leftButton.wasPressedThisFrame || mouse.leftButton.wasReleasedThisFrame))
+            {
+                var pointer = new PointerEventData(events) { position = mouse.position.ReadValue() };
+                events.RaycastAll(pointer, hits);
+                var over = hits.Count > 0 ? hits[0].gameObject : null;
+                var handler = Handler<IPointerClickHandler>(over);
+                if (mouse.leftButton.wasPressedThisFrame)
+                {
+                    pressed = handler;
+                    var selectable = over != null ? over.GetComponentInParent<Selectable>() : null;
+                    if (selectable == null || selectable.gameObject != events.currentSelectedGameObject) events.SetSelectedGameObject(null);
+                    if (selectable != null && selectable.IsInteractable() && selectable.navigation.mode != Navigation.Mode.None) events.SetSelectedGameObject(selectable.gameObject);
+                }
+                else { if (handler != null && handler == pressed) foreach (var h in handler.GetComponents<IPointerClickHandler>()) h.OnPointerClick(pointer); pressed = null; }
+            }
+            var selected = events.currentSelectedGameObject;
+            if (keyboard != null && selected != null && selected.activeInHierarchy && (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame))
+                foreach (var h in selected.GetComponents<ISubmitHandler>()) h.OnSubmit(new BaseEventData(events));
+        }
+
+        // The nearest object up from the hit with an active, enabled handler, as the engine's event execution finds it.
+        static GameObject Handler<T>(GameObject hit)
+        {
+            for (var t = hit != null ? hit.transform : null; t != null; t = t.parent)
+                if (t.GetComponents<T>().Any(h => h is Behaviour b && b.isActiveAndEnabled)) return t.gameObject;
+            return null;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (engine): Time, Application, Debug, Cursor, Screen, LayerMask, attributes and small enums; scene manager; player loop.
+// Stand-in for UnityEngine (engine): Time, Application, Debug, Cursor, Screen, LayerMask, attributes and small enums; scene manager; player loop; events.
 #nullable disable
 using System;
 using System.Linq;
@@ -132,16 +132,32 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public class UnityEvent
+    /// <summary>An event's listeners saved with its object (set in the editor) are kept apart from those added at run time.</summary>
+    public abstract class UnityEventBase
+    {
+        internal readonly System.Collections.Generic.List<Delegate> persistent = new();
+        // Object.Instantiate: the copy is a new event with the saved listeners only, each aimed at the mapped target.
+        internal UnityEventBase Copy(Func<object, object> map)
+        {
+            var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
+            foreach (var d in persistent) copy.persistent.Add(d.Target == null ? d : Delegate.CreateDelegate(d.GetType(), map(d.Target), d.Method));
+            return copy;
+        }
+    }
+
+    public class UnityEvent : UnityEventBase
     {
         UnityAction calls;
+        /// <summary>Host: a listener saved with the scene or prefab; RemoveAllListeners leaves it.</summary>
+        public void AddPersistentListener(UnityAction call) => persistent.Add(call);
         public void AddListener(UnityAction call) => calls += call;
         public void RemoveListener(UnityAction call) => calls -= call;
         public void RemoveAllListeners() => calls = null;
-        public void Invoke() => calls?.Invoke();
+        /// <summary>Saved listeners whose target still lives run first, then the run-time ones.</summary>
+        public void Invoke() { foreach (UnityAction call in persistent.ToArray()) if (call.Target is not Object o || o) call(); calls?.Invoke(); }
     }
 
-    public class UnityEvent<T0>
+    public class UnityEvent<T0> : UnityEventBase
     {
         UnityAction<T0> calls;
         public void AddListener(UnityAction<T0> call) => calls += call;

@@ -74,15 +74,32 @@ namespace UnityEngine
             GameObject.Wake(root);
             return original is Component oc ? map[oc] : root;
         }
-        // As the engine does, a copied script's fields that pointed into the original tree point at the copies.
+        // As the engine does, a copied component's fields that pointed into the original tree point at the copies, inside arrays and lists too;
+        // arrays and lists are the copy's own, and so is each event (with its saved listeners, aimed at the copies).
         static void Remap(Dictionary<Component, Component> map)
         {
             var objects = new Dictionary<Object, Object>();
             foreach (var pair in map) { objects[pair.Key] = pair.Value; objects[pair.Key.gameObject] = pair.Value.gameObject; }
-            foreach (var copy in map.Values.OfType<MonoBehaviour>())
-                for (var t = copy.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+            object Map(object v) => v is Object o && objects.TryGetValue(o, out var mapped) ? mapped : v;
+            foreach (var copy in map.Values.Where(c => c is not Transform))
+                for (var t = copy.GetType(); t != typeof(Component); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.GetValue(copy) is Object o && objects.TryGetValue(o, out var mapped)) f.SetValue(copy, mapped);
+                    {
+                        object v = f.GetValue(copy);
+                        if (v is Array a) { a = (Array)a.Clone(); if (!a.GetType().GetElementType().IsValueType) for (int i = 0; i < a.Length; i++) a.SetValue(Map(a.GetValue(i)), i); v = a; }
+                        else if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)) { var n = (IList)Activator.CreateInstance(v.GetType()); foreach (var x in l) n.Add(Map(x)); v = n; }
+                        else if (v is Events.UnityEventBase e) v = e.Copy(Map);
+                        else v = Map(v);
+                        f.SetValue(copy, v);
+                    }
+        }
+        // A new component takes the original's saved state: all of an engine component's, and a script's public fields (its other fields keep their initial values);
+        // a transform's place and parent are set by the copy of the tree, a RectTransform's rectangle is copied here.
+        static void CopyFields(Component from, Component to)
+        {
+            for (var t = from.GetType(); t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (t != typeof(MonoBehaviour) && (t.Namespace is string ns && (ns.StartsWith("UnityEngine") || ns.StartsWith("Unity.") || ns == "TMPro") || f.IsPublic && !f.IsInitOnly && !f.IsNotSerialized)) f.SetValue(to, f.GetValue(from));
         }
         static GameObject CopyTree(GameObject src, Dictionary<Component, Component> map)
         {
@@ -92,8 +109,8 @@ namespace UnityEngine
             foreach (var c in src.comps)
             {
                 Component copy;
-                if (c is Transform) { if (c.GetType() != typeof(Transform)) g.AddComponentRaw(c.GetType()); copy = g.transform; }
-                else { copy = (Component)c.MemberwiseClone(); copy.destroyed = false; copy.Register(); copy.gameObject = g; if (copy is MonoBehaviour m) m.awoken = m.started = false; g.comps.Add(copy); }
+                if (c is Transform) { if (c.GetType() != typeof(Transform)) g.AddComponentRaw(c.GetType()); copy = g.transform; CopyFields(c, copy); }
+                else { copy = (Component)Activator.CreateInstance(c.GetType(), true); copy.gameObject = g; CopyFields(c, copy); g.comps.Add(copy); }
                 map[c] = copy;
             }
             g.transform.SetLocal(st.localPosition, st.localRotation, st.localScale);

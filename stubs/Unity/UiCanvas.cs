@@ -11,9 +11,9 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
-        /// <summary>Raised by the host before UI is drawn; dirty graphics rebuild after the handlers.</summary>
+        /// <summary>Raised by the host before UI is drawn; after the handlers, overlay canvases fit the screen and dirty graphics rebuild.</summary>
         public static event WillRenderCanvases willRenderCanvases;
-        public static void RaiseWillRenderCanvases() { willRenderCanvases?.Invoke(); Graphic.RebuildDirty(); }
+        public static void RaiseWillRenderCanvases() { willRenderCanvases?.Invoke(); foreach (var c in FindObjectsOfType<Canvas>()) Fit(c); Graphic.RebuildDirty(); }
 
         float factor = 1;
         public RenderMode renderMode { get; set; }

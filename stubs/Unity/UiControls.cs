@@ -29,12 +29,14 @@ namespace UnityEngine.UI
         public bool IsInteractable() => interactable && isActiveAndEnabled && !System.Array.Exists(GetComponentsInParent<CanvasGroup>(), g => !g.interactable);
     }
 
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new();
         /// <summary>The engine's click delivery: an interactable button invokes onClick.</summary>
         public virtual void OnPointerClick(PointerEventData eventData) { if (IsInteractable()) onClick.Invoke(); }
+        /// <summary>Submit (Enter) on the selected button presses it like a click.</summary>
+        public virtual void OnSubmit(BaseEventData eventData) { if (IsInteractable()) onClick.Invoke(); }
     }
 
     public class Slider : Selectable

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems (engine UI events): UIBehaviour, EventSystem, pointer data, raycast results.
+// Stand-in for UnityEngine.EventSystems (engine UI events): UIBehaviour, EventSystem, pointer data, raycast results, click and submit handlers.
 #nullable disable
 using System.Collections.Generic;
 using System.Linq;
@@ -47,4 +47,5 @@ namespace UnityEngine.EventSystems
     }
 
     public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface ISubmitHandler { void OnSubmit(BaseEventData eventData); }
 }

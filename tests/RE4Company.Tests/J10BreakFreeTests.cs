@@ -118,13 +118,17 @@ public class J10BreakFreeTests
         var host = Start();
         try
         {
+            host.Player.transform.position = new Vector3(15, 0, 10);     // away from where the character models are built
+            host.Frames(2);
             var snake = Enemy<FlowerSnakeEnemy>(new Vector3(5, 0, 5));
             snake.clingingToPlayer = host.Player; snake.clingPosition = 4;
             host.Frame();
             Assert.Equal(Avatars.Attachment(host.Player, true).position, snake.transform.position);
+            Assert.True(Vector3.Distance(host.Player.transform.position, snake.transform.position) < 2.5f);   // on the player's body
             snake.clingPosition = 1;
             host.Frame();
             Assert.Equal(Avatars.Attachment(host.Player, false).position, snake.transform.position);
+            Assert.True(Vector3.Distance(host.Player.transform.position, snake.transform.position) < 2.5f);
         }
         finally { Stop(host); }
     }

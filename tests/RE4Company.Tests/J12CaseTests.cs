@@ -1,7 +1,6 @@
 using System.Linq;
 using RE4Company.Example;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
@@ -23,14 +22,19 @@ public class J12CaseTests
 
     static Vector2 Center(RectTransform r) => r.TransformPoint(r.rect.center);
 
-    /// <summary>A click on a visible button: pressed over it, delivered by the event system, released.</summary>
+    /// <summary>A click on a widget: the pointer over its centre, pressed for one frame, released; the engine's UI input delivers it.</summary>
+    internal static void Click(GameHost host, Component widget)
+    {
+        Mouse.current.position.Set(Center((RectTransform)widget.transform));
+        host.Frame("MouseLeft");
+        host.Frame();
+    }
+
+    /// <summary>A click on a visible button, then the frames that rebuild the screen.</summary>
     internal static void ClickButton(GameHost host, string name)
     {
-        var button = Object.FindObjectsOfType<Button>().First(b => b.name == name);
-        Mouse.current.position.Set(Center((RectTransform)button.transform));
-        host.Frame("MouseLeft");
-        button.OnPointerClick(new PointerEventData(EventSystem.current) { position = Mouse.current.position.ReadValue() });
-        host.Frames(3);
+        Click(host, Object.FindObjectsOfType<Button>().First(b => b.name == name));
+        host.Frames(2);
     }
 
     /// <summary>Screen point of an item as the case board shows it.</summary>

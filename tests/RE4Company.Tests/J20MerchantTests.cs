@@ -1,7 +1,6 @@
 using System.Linq;
 using RE4Company.Example;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -42,11 +41,11 @@ internal static class Company
     public static string Voice => GameObject.Find("RE4 Merchant dialogue")?.GetComponent<AudioSource>().clip?.name ?? "";
     public static Button? Button(string label) => Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == label);
 
-    /// <summary>A click delivered by the engine's event system to the button drawn at (x, y) of the 640×480 subscreen.</summary>
+    /// <summary>A mouse click on the button drawn at (x, y) of the 640×480 subscreen.</summary>
     public static void Click(GameHost host, float x, float y) =>
         Click(host, Object.FindObjectsOfType<Button>().First(b => ((RectTransform)b.transform).anchoredPosition == new Vector2(x, -y)));
     public static void Click(GameHost host, string label) => Click(host, Button(label)!);
-    static void Click(GameHost host, Button button) { button.OnPointerClick(new PointerEventData(EventSystem.current)); host.Frames(2); }
+    static void Click(GameHost host, Button button) { J12CaseTests.Click(host, button); host.Frames(2); }
 
     /// <summary>The Merchant's page hotspots.</summary>
     public static void Page(GameHost host, int page) => Click(host, page == 2 ? 173 : page == 0 ? 276 : 381, 188);

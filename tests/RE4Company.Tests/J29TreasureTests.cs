@@ -1,7 +1,6 @@
 using System.Linq;
 using RE4Company.Example;
 using TMPro;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -13,8 +12,7 @@ public class J29TreasureTests
     /// <summary>A click on the button that shows this text (the wallet's rows carry it on a child label).</summary>
     static void Click(GameHost host, string text)
     {
-        var button = UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == text));
-        button.OnPointerClick(new PointerEventData(EventSystem.current));
+        J12CaseTests.Click(host, UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == text)));
         host.Frames(2);
     }
 
@@ -25,10 +23,10 @@ public class J29TreasureTests
         try
         {
             var state = Session.Instance.Players[0];
-            state.Add("Beerstein", 1); state.Add("Green Catseye", 1);
+            state.Add("Beerstein", 1); state.Add("Green Catseye", 1); state.Add("Red Catseye", 1);
             host.Frame("Tab");
             host.Frames(30);
-            Click(host, "Treasures: 2");
+            Click(host, "Treasures: 3");
             Click(host, ItemNames.Display("Beerstein"));
             Click(host, "Combine");
             Click(host, ItemNames.Display("Green Catseye"));
@@ -37,6 +35,10 @@ public class J29TreasureTests
             Assert.Equal((0, 0, 1), (state.Count("Beerstein"), state.Count("Green Catseye"), state.Count("Beerstein (Green Catseye)")));
             var shown = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().Select(t => t.text).ToList();
             Assert.Contains(GemRules.Get("Beerstein (Green Catseye)")!.Value.ToString("N0") + " ptas.", shown);  // the wallet now shows the result
+            Click(host, "Combine");
+            Click(host, ItemNames.Display("Red Catseye"));     // marks it and focuses its row
+            host.Frame("Enter"); host.Frames(2);               // Enter on the focused row confirms
+            Assert.Equal(1, state.Count("Beerstein (Green Catseye + Red Catseye)"));
             Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
         }
         finally { host.Quit(); }
