@@ -57,16 +57,18 @@ public sealed class GameHost
         return Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
     }
 
-    /// <summary>The game's part: a round in orbit with one controlled player in the ship, hosted alone.</summary>
-    public void BuildScene(string saveName = "")
+    /// <summary>The game's part: a round in orbit with one controlled player in the ship, hosted alone. A client id other than 0 joins the lobby as that client instead.</summary>
+    public void BuildScene(string saveName = "", ulong client = 0)
     {
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         NetworkManager.Singleton = Network;
         Network.NetworkConfig = new NetworkConfig();
-        Network.StartHost();
+        if (client == 0) Network.StartHost();
+        else { Network.LocalClientId = client; Network.StartClient(); Network.ConnectedClientsIds = new List<ulong> { client }; }
+        Frame();   // the lobby is hosted, or joined, before the round's scene loads
         var body = new GameObject("Player");
         Player = body.AddComponent<PlayerControllerB>();
-        Player.isPlayerControlled = true; Player.actualClientId = 0; Player.playerClientId = 0; Player.isHostPlayerObject = true;
+        Player.isPlayerControlled = true; Player.actualClientId = client; Player.playerClientId = client; Player.isHostPlayerObject = client == 0;
         Player.isInHangarShipRoom = true; Player.health = 100; Player.ItemSlots = new GrabbableObject[4];
         Player.thisPlayerBody = body.transform;
         Player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
@@ -84,11 +86,12 @@ public sealed class GameHost
         Round.elevatorTransform = new GameObject("Ship").transform;
         (Round.middleOfShipNode = new GameObject("MiddleOfShip").transform).SetParent(Round.elevatorTransform, false);
         Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+        Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit", unlockableType = 0, suitMaterial = new Material(Shader.Find("HDRP/Lit")) });
         GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         GameNetworkManager.Instance.localPlayerController = Player;
         GameNetworkManager.Instance.currentSaveFileName = saveName;
-        GameNetworkManager.Instance.isHostingGame = true;
+        GameNetworkManager.Instance.isHostingGame = client == 0;
     }
 
     /// <summary>The game's input actions with their keyboard and mouse bindings.</summary>
@@ -133,6 +136,7 @@ public sealed class GameHost
         Mouse.current.leftButton.Press(keys.Contains("MouseLeft"));
         Mouse.current.rightButton.Press(keys.Contains("MouseRight"));
         Mouse.current.scroll.Set(new Vector2(0, keys.Contains("WheelUp") ? 120 : keys.Contains("WheelDown") ? -120 : 0));
+        Mouse.current.delta.Set(keys.FirstOrDefault(k => k.StartsWith("Look:")) is { } look ? Point(look) : default);
         foreach (var name in keys)
             if (Enum.TryParse(name, true, out Key key) && key != Key.None) keyboard.Press(key, true);
         InputSystem.Update();
@@ -143,6 +147,9 @@ public sealed class GameHost
         Canvas.RaiseWillRenderCanvases();
         MonoBehaviour.RunOnGUI();
     }
+
+    /// <summary>"Look:x,y" moves the mouse by (x, y) this frame.</summary>
+    static Vector2 Point(string key) { var xy = key.Substring(key.IndexOf(':') + 1).Split(','); return new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)); }
 
     public void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
 

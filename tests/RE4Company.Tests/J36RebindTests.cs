@@ -41,7 +41,7 @@ public class J36RebindTests
         return slot;
     }
 
-    /// <summary>The settings menu opened on the keybind page, as the game builds it: a screen canvas with its event system, the slots, Save, Discard and Reset.</summary>
+    /// <summary>The settings menu opened on the keybind page, as the game builds it: a screen canvas with its event system, the slot prefab, Save, Discard and Reset.</summary>
     static KepRemapPanel OpenPanel(GameHost host)
     {
         new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
@@ -52,10 +52,10 @@ public class J36RebindTests
         panel.keyRemapContainer = new GameObject("Container").transform;
         panel.keyRemapContainer.SetParent(panel.transform, false);
         panel.keyRemapSlotPrefab = Slot("KeySlotPrefab", null!, 0);
-        for (int i = 0; i < 4; i++) panel.keySlots.Add(Slot("Game slot " + i, panel.keyRemapContainer, -40 * i));
-        GameButton("Save", canvas, 100, -120, -200).AddPersistentListener(settings.SaveChangedSettings);
-        GameButton("Discard", canvas, 100, 0, -200).AddPersistentListener(settings.DiscardChangedSettings);
-        GameButton("Reset", canvas, 100, 120, -200).AddPersistentListener(settings.ResetAllKeybinds);
+        panel.keyRemapSlotPrefab.GetComponent<RectTransform>().sizeDelta = new Vector2(300, 40);
+        GameButton("Save", canvas, 100, -120, -400).AddPersistentListener(settings.SaveChangedSettings);
+        GameButton("Discard", canvas, 100, 0, -400).AddPersistentListener(settings.DiscardChangedSettings);
+        GameButton("Reset", canvas, 100, 120, -400).AddPersistentListener(settings.ResetAllKeybinds);
         panel.LoadKeybindsUI();
         host.Frame();
         return panel;
@@ -78,16 +78,21 @@ public class J36RebindTests
         try
         {
             var panel = OpenPanel(host);
+            Assert.Equal(new[] { "Move", "Look", "Sprint", "Interact", "Discard", "OpenMenu", "Crouch", "Jump", "ActivateItem", "RE4: Outfit mode (ship)" },
+                panel.keySlots.Take(10).Select(g => g.GetComponentInChildren<TextMeshProUGUI>(true).text));   // the game's rows, then the plug-in's
             Assert.Equal(18, panel.keySlots.Count(g => g.name.StartsWith("RE4 binding ")));
             Tab(host, panel, "RE4 controls");
-            Assert.Equal("RE4 controls 1/5", panel.keySlots.Select(g => g.GetComponentInChildren<TextMeshProUGUI>()?.text).First(t => t?.StartsWith("RE4 controls") == true));
+            Assert.Equal("RE4 controls 1/2", panel.keySlots.Select(g => g.GetComponentInChildren<TextMeshProUGUI>()?.text).First(t => t?.StartsWith("RE4 controls") == true));
             var inventory = Row(panel, "Inventory");         // staged with Kick, saved below
             Click(host, inventory);
             host.Frame("I");
             Assert.Equal("I", inventory.currentlyUsedKeyText.text);
-            var kick = Row(panel, "Kick");
-            Assert.False(kick.gameObject.activeInHierarchy);
+            var voice = Row(panel, "Voice");                 // nine rows a page, as many as the game's
+            Assert.False(voice.gameObject.activeInHierarchy);
             Tab(host, panel, ">");
+            Assert.True(voice.gameObject.activeInHierarchy);
+            Tab(host, panel, "<");
+            var kick = Row(panel, "Kick");
             Assert.True(kick.gameObject.activeInHierarchy);
             Assert.Equal("RE4: Kick / break free", kick.transform.parent.GetComponentInChildren<TextMeshProUGUI>().text);
             Assert.Equal("Q", kick.currentlyUsedKeyText.text);
