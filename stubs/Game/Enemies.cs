@@ -88,8 +88,10 @@ public class CentipedeAI : EnemyAI
 {
     public PlayerControllerB clingingToPlayer;
 
+    // While clinging it rides on the player's head, after the player has moved.
+    void LateUpdate() { if (clingingToPlayer != null) UpdatePositionToClingingPlayerHead(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void UpdatePositionToClingingPlayerHead() { }
+    void UpdatePositionToClingingPlayerHead() { Transform head = clingingToPlayer.playerGlobalHead != null ? clingingToPlayer.playerGlobalHead : clingingToPlayer.transform; transform.SetPositionAndRotation(head.position, head.rotation); }
 
     // A hit while clinging makes it let go.
     public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)

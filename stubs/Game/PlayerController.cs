@@ -285,7 +285,7 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)] void ItemTertiaryUse_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void ScrollMouse_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void SpeedCheat_performed(InputAction.CallbackContext context) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] void OpenMenu_performed(InputAction.CallbackContext context) { if (context.performed && quickMenuManager != null) quickMenuManager.OpenQuickMenu(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void OpenMenu_performed(InputAction.CallbackContext context) { if (!context.performed || quickMenuManager == null) return; if (quickMenuManager.isMenuOpen) quickMenuManager.CloseQuickMenu(); else quickMenuManager.OpenQuickMenu(); }
     }
 }
 

@@ -1,4 +1,3 @@
-using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using RE4Company.Example;
@@ -98,9 +97,8 @@ public class J10BreakFreeTests
             var flea = Enemy<CentipedeAI>(new Vector3(0, 2, 0));
             flea.agent = flea.gameObject.AddComponent<NavMeshAgent>(); flea.agent.enabled = false;   // off while clinging
             flea.clingingToPlayer = host.Player; flea.inSpecialAnimation = true;
-            typeof(CentipedeAI).GetMethod("UpdatePositionToClingingPlayerHead", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(flea, null);
-            Assert.Equal(Controller.CombatOrigin(host.Player), flea.transform.position);  // on Leon's head
             host.Frame();
+            Assert.Equal(Controller.CombatOrigin(host.Player), flea.transform.position);  // on Leon's head
             Assert.Equal("[Q] Kick", StatusHud.ResolvePrompt(host.Player, Controller.Instance));
             Kick(host, 30);                                           // the kick lands 0.3 s later
             Assert.Null(flea.clingingToPlayer);

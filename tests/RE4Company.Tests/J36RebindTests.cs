@@ -124,16 +124,15 @@ public class J36RebindTests
         {
             var panel = OpenPanel(host);
             var menu = host.Player.quickMenuManager = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
-            menu.OpenQuickMenu();
+            host.Frame("Escape"); host.Frame();
+            Assert.True(menu.isMenuOpen);
             Tab(host, panel, "RE4 controls");
             var aim = Row(panel, "Aim");
             Click(host, aim);
-            host.Frame("Escape");
-            menu.CloseQuickMenu();
+            host.Frame("Escape"); host.Frame();
             Assert.True(menu.isMenuOpen);
             Assert.Equal("RMB", aim.currentlyUsedKeyText.text);
             host.Frame("Escape");
-            menu.CloseQuickMenu();
             Assert.False(menu.isMenuOpen);
 
             // Modifiers join the key; Discard drops the staged edit, Reset stages every default.
