@@ -37,7 +37,7 @@ public class AssetPlaceholderTests
                 host.Frame("MouseRight", "MouseLeft");
                 J05Level.Hold(host, 30, "MouseRight");
                 host.Frame("MouseRight", "R");
-                J05Level.Hold(host, 20, "W"); J05Level.Hold(host, 20, "W", "LeftShift");
+                J05Level.Hold(host, 20, "W"); J05Level.Hold(host, 20, "W", "LeftShift"); J05Level.Hold(host, 10, "Look:60,0");
                 host.Frame("LeftCtrl"); host.Frames(20); host.Frame("LeftCtrl"); host.Frame();
             }
             Assert.StartsWith("ACTIVE", Plugin.StartupStatus);

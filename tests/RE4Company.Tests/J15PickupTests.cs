@@ -43,6 +43,25 @@ public class J15PickupTests
     }
 
     [Fact]
+    public void FirstSprayPickupShowsItsReveal()
+    {
+        var host = new GameHost();
+        host.LoadPlugin(); host.BuildScene();
+        J14DropTests.BuildShipFloor(host);
+        try
+        {
+            host.Frames(3);
+            Assert.True(ResidentEvil.API.GameApi.SpawnPickup(AddonBridge.Id("First aid spray"), 1, new ResidentEvil.API.Position(0, .5f, 1)).Success);
+            host.Frames(60);
+            host.Frame("E"); host.Frame();
+            Assert.Equal("Picked up First aid spray ×1", Controller.Instance.Notice);
+            Assert.True(PickupReveal.Active);
+            Assert.DoesNotContain(host.Log, l => l.Contains("Item preview unavailable"));
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
     public void OnlyLandedLootWithinReachIsTakenAndASeenKindIsNotRevealedAgain()
     {
         var host = new GameHost();
