@@ -101,6 +101,9 @@ public class J15PickupTests
             Assert.Equal("Attaché case is full", Controller.Instance.Notice);
             Assert.Equal("Handgun", Director.Instance.World.Loot.Single().Kind);
             Assert.False(state.Owns(0));
+            Assert.Equal("Attaché case is full", StatusHud.ResolvePrompt(host.Player, Controller.Instance));
+            host.Frames(181);                     // the failure shows for 3 s
+            Assert.NotEqual("Attaché case is full", StatusHud.ResolvePrompt(host.Player, Controller.Instance));
         }
         finally { host.Quit(); }
     }
