@@ -160,6 +160,7 @@ public sealed class GameHost
         ManualLogSource.Written -= Log.Add;
         foreach (var gameObject in UnityEngine.Object.FindObjectsOfType<GameObject>(true)) UnityEngine.Object.DestroyImmediate(gameObject);
         NetworkManager.Singleton = null!; StartOfRound.Instance = null!; GameNetworkManager.Instance = null!;
+        Time.Step(10f);   // the clock runs on until the next start: what the closed session timed has run out
     }
 
     static void RunPhase(Type phase)
