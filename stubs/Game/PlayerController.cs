@@ -71,8 +71,12 @@ namespace GameNetcodeStuff
         public void Update()
         {
             if (!isPlayerControlled || isPlayerDead) { isSprinting = false; return; }
-            if (IsOwner && GameNetworkManager.Instance?.localPlayerController == this) moveInputVector = InputSystem.actions?.FindAction("Move")?.ReadValue<Vector2>() ?? default;
-            if (IsOwner && GameNetworkManager.Instance?.localPlayerController == this) { SetHoverTipAndCurrentInteractTrigger(); if (InputSystem.actions?.FindAction("Interact")?.IsPressed() == true) ClickHoldInteraction(); }
+            if (IsOwner && GameNetworkManager.Instance?.localPlayerController == this)
+            {
+                moveInputVector = InputSystem.actions?.FindAction("Move")?.ReadValue<Vector2>() ?? default;
+                SetHoverTipAndCurrentInteractTrigger();
+                if (InputSystem.actions?.FindAction("Interact")?.IsPressed() == true) ClickHoldInteraction();
+            }
             if (isExhausted || carryWeight > 2.5f) isSprinting = false;
             else isSprinting = !disableMoveInput && !isCrouching && moveInputVector.y > 0f && sprintMeter > 0.3f && InputSystem.actions?.FindAction("Sprint")?.IsPressed() == true;
             sprintMultiplier = Mathf.Lerp(sprintMultiplier, isSprinting ? 2.25f : 1f, Time.deltaTime);

@@ -32,7 +32,7 @@ namespace UnityEngine.InputSystem
 
         static object Read(string path)
         {
-            if (path == null) return null;
+            if (path == null) return 0f;
             string device = path.Substring(1, path.IndexOf('>') - 1), control = path.Substring(path.IndexOf('/') + 1);
             if (device == "Keyboard") return Keyboard.current != null && Enum.TryParse(control, true, out Key key) ? Keyboard.current[key].ReadValue() : 0f;
             var mouse = Mouse.current;
@@ -51,7 +51,7 @@ namespace UnityEngine.InputSystem
             object now = null;
             foreach (var b in bindings)
             {
-                object v = b.Length == 1 ? Read(b[0]) : new Vector2((float)(Read(b[3]) ?? 0f) - (float)(Read(b[2]) ?? 0f), (float)(Read(b[0]) ?? 0f) - (float)(Read(b[1]) ?? 0f));
+                object v = b.Length == 1 ? Read(b[0]) : new Vector2((float)Read(b[3]) - (float)Read(b[2]), (float)Read(b[0]) - (float)Read(b[1]));
                 if (now == null || Magnitude(v) > Magnitude(now)) now = v;
             }
             value = now;
