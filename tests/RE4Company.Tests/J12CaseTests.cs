@@ -31,11 +31,8 @@ public class J12CaseTests
     }
 
     /// <summary>A click on a visible button, then the frames that rebuild the screen.</summary>
-    internal static void ClickButton(GameHost host, string name)
-    {
-        Click(host, Object.FindObjectsOfType<Button>().First(b => b.name == name));
-        host.Frames(2);
-    }
+    internal static void ClickButton(GameHost host, string name) => ClickButton(host, Object.FindObjectsOfType<Button>().First(b => b.name == name));
+    internal static void ClickButton(GameHost host, Button button) { Click(host, button); host.Frames(2); }
 
     /// <summary>Screen point of an item as the case board shows it.</summary>
     internal static Vector2 Item(CaseItem item)

@@ -43,9 +43,8 @@ internal static class Company
 
     /// <summary>A mouse click on the button drawn at (x, y) of the 640×480 subscreen.</summary>
     public static void Click(GameHost host, float x, float y) =>
-        Click(host, Object.FindObjectsOfType<Button>().First(b => ((RectTransform)b.transform).anchoredPosition == new Vector2(x, -y)));
-    public static void Click(GameHost host, string label) => Click(host, Button(label)!);
-    static void Click(GameHost host, Button button) { J12CaseTests.Click(host, button); host.Frames(2); }
+        J12CaseTests.ClickButton(host, Object.FindObjectsOfType<Button>().First(b => ((RectTransform)b.transform).anchoredPosition == new Vector2(x, -y)));
+    public static void Click(GameHost host, string label) => J12CaseTests.ClickButton(host, Button(label)!);
 
     /// <summary>The Merchant's page hotspots.</summary>
     public static void Page(GameHost host, int page) => Click(host, page == 2 ? 173 : page == 0 ? 276 : 381, 188);

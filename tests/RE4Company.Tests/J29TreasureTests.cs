@@ -10,11 +10,8 @@ namespace RE4Company.Tests;
 public class J29TreasureTests
 {
     /// <summary>A click on the button that shows this text (the wallet's rows carry it on a child label).</summary>
-    static void Click(GameHost host, string text)
-    {
-        J12CaseTests.Click(host, UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == text)));
-        host.Frames(2);
-    }
+    static void Click(GameHost host, string text) =>
+        J12CaseTests.ClickButton(host, UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == text)));
 
     [Fact]
     public void CombinesABeersteinWithACatseyeInTheWallet()
