@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RE4Company.Tests;
 
-/// <summary>Issue 19: the files the jobs load without a fallback ship as placeholders.</summary>
+/// <summary>Issues 19 and 25: the files the jobs load without a fallback ship as placeholders.</summary>
 public class AssetPlaceholderTests
 {
     [Fact]
@@ -38,10 +38,11 @@ public class AssetPlaceholderTests
                 J05Level.Hold(host, 30, "MouseRight");
                 host.Frame("MouseRight", "R");
                 J05Level.Hold(host, 20, "W"); J05Level.Hold(host, 20, "W", "LeftShift"); J05Level.Hold(host, 10, "Look:60,0");
-                host.Frame("LeftCtrl"); host.Frames(20); host.Frame("LeftCtrl"); host.Frame();
+                host.Frame("LeftCtrl"); host.Frames(20); host.Frame("LeftCtrl"); host.Frames(160);   // the slowest reload ends
             }
             Assert.StartsWith("ACTIVE", Plugin.StartupStatus);
-            Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
+            Assert.Equal(WeaponSpec.All.Length, host.Log.Count(l => l.Contains("Shot accepted")));
+            Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error") || l.Contains("Audio playback failed"));
 
             var kinds = WeaponSpec.All.Take(WeaponSpec.BuiltinCount).Select(w => w.Name).Concat(WeaponSpec.Supplies).Append("Rockets")
                 .Concat(KnifeRules.All.Select(k => k.Name)).Concat(GemRules.All.Select(g => g.Kind)).Concat(OriginalPickupRules.Foods)
@@ -53,6 +54,54 @@ public class AssetPlaceholderTests
         {
             J05Level.Quit(host); GameApi.ResetForTests();
             TMP_Settings.defaultFontAsset = null!; GraphicsSettings.currentRenderPipeline = null!;
+        }
+    }
+
+    /// <summary>A log line for a body, costume or sound file that is not shipped.</summary>
+    static bool Unshipped(string line) => line.Contains("Audio playback failed") || line.StartsWith("[Error") ||
+        line.Contains("Missing original RE4 mesh") && (PlayableCharacters.All.Any(c => line.EndsWith("/" + c.Key + ".r4m")) || line.Contains("/ashley_"));
+
+    [Fact]
+    public void EveryCharacterIsShownWoundedAndKilledInItsBodyAndAshleyWearsEachCostumeOnHerRig()
+    {
+        foreach (var character in PlayableCharacters.All)
+        {
+            var host = GameHost.Start();
+            J14DropTests.BuildShipFloor(host);
+            try
+            {
+                var suit = Object.FindObjectsOfType<UnlockableSuit>().Single(s => s.suitID == character.SuitId);
+                host.Player.transform.SetPositionAndRotation(suit.transform.position + new Vector3(0, -1.5f, 2), Quaternion.Euler(0, 180, 0));
+                host.Frame(); host.Frame("E"); host.Frames(2);
+                Assert.NotNull(GameObject.Find("Original RE4 " + character.Name).GetComponent<Re4Rig>());
+                host.Player.transform.position = Vector3.zero;
+                foreach (var kind in new[] { "Pesetas", "Handgun ammo", "First aid spray" })
+                {
+                    GameApi.SpawnPickup(AddonBridge.Id(kind), 1, new Position(0, .5f, 1));
+                    host.Frames(60); host.Frame("E"); host.Frames(20); host.Frame("E");
+                }
+                host.Frame("Tab"); host.Frames(30); host.Frame("Escape"); host.Frames(35);
+                host.Frame("B"); host.Frame(); host.Player.DamagePlayer(10); host.Frames(70); host.Player.DamagePlayer(100); host.Frame();
+                var body = host.Player.deadBody.transform.Find("RE4 suit body: " + character.Name);
+                Assert.NotNull(body.GetComponentInChildren<Re4Rig>());
+            }
+            finally { J05Level.Quit(host); }
+            Assert.DoesNotContain(host.Log, Unshipped);
+        }
+        foreach (int seed in new[] { 1, 2, 3 })   // the rescue roll gives her knight, casual and normal costume
+        {
+            var host = new GameHost();
+            host.LoadPlugin(); host.BuildScene();
+            try
+            {
+                var manager = J25AshleyThreatTests.Rescue(host, seed);
+                J24Facility.Enemy<CrawlerAI>(manager, AshleyCompanion.Position + new Vector3(4, 0, 0), Vector3.left);
+                J24Facility.Run(host, 120);
+                Assert.True(AshleyCompanion.State.Health < 400);
+                Assert.NotNull(GameObject.Find("RE4 Ashley companion").GetComponentInChildren<Re4Rig>());
+            }
+            finally { host.Quit(); }
+            Assert.DoesNotContain(host.Log, Unshipped);
         }
     }
 }

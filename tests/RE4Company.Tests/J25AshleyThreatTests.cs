@@ -9,9 +9,9 @@ namespace RE4Company.Tests;
 public class J25AshleyThreatTests
 {
     /// <summary>Lands, lets the roll place her, and the player asks her to follow.</summary>
-    static RoundManager Rescue(GameHost host)
+    internal static RoundManager Rescue(GameHost host, int seed = 1234)
     {
-        var manager = J24Facility.Land(host, insidePower: 100);
+        var manager = J24Facility.Land(host, insidePower: 100, seed: seed);
         J24Facility.Stand(host, J24Facility.Node + new Vector3(0, 0, -4.5f), J24Facility.Node + Vector3.up * 1.5f);
         host.Frame("B");
         J24Facility.Run(host, 30);

@@ -94,6 +94,32 @@ namespace RE4Company.Tests
         }
 
         [Fact]
+        public void J35_APeerInTheAdaSuitIsShownAsAdaAndLeavesAdasBodyOnItsCorpse()
+        {
+            var host = GameHost.Start();
+            try
+            {
+                var peer = J35Scene.Body<PlayerControllerB>("Peer");
+                peer.thisPlayerModel = peer.GetComponentInChildren<SkinnedMeshRenderer>();
+                peer.isPlayerControlled = true; peer.actualClientId = 1; peer.playerClientId = 1; peer.health = 100;
+                peer.thisPlayerBody = peer.transform; peer.transform.position = new Vector3(3, 0, 0);
+                peer.playerBodyAnimator = peer.gameObject.AddComponent<Animator>();
+                host.Round.allPlayerScripts = new[] { host.Player, peer };
+                host.Frames(3);
+                UnlockableSuit.SwitchSuitForPlayer(peer, PlayableCharacters.All[1].SuitId);   // the peer took Ada from the rack
+                host.Frames(2);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<Re4Rig>(), r => r.name == "Original RE4 Ada" && r.transform.parent == null && r.gameObject.activeSelf);
+                peer.KillPlayer(Vector3.zero);
+                host.Frames(2);
+                var body = peer.deadBody.transform.Cast<Transform>().Single(t => t.name == "RE4 suit body: Ada");
+                Assert.NotNull(body.GetComponent<Re4Rig>());
+                Assert.True(peer.deadBody.GetComponentInChildren<SkinnedMeshRenderer>().forceRenderingOff);
+                Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
+            }
+            finally { host.Quit(); }
+        }
+
+        [Fact]
         public void J35_MaskedWearsTheSuitItTookAndAvatarsCanBeTurnedOff()
         {
             var host = new GameHost();
