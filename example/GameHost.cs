@@ -87,7 +87,7 @@ public sealed class GameHost
         (Round.middleOfShipNode = new GameObject("MiddleOfShip").transform).SetParent(Round.elevatorTransform, false);
         Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
-        Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit", unlockableType = 0, suitMaterial = new Material(Shader.Find("HDRP/Lit")) });
+        Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit", unlockableType = 0, alreadyUnlocked = true, suitMaterial = new Material(Shader.Find("HDRP/Lit")) });
         GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         GameNetworkManager.Instance.localPlayerController = Player;
         GameNetworkManager.Instance.currentSaveFileName = saveName;

@@ -26,8 +26,8 @@ public class StartOfRound : NetworkBehaviour
     public GameObject explosionPrefab;
 
     [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { Instance = this; }
-    // The host puts the saved ship items back when the round starts.
-    void Start() { if (IsHost) LoadShipGrabbableItems(); }
+    // The host hangs the ship's suits, then puts the saved ship items back when the round starts.
+    void Start() { if (IsHost) { LoadUnlockables(); LoadShipGrabbableItems(); } }
     [MethodImpl(MethodImplOptions.NoInlining)] void Update() { }
 
     // Spawns the save's ship items in save order from their definitions' prefabs, at their saved places, with their scrap values.
@@ -48,8 +48,21 @@ public class StartOfRound : NetworkBehaviour
             item.NetworkObject.Spawn();
         }
     }
-    [MethodImpl(MethodImplOptions.NoInlining)] void LoadUnlockables() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerDC(int playerObjectNumber, ulong clientId) { ClientPlayerList.Remove(clientId); }
+    // Every suit the ship already has (alreadyUnlocked, as the default suit is) hangs on the rack.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LoadUnlockables()
+    {
+        for (int i = 0; i < unlockablesList.unlockables.Count; i++)
+            if (unlockablesList.unlockables[i].alreadyUnlocked) SpawnUnlockable(i);
+        PositionSuitsOnRack();
+    }
+    // A client left: its player slot is no longer controlled and the client leaves the list.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnPlayerDC(int playerObjectNumber, ulong clientId)
+    {
+        allPlayerScripts[playerObjectNumber].isPlayerControlled = false;
+        ClientPlayerList.Remove(clientId);
+    }
     // A suit (type 0) hangs in the ship as an UnlockableSuit of that index, with the trigger a player points at.
     void SpawnUnlockable(int unlockableIndex, bool spawnBelowShip = false)
     {
@@ -145,5 +158,14 @@ public class GameNetworkManager : MonoBehaviour
         ES3.Save("shipItemSaveData", ship.Where(g => g.itemProperties.saveItemVariable).Select(g => g.GetItemDataToSave()).ToArray(), currentSaveFileName);
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ResetSavedGameValues() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] void Singleton_OnClientDisconnectCallback(ulong clientId) { }
+    // The network is up before the scene's managers start: from then on the manager hears of clients leaving.
+    void Start() { if (NetworkManager.Singleton != null) NetworkManager.Singleton.OnClientDisconnectCallback += Singleton_OnClientDisconnectCallback; }
+    // On the host, a client that left gives up the player it controlled in the round.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Singleton_OnClientDisconnectCallback(ulong clientId)
+    {
+        StartOfRound round = StartOfRound.Instance;
+        if (NetworkManager.Singleton.IsServer && round != null && round.ClientPlayerList.TryGetValue(clientId, out int playerObjectNumber))
+            round.OnPlayerDC(playerObjectNumber, clientId);
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity.Netcode (network layer): the network manager with the roles and values the host sets.
 #nullable disable
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -19,6 +20,7 @@ namespace Unity.Netcode
         public NetworkSpawnManager SpawnManager { get; set; } = new();
         public NetworkConfig NetworkConfig { get; set; }
         public NetworkTime ServerTime { get; set; }
+        public event System.Action<ulong> OnClientDisconnectCallback;
         CustomMessagingManager messaging;
         /// <summary>Setting a messaging manager makes this manager its sender.</summary>
         public CustomMessagingManager CustomMessagingManager
@@ -46,6 +48,13 @@ namespace Unity.Netcode
             IsListening = IsServer = true; IsClient = IsHost = false; LocalClientId = ServerClientId;
             ConnectedClientsIds = new List<ulong>();
             return true;
+        }
+
+        /// <summary>The server drops a client: it leaves the connected clients, then the disconnect is raised.</summary>
+        public void DisconnectClient(ulong clientId)
+        {
+            ConnectedClientsIds = ConnectedClientsIds.Where(id => id != clientId).ToList();
+            OnClientDisconnectCallback?.Invoke(clientId);
         }
 
         /// <summary>There is no server to reach in-process: the client listens, connected clients stay as set.</summary>

@@ -7,6 +7,17 @@ namespace RE4Company.Tests;
 /// <summary>J4: character suits on the rack, the automatic suit on joining, and outfit mode (F6).</summary>
 public class J04CharacterTests
 {
+    /// <summary>The player walks up to the plain suit the round hung on the rack, takes it with E and walks back.</summary>
+    internal static void TakePlainSuit(GameHost host)
+    {
+        var body = host.Player.transform;
+        var (at, facing) = (body.position, body.rotation);
+        var plain = UnityEngine.Object.FindObjectsOfType<UnlockableSuit>().First(s => s.suitID == 0);
+        body.SetPositionAndRotation(plain.transform.position + new UnityEngine.Vector3(0, -1.5f, 2), UnityEngine.Quaternion.Euler(0, 180, 0));
+        host.Frame(); host.Frame("E");
+        body.SetPositionAndRotation(at, facing);
+    }
+
     [Fact]
     public void JoinerWearsLeonRackOffersCharactersAndF6KeepsTheOutfit()
     {
@@ -18,12 +29,12 @@ public class J04CharacterTests
             Assert.Equal(PlayableCharacters.All[0].SuitId, host.Player.currentSuitID);
 
             var rack = UnityEngine.Object.FindObjectsOfType<UnlockableSuit>();
-            Assert.Equal(PlayableCharacters.All.Select(c => c.SuitId).OrderBy(i => i), rack.Select(s => s.suitID).OrderBy(i => i));
+            Assert.Equal(PlayableCharacters.All.Select(c => c.SuitId).Prepend(0).OrderBy(i => i), rack.Select(s => s.suitID).OrderBy(i => i));
             var ada = rack.Single(s => s.suitID == PlayableCharacters.All[1].SuitId);
             Assert.Equal("Change to Ada : [E]", ada.GetComponentInChildren<InteractTrigger>().hoverTip);
 
-            // A vanilla suit leaves the mode until F6 turns on current-outfit mode.
-            UnlockableSuit.SwitchSuitForPlayer(host.Player, 0);
+            // The plain suit (E on it) leaves the mode until F6 turns on current-outfit mode.
+            TakePlainSuit(host);
             host.Frames(2);
             Assert.Equal("normal suit equipped", Controller.Instance.BlockReason);
             host.Frame("F6"); host.Frame();
@@ -51,7 +62,7 @@ public class J04CharacterTests
             host.Frame("F6"); host.Frame();
             Assert.False(OutfitMode.Enabled(0UL));
 
-            UnlockableSuit.SwitchSuitForPlayer(host.Player, 0);
+            TakePlainSuit(host);
             host.Player.isInHangarShipRoom = false;
             host.Frames(2);
             host.Frame("F6"); host.Frame();

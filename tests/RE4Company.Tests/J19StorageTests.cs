@@ -67,6 +67,23 @@ public class J19StorageTests
     }
 
     [Fact]
+    public void OldStorageChestPlacementBecomesTheTypewritersAtTheRoundsStart()
+    {
+        var host = new GameHost();
+        host.LoadPlugin();
+        // A previous session saved the furniture under its old name.
+        ES3.Save("ShipUnlockMoved_RE4 Storage Chest", true, "LCSaveFile1");
+        ES3.Save("ShipUnlockPos_RE4 Storage Chest", new Vector3(1, 0, 2), "LCSaveFile1");
+        try
+        {
+            host.BuildScene("LCSaveFile1"); host.Frames(2);
+            Assert.True(ES3.Load<bool>("ShipUnlockMoved_Typewriter", "LCSaveFile1"));
+            Assert.Equal(new Vector3(1, 0, 2), ES3.Load<Vector3>("ShipUnlockPos_Typewriter", "LCSaveFile1"));
+        }
+        finally { host.Quit(); }
+    }
+
+    [Fact]
     public void TypewriterRefusesNativeItemsAndClosesWhenLeft()
     {
         var host = Start();

@@ -172,7 +172,7 @@ public class J30SessionTests
     }
 
     [Fact]
-    public void J32_LeavingPeerIsDroppedButKeepsMedallionsForTheSave()
+    public void J32_LeavingPeerIsDroppedButKeepsItsCheckpointForTheSaveAndItsReturn()
     {
         var host = GameHost.Start("LCSaveFile1");
         try
@@ -181,10 +181,18 @@ public class J30SessionTests
             peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
             Assert.True(Session.Instance.Players.ContainsKey(1));
             Session.Instance.Players[1].Medallions.Count = 5;
-            host.Round.OnPlayerDC(1, 1);
+            Session.Instance.Players[1].Pesetas = 777;
+            // The server drops the peer: its slot is freed and the plug-in forgets it.
+            NetworkManager.Singleton.DisconnectClient(1);
+            Assert.False(player.isPlayerControlled || host.Round.ClientPlayerList.ContainsKey(1));
             Assert.False(Session.Instance.Players.ContainsKey(1));
             GameNetworkManager.Instance.SaveGame();
             Assert.Contains("\"Count\":5", ES3.Load<string>(MercSaves.Key, "LCSaveFile1"));
+            // Joining again, the peer gets its checkpoint back.
+            host.Frames(2);
+            (_, peer, _) = Join(host);
+            peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
+            Assert.Equal(777, Session.Instance.Players[1].Pesetas);
             // A player still listed in the round is not retired.
             host.Round.ClientPlayerList[0] = 0;
             PeerLifecycle.Retire(host.Round, 0, host.Player);

@@ -89,7 +89,7 @@ public class J44MovementTests
             locked.GetComponentInParent<DoorLock>().isLocked = false;
             host.Frame();
             Assert.True(locked.holdInteraction);
-            UnlockableSuit.SwitchSuitForPlayer(host.Player, 0);
+            J04CharacterTests.TakePlainSuit(host);
             host.Frame();
             Assert.False(locked.holdInteraction);
         }
