@@ -126,7 +126,7 @@ public sealed class GameHost
         return model;
     }
 
-    /// <summary>One frame: advance time, set the devices and update input, play the Update phase, move the navigation agents, play PreLateUpdate, step coroutines, canvases, then OnGUI.</summary>
+    /// <summary>One frame: advance time, set the devices and update input, play the Update phase, move the navigation agents, play PreLateUpdate, step coroutines, canvases, render the enabled cameras, then OnGUI.</summary>
     public void Frame(params string[] keys)
     {
         Time.Step(1f / 60f);
@@ -145,6 +145,7 @@ public sealed class GameHost
         RunPhase(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
         MonoBehaviour.StepCoroutines();
         Canvas.RaiseWillRenderCanvases();
+        UnityEngine.Rendering.RenderPipelineManager.RenderFrame(UnityEngine.Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray());
         MonoBehaviour.RunOnGUI();
     }
 

@@ -49,7 +49,6 @@ public class J09ScopeTests
             Assert.Equal("2.0x", Caption);
             J08WeaponSwitchTests.Wheel(host, 120, "MouseRight");   // ScopeZoomIn, not PreviousWeapon
             Aim(host, 30);
-            RenderPipelineManager.RenderFrame(host.Player.gameplayCamera);
             Assert.Equal("3.0x", Caption);
             Assert.Equal(2, Controller.Instance.State.Weapon);
             Assert.Equal(ScopeRules.FieldOfView(3), host.Player.gameplayCamera.fieldOfView, 1);

@@ -75,9 +75,9 @@ namespace RE4Company.Tests
                 host.Frame("F5"); host.Frame();
                 var gun = host.Player.gameplayCamera.transform.Find("RE4 invisible first-person motion driver/RE4 handgun").GetComponentInChildren<Renderer>();
                 bool gunDrawn = false, bodyDrawn = true;
-                Action<ScriptableRenderContext, Camera> drawing = (_, _) => { gunDrawn = !gun.forceRenderingOff; bodyDrawn = avatar.GetComponentsInChildren<Renderer>().Any(r => !r.forceRenderingOff); };
+                Action<ScriptableRenderContext, Camera> drawing = (_, eye) => { if (eye != host.Player.gameplayCamera) return; gunDrawn = !gun.forceRenderingOff; bodyDrawn = avatar.GetComponentsInChildren<Renderer>().Any(r => !r.forceRenderingOff); };
                 RenderPipelineManager.beginCameraRendering += drawing;
-                RenderPipelineManager.RenderFrame(host.Player.gameplayCamera);
+                host.Frame();
                 RenderPipelineManager.beginCameraRendering -= drawing;
                 Assert.True(gunDrawn);
                 Assert.False(bodyDrawn);
