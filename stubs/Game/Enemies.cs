@@ -80,7 +80,12 @@ public class EnemyAI : NetworkBehaviour
         gObject.isInShipRoom = droppedInShipRoom;
         gObject.isInElevator = droppedInElevator;
     }
-    public virtual void FinishKillAnimation(bool killedPlayer = false) { inSpecialAnimationWithPlayer = null; }
+    // The kill animation ends: the grabbed player is let go and gets the controls back.
+    public virtual void FinishKillAnimation(bool killedPlayer = false)
+    {
+        if (inSpecialAnimationWithPlayer != null) inSpecialAnimationWithPlayer.inAnimationWithEnemy = false;
+        inSpecialAnimationWithPlayer = null;
+    }
 }
 
 // Stands in for the game's snare flea.

@@ -65,6 +65,11 @@ public class J10BreakFreeTests
             Assert.True(MercRestraints.Escaping(0));
             Assert.Equal("kick", MercRestraints.Pose(0, new ActorPose()).Action);
             Assert.Equal("", StatusHud.ResolvePrompt(host.Player, Controller.Instance));
+            host.Frames(60);                                          // the 0.85 s kick plays out: the controls come back
+            Assert.Equal("", Controller.Instance.BlockReason);
+            var from = host.Player.transform.position;
+            for (int i = 0; i < 10; i++) host.Frame("W");
+            Assert.True(Vector3.Distance(from, host.Player.transform.position) > .1f);
         }
         finally { Stop(host); }
     }
