@@ -115,7 +115,18 @@ public class StunGrenadeItem : GrabbableObject
 public class KeyItem : GrabbableObject { }
 
 // Stands in for the game's shovel item.
-public class Shovel : GrabbableObject { }
+public class Shovel : GrabbableObject
+{
+    // Using it swings it: what can be hit in a sweep of 0.8 m radius 1.5 m ahead of the holder's view takes one blow.
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        Transform eye = playerHeldBy != null && playerHeldBy.gameplayCamera != null ? playerHeldBy.gameplayCamera.transform : null;
+        if (eye == null) return;
+        var struck = new HashSet<IHittable>();
+        foreach (RaycastHit hit in Physics.SphereCastAll(eye.position, .8f, eye.forward, 1.5f, -1, QueryTriggerInteraction.Collide))
+            if (hit.collider.GetComponent<IHittable>() is IHittable target && struck.Add(target)) target.Hit(1, eye.forward, playerHeldBy, true, 1);
+    }
+}
 
 // Stands in for the game's jetpack item.
 public class JetpackItem : GrabbableObject { }

@@ -23,6 +23,17 @@ public class J27CrateTests
         J24Facility.Stand(host, new Vector3(point.x + side * distance, -50, point.z), point, hold);
     }
 
+    /// <summary>The player picks up a shovel lying just ahead of the view (E); the attack button swings it.</summary>
+    static void TakeShovel(GameHost host)
+    {
+        var eye = host.Player.gameplayCamera.transform;
+        var shovel = J16NativeCarryTests.Prop<Shovel>("Shovel", eye.position + eye.forward);
+        J16NativeCarryTests.Run(host, 40, "E");
+        Assert.Same(shovel, host.Player.currentlyHeldObjectServer);
+    }
+
+    static void Swing(GameHost host) => J16NativeCarryTests.Run(host, 2, "MouseLeft");
+
     [Fact]
     public void ShotBreaksACrateAndAShovelKnocksTreasureDown()
     {
@@ -40,9 +51,12 @@ public class J27CrateTests
             Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name == "RE4 fractured plank");
 
             var treasure = Director.Instance.World.Loot.First(l => l.Hanging);
-            Face(host, treasure.Position, 1.2f);
-            IHittable glint = Object.FindObjectsOfType<Re4HangingTreasureTarget>().First(t => t.Id == treasure.Id);
-            Assert.True(glint.Hit(1, Vector3.up, host.Player));
+            TakeShovel(host);
+            Face(host, treasure.Position, 3);
+            Swing(host);
+            Assert.True(treasure.Hanging);                              // out of the shovel's reach
+            Face(host, treasure.Position, .5f);
+            Swing(host);
             Assert.False(treasure.Hanging);
             host.Frames(90);
             Assert.False(treasure.Falling);
@@ -62,20 +76,20 @@ public class J27CrateTests
         try
         {
             Supplied(host);
-            var far = Director.Instance.World.Crates[0];
-            Face(host, far.Position + Vector3.up * .35f, 4);
-            IHittable box = Object.FindObjectsOfType<Re4CrateTarget>().First(t => t.Id == far.Id);
-            Assert.False(box.Hit(1, Vector3.forward, host.Player));
-            Assert.False(box.Hit(0, Vector3.forward, host.Player));
-            Face(host, far.Position + Vector3.up * .35f, 1.5f);
-            Assert.True(box.Hit(1, Vector3.forward, host.Player));
-            Assert.True(far.Broken);
-
-            var knifed = Director.Instance.World.Crates.First(c => !c.Broken);
+            var knifed = Director.Instance.World.Crates[0];
             Face(host, knifed.Position + Vector3.up * .35f, 1.3f);
             host.Frame("MouseLeft");
             host.Frames(40);
             Assert.True(knifed.Broken);
+
+            TakeShovel(host);
+            var far = Director.Instance.World.Crates.First(c => !c.Broken);
+            Face(host, far.Position + Vector3.up * .35f, 4);
+            Swing(host);
+            Assert.False(far.Broken);
+            Face(host, far.Position + Vector3.up * .35f, 1.3f);
+            Swing(host);
+            Assert.True(far.Broken);
         }
         finally { host.Quit(); }
     }
