@@ -70,11 +70,8 @@ public class AssetPlaceholderTests
             J14DropTests.BuildShipFloor(host);
             try
             {
-                var suit = Object.FindObjectsOfType<UnlockableSuit>().Single(s => s.suitID == character.SuitId);
-                host.Player.transform.SetPositionAndRotation(suit.transform.position + new Vector3(0, -1.5f, 2), Quaternion.Euler(0, 180, 0));
-                host.Frame(); host.Frame("E"); host.Frames(2);
-                Assert.NotNull(GameObject.Find("Original RE4 " + character.Name).GetComponent<Re4Rig>());
-                host.Player.transform.position = Vector3.zero;
+                J04CharacterTests.TakeSuit(host, character.SuitId); host.Frames(2);
+                Assert.Contains(Object.FindObjectsOfType<Re4Rig>(), r => r.name == "Original RE4 " + character.Name && r.transform.parent == null);
                 foreach (var kind in new[] { "Pesetas", "Handgun ammo", "First aid spray" })
                 {
                     GameApi.SpawnPickup(AddonBridge.Id(kind), 1, new Position(0, .5f, 1));
