@@ -154,6 +154,17 @@ public sealed class GameHost
 
     public void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
 
+    /// <summary>The player walks up to a suit on the rack (by default the plain suit the round hung), takes it with E and walks back.</summary>
+    public void TakeSuit(int suitId = 0)
+    {
+        var body = Player.transform;
+        var (at, facing) = (body.position, body.rotation);
+        var suit = UnityEngine.Object.FindObjectsOfType<UnlockableSuit>().First(s => s.suitID == suitId);
+        body.SetPositionAndRotation(suit.transform.position + new Vector3(0, -1.5f, 2), Quaternion.Euler(0, 180, 0));
+        Frame(); Frame("E");
+        body.SetPositionAndRotation(at, facing);
+    }
+
     /// <summary>The application quits: the plug-in shuts down, then the scene and the game's singletons go.</summary>
     public void Quit()
     {

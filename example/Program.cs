@@ -9,11 +9,9 @@ using RE4Company.Example;
 // log goes to the console.
 if (Array.IndexOf(args, "--addon") >= 0) { SampleAddon.Register(); args = Array.FindAll(args, a => a != "--addon"); }
 var host = GameHost.Start();
-// The first frame gives the local player the automatic character suit; the player walks up to the
-// plain suit on the rack and takes it with E, so the current-outfit mode (F6) can be tried.
-var plain = Array.Find(UnityEngine.Object.FindObjectsOfType<UnlockableSuit>(), s => s.suitID == 0)!;
-host.Player.transform.SetPositionAndRotation(plain.transform.position + new UnityEngine.Vector3(0, -1.5f, 2), UnityEngine.Quaternion.Euler(0, 180, 0));
-host.Frame(); host.Frame("E");
+// The first frame gives the local player the automatic character suit; the player takes the plain
+// suit from the rack with E, so the current-outfit mode (F6) can be tried.
+host.TakeSuit();
 host.Frames(3);
 foreach (var arg in args) { host.Frame(arg.Split('+')); host.Frames(2); }
 Console.WriteLine("Status: " + Plugin.StartupStatus);

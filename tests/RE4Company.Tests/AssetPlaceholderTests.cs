@@ -70,7 +70,7 @@ public class AssetPlaceholderTests
             J14DropTests.BuildShipFloor(host);
             try
             {
-                J04CharacterTests.TakeSuit(host, character.SuitId); host.Frames(2);
+                host.TakeSuit(character.SuitId); host.Frames(2);
                 Assert.Contains(Object.FindObjectsOfType<Re4Rig>(), r => r.name == "Original RE4 " + character.Name && r.transform.parent == null);
                 foreach (var kind in new[] { "Pesetas", "Handgun ammo", "First aid spray" })
                 {

@@ -43,7 +43,7 @@ public class J02ConfigTests
             // The migrated binding is the one the game now answers to.
             host.BuildScene();
             host.Frames(2);
-            J04CharacterTests.TakeSuit(host);
+            host.TakeSuit();
             host.Frames(2);
             host.Frame("F6");
             host.Frame();

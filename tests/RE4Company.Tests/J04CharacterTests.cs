@@ -7,17 +7,6 @@ namespace RE4Company.Tests;
 /// <summary>J4: character suits on the rack, the automatic suit on joining, and outfit mode (F6).</summary>
 public class J04CharacterTests
 {
-    /// <summary>The player walks up to a suit on the rack (the plain suit the round hung by default), takes it with E and walks back.</summary>
-    internal static void TakeSuit(GameHost host, int suitId = 0)
-    {
-        var body = host.Player.transform;
-        var (at, facing) = (body.position, body.rotation);
-        var suit = UnityEngine.Object.FindObjectsOfType<UnlockableSuit>().First(s => s.suitID == suitId);
-        body.SetPositionAndRotation(suit.transform.position + new UnityEngine.Vector3(0, -1.5f, 2), UnityEngine.Quaternion.Euler(0, 180, 0));
-        host.Frame(); host.Frame("E");
-        body.SetPositionAndRotation(at, facing);
-    }
-
     [Fact]
     public void JoinerWearsLeonRackOffersCharactersAndF6KeepsTheOutfit()
     {
@@ -34,7 +23,7 @@ public class J04CharacterTests
             Assert.Equal("Change to Ada : [E]", ada.GetComponentInChildren<InteractTrigger>().hoverTip);
 
             // The plain suit (E on it) leaves the mode until F6 turns on current-outfit mode.
-            TakeSuit(host);
+            host.TakeSuit();
             host.Frames(2);
             Assert.Equal("normal suit equipped", Controller.Instance.BlockReason);
             host.Frame("F6"); host.Frame();
@@ -43,8 +32,7 @@ public class J04CharacterTests
             Assert.Equal("", Controller.Instance.BlockReason);
 
             // Taking Ada from the rack (E facing her suit) ends outfit mode: the character is played instead.
-            host.Player.transform.SetPositionAndRotation(ada.transform.position + new UnityEngine.Vector3(0, -1.5f, 2), UnityEngine.Quaternion.Euler(0, 180, 0));
-            host.Frame(); host.Frame("E");
+            host.TakeSuit(ada.suitID);
             Assert.False(OutfitMode.Enabled(0UL));
             Assert.Equal("Ada", PlayableCharacters.For(host.Player)!.Name);
         }
@@ -62,7 +50,7 @@ public class J04CharacterTests
             host.Frame("F6"); host.Frame();
             Assert.False(OutfitMode.Enabled(0UL));
 
-            TakeSuit(host);
+            host.TakeSuit();
             host.Player.isInHangarShipRoom = false;
             host.Frames(2);
             host.Frame("F6"); host.Frame();
@@ -86,7 +74,7 @@ public class J04CharacterTests
         var host = GameHost.Start("LCSaveFile1");
         try
         {
-            TakeSuit(host, PlayableCharacters.All[2].SuitId);
+            host.TakeSuit(PlayableCharacters.All[2].SuitId);
             GameNetworkManager.Instance.SaveGame();
         }
         finally { host.Quit(); }

@@ -77,7 +77,7 @@ public class J33HudTests
             Assert.Equal("[R]", J33Scene.Labels("ID 40 / unit 64")[1].text);
 
             // Back in a normal suit: the overlay goes and the native vitals come back.
-            J04CharacterTests.TakeSuit(host);
+            host.TakeSuit();
             host.Frames(2);
             Assert.False(GameObject.Find("RE4 original HUD").activeSelf);
             Assert.True(hud.weightCounter.enabled && host.Player.sprintMeterUI.enabled);

@@ -168,7 +168,7 @@ namespace RE4Company.Tests
                 view.controller = host.Player;
                 host.Frames(3);
                 Assert.Equal(ModelReplacement.ViewState.FirstPerson, view.GetViewState());
-                J04CharacterTests.TakeSuit(host);
+                host.TakeSuit();
                 host.Frames(2); host.Frame("F6"); host.Frame();
                 Assert.True(OutfitMode.Enabled(host.Player));
                 Assert.Equal(ModelReplacement.ViewState.ThirdPerson, view.GetViewState());

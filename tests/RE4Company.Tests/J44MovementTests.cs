@@ -89,7 +89,7 @@ public class J44MovementTests
             locked.GetComponentInParent<DoorLock>().isLocked = false;
             host.Frame();
             Assert.True(locked.holdInteraction);
-            J04CharacterTests.TakeSuit(host);
+            host.TakeSuit();
             host.Frame();
             Assert.False(locked.holdInteraction);
         }

@@ -24,7 +24,7 @@ public class StartupTests
         Assert.Contains(host.Log, l => l.Contains("RE4 host network attached."));
         Assert.True(LeonSuit.IsLeon(host.Player));
         Assert.Equal("", Controller.Instance.BlockReason);
-        J04CharacterTests.TakeSuit(host);
+        host.TakeSuit();
         host.Frames(2);
         host.Frame("F6");
         host.Frames(2);
