@@ -70,7 +70,9 @@ public sealed class GameHost
         Player = body.AddComponent<PlayerControllerB>();
         Player.isPlayerControlled = true; Player.actualClientId = client; Player.playerClientId = client; Player.isHostPlayerObject = client == 0;
         Player.isInHangarShipRoom = true; Player.health = 100; Player.ItemSlots = new GrabbableObject[4];
-        Player.thisPlayerBody = body.transform;
+        Player.thisPlayerBody = body.transform; body.layer = 3;   // the game's Player layer
+        Player.thisController = body.AddComponent<CharacterController>();
+        Player.thisController.height = 2; Player.thisController.radius = .3f; Player.thisController.center = Vector3.up; Player.thisController.isGrounded = true;
         Player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
         Player.gameplayCamera.transform.SetParent(body.transform, false);
         Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
@@ -106,22 +108,42 @@ public sealed class GameHost
         return asset;
     }
 
-    /// <summary>The employee body's skinned mesh and its bone chain, as the game's player prefab has them.</summary>
+    /// <summary>
+    /// The employee body's skinned mesh and its bones, as the game's player prefab has them: a standing body (hips, spine,
+    /// neck, head on top, arms out to the sides, legs down), five fingers of two joints on each hand, and a small mesh with
+    /// a triangle weighted to each hand and one to the body. The first 17 bones keep the game's order.
+    /// </summary>
     static SkinnedMeshRenderer Rig(Transform parent, string name)
     {
         var model = new GameObject(name).AddComponent<SkinnedMeshRenderer>();
         model.transform.SetParent(parent, false);
-        model.sharedMesh = new Mesh();
         var bones = new List<Transform>();
-        Transform last = model.transform;
-        foreach (var bone in new[] { "spine", "spine.001", "spine.003", "spine.003.001", "spine.004", "arm.R_upper", "arm.R_lower",
-            "hand.R", "arm.L_upper", "arm.L_lower", "hand.L", "thigh.R", "shin.R", "foot.R", "thigh.L", "shin.L", "foot.L" })
+        void Bone(string bone, int under, float x, float y, float z)
         {
             var t = new GameObject(bone).transform;
-            t.SetParent(bone.StartsWith("spine") ? last : bones[2], false);
-            if (bone.StartsWith("spine")) last = t;
+            t.SetParent(under < 0 ? model.transform : bones[under], false);
+            t.localPosition = new Vector3(x, y, z);
             bones.Add(t);
         }
+        Bone("spine", -1, 0, 1, 0); Bone("spine.001", 0, 0, .2f, 0); Bone("spine.003", 1, 0, .25f, 0); Bone("spine.003.001", 2, 0, .15f, 0); Bone("spine.004", 3, 0, .1f, 0);
+        foreach (var (side, x) in new[] { ("R", 1f), ("L", -1f) }) { Bone("arm." + side + "_upper", 2, .2f * x, .1f, 0); Bone("arm." + side + "_lower", bones.Count - 1, .28f * x, 0, 0); Bone("hand." + side, bones.Count - 1, .25f * x, 0, 0); }
+        foreach (var x in new[] { 1f, -1f }) { Bone(x > 0 ? "thigh.R" : "thigh.L", 0, .1f * x, -.05f, 0); Bone(x > 0 ? "shin.R" : "shin.L", bones.Count - 1, 0, -.45f, 0); Bone(x > 0 ? "foot.R" : "foot.L", bones.Count - 1, 0, -.42f, .05f); }
+        foreach (var (side, x, hand) in new[] { ("R", 1f, 7), ("L", -1f, 10) })
+            for (int finger = 1; finger <= 5; finger++)
+            {
+                Bone("finger" + finger + "." + side, hand, (finger == 1 ? .03f : .09f) * x, 0, finger == 1 ? .04f : .05f - .02f * finger);
+                Bone("finger" + finger + "." + side + ".001", bones.Count - 1, .03f * x, 0, 0);
+            }
+        var vertices = new List<Vector3>(); var weights = new List<BoneWeight>();
+        foreach (int bone in new[] { 7, 10, 1 })
+            foreach (var corner in new[] { Vector3.zero, Vector3.forward * .05f, Vector3.up * .05f })
+            {
+                vertices.Add(model.transform.InverseTransformPoint(bones[bone].position) + corner);
+                weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1 });
+            }
+        model.sharedMesh = new Mesh { vertices = vertices.ToArray(), boneWeights = weights.ToArray(), bindposes = bones.Select(b => b.worldToLocalMatrix * model.transform.localToWorldMatrix).ToArray() };
+        model.sharedMesh.triangles = Enumerable.Range(0, vertices.Count).ToArray();
+        model.sharedMesh.RecalculateBounds();
         model.bones = bones.ToArray(); model.rootBone = bones[0];
         return model;
     }

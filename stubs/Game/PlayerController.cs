@@ -264,9 +264,9 @@ namespace GameNetcodeStuff
             return Vector3.Distance(eye.position, pos) < range && Vector3.Angle(eye.forward, pos - eye.position) <= width && !Physics.Linecast(eye.position, pos, 1 << 8, QueryTriggerInteraction.Ignore);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] void PlayerHitGroundEffects() { isFallingFromJump = isFallingNoJump = false; }
-        // A jump rises for a quarter second, falls for another, then lands.
-        [MethodImpl(MethodImplOptions.NoInlining)] IEnumerator PlayerJump() { isJumping = true; yield return new WaitForSeconds(.25f); isJumping = false; isFallingFromJump = true; yield return new WaitForSeconds(.25f); PlayerHitGroundEffects(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void PlayerHitGroundEffects() { isFallingFromJump = isFallingNoJump = false; if (thisController != null) thisController.isGrounded = true; }
+        // A jump rises for a quarter second, falls for another, then lands: the controller is off the ground meanwhile.
+        [MethodImpl(MethodImplOptions.NoInlining)] IEnumerator PlayerJump() { isJumping = true; if (thisController != null) thisController.isGrounded = false; yield return new WaitForSeconds(.25f); isJumping = false; isFallingFromJump = true; yield return new WaitForSeconds(.25f); PlayerHitGroundEffects(); }
         // While Interact is held on a hold trigger, the hold fills; once full, the trigger is used.
         [MethodImpl(MethodImplOptions.NoInlining)] void ClickHoldInteraction() { if (hoveringOverTrigger != null && hoveringOverTrigger.holdInteraction && !hoveringOverTrigger.HoldInteractNotFilled()) hoveringOverTrigger.Interact(thisPlayerBody); }
 

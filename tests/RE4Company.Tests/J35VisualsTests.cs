@@ -24,7 +24,7 @@ namespace ModelReplacement
 
 namespace RE4Company.Tests
 {
-    /// <summary>What J35 needs from the game: bodies with the employee skeleton (corpses, Masked) and an eye-height camera.</summary>
+    /// <summary>What J35 needs from the game: bodies with the employee skeleton (corpses, Masked).</summary>
     static class J35Scene
     {
         static readonly string[] Bones = { "spine", "spine.001", "spine.003", "spine.003.001", "spine.004", "arm.R_upper", "arm.R_lower",
@@ -43,9 +43,6 @@ namespace RE4Company.Tests
             return owner;
         }
 
-        /// <summary>The camera at eye height, inside the 0.65 first-person radius around the combat origin (2.25 up).</summary>
-        public static void Eyes(GameHost host) => host.Player.gameplayCamera.transform.localPosition = new Vector3(0, 2.2f, 0);
-
         public static Transform Suit(Component owner) => owner.transform.Cast<Transform>().FirstOrDefault(t => t.name == "RE4 suit body: Leon")!;
 
         public static int LeonSuit => PlayableCharacters.All[0].SuitId;
@@ -61,7 +58,6 @@ namespace RE4Company.Tests
             host.LoadPlugin(); host.BuildScene();
             try
             {
-                J35Scene.Eyes(host);
                 host.Player.transform.rotation = Quaternion.Euler(0, 30, 0);
                 host.Frames(3);
                 var avatar = GameObject.Find("Original RE4 Leon");
@@ -82,6 +78,9 @@ namespace RE4Company.Tests
                 Assert.True(gunDrawn);
                 Assert.False(bodyDrawn);
                 Assert.True(gun.forceRenderingOff);
+                var arms = host.Player.gameplayCamera.transform.Find("RE4 native first-person arms");
+                Assert.Equal(10, arms.GetComponentsInChildren<Transform>().Count(t => t.name.StartsWith("finger") && !t.name.EndsWith(".001")));
+                Assert.DoesNotContain(host.Log, l => l.Contains("Native first-person arms unavailable"));
 
                 // The corpse the game spawns wears the original body.
                 host.Player.KillPlayer(Vector3.zero);
@@ -115,6 +114,30 @@ namespace RE4Company.Tests
                 Assert.NotNull(body.GetComponent<Re4Rig>());
                 Assert.True(peer.deadBody.GetComponentInChildren<SkinnedMeshRenderer>().forceRenderingOff);
                 Assert.DoesNotContain(host.Log, l => l.StartsWith("[Error"));
+            }
+            finally { host.Quit(); }
+        }
+
+        [Fact]
+        public void J35_InOutfitModeFirstPersonAimingDrawsThePlayersOwnArmsWithTheFingersOnTheGun()
+        {
+            var host = GameHost.Start();
+            try
+            {
+                host.TakeSuit();
+                host.Frame("F6"); host.Frame("F5"); host.Frames(2);
+                Assert.True(OutfitMode.Enabled(host.Player));
+                var arms = host.Player.gameplayCamera.transform.Find("RE4 native first-person arms");
+                var skin = arms.GetComponentInChildren<SkinnedMeshRenderer>();
+                var finger = skin.bones.First(b => b.name == "finger3.R");
+                bool armsDrawn = false;
+                Action<ScriptableRenderContext, Camera> drawing = (_, eye) => { if (eye == host.Player.gameplayCamera) armsDrawn = !skin.forceRenderingOff; };
+                RenderPipelineManager.beginCameraRendering += drawing;
+                host.Frame("MouseRight"); host.Frame("MouseRight");
+                RenderPipelineManager.beginCameraRendering -= drawing;
+                Assert.True(armsDrawn);
+                Assert.True(Quaternion.Angle(Quaternion.identity, finger.localRotation) > 30);   // curled on the grip; the body's bones rest unturned
+                Assert.Equal(6, skin.sharedMesh.triangles.Length);   // both hands' triangles, not the body's
             }
             finally { host.Quit(); }
         }
@@ -163,7 +186,6 @@ namespace RE4Company.Tests
             try
             {
                 Assert.Contains(host.Log, l => l.Contains("Optional ModelReplacementAPI view-state and avatar integration enabled."));
-                J35Scene.Eyes(host);
                 var view = host.Player.gameObject.AddComponent<ModelReplacement.ViewStateManager>();
                 view.controller = host.Player;
                 host.Frames(3);

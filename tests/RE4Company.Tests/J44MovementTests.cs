@@ -151,9 +151,11 @@ public class J44MovementTests
         {
             host.Frame("W", "LeftShift"); host.Frame("W", "LeftShift");
             Assert.True(host.Player.isSprinting);
-            host.Frame("W", "LeftShift", "Space");
+            host.Frame("W", "LeftShift", "Space"); host.Frame("W", "LeftShift");
+            Assert.True(Presentation.Get(host.Player.actualClientId).Airborne);   // the controller left the ground
             for (int i = 0; i < 40; i++) host.Frame("W", "LeftShift");   // up, down, and within 0.3 s of landing
             Assert.False(host.Player.isFallingFromJump);
+            Assert.False(Presentation.Get(host.Player.actualClientId).Airborne);
             Assert.False(host.Player.isSprinting);
             host.Player.isSprinting = true;
             host.Player.DamagePlayer(5, causeOfDeath: CauseOfDeath.Gravity);
