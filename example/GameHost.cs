@@ -126,8 +126,9 @@ public sealed class GameHost
             bones.Add(t);
         }
         Bone("spine", -1, 0, 1, 0); Bone("spine.001", 0, 0, .2f, 0); Bone("spine.003", 1, 0, .25f, 0); Bone("spine.003.001", 2, 0, .15f, 0); Bone("spine.004", 3, 0, .1f, 0);
-        foreach (var (side, x) in new[] { ("R", 1f), ("L", -1f) }) { Bone("arm." + side + "_upper", 2, .2f * x, .1f, 0); Bone("arm." + side + "_lower", bones.Count - 1, .28f * x, 0, 0); Bone("hand." + side, bones.Count - 1, .25f * x, 0, 0); }
-        foreach (var x in new[] { 1f, -1f }) { Bone(x > 0 ? "thigh.R" : "thigh.L", 0, .1f * x, -.05f, 0); Bone(x > 0 ? "shin.R" : "shin.L", bones.Count - 1, 0, -.45f, 0); Bone(x > 0 ? "foot.R" : "foot.L", bones.Count - 1, 0, -.42f, .05f); }
+        var sides = new[] { ("R", 1f), ("L", -1f) };
+        foreach (var (side, x) in sides) { Bone("arm." + side + "_upper", 2, .2f * x, .1f, 0); Bone("arm." + side + "_lower", bones.Count - 1, .28f * x, 0, 0); Bone("hand." + side, bones.Count - 1, .25f * x, 0, 0); }
+        foreach (var (side, x) in sides) { Bone("thigh." + side, 0, .1f * x, -.05f, 0); Bone("shin." + side, bones.Count - 1, 0, -.45f, 0); Bone("foot." + side, bones.Count - 1, 0, -.42f, .05f); }
         foreach (var (side, x, hand) in new[] { ("R", 1f, 7), ("L", -1f, 10) })
             for (int finger = 1; finger <= 5; finger++)
             {
