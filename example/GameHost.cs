@@ -72,10 +72,10 @@ public sealed class GameHost
         Player.isInHangarShipRoom = true; Player.health = 100; Player.ItemSlots = new GrabbableObject[4];
         Player.thisPlayerBody = body.transform; body.layer = 3;   // the game's Player layer
         Player.thisController = body.AddComponent<CharacterController>();
-        Player.thisController.height = 2; Player.thisController.radius = .3f; Player.thisController.center = Vector3.up; Player.thisController.isGrounded = true;
+        Player.thisController.height = 2.5f; Player.thisController.radius = .3f; Player.thisController.center = Vector3.up * 1.25f; Player.thisController.isGrounded = true;
         Player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
         Player.gameplayCamera.transform.SetParent(body.transform, false);
-        Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
+        Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.8f, 0);
         Player.playerBodyAnimator = body.AddComponent<Animator>();
         (Player.localItemHolder = new GameObject("LocalItemHolder").transform).SetParent(Player.gameplayCamera.transform, false);
         (Player.serverItemHolder = new GameObject("ServerItemHolder").transform).SetParent(body.transform, false);
@@ -149,7 +149,7 @@ public sealed class GameHost
         return model;
     }
 
-    /// <summary>One frame: advance time, set the devices and update input, play the Update phase, move the navigation agents, play PreLateUpdate, step coroutines, canvases, render the enabled cameras, then OnGUI.</summary>
+    /// <summary>One frame: advance time, set the devices and update input, play the Update phase (behaviours, then waiting coroutines), move the navigation agents, play PreLateUpdate, canvases, render the enabled cameras, then OnGUI.</summary>
     public void Frame(params string[] keys)
     {
         Time.Step(1f / 60f);
@@ -166,7 +166,6 @@ public sealed class GameHost
         RunPhase(typeof(UnityEngine.PlayerLoop.Update));
         UnityEngine.AI.NavMeshAgent.TickAll(Time.deltaTime);
         RunPhase(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
-        MonoBehaviour.StepCoroutines();
         Canvas.RaiseWillRenderCanvases();
         UnityEngine.Rendering.RenderPipelineManager.RenderFrame(UnityEngine.Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray());
         MonoBehaviour.RunOnGUI();

@@ -281,7 +281,7 @@ namespace GameNetcodeStuff
         }
         [MethodImpl(MethodImplOptions.NoInlining)] void Look_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void Jump_performed(InputAction.CallbackContext context) { if (context.performed && !isJumping && !isFallingFromJump && !isCrouching && !inSpecialInteractAnimation) StartCoroutine(PlayerJump()); }
-        [MethodImpl(MethodImplOptions.NoInlining)] void Crouch_performed(InputAction.CallbackContext context) { if (context.performed) isCrouching = !isCrouching; }
+        [MethodImpl(MethodImplOptions.NoInlining)] void Crouch_performed(InputAction.CallbackContext context) { if (!context.performed) return; isCrouching = !isCrouching; if (thisController != null) { thisController.height = isCrouching ? 1.5f : 2.5f; thisController.center = Vector3.up * (thisController.height / 2); } }
         [MethodImpl(MethodImplOptions.NoInlining)] void Discard_performed(InputAction.CallbackContext context) { if (context.performed) DiscardHeldObject(); }
         [MethodImpl(MethodImplOptions.NoInlining)] void UseUtilitySlot_performed(InputAction.CallbackContext context) { }
         [MethodImpl(MethodImplOptions.NoInlining)] void ActivateItem_performed(InputAction.CallbackContext context) { if (context.performed && !isGrabbingObjectAnimation && currentlyHeldObjectServer != null) currentlyHeldObjectServer.UseItemOnClient(); }

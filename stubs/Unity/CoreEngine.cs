@@ -112,9 +112,10 @@ namespace UnityEngine.LowLevel
     public static class PlayerLoop
     {
         static PlayerLoopSystem current = GetDefaultPlayerLoop();
-        // The engine's two phases, each running the scene's behaviours first.
+        // The engine's two phases, each running the scene's behaviours first; Update then resumes the waiting coroutines.
         public static PlayerLoopSystem GetDefaultPlayerLoop() => new() { subSystemList = new[] {
-            new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update), subSystemList = new[] { new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate), updateDelegate = MonoBehaviour.RunUpdate } } },
+            new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update), subSystemList = new[] { new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate), updateDelegate = MonoBehaviour.RunUpdate },
+                new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate), updateDelegate = MonoBehaviour.StepCoroutines } } },
             new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.PreLateUpdate), subSystemList = new[] { new PlayerLoopSystem { type = typeof(global::UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), updateDelegate = MonoBehaviour.RunLateUpdate } } } } };
         public static PlayerLoopSystem GetCurrentPlayerLoop() => current.Copy();
         public static void SetPlayerLoop(PlayerLoopSystem loop) => current = loop.Copy();
@@ -123,7 +124,7 @@ namespace UnityEngine.LowLevel
 
 namespace UnityEngine.PlayerLoop
 {
-    public struct Update { public struct ScriptRunBehaviourUpdate { } }
+    public struct Update { public struct ScriptRunBehaviourUpdate { } public struct ScriptRunDelayedDynamicFrameRate { } }
     public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } }
 }
 

@@ -181,7 +181,7 @@ namespace UnityEngine
         public static void RunLateUpdate() { foreach (var m in Running()) if (m.started && m.isActiveAndEnabled) GameObject.Call(m, "LateUpdate", true); }
         public static void RunOnGUI() { GUI.Drawn.Clear(); foreach (var m in Running()) if (m.started && m.isActiveAndEnabled) GameObject.Call(m, "OnGUI", true); }
         static readonly List<Coroutine> running = new();
-        // Runs the routine eagerly to its first yield; the host advances it with StepCoroutines.
+        // Runs the routine eagerly to its first yield; the player loop's Update phase advances it with StepCoroutines.
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine { routine = routine, owner = this };
@@ -196,7 +196,7 @@ namespace UnityEngine
             c.resumeAt = c.routine.Current is WaitForSeconds w ? Time.time + w.seconds : 0;
             return true;
         }
-        /// <summary>Host: resumes every running coroutine whose wait is over (one step each).</summary>
+        /// <summary>Resumes every running coroutine whose wait is over (one step each).</summary>
         public static void StepCoroutines()
         {
             Coroutine[] now; lock (running) now = running.ToArray();

@@ -36,7 +36,7 @@ public class J34CameraTests
 
             Step(host, "F5"); Step(host);
             Assert.True(Plugin.FirstPersonCamera.Value);
-            Near(new Vector3(0, 1.6f, 0), camera.transform.position);
+            Near(new Vector3(0, 1.8f, 0), camera.transform.position);
             Assert.Equal(60, camera.fieldOfView);
             Step(host, "MouseRight");
             Assert.Equal(55, camera.fieldOfView);
@@ -52,7 +52,7 @@ public class J34CameraTests
             // Getting into the cruiser gives the game back its own camera.
             Step(host, "Tab"); Hold(host, 3);
             new GameObject("Cruiser").AddComponent<VehicleController>().SetPlayerInCar(host.Player);
-            Near(new Vector3(0, 1.6f, 0), camera.transform.localPosition);
+            Near(new Vector3(0, 1.8f, 0), camera.transform.localPosition);
             Assert.Equal(60, camera.fieldOfView);
         }
         finally { host.Quit(); }
@@ -83,7 +83,7 @@ public class J34CameraTests
             // First person only for the length of the aim.
             Plugin.UseFirstPersonForADS.Value = true;
             Step(host, "MouseRight"); Step(host, "MouseRight");
-            Near(new Vector3(0, 1.6f, 0), camera.transform.position);
+            Near(new Vector3(0, 1.8f, 0), camera.transform.position);
             Assert.Equal(55, camera.fieldOfView);
             Hold(host, 2);
             Near(Shoulder, camera.transform.position);
@@ -92,7 +92,7 @@ public class J34CameraTests
             host.Player.inTerminalMenu = true;
             Step(host, "F5"); Step(host);
             Assert.False(Plugin.FirstPersonCamera.Value);
-            Near(new Vector3(0, 1.6f, 0), camera.transform.localPosition);
+            Near(new Vector3(0, 1.8f, 0), camera.transform.localPosition);
         }
         finally { host.Quit(); }
     }

@@ -1,6 +1,7 @@
 // Besides the J35 tests, this file holds a stand-in for the optional ModelReplacementAPI plug-in (namespace ModelReplacement): the three types the plug-in looks up by name.
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using RE4Company.Example;
@@ -46,6 +47,13 @@ namespace RE4Company.Tests
         public static Transform Suit(Component owner) => owner.transform.Cast<Transform>().FirstOrDefault(t => t.name == "RE4 suit body: Leon")!;
 
         public static int LeonSuit => PlayableCharacters.All[0].SuitId;
+
+        /// <summary>The clip the avatar's original motion is playing.</summary>
+        public static string Playing(GameObject avatar)
+        {
+            var motion = typeof(Re4Rig).GetField("original", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(avatar.GetComponent<Re4Rig>())!;
+            return (string)typeof(OriginalMotion).GetField("playing", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(motion)!;
+        }
     }
 
     /// <summary>J35: original-game models, first-person weapon, corpses, Masked and ModelReplacementAPI.</summary>
@@ -67,6 +75,15 @@ namespace RE4Company.Tests
                 Assert.True(host.Player.thisPlayerModel.forceRenderingOff && host.Player.thisPlayerModelArms.forceRenderingOff);
                 Assert.Equal(AnimatorCullingMode.AlwaysAnimate, host.Player.playerBodyAnimator.cullingMode);
 
+                // Standing he idles and runs; LeftCtrl crouches him and LeftCtrl again stands him up.
+                Assert.EndsWith("_idle", J35Scene.Playing(avatar));
+                for (int i = 0; i < 20; i++) host.Frame("W");
+                Assert.EndsWith("_run", J35Scene.Playing(avatar));
+                host.Frame("LeftCtrl"); host.Frames(30);
+                Assert.EndsWith("_crouch", J35Scene.Playing(avatar));
+                host.Frame("LeftCtrl"); host.Frames(30);
+                Assert.EndsWith("_idle", J35Scene.Playing(avatar));
+
                 // First person: the held weapon is drawn for the gameplay camera only, the body not at all.
                 host.Frame("F5"); host.Frame();
                 var gun = host.Player.gameplayCamera.transform.Find("RE4 invisible first-person motion driver/RE4 handgun").GetComponentInChildren<Renderer>();
@@ -81,6 +98,9 @@ namespace RE4Company.Tests
                 var arms = host.Player.gameplayCamera.transform.Find("RE4 native first-person arms");
                 Assert.Equal(10, arms.GetComponentsInChildren<Transform>().Count(t => t.name.StartsWith("finger") && !t.name.EndsWith(".001")));
                 Assert.DoesNotContain(host.Log, l => l.Contains("Native first-person arms unavailable"));
+                host.Frame("LeftCtrl"); host.Frame();   // crouched, the weapon and arms stay
+                Assert.True(arms != null && arms.gameObject.activeInHierarchy && gun.gameObject.activeInHierarchy);
+                host.Frame("LeftCtrl");
 
                 // The corpse the game spawns wears the original body.
                 host.Player.KillPlayer(Vector3.zero);

@@ -153,7 +153,9 @@ public class J44MovementTests
             Assert.True(host.Player.isSprinting);
             host.Frame("W", "LeftShift", "Space"); host.Frame("W", "LeftShift");
             Assert.True(Presentation.Get(host.Player.actualClientId).Airborne);   // the controller left the ground
-            for (int i = 0; i < 40; i++) host.Frame("W", "LeftShift");   // up, down, and within 0.3 s of landing
+            for (int i = 0; i < 60 && !host.Player.thisController.isGrounded; i++) host.Frame("W", "LeftShift");   // up and down
+            Assert.False(Presentation.Get(host.Player.actualClientId).Airborne);   // clear on the landing frame itself
+            for (int i = 0; i < 10; i++) host.Frame("W", "LeftShift");   // within 0.3 s of landing
             Assert.False(host.Player.isFallingFromJump);
             Assert.False(Presentation.Get(host.Player.actualClientId).Airborne);
             Assert.False(host.Player.isSprinting);
