@@ -481,7 +481,7 @@ namespace RE4Company
             var visual = Model(item.world);
             visual.transform.SetParent(root.transform, false);
             var meshes = visual.GetComponentsInChildren<SkinnedMeshRenderer>();
-            var bounds = PickupBounds(meshes[0]);
+            var bounds = meshes.Length > 0 ? PickupBounds(meshes[0]) : visual.GetComponent<MeshFilter>().sharedMesh.bounds;
             foreach (var mesh in meshes.Skip(1)) bounds.Encapsulate(PickupBounds(mesh));
             // Money stays at its exact original RE4 size. Other catalog items
             // normalise their authored height to their world value.

@@ -28,7 +28,8 @@ internal static class ExplorationVisuals
         GameObject g = new("Original RE4 hidden treasure");
         GameObject visual = Assets.Model(m.world);
         visual.transform.SetParent(g.transform, false);
-        Bounds bounds = Assets.PickupBounds(visual.GetComponent<SkinnedMeshRenderer>());
+        SkinnedMeshRenderer skin = visual.GetComponent<SkinnedMeshRenderer>();
+        Bounds bounds = skin != null ? Assets.PickupBounds(skin) : visual.GetComponent<MeshFilter>().sharedMesh.bounds;
         float height = m.worldHeight > 0f ? m.worldHeight : .05f;
         // Scales the model to worldHeight, defaulting to .05. Example: bounds 0.2 tall give a
         // scale of 0.25. The Max guards a flat mesh.
