@@ -157,10 +157,10 @@ public static class InventoryLayout
         int availableHeight = rotated ? slotWidth : slotHeight;
         // For a 200x100 picture in a 2x1 slot the scale is 0.01 on both axes, so the size is
         // exactly the slot times 0.1. Padding 10 at 100 pixels per cell adds an overscan of 0.2
-        // pixels, giving 0.2002 by 0.1002.
+        // cells, giving 0.22 by 0.12.
         float scale = Math.Min(availableWidth / (float)sourceWidth, availableHeight / (float)sourceHeight);
         float overscan = 2f * padding / pixelsPerCell;
-        float width = (sourceWidth + overscan) * .1f * scale, height = (sourceHeight + overscan) * .1f * scale;
+        float width = (sourceWidth * scale + overscan) * .1f, height = (sourceHeight * scale + overscan) * .1f;
         // Width and height are computed for the unrotated picture and swapped for a rotated slot.
         return rotated ? (height, width) : (width, height);
     }
