@@ -353,6 +353,9 @@ namespace RE4Company
             if (slotStorage.TryGetValue(player, out var state))
             {
                 player.ItemSlots = state.Exit(player.ItemSlots);
+                // Items that do not fit the original array go back into the slots before the
+                // storage is discarded, so none are left outside ItemSlots.
+                if (state.Parked.Count > 0) player.ItemSlots = state.Enter(player.ItemSlots);
                 slotStorage.Remove(player);
                 // Exit may shrink the array, so the current slot is reset if it now falls outside
                 // it.
