@@ -18,13 +18,13 @@ using UnityEngine.UI;
 
 namespace RE4Company;
 
-internal static class CaptureView // CAMERA CROSSING FIX: third-person combat crossing.
+internal static class CaptureView // Third-person combat crossing.
 {
     static ulong owner = ulong.MaxValue;
     static Vector3 position, target;
     static float at;
 
-    public static bool Apply(PlayerControllerB p) // CAMERA CROSSING FIX: adaptive capture/body framing.
+    public static bool Apply(PlayerControllerB p) // Adaptive capture/body framing.
     {
         var capture = CombatImpact.CaptureCamera?.Invoke(p.actualClientId);
         // The capture must supply exactly two vectors: [0] is averaged with the head to get the
@@ -35,10 +35,10 @@ internal static class CaptureView // CAMERA CROSSING FIX: third-person combat cr
         var identity = Avatars.LocalVisualRoot;
         var visualRig = identity == null ? null : identity.GetComponentInChildren<Re4Rig>();
         var visualHead = visualRig == null ? null : visualRig.Bone(4);
-        if (visualHead != null) combatOrigin = visualHead.position; // CAMERA CROSSING FIX: hide visible head without pan/crossing.
+        if (visualHead != null) combatOrigin = visualHead.position; // Hides the visible head without pan/crossing.
         var focus = (combatOrigin + capture[0]) * .5f;
-        var boom = 1.3600353f; // CAMERA CENTER/SIZE FIX keeps framing.
-        // CAMERA CAPTURE FIX: orbit around the body while keeping the same focus.
+        var boom = 1.3600353f; // Keeps framing.
+        // Orbit around the body while keeping the same focus.
         var bodyPosition = p.transform.position + p.thisPlayerBody.rotation * (capture[1] * boom);
         // Smoothing restarts from the current game camera pose when the captured player changes or
         // after more than 0.2 s without a call, so re-entering capture does not lerp from a stale
@@ -56,18 +56,18 @@ internal static class CaptureView // CAMERA CROSSING FIX: third-person combat cr
         // hit, so it stays that far off the wall. The .001 guard avoids dividing by a zero
         // distance.
         if (distance > .001f && Physics.Linecast(target, position + direction / distance * margin, out var hit, Controller.WorldMask, QueryTriggerInteraction.Ignore))
-            clamped = hit.point - direction / distance * margin; // CAMERA CROSSING FIX: body-side wall clamp.
+            clamped = hit.point - direction / distance * margin; // Body-side wall clamp.
         var camera = p.gameplayCamera; camera.transform.position = clamped;
         // LookRotation is skipped for a near-zero view vector, which leaves the previous rotation
         // in place.
         if ((target - clamped).sqrMagnitude > .001f) camera.transform.rotation = Quaternion.LookRotation(target - clamped, Vector3.up);
-        camera.fieldOfView = 55f; // GAMEPLAY CAMERA SIZE FIX: return to original game scale.
+        camera.fieldOfView = 55f; // Returns to the original game scale.
         return true;
     }
 }
 
 [Serializable]
-public sealed class CaseArtworkEntry // ARTWORK CUTOUT FIX: native image catalog.
+public sealed class CaseArtworkEntry // Native image catalog.
 {
     public string kind = "";
     public string file = "";
@@ -98,7 +98,7 @@ public static class CaseArtwork
         return entries.TryGetValue(kind, out var result) && result.width > 0 && result.height > 0 && result.pixelsPerCell > 0 ? result : null;
     }
 }
-internal sealed class CaseBackdrop : MaskableGraphic // ORIGINAL MODE VISUAL FIX: original-style 3D menu backdrop.
+internal sealed class CaseBackdrop : MaskableGraphic // Original-style 3D menu backdrop.
 {
     bool attache;
     /// <summary>
@@ -118,7 +118,7 @@ internal sealed class CaseBackdrop : MaskableGraphic // ORIGINAL MODE VISUAL FIX
     }
 }
 
-public static class CaseKeys // CASE KEY SELECTION FIX: native locked-door unlock.
+public static class CaseKeys // Native locked-door unlock.
 {
     /// <summary>
     /// Host-side list of keys already used, so a repeat request that arrives before the consume
@@ -157,12 +157,12 @@ public static class CaseKeys // CASE KEY SELECTION FIX: native locked-door unloc
     {
         if (player != Controller.Player || player.isPlayerDead || !player.isPlayerControlled || !LeonSuit.IsLeon(player)
             || Controller.Instance.InputOverlay || door == null || !door.isLocked || door.isPickingLock) return false;
-        // MKII INTERACT BALANCE: third/first-person key unlock must not use camera aim.
+        // Third/first-person key unlock must not use camera aim.
         var target = InteractionSelection.Resolve(player);
         if (target.Kind != InteractionTargetKind.Object || !target.Pointed || target.Collider == null
             || Resolve(target.Collider.transform) != door) return false;
         if (!NativeInventory.Carried(player).Any(c => c.Item1 is KeyItem)) return false;
-        // CASE SERVER REACH FIX: client-side 3.5-unit check matched after hold prompt validation.
+        // Client-side 3.5-unit check matched after hold prompt validation.
         var collider = door.GetComponent<Collider>() ?? door.GetComponentInChildren<Collider>();
         var origin = Controller.CombatOrigin(player);
         var point = collider == null ? door.transform.position : collider.ClosestPoint(origin);
@@ -222,7 +222,7 @@ public static class CaseKeys // CASE KEY SELECTION FIX: native locked-door unloc
         var item = slot == 50 ? p.ItemOnlySlot : items != null && slot >= 0 && slot < items.Length ? items[slot] : null;
         // The id must match so that a stale slot index never destroys a different item.
         if (item == null || item is not KeyItem || !item.IsSpawned || item.NetworkObjectId != id) return;
-        if (p.currentlyHeldObjectServer == null) { p.isHoldingObject = false; p.twoHanded = false; } // CLEANUP STUCK HOLD FIX: use server hold intent.
+        if (p.currentlyHeldObjectServer == null) { p.isHoldingObject = false; p.twoHanded = false; } // Uses the server hold intent.
         NativeSlotHud.Begin(slot == 50 ? 51 : slot);
         // End always runs, even if the destroy call throws.
         try { p.DestroyItemInSlotAndSync(slot); }
@@ -350,7 +350,7 @@ public sealed class CaseModel : IDisposable
             }
             // Scales the source grid to the requested one. For example, a 10x6 case drawn at 12x8
             // stretches x by 1.2 and y by about 1.33.
-            if (centered) { position.x *= width / (float)sourceWidth; position.y *= height / (float)sourceHeight; } // RE4 CASE CENTER/VIEW FIX.
+            if (centered) { position.x *= width / (float)sourceWidth; position.y *= height / (float)sourceHeight; }
             projected[i] = centered ? CenteredProject(position, width, height, origin) : Project(position, origin);
             // Normals point flat at the canvas, and lighting is baked into vertex colors instead.
             normals[i] = Vector3.back;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RE4Company.Tests;
 
-/// <summary>Issues 19 and 25: the files the jobs load without a fallback ship as placeholders.</summary>
+/// <summary>The files the jobs load without a fallback ship as placeholders.</summary>
 public class AssetPlaceholderTests
 {
     [Fact]
