@@ -498,7 +498,7 @@ public sealed class Director
         var head = Avatars.HandPoint(player);
         // A hand point more than 3 m from the feet is treated as invalid.
         if (Vector3.Distance(head, player.transform.position) > 3) head = player.transform.position + Vector3.up * .9f;
-        var forward = (player.transform as Transform).forward; forward.y = 0; forward.Normalize();
+        var forward = player.transform.forward; forward.y = 0; forward.Normalize();
         var requested = head + forward * .65f;
         if (Physics.Linecast(head, requested, out var wall, Controller.WorldMask, QueryTriggerInteraction.Ignore))
             requested = wall.point - forward * .15f;

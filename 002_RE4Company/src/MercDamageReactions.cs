@@ -16,7 +16,7 @@ internal static class MercDamageReactions
     public static bool IsReaction(string action)=>Array.IndexOf(roles,action)>=0;
 
     static bool Eligible(PlayerControllerB p)=>LeonSuit.IsLeon(p)&&!p.isPlayerDead
-        &&!p.isClimbingLadder&&!(bool)p.inAnimationWithEnemy&&!p.inSpecialInteractAnimation
+        &&!p.isClimbingLadder&&!p.inAnimationWithEnemy&&!p.inSpecialInteractAnimation
         &&MercRestraints.Held(p.actualClientId)<0f&&!NativeLeverPose.Active(p)
         &&!NativeInteractions.For(p).UpperPose && !Presentation.Get(p.actualClientId).Acting;
 

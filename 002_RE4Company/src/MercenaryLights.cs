@@ -66,7 +66,7 @@ namespace RE4Company
         private static float beamSearchAt;
 
         public static void Receive(ulong client, CaseItem slot, bool enabled)
-            => equipment[client] = new Equipment { Id = slot == null ? ulong.MaxValue : (ulong)slot.NativeId, Enabled = enabled };
+            => equipment[client] = new Equipment { Id = slot == null ? ulong.MaxValue : slot.NativeId, Enabled = enabled };
 
         public static void Sync(ulong client, Loadout state, ulong? target = null)
         {
@@ -188,7 +188,7 @@ namespace RE4Company
                 var equipped = equipment.TryGetValue(id, out var value) ? value : new Equipment();
                 // The local player reads the controller state directly instead of the received
                 // equipment.
-                if (player == local && Controller.Instance != null) equipped = new Equipment { Id = Controller.Instance.State.Flashlight == null ? ulong.MaxValue : (ulong)Controller.Instance.State.Flashlight.NativeId, Enabled = Controller.Instance.State.FlashlightEnabled };
+                if (player == local && Controller.Instance != null) equipped = new Equipment { Id = Controller.Instance.State.Flashlight == null ? ulong.MaxValue : Controller.Instance.State.Flashlight.NativeId, Enabled = Controller.Instance.State.FlashlightEnabled };
                 var item = NativeInventory.Resolve(equipped.Id);
                 // The item counts only while this player carries it and its owner is the same
                 // client; otherwise the built-in light is used.

@@ -6,8 +6,6 @@ using BepInEx;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Newtonsoft.Json;
-using Netcode = Unity.Netcode;
-using TTMP = TMPro.TextMeshProUGUI;
 using Unity;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -17,11 +15,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Tex = UnityEngine.Texture2D;
-using V2 = UnityEngine.Vector2;
-using V3 = UnityEngine.Vector3;
-using V4 = UnityEngine.Vector4;
-using Q = UnityEngine.Quaternion;
 namespace RE4Company;
 
 internal static class CrateRewards
@@ -449,7 +442,7 @@ internal sealed class EmployeeViewModel : IDisposable
             var copy = new GameObject(node.name).transform;
             copies[node] = copy;
             copy.SetParent(node == common ? root.transform : copies[node.parent], false);
-            copy.localPosition = node == common ? V3.zero : node.localPosition;
+            copy.localPosition = node == common ? Vector3.zero : node.localPosition;
             copy.localRotation = node == common ? bodyInverse * node.rotation : node.localRotation;
             copy.localScale = node == common ? node.lossyScale : node.localScale;
         }

@@ -281,7 +281,7 @@ namespace RE4Company
             // Falls back to the nearest living controlled player when the recorded hitter is gone
             // or dead; p can still be null.
             p = p != null && !p.isPlayerDead ? p : StartOfRound.Instance.allPlayerScripts.Where(p => p != null && p.isPlayerControlled && !p.isPlayerDead)
-                .OrderBy(p => (((Component)p).transform.position - ((Component)enemy).transform.position).sqrMagnitude).FirstOrDefault();
+                .OrderBy(p => (p.transform.position - enemy.transform.position).sqrMagnitude).FirstOrDefault();
             Loadout inventory = p != null && Session.Instance.Players.TryGetValue(p.actualClientId, out Loadout mine) ? mine : null;
             string kind = NativeDropRules.Reward(enemy.enemyType.PowerLevel, UnityEngine.Random.value, UnityEngine.Random.Range(0, int.MaxValue));
             int count = 1;
@@ -310,7 +310,7 @@ namespace RE4Company
                 kind = lowestAmmo[UnityEngine.Random.Range(0, lowestAmmo.Length)];
                 count = kind == "Handgun ammo" ? 10 : kind == "Shotgun shells" ? 5 : kind == "Rifle ammo" ? 5 : kind == "TMP ammo" ? 25 : kind == "Arrows" ? 10 : 2;
             }
-            Director.Instance.AddExactLoot(kind, count, ((Component)enemy).transform.position);
+            Director.Instance.AddExactLoot(kind, count, enemy.transform.position);
         }
 
         public static void Tick()

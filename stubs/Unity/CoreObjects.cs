@@ -57,8 +57,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            var t = Clone(original, parent, position, rotation);
-            return (T)t;
+            return (T)Clone(original, parent, position, rotation);
         }
         static Object Clone(Object original, Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {

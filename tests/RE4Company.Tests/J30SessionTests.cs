@@ -14,14 +14,14 @@ namespace RE4Company.Tests;
 /// <summary>J30–J32: checkpoint saves, the network session with a second peer, and a peer leaving.</summary>
 public class J30SessionTests
 {
-    const string Request = "re4company.overhaul.request.v2", Reply = "re4company.overhaul.reply.v2";
+    const string RequestChannel = "re4company.overhaul.request.v2", ReplyChannel = "re4company.overhaul.reply.v2";
 
     /// <summary>A packet as Session puts it on the wire: its length, then its UTF-8 JSON.</summary>
     internal static FastBufferWriter Wire(string json)
     {
         var bytes = Encoding.UTF8.GetBytes(json);
         var writer = new FastBufferWriter(bytes.Length + 8, Allocator.Temp, -1);
-        int length = bytes.Length; writer.WriteValueSafe(in length); writer.WriteBytesSafe(bytes);
+        writer.WriteValueSafe(bytes.Length); writer.WriteBytesSafe(bytes);
         return writer;
     }
 
@@ -45,7 +45,7 @@ public class J30SessionTests
         peerNetwork.LocalClientId = 1;
         var peer = peerNetwork.CustomMessagingManager;
         var received = new List<Packet>();
-        peer.RegisterNamedMessageHandler(Reply, (sender, reader) => received.Add(Read(reader)));
+        peer.RegisterNamedMessageHandler(ReplyChannel, (sender, reader) => received.Add(Read(reader)));
         CustomMessagingManager.Peers[0] = host.Network.CustomMessagingManager; CustomMessagingManager.Peers[1] = peer;
         return (player, peer, received);
     }
@@ -128,7 +128,7 @@ public class J30SessionTests
         try
         {
             var (_, peer, received) = Join(host);
-            peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 7 })));
+            peer.SendNamedMessage(RequestChannel, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 7 })));
             var ops = received.Select(p => p.Op).ToList();
             Assert.Equal("helloack", ops.Last());
             Assert.Equal(7, received.Last().Index);
@@ -137,7 +137,7 @@ public class J30SessionTests
 
             // More than 80 messages in a second: the excess is dropped before it is parsed.
             host.Log.Clear(); Time.Step(1f);
-            for (int i = 0; i < 100; i++) peer.SendNamedMessage(Request, 0, Wire("{"));
+            for (int i = 0; i < 100; i++) peer.SendNamedMessage(RequestChannel, 0, Wire("{"));
             Assert.Equal(80, host.Log.Count(l => l.Contains("Rejected malformed RE4 request")));
 
             // An oversized state goes out in parts, which a client joins again.
@@ -146,11 +146,11 @@ public class J30SessionTests
             Session.Instance.Reply(1);
             Assert.True(received.Count > 1 && received.All(p => p.Op == "replypart"));
             host.Network.IsHost = false;
-            foreach (var part in received) host.Network.CustomMessagingManager.SendNamedMessage(Reply, 0, Wire(UiDataJson.Write(part)));
+            foreach (var part in received) host.Network.CustomMessagingManager.SendNamedMessage(ReplyChannel, 0, Wire(UiDataJson.Write(part)));
             Assert.Equal(3000, Controller.Instance.State.SeenPickups.Count(s => s.StartsWith("pickup-")));
 
             // A reply that does not come from the server is ignored.
-            peer.SendNamedMessage(Reply, 0, Wire(UiDataJson.Write(new Packet { Op = "state", State = new Loadout { Pesetas = 999 } })));
+            peer.SendNamedMessage(ReplyChannel, 0, Wire(UiDataJson.Write(new Packet { Op = "state", State = new Loadout { Pesetas = 999 } })));
             Assert.NotEqual(999, Controller.Instance.State.Pesetas);
         }
         finally { Leave(); host.Quit(); }
@@ -178,7 +178,7 @@ public class J30SessionTests
         try
         {
             var (player, peer, _) = Join(host);
-            peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
+            peer.SendNamedMessage(RequestChannel, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
             Assert.True(Session.Instance.Players.ContainsKey(1));
             Session.Instance.Players[1].Medallions.Count = 5;
             Session.Instance.Players[1].Pesetas = 777;
@@ -191,7 +191,7 @@ public class J30SessionTests
             // Joining again, the peer gets its checkpoint back.
             host.Frames(2);
             (_, peer, _) = Join(host);
-            peer.SendNamedMessage(Request, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
+            peer.SendNamedMessage(RequestChannel, 0, Wire(UiDataJson.Write(new Packet { Op = "hello", Index = 1 })));
             Assert.Equal(777, Session.Instance.Players[1].Pesetas);
             // A player still listed in the round is not retired.
             host.Round.ClientPlayerList[0] = 0;

@@ -11,18 +11,18 @@ namespace RE4Company.Tests;
 /// <summary>J38: character voices, heard on every client.</summary>
 public class J38VoiceTests
 {
-    const string Request = "re4company.overhaul.request.v2", Reply = "re4company.overhaul.reply.v2";
+    const string RequestChannel = "re4company.overhaul.request.v2", ReplyChannel = "re4company.overhaul.reply.v2";
 
     /// <summary>A second client in the lobby: its own messaging manager records every broadcast it receives.</summary>
-    static (NetworkManager wire, List<Packet> received) Listen(GameHost host)
+    static (NetworkManager peerNetwork, List<Packet> received) Listen(GameHost host)
     {
         host.Network.ConnectedClientsIds = new List<ulong> { 0, 1 };
-        var wire = new GameObject("PeerNetwork").AddComponent<NetworkManager>();
-        wire.LocalClientId = 1;
+        var peerNetwork = new GameObject("PeerNetwork").AddComponent<NetworkManager>();
+        peerNetwork.LocalClientId = 1;
         var received = new List<Packet>();
-        wire.CustomMessagingManager.RegisterNamedMessageHandler(Reply, (_, reader) => received.Add(J30SessionTests.Read(reader)));
-        CustomMessagingManager.Peers[0] = host.Network.CustomMessagingManager; CustomMessagingManager.Peers[1] = wire.CustomMessagingManager;
-        return (wire, received);
+        peerNetwork.CustomMessagingManager.RegisterNamedMessageHandler(ReplyChannel, (_, reader) => received.Add(J30SessionTests.Read(reader)));
+        CustomMessagingManager.Peers[0] = host.Network.CustomMessagingManager; CustomMessagingManager.Peers[1] = peerNetwork.CustomMessagingManager;
+        return (peerNetwork, received);
     }
 
     [Fact]
@@ -60,8 +60,8 @@ public class J38VoiceTests
             peer.currentSuitID = PlayableCharacters.All[0].SuitId;
             host.Round.allPlayerScripts = new[] { host.Player, peer };
             host.Round.ClientPlayerList = new Dictionary<ulong, int> { [0] = 0, [1] = 1 };
-            var (wire, received) = Listen(host);
-            void Send(Packet p) => wire.CustomMessagingManager.SendNamedMessage(Request, 0, J30SessionTests.Wire(UiDataJson.Write(p)));
+            var (peerNetwork, received) = Listen(host);
+            void Send(Packet p) => peerNetwork.CustomMessagingManager.SendNamedMessage(RequestChannel, 0, J30SessionTests.Wire(UiDataJson.Write(p)));
             Send(new Packet { Op = "hello", Index = 1 });
             host.Frames(2);
 
