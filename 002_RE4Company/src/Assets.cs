@@ -151,9 +151,9 @@ namespace RE4Company
             Bounds bounds = default;
             // Only vertices referenced by triangles count, and they are measured in root space. A
             // vertex shared by several triangles is simply encapsulated again.
-            foreach (int index2 in triangles)
+            foreach (int vertexIndex in triangles)
             {
-                Vector3 point = root.transform.InverseTransformPoint(part.transform.TransformPoint(vertices[index2]));
+                Vector3 point = root.transform.InverseTransformPoint(part.transform.TransformPoint(vertices[vertexIndex]));
                 if (first) { bounds = new Bounds(point, Vector3.zero); first = false; }
                 else bounds.Encapsulate(point);
             }

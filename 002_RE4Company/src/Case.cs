@@ -131,12 +131,12 @@ public sealed class NativeItemMesh : IDisposable
                     // Submeshes beyond the material count reuse the last material. A null material
                     // drops that submesh.
                     var material = materials[Math.Min(part, materials.Length - 1)]; if (material == null) continue;
-                    Texture? source = material.HasProperty("_BaseColorMap") ? material.GetTexture("_BaseColorMap") : material.HasProperty("_BaseMap") ? material.GetTexture("_BaseMap") : material.HasProperty("_MainTex") ? material.GetTexture("_MainTex") : null;
+                    Texture? texture = material.HasProperty("_BaseColorMap") ? material.GetTexture("_BaseColorMap") : material.HasProperty("_BaseMap") ? material.GetTexture("_BaseMap") : material.HasProperty("_MainTex") ? material.GetTexture("_MainTex") : null;
                     Color color = material.HasProperty("_BaseColor") ? material.GetColor("_BaseColor") : material.HasProperty("_Color") ? material.GetColor("_Color") : Color.white;
                     // The tint's alpha is dropped, so the cutout test below sees only the
                     // texture's alpha.
                     color.a = 1;
-                    surfaces.Add(new() { P = vertices, UV = data.UV, Indices = data.Parts[part], Texture = Readable(source), Tint = color, Cutout = material.IsKeywordEnabled("_ALPHATEST_ON"), Cutoff = material.HasProperty("_AlphaCutoff") ? material.GetFloat("_AlphaCutoff") : 0.5f });
+                    surfaces.Add(new() { P = vertices, UV = data.UV, Indices = data.Parts[part], Texture = Readable(texture), Tint = color, Cutout = material.IsKeywordEnabled("_ALPHATEST_ON"), Cutoff = material.HasProperty("_AlphaCutoff") ? material.GetFloat("_AlphaCutoff") : 0.5f });
                 }
             }
         }
@@ -216,21 +216,21 @@ public sealed class NativeItemMesh : IDisposable
                 for (int y = minY; y <= maxY; y++) for (int x = minX; x <= maxX; x++)
                 {
                     float cx = x + .5f, cy = y + .5f;
-                    // wr weights vertex q and wq weights r, and the depth and UV blends below use
+                    // wq weights vertex q and wr weights r, and the depth and UV blends below use
                     // them in that order.
-                    float wr = ((cx - p.x) * (r.y - p.y) - (cy - p.y) * (r.x - p.x)) / denominator;
-                    float wq = ((q.x - p.x) * (cy - p.y) - (q.y - p.y) * (cx - p.x)) / denominator;
-                    float wp = 1 - wr - wq;
+                    float wq = ((cx - p.x) * (r.y - p.y) - (cy - p.y) * (r.x - p.x)) / denominator;
+                    float wr = ((q.x - p.x) * (cy - p.y) - (q.y - p.y) * (cx - p.x)) / denominator;
+                    float wp = 1 - wq - wr;
                     // Weights of exactly zero count as inside, so shared edges are filled.
-                    if (wp < 0 || wr < 0 || wq < 0) continue;
-                    int offset = y * Resolution + x; float z = wp * p.z + wr * q.z + wq * r.z;
+                    if (wp < 0 || wq < 0 || wr < 0) continue;
+                    int offset = y * Resolution + x; float z = wp * p.z + wq * q.z + wr * r.z;
                     if (z >= depth[offset]) continue;
                     Color color = surface.Tint;
                     // UVs are used only when there is one per vertex. Otherwise the flat tint is
                     // drawn.
                     if (surface.Texture != null && surface.UV.Length == vertices.Length)
                     {
-                        Vector2 uv = surface.UV[a] * wp + surface.UV[b] * wr + surface.UV[c] * wq;
+                        Vector2 uv = surface.UV[a] * wp + surface.UV[b] * wq + surface.UV[c] * wr;
                         color *= surface.Texture.GetPixelBilinear(uv.x, uv.y);
                     }
                     // Only alpha-clipped pixels disappear; soft transparent surfaces stay.

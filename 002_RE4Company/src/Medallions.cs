@@ -64,7 +64,7 @@ namespace RE4Company {
                 if (progress.Moon != scene) { progress.Moon = scene; progress.Targets.Clear(); progress.CountsRolled = false; }
                 if (!progress.CountsRolled) {
                     var countRng = new System.Random(StartOfRound.Instance.randomMapSeed ^ StableHash(id) ^ StableHash(scene));
-                    MedallionRules.RollCounts(progress, MedallionRules.InteriorExpected(StartOfRound.Instance.currentLevel.factorySizeMultiplier, RoundManager.Instance?.mapSizeMultiplier ?? 1), MedallionRules.OutdoorExpected(OutdoorBoundary().Item3), countRng.NextDouble(), countRng.NextDouble());
+                    MedallionRules.RollCounts(progress, MedallionRules.InteriorExpected(StartOfRound.Instance.currentLevel.factorySizeMultiplier, RoundManager.Instance?.mapSizeMultiplier ?? 1), MedallionRules.OutdoorExpected(OutdoorBoundary().Radius), countRng.NextDouble(), countRng.NextDouble());
                     Session.Instance.Reply(entry.Key, "", 0, 0);
                 }
             }
@@ -117,7 +117,7 @@ namespace RE4Company {
             return new[] { round.elevatorTransform.position }.Concat(UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(e => e.isEntranceToBuilding).Select(e => e.entrancePoint != null ? e.entrancePoint.position : e.transform.position)).ToArray();
         }
 
-        private static (float MinX, float MaxX, float MinZ, float MaxZ, float CenterZ) OutdoorBoundary() =>
+        private static (float X, float Z, float Radius, float Center, float HalfHeight) OutdoorBoundary() =>
             MedallionRules.Boundary(OutdoorAnchors().Select(p => (p.x, p.y, p.z)).ToArray());
 
         private static IEnumerable<int> Generate() {
@@ -161,10 +161,10 @@ namespace RE4Company {
                 foreach (var p in anchor) if (NavMesh.SamplePosition(p, out var hit, 5, NavMesh.AllAreas)) connected.Add(hit.position);
                 if (connected.Count == 0 && NavMesh.SamplePosition(starts[0], out var seedHit, 2, NavMesh.AllAreas)) connected.Add(seedHit.position);
                 var path = new NavMeshPath();
-                int playerCount = Session.Instance.Players.Values.Select(s => inside ? s.Medallions.IndoorTargetCount : s.Medallions.OutdoorTargetCount).DefaultIfEmpty(1).Max();
+                int maxTargets = Session.Instance.Players.Values.Select(s => inside ? s.Medallions.IndoorTargetCount : s.Medallions.OutdoorTargetCount).DefaultIfEmpty(1).Max();
                 // With a largest count of 15, want is 30 and limit is 600. want stays in 24–4096
                 // and limit in 400–20000.
-                int want = (int)Math.Min(4096, Math.Max(24, playerCount * 2)), limit = (int)Math.Min(20000, Math.Max(400, want * 20));
+                int want = (int)Math.Min(4096, Math.Max(24, maxTargets * 2)), limit = (int)Math.Min(20000, Math.Max(400, want * 20));
                 for (int step = 0; step < limit; step++) {
                     // Yielding at the start of every step lets HostTick's budget of 12 MoveNext
                     // calls mean twelve placement attempts per frame.
@@ -192,19 +192,19 @@ namespace RE4Company {
                     var top = node + fallback * (2 + (float)rng.NextDouble() * 6) + Vector3.up * (2.8f + (float)rng.NextDouble() * 2);
                     // Even steps look for a ceiling up to 6 m above a point 2–8 m out. Odd steps
                     // look for a wall up to 12 m away along the direction.
-                    bool roof = (step & 1) == 0 ? Physics.Raycast(top, Vector3.up, out var ray, 6, Controller.WorldMask, QueryTriggerInteraction.Ignore)
-                        : Physics.Raycast(node + Vector3.up * (3 + (float)rng.NextDouble() * 2), fallback, out ray, 12, Controller.WorldMask, QueryTriggerInteraction.Ignore);
-                    if (!roof || !Static(ray.collider) || MedallionRules.Standable(ray.normal.y, maxSlope)) continue;
-                    var rim = ray.normal; rim.y = 0;
+                    bool struck = (step & 1) == 0 ? Physics.Raycast(top, Vector3.up, out var surfaceHit, 6, Controller.WorldMask, QueryTriggerInteraction.Ignore)
+                        : Physics.Raycast(node + Vector3.up * (3 + (float)rng.NextDouble() * 2), fallback, out surfaceHit, 12, Controller.WorldMask, QueryTriggerInteraction.Ignore);
+                    if (!struck || !Static(surfaceHit.collider) || MedallionRules.Standable(surfaceHit.normal.y, maxSlope)) continue;
+                    var rim = surfaceHit.normal; rim.y = 0;
                     // A nearly flat ceiling has no horizontal normal, so the medallion faces back
                     // toward the eye instead.
-                    if (rim.sqrMagnitude < 0.05f) { rim = eye - ray.point; rim.y = 0; }
+                    if (rim.sqrMagnitude < 0.05f) { rim = eye - surfaceHit.point; rim.y = 0; }
                     if (rim.sqrMagnitude < 0.01f) continue;
                     rim.Normalize();
                     // The target sits 1.22672 m below the contact point, and Present raises the
                     // model by the same amount, so the model appears on the surface while the
                     // stored position stays lower.
-                    Vector3 contact = ray.point + ray.normal * 0.04f, target = contact - Vector3.up * 1.22672f;
+                    Vector3 contact = surfaceHit.point + surfaceHit.normal * 0.04f, target = contact - Vector3.up * 1.22672f;
                     // It must be at least 0.9 m above the floor, within 18 m of the eye, free of
                     // world geometry and visible.
                     if (target.y - node.y < 0.9f || Vector3.Distance(eye, target) > 18 ||
@@ -329,13 +329,13 @@ namespace RE4Company {
 
         public static void Merchant(ulong client, Loadout state) {
             // Fewer than 7 medallions gets an empty reward text.
-            if (state.Medallions.Count < 7) { Session.Instance.Deliver(client, new Packet { Op = "medallionreward", Text = "" }); return; }
+            if (state.Medallions.Count < MedallionRules.Cost) { Session.Instance.Deliver(client, new Packet { Op = "medallionreward", Text = "" }); return; }
             var outcomes = new List<string>();
-            while (state.Medallions.Count >= 7) {
+            while (state.Medallions.Count >= MedallionRules.Cost) {
                 string result = MedallionRules.Roll(state, UnityEngine.Random.Range(0, int.MaxValue), UnityEngine.Random.Range(0, int.MaxValue), GameplaySettings.Current.NonRE4Content);
                 // Each Roll must lower Count or this loop never ends. When nothing is left, only
                 // the remainder below 7 is kept.
-                if (result == "No available reward") { state.Medallions.Count %= 7; outcomes.Add(result); break; }
+                if (result == "No available reward") { state.Medallions.Count %= MedallionRules.Cost; outcomes.Add(result); break; }
                 outcomes.Add(result);
             }
             Session.Instance.Reply(client, "", 0, 0);

@@ -19,12 +19,12 @@ public static class MoonLootRules
 		{
 			return Math.Max(0.0, ((double)minimum + (double)maximum - 1.0) * 0.5 * multiplier - 0.5);
 		}
-		double num = 0.0;
+		double sum = 0.0;
 		for (int i = minimum; i < maximum; i++)
 		{
-			num += Math.Floor((double)i * (double)multiplier);
+			sum += Math.Floor((double)i * (double)multiplier);
 		}
-		return num / (double)(maximum - minimum);
+		return sum / (double)(maximum - minimum);
 	}
 
 	public static float Ratio(double current, double march)
@@ -43,11 +43,11 @@ public static class MoonLootRules
 		{
 			return 0;
 		}
-		double num = Math.Min(256.0, (double)baseline * (double)ratio);
-		int num2 = (int)num;
+		double scaled = Math.Min(256.0, (double)baseline * (double)ratio);
+		int whole = (int)scaled;
 		// The fractional part becomes a chance of one extra slot. Example: baseline 10 and ratio
 		// 1.25 give 12, plus 1 when roll < 0.5.
-		return num2 + ((roll < num - (double)num2) ? 1 : 0);
+		return whole + ((roll < scaled - (double)whole) ? 1 : 0);
 	}
 
 	public static int Budget(float ratio)

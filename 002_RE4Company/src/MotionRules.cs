@@ -24,11 +24,11 @@ public static class MotionRules
 	{
 		if (float.IsNaN(controllerHeight) || float.IsInfinity(controllerHeight))
 		{
-			controllerHeight = 2.5f;
+			controllerHeight = StandingHeight;
 		}
 		// Standing height gives 0 and full crouch gives 1/modelScale. Example: height 2 and scale
 		// 0.5 give 1.
-		return (2.5f - Math.Clamp(controllerHeight, 1.5f, 2.5f)) / Math.Max(0.01f, modelScale);
+		return (StandingHeight - Math.Clamp(controllerHeight, CrouchingHeight, StandingHeight)) / Math.Max(0.01f, modelScale);
 	}
 
 	public static float Progress(float now, float start, float duration)
@@ -43,12 +43,12 @@ public static class MotionRules
 	public static (float offset, float forward, float downward) Grip(int weapon, bool aiming)
 	{
 		// Weapons 1 and 2 share values, 3 has its own, and every other value uses the last set.
-		bool num = weapon == 1 || weapon == 2;
+		bool sharedGrip = weapon == 1 || weapon == 2;
 		if (!aiming)
 		{
-			return (offset: -0.18f, forward: num ? 1.36f : ((weapon == 3) ? 1.3f : 1.26f), downward: num ? (-0.03f) : ((weapon == 3) ? (-0.13f) : (-0.23f)));
+			return (offset: -0.18f, forward: sharedGrip ? 1.36f : ((weapon == 3) ? 1.3f : 1.26f), downward: sharedGrip ? (-0.03f) : ((weapon == 3) ? (-0.13f) : (-0.23f)));
 		}
-		return (offset: -0.17f, forward: 1.45f, downward: num ? (-0.11f) : ((weapon == 3) ? (-0.23f) : (-0.37f)));
+		return (offset: -0.17f, forward: 1.45f, downward: sharedGrip ? (-0.11f) : ((weapon == 3) ? (-0.23f) : (-0.37f)));
 	}
 
 	public static (float x, float y, float z) Wrist => (x: 0f, y: 0f, z: 0f);
@@ -75,9 +75,9 @@ public static class MotionRules
 			return phase;
 		}
 		crouch = Math.Clamp(crouch, 0f, 1f);
-		float num = 1.55f - 0.55f * crouch;
-		float num2 = 1.15f - 0.3f * crouch;
-		return phase + Math.Min(distance / num, dt * num2) * ((float)Math.PI * 2f);
+		float stride = 1.55f - 0.55f * crouch;
+		float maxRate = 1.15f - 0.3f * crouch;
+		return phase + Math.Min(distance / stride, dt * maxRate) * ((float)Math.PI * 2f);
 	}
 
 	public static (float sway, float bob) FootStep(float phase, float weight, float crouch)
@@ -85,8 +85,8 @@ public static class MotionRules
 		crouch = Math.Clamp(crouch, 0f, 1f);
 		weight = Math.Clamp(weight, 0f, 1f);
 		// The bob comes only from the half cycle where cos is positive, squared so it eases in.
-		float num = Math.Max(0f, (float)Math.Cos((double)phase));
-		return (sway: (float)Math.Sin((double)phase) * (0.23f - 0.155f * crouch) * weight, bob: num * num * (0.045f - 0.025f * crouch) * weight);
+		float lift = Math.Max(0f, (float)Math.Cos((double)phase));
+		return (sway: (float)Math.Sin((double)phase) * (0.23f - 0.155f * crouch) * weight, bob: lift * lift * (0.045f - 0.025f * crouch) * weight);
 	}
 
 	/// <summary>

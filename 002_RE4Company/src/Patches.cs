@@ -78,18 +78,18 @@ public static class ModBindings
 			ParsedKey = null;
 			MouseButton = 0;
 			WheelDir = 0;
-			string[] array = text.Split('+');
-			if (array.Length == 0)
+			string[] tokens = text.Split('+');
+			if (tokens.Length == 0)
 			{
 				ExtraMods = Array.Empty<string>();
 				return;
 			}
-			List<string> list = null;
+			List<string> extraMods = null;
 			// Every token except the last is a modifier, so "Ctrl+Shift+R" gives Ctrl, Shift and
 			// the key R. Empty tokens, as in "Ctrl++R", are dropped.
-			for (int i = 0; i < array.Length - 1; i++)
+			for (int i = 0; i < tokens.Length - 1; i++)
 			{
-				switch (array[i].Trim().ToLowerInvariant())
+				switch (tokens[i].Trim().ToLowerInvariant())
 				{
 				case "ctrl":
 					ModCtrl = true;
@@ -101,26 +101,26 @@ public static class ModBindings
 					ModAlt = true;
 					break;
 				default:
-					if (array[i].Trim().Length != 0)
+					if (tokens[i].Trim().Length != 0)
 					{
-						(list ?? (list = new List<string>())).Add(array[i].Trim());
+						(extraMods ?? (extraMods = new List<string>())).Add(tokens[i].Trim());
 					}
 					break;
 				}
 			}
-			ExtraMods = list?.ToArray() ?? Array.Empty<string>();
-			string text2 = array[array.Length - 1].Trim();
-			if (text2.Equals("WheelUp", StringComparison.OrdinalIgnoreCase))
+			ExtraMods = extraMods?.ToArray() ?? Array.Empty<string>();
+			string keyToken = tokens[tokens.Length - 1].Trim();
+			if (keyToken.Equals("WheelUp", StringComparison.OrdinalIgnoreCase))
 			{
 				WheelDir = 1;
 				return;
 			}
-			if (text2.Equals("WheelDown", StringComparison.OrdinalIgnoreCase))
+			if (keyToken.Equals("WheelDown", StringComparison.OrdinalIgnoreCase))
 			{
 				WheelDir = -1;
 				return;
 			}
-			switch (text2.ToLowerInvariant())
+			switch (keyToken.ToLowerInvariant())
 			{
 			case "mouseleft":
 				MouseButton = 1;
@@ -140,13 +140,13 @@ public static class ModBindings
 			}
 			// Enum.TryParse accepts numeric strings, so a bare "1" would become the Key whose
 			// numeric value is 1. Prefixing gives the Digit1 member instead.
-			if (text2.Length == 1 && char.IsDigit(text2[0]))
+			if (keyToken.Length == 1 && char.IsDigit(keyToken[0]))
 			{
-				text2 = "Digit" + text2;
+				keyToken = "Digit" + keyToken;
 			}
 			// IsDefined rejects numbers outside the enum. "None" parses to Key.None and is
 			// refused, which leaves the binding unbound.
-			if (Enum.TryParse<Key>(text2, ignoreCase: true, out var result) && result != Key.None && Enum.IsDefined(typeof(Key), result))
+			if (Enum.TryParse<Key>(keyToken, ignoreCase: true, out var result) && result != Key.None && Enum.IsDefined(typeof(Key), result))
 			{
 				ParsedKey = result;
 			}
@@ -284,29 +284,29 @@ public static class ModBindings
 		{
 			return false;
 		}
-		if (!byId.TryGetValue(id, out var value))
+		if (!byId.TryGetValue(id, out var binding))
 		{
 			return false;
 		}
-		value.EnsureParsed();
+		binding.EnsureParsed();
 		Keyboard current = Keyboard.current;
 		// Modifiers are required but not exclusive. A plain "R" binding still fires while Ctrl is
 		// held, so "R" and "Ctrl+R" both fire on Ctrl+R.
-		if (value.ModCtrl && current?.ctrlKey.isPressed != true)
+		if (binding.ModCtrl && current?.ctrlKey.isPressed != true)
 		{
 			return false;
 		}
-		if (value.ModShift && current?.shiftKey.isPressed != true)
+		if (binding.ModShift && current?.shiftKey.isPressed != true)
 		{
 			return false;
 		}
-		if (value.ModAlt && current?.altKey.isPressed != true)
+		if (binding.ModAlt && current?.altKey.isPressed != true)
 		{
 			return false;
 		}
-		for (int i = 0; i < value.ExtraMods.Length; i++)
+		for (int i = 0; i < binding.ExtraMods.Length; i++)
 		{
-			ButtonControl buttonControl = Button(value.ExtraMods[i]);
+			ButtonControl buttonControl = Button(binding.ExtraMods[i]);
 			if (buttonControl?.isPressed != true)
 			{
 				return false;
@@ -314,31 +314,30 @@ public static class ModBindings
 		}
 		// The wheel has no pressed or held state. Both modes report true on any frame that scrolls
 		// in the bound direction.
-		if (value.WheelDir != 0)
+		if (binding.WheelDir != 0)
 		{
-			float num = Mouse.current?.scroll.ReadValue().y ?? 0f;
-			if (value.WheelDir <= 0)
+			float wheel = Mouse.current?.scroll.ReadValue().y ?? 0f;
+			if (binding.WheelDir <= 0)
 			{
-				return num < 0f;
+				return wheel < 0f;
 			}
-			return num > 0f;
+			return wheel > 0f;
 		}
 		ButtonControl buttonControl2;
-		if (value.MouseButton == 0)
+		if (binding.MouseButton == 0)
 		{
-			Key? parsedKey = value.ParsedKey;
+			Key? parsedKey = binding.ParsedKey;
 			buttonControl2 = parsedKey.HasValue ? current?[parsedKey.GetValueOrDefault()] : null;
 		}
 		else
 		{
-			buttonControl2 = MouseBtn(value.MouseButton);
+			buttonControl2 = MouseBtn(binding.MouseButton);
 		}
-		ButtonControl buttonControl3 = buttonControl2;
 		if (held)
 		{
-			return buttonControl3?.isPressed ?? false;
+			return buttonControl2?.isPressed ?? false;
 		}
-		return buttonControl3?.wasPressedThisFrame ?? false;
+		return buttonControl2?.wasPressedThisFrame ?? false;
 	}
 
 	public static bool Pressed(string id)
@@ -414,14 +413,14 @@ public static class ModBindings
 			{
 				while (enumerator.MoveNext())
 				{
-					KeyControl current2 = enumerator.Current;
+					KeyControl key = enumerator.Current;
 					// Bare modifier keys are skipped, so holding Ctrl keeps capture waiting for
 					// the real key. The result uses Key.ToString, e.g. "Digit1", which
 					// EnsureParsed reads back directly.
-					if (current2.wasPressedThisFrame && current2.keyCode != Key.LeftCtrl && current2.keyCode != Key.RightCtrl && current2.keyCode != Key.LeftShift && current2.keyCode != Key.RightShift && current2.keyCode != Key.LeftAlt && current2.keyCode != Key.RightAlt)
+					if (key.wasPressedThisFrame && key.keyCode != Key.LeftCtrl && key.keyCode != Key.RightCtrl && key.keyCode != Key.LeftShift && key.keyCode != Key.RightShift && key.keyCode != Key.LeftAlt && key.keyCode != Key.RightAlt)
 					{
 						// Backspace and Delete unbind the control and discard any held modifiers.
-						return (current2.keyCode == Key.Backspace || current2.keyCode == Key.Delete) ? "None" : (text + current2.keyCode.ToString());
+						return (key.keyCode == Key.Backspace || key.keyCode == Key.Delete) ? "None" : (text + key.keyCode.ToString());
 					}
 				}
 			}
@@ -432,18 +431,18 @@ public static class ModBindings
 		}
 		// Keyboard wins over mouse, and mouse wins over the wheel, when several fire in the same
 		// frame.
-		string[] array = new string[5] { "MouseLeft", "MouseRight", "MouseMiddle", "MouseBack", "MouseForward" };
-		foreach (string name in array)
+		string[] mouseNames = new string[5] { "MouseLeft", "MouseRight", "MouseMiddle", "MouseBack", "MouseForward" };
+		foreach (string name in mouseNames)
 		{
 			if (Button(name)?.wasPressedThisFrame ?? false)
 			{
 				return text + name;
 			}
 		}
-		float num = Mouse.current?.scroll.ReadValue().y ?? 0f;
-		if (num != 0f)
+		float wheel = Mouse.current?.scroll.ReadValue().y ?? 0f;
+		if (wheel != 0f)
 		{
-			return text + ((num > 0f) ? "WheelUp" : "WheelDown");
+			return text + ((wheel > 0f) ? "WheelUp" : "WheelDown");
 		}
 		return null;
 	}
@@ -489,10 +488,10 @@ internal static class ModelReplacementCompat
 			// GetField on a derived type.
 			for (Type type = key.Item1; type != null && value == null; type = type.BaseType)
 			{
-				value = type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				value = type.GetField(name, Flags);
 				if (value == null)
 				{
-					value = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+					value = type.GetProperty(name, Flags);
 				}
 			}
 			members[key] = value;
@@ -511,7 +510,7 @@ internal static class ModelReplacementCompat
 		{
 			// Takes the first method with a matching name and parameter count. Overloads of the
 			// same arity are not told apart.
-			methods[key] = (value = (from m in obj.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+			methods[key] = (value = (from m in obj.GetType().GetMethods(Flags)
 				where m.Name == name && m.GetParameters().Length == args.Length
 				select m).FirstOrDefault());
 		}
@@ -532,9 +531,9 @@ internal static class ModelReplacementCompat
 	{
 		bodyType = AccessTools.TypeByName("ModelReplacement.BodyReplacementBase");
 		Type type = AccessTools.TypeByName("ModelReplacement.ViewStateManager");
-		MethodInfo methodInfo = ((type == null) ? null : AccessTools.Method(type, "GetViewState"));
+		MethodInfo getViewState = ((type == null) ? null : AccessTools.Method(type, "GetViewState"));
 		// Both the body type and GetViewState must exist, or the integration stays off.
-		if (bodyType == null || methodInfo == null)
+		if (bodyType == null || getViewState == null)
 		{
 			bodyType = null;
 			return;
@@ -543,7 +542,7 @@ internal static class ModelReplacementCompat
 		{
 			// The patch needs an enum return value with a ThirdPerson member. Anything else throws
 			// into the catch below, which disables the integration.
-			if (!methodInfo.ReturnType.IsEnum || !Enum.GetNames(methodInfo.ReturnType).Contains("ThirdPerson"))
+			if (!getViewState.ReturnType.IsEnum || !Enum.GetNames(getViewState.ReturnType).Contains("ThirdPerson"))
 			{
 				throw new InvalidOperationException("Unsupported view-state enum; keeping native rendering");
 			}
@@ -553,11 +552,11 @@ internal static class ModelReplacementCompat
 				{
 					// The second null test uses Unity's overloaded equality, which also catches a
 					// destroyed controller that the pattern match lets through.
-					if (!(Read(instance, "controller") is PlayerControllerB playerControllerB) || playerControllerB == null || playerControllerB != Controller.Player || !OutfitMode.Enabled(playerControllerB) || !playerControllerB.isPlayerControlled || playerControllerB.isPlayerDead)
+					if (!(Read(instance, "controller") is PlayerControllerB player) || player == null || player != Controller.Player || !OutfitMode.Enabled(player) || !player.isPlayerControlled || player.isPlayerDead)
 					{
 						return false;
 					}
-					return Shoulder(playerControllerB);
+					return Shoulder(player);
 				}
 				catch (Exception e)
 				{
@@ -567,13 +566,13 @@ internal static class ModelReplacementCompat
 				}
 			};
 			// Before is generic and is closed over the actual enum type at runtime.
-			MethodInfo method = typeof(ReplacementViewHook).GetMethod("Before").MakeGenericMethod(methodInfo.ReturnType);
-			harmony.Patch(methodInfo, new HarmonyMethod(method));
+			MethodInfo method = typeof(ReplacementViewHook).GetMethod("Before").MakeGenericMethod(getViewState.ReturnType);
+			harmony.Patch(getViewState, new HarmonyMethod(method));
 			Plugin.Log("Optional ModelReplacementAPI view-state and avatar integration enabled.");
 		}
-		catch (Exception e2)
+		catch (Exception e)
 		{
-			Warn(e2);
+			Warn(e);
 			ReplacementViewHook.ThirdPerson = null;
 			bodyType = null;
 		}
@@ -598,7 +597,7 @@ internal static class ModelReplacementCompat
 		}
 		Component component = p.GetComponent(bodyType);
 		// A missing IsActive counts as active. A null replacementModel means no replacement.
-		if (component == null || ((Read(component, "IsActive") is bool flag) && !flag) || !(Read(component, "replacementModel") is GameObject gameObject) || gameObject == null)
+		if (component == null || ((Read(component, "IsActive") is bool isActive) && !isActive) || !(Read(component, "replacementModel") is GameObject gameObject) || gameObject == null)
 		{
 			return null;
 		}

@@ -32,14 +32,14 @@ public static class SourceGripAim
     private static Quaternion Correction(Re4Rig rig, GameObject weapon, Vector3 target)
     {
         static System.Numerics.Vector3 N(Vector3 v) => new(v.x, v.y, v.z);
-        Transform wrist = rig.Bone(2);
+        Transform chest = rig.Bone(RigBones.Spine2);
         Quaternion current = weapon.transform.rotation;
-        Vector3 shoulder = weapon.transform.InverseTransformPoint(wrist.position);
+        Vector3 shoulder = weapon.transform.InverseTransformPoint(chest.position);
         System.Numerics.Quaternion q = AimMath.Align(
-            N(wrist.position), N(target), N(AimLaser.MuzzleLocal(weapon)), N(shoulder),
+            N(chest.position), N(target), N(AimLaser.MuzzleLocal(weapon)), N(shoulder),
             new(current.x, current.y, current.z, current.w), weapon.transform.lossyScale.x);
         // Returned as a world-space delta from the current rotation, so it can be premultiplied
-        // onto the wrist.
+        // onto the chest.
         return new Quaternion(q.X, q.Y, q.Z, q.W) * Quaternion.Inverse(current);
     }
 
@@ -48,8 +48,8 @@ public static class SourceGripAim
     {
         // Template 0 uses a separate alignment path.
         if (WeaponSpec.Template(index) == 0) { AimAlignment.Apply(rig, weapon, target, index); return; }
-        Transform wrist = rig.Bone(2);
-        if (wrist == null || rig.Bone(HeldWeaponRules.For(index).GripBone) == null) return;
+        Transform chest = rig.Bone(RigBones.Spine2);
+        if (chest == null || rig.Bone(HeldWeaponRules.For(index).GripBone) == null) return;
         Quaternion correction;
         // During recoil the correction is measured on the still aim pose rather than the fire
         // frame. The bones are snapshotted and restored afterward, so only the correction carries
@@ -81,8 +81,8 @@ public static class SourceGripAim
             }
         }
         else correction = Correction(rig, weapon, target);
-        // Rotates the wrist, then remounts so the weapon follows the corrected wrist.
-        wrist.rotation = correction * wrist.rotation;
+        // Rotates the chest, then remounts so the weapon follows the corrected chest.
+        chest.rotation = correction * chest.rotation;
         Mount(rig, weapon, index);
     }
 }
