@@ -272,14 +272,14 @@ public static class ArsenalCombat
         // Mines step at a fixed 30 Hz from LastTick, at most 30 steps (one second) per frame; the
         // 1e-6 keeps an elapsed time of exactly 2/30 s from rounding down to one step. For
         // example, 0.05 s elapsed gives one step, and about 0.017 s carries into the next frame.
-        int steps = Mathf.Min(30, Mathf.Max(0, (int)Math.Floor((Time.time - mine.LastTick) * 30f + 1e-6)));
+        int steps = Mathf.Min(MineRules.Rate, Mathf.Max(0, (int)Math.Floor((Time.time - mine.LastTick) * 30f + 1e-6)));
         while (steps-- > 0)
         {
             mine.LastTick += 1f / 30f;
             // At 30 Hz, 211 ticks is about 7.03 s of flight before the mine blows on its own.
-            if (++mine.Ticks >= 211) { Blast(mine); shots.Remove(mine); return; }
+            if (++mine.Ticks >= MineRules.FlightTicks) { Blast(mine); shots.Remove(mine); return; }
             // Steering is in the sim, so lag can't bend the path behind.
-            if (mine.Homing && mine.Ticks > 3)
+            if (mine.Homing && mine.Ticks > MineRules.InitialWait)
             {
                 FindMineTarget(mine, false);
                 if (mine.Target != null)
@@ -317,7 +317,7 @@ public static class ArsenalCombat
                 mine.Velocity = Vector3.zero;
                 // The fuse and first beep count from sim time (LastTick), not Time.time, so frame
                 // lag cannot shorten them. 151/30 is about 5.03 s after contact.
-                mine.Detonate = mine.LastTick + 151f / 30f;
+                mine.Detonate = mine.LastTick + MineRules.AttachedTicks / 30f;
                 mine.NextBeep = mine.LastTick + 1f / 30f;
                 return;
             }

@@ -92,7 +92,7 @@ private void SendCombat(string op){PlayerControllerB player=Player;if(op=="kick"
 /// The local player uses the CharacterController height. Others fall back to 1.5 crouched or 2.5
 /// standing.
 /// </summary>
-public static float BodyHeight(PlayerControllerB player)=>player==Player&&player.thisController!=null?player.thisController.height:player.isCrouching?1.5f:2.5f;
+public static float BodyHeight(PlayerControllerB player)=>player==Player&&player.thisController!=null?player.thisController.height:player.isCrouching?MotionRules.CrouchingHeight:MotionRules.StandingHeight;
 /// <summary>
 /// The origin sits at 90% of body height, so 2.5 gives 2.25 above the feet.
 /// </summary>

@@ -93,11 +93,11 @@ public sealed class Loadout{
         int At(int[] a,int i)=>i<a.Length?a[i]:0;
         // This must run before the resize, or values at shifted or dropped positions are lost. At
         // reads 0 past the end of a short array.
-        for(int i=24;i<WeaponKeys.Length;i++) if(i<Loaded.Length)MissingWeaponProgress[WeaponKeys[i]]=new AddonWeaponProgress{Loaded=Loaded[i],Power=At(PowerLevel,i),Capacity=At(CapacityLevel,i),Speed=At(SpeedLevel,i),Reload=At(ReloadLevel,i),Exclusive=i<Exclusive.Length&&Exclusive[i]};
+        for(int i=WeaponSpec.BuiltinCount;i<WeaponKeys.Length;i++) if(i<Loaded.Length)MissingWeaponProgress[WeaponKeys[i]]=new AddonWeaponProgress{Loaded=Loaded[i],Power=At(PowerLevel,i),Capacity=At(CapacityLevel,i),Speed=At(SpeedLevel,i),Reload=At(ReloadLevel,i),Exclusive=i<Exclusive.Length&&Exclusive[i]};
         // Remembers the selected weapon by name, but only when it is in the remapped range.
-        string selected=Weapon>=24&&Weapon<WeaponKeys.Length?WeaponKeys[Weapon]:"";
+        string selected=Weapon>=WeaponSpec.BuiltinCount&&Weapon<WeaponKeys.Length?WeaponKeys[Weapon]:"";
         Array.Resize(ref Loaded,WeaponSpec.All.Length);Array.Resize(ref PowerLevel,WeaponSpec.All.Length);Array.Resize(ref CapacityLevel,WeaponSpec.All.Length);Array.Resize(ref SpeedLevel,WeaponSpec.All.Length);Array.Resize(ref ReloadLevel,WeaponSpec.All.Length);Array.Resize(ref Exclusive,WeaponSpec.All.Length);
-        for(int i=24;i<WeaponSpec.All.Length;i++){MissingWeaponProgress.TryGetValue(WeaponSpec.All[i].Name,out var m);Loaded[i]=m?.Loaded??0;PowerLevel[i]=m?.Power??0;CapacityLevel[i]=m?.Capacity??0;SpeedLevel[i]=m?.Speed??0;ReloadLevel[i]=m?.Reload??0;Exclusive[i]=m?.Exclusive??false;}
+        for(int i=WeaponSpec.BuiltinCount;i<WeaponSpec.All.Length;i++){MissingWeaponProgress.TryGetValue(WeaponSpec.All[i].Name,out var m);Loaded[i]=m?.Loaded??0;PowerLevel[i]=m?.Power??0;CapacityLevel[i]=m?.Capacity??0;SpeedLevel[i]=m?.Speed??0;ReloadLevel[i]=m?.Reload??0;Exclusive[i]=m?.Exclusive??false;}
         // A selected weapon that no longer exists falls back to slot 0.
         if(selected.Length>0){Weapon=Array.FindIndex(WeaponSpec.All,w=>w.Name==selected);if(Weapon<0)Weapon=0;}
         // Stores the current order so the next load takes the early return.

@@ -54,7 +54,7 @@ public static class MaskedBreakFree
             Hold hold = kv.Value;
             // && binds tighter than ||. Released holds stay 0.85 s, matching EscapeDuration, so
             // the kick can play; unreleased ones drop once the native grab ends.
-            if(hold.Player == null || hold.Player.isPlayerDead || hold.Enemy == null || hold.Released>=0&&Time.time-hold.Released>.85f || hold.Released<0&&(!Grabbing(hold.Enemy)||hold.Enemy.inSpecialAnimationWithPlayer!=hold.Player)) holds.Remove(kv.Key);
+            if(hold.Player == null || hold.Player.isPlayerDead || hold.Enemy == null || hold.Released>=0&&Time.time-hold.Released>MercRestraints.EscapeDuration || hold.Released<0&&(!Grabbing(hold.Enemy)||hold.Enemy.inSpecialAnimationWithPlayer!=hold.Player)) holds.Remove(kv.Key);
         }
         // Each retry ends at its one-second deadline or on success.
         foreach(var pending in pendingRelease.ToArray()) if(Time.time>pending.Value.until || TryRelease(pending.Key,pending.Value.id)) pendingRelease.Remove(pending.Key);

@@ -101,7 +101,7 @@ internal static class MerchantDialogueRules {
             int supplyIndex = index - 1000;
             return supplyIndex >= 0 && supplyIndex < WeaponSpec.Supplies.Length && ShopRules.SupplyAvailable(s, WeaponSpec.Supplies[supplyIndex]) ? ShopRules.SupplyPrice(WeaponSpec.Supplies[supplyIndex]) : -1;
         }
-        if (op == "buyscope") return 20000;
+        if (op == "buyscope") return ThermalScopes.Price;
         if (op == "case") return s.CaseWidth >= 15 ? -1 : ShopRules.CasePrice(s.CaseWidth);
         if (op == "vest") return s.TacticalVest ? -1 : 60000;
         // Herb 0 is always offered. Herb 1 is offered only when nonRE4 is true.

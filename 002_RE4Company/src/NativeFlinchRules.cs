@@ -10,7 +10,7 @@ namespace RE4Company
             // References 0 to 23 are looked up in this table, and unlisted ones in that range
             // count as Handgun. Any other reference falls through to the mode string, so the mode
             // is only consulted then.
-            if (reference >= 0 && reference < 24)
+            if (reference >= 0 && reference < WeaponSpec.BuiltinCount)
             {
                 switch (reference)
                 {

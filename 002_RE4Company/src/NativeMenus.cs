@@ -362,11 +362,11 @@ public sealed class NativeMenus
         var herb=s.Items.FirstOrDefault(i=>i.CaseId==herbSourceId);
         for(int n=0;n<s.Items.Count;n++)
         {
-            int i=n;var it=s.Items[n];var (w,h)=it.Size;
+            var it=s.Items[n];var (w,h)=it.Size;
             // The carried case item is drawn only as the ghost. A flashlight move has movingIndex
             // -1 and skips nothing.
             if(moving!=null && n==movingIndex)continue;
-            var rect=UiArt.Rect($"Case item {i}",itemsRoot,0,0,1,1);pieces.Add((rect,it.X,it.Y,w,h));
+            var rect=UiArt.Rect($"Case item {n}",itemsRoot,0,0,1,1);pieces.Add((rect,it.X,it.Y,w,h));
             bool combineTarget=CanMixHerbs(herb,it);
             // The blue glow stretches over the whole item rect.
             if(combineTarget){var glow=UiArt.Image(rect,null,0,0,1,1,new Color(.13f,.38f,.88f,.48f)).rectTransform;glow.anchorMin=Vector2.zero;glow.anchorMax=Vector2.one;glow.offsetMin=glow.offsetMax=Vector2.zero;}
@@ -542,7 +542,7 @@ public sealed class NativeMenus
     }
     private void Commands(Transform p,Controller c)
     {
-        var item=c.State.Items[selected];int w=Array.FindIndex(WeaponSpec.All,v=>v.Name==item.Kind);
+        var item=c.State.Items[selected];int weapon=Array.FindIndex(WeaponSpec.All,v=>v.Name==item.Kind);
         // The shortcut grid needs 164 units. The full list is 252 with shared storage open, which
         // adds Store, and 244 otherwise.
         float height=shortcuts?164:SharedStorage.Open?252:244;
@@ -577,10 +577,10 @@ public sealed class NativeMenus
         if(!item.IsNative&&(item.Kind=="Infrared scope"||(ThermalScopes.Rifle(item)&&!item.ThermalScope)))Button(menu,"Attach scope",10,8+row++*28,150,26,()=>{combineId=item.CaseId;commands=false;});
         if(!item.IsNative&&ThermalScopes.Rifle(item)&&item.ThermalScope)Button(menu,"Remove scope",10,8+row++*28,150,26,()=>{Session.Request("scopedetach",0,default,item.CaseId);commands=false;});
         if(!item.IsNative&&!item.Locked)Button(menu,"Drop",10,8+row++*28,128,26,()=>{Session.Request("drop",selected,default,item.CaseId);commands=false;}); // weapons and ammo alike
-        if(!item.IsNative&&w>=0)
+        if(!item.IsNative&&weapon>=0)
         {
-            bool equipped=c.Armed&&c.State.Weapon==w;
-            Button(menu,equipped?"Unequip":"Equip",10,8+row++*28,128,26,()=>{if(equipped)Session.Request("unequip",0,default,item.CaseId);else Session.Request("equip",w);commands=false;});
+            bool equipped=c.Armed&&c.State.Weapon==weapon;
+            Button(menu,equipped?"Unequip":"Equip",10,8+row++*28,128,26,()=>{if(equipped)Session.Request("unequip",0,default,item.CaseId);else Session.Request("equip",weapon);commands=false;});
         }
         if(!item.IsNative&&item.Kind=="Blue herb")Button(menu,"Use",10,8+row++*28,128,26,()=>{Session.Request("useblue",0,default,item.CaseId);commands=false;},ContentRules.CanUseBlue(c.State.SaleUpgrades,GameplaySettings.Current.NonRE4Content));
         if(OriginalPickupRules.Id(item.Kind)>=0)
@@ -597,7 +597,7 @@ public sealed class NativeMenus
         }
         // Split starts at half the stack, rounded down: 7 rounds give 3.
         if(InventoryActions.IsAmmo(item)&&item.Count>1)Button(menu,"Split",10,8+row++*28,128,26,()=>{splitId=item.CaseId;splitAmount=Math.Max(1,item.Count/2);commands=false;});
-        if(item.IsNative||w>=0||CampaignConsumables.Throwable(item.Kind))Button(menu,"Shortcut",10,8+row++*28,150,26,()=>shortcuts=true);
+        if(item.IsNative||weapon>=0||CampaignConsumables.Throwable(item.Kind))Button(menu,"Shortcut",10,8+row++*28,150,26,()=>shortcuts=true);
         Button(menu,"Move",10,8+row++*28,150,26,BeginMove);Button(menu,"Rotate",10,8+row++*28,128,26,()=>{if(selected>=0&&selected<c.State.Items.Count)Session.Request("move",selected,default,"rotate:"+c.State.Items[selected].CaseId);});
     }
     private void Animate(Controller c)
@@ -759,15 +759,15 @@ public sealed class NativeMenus
         if(Time.frameCount==combineStartedFrame||placementPending||!mouse.leftButton.wasPressedThisFrame)return;
         if(!BoardPointer(c,out var x,out var y)||x<0||y<0||x>=c.State.CaseWidth||y>=c.State.CaseHeight)return;
         int targetIndex=items.FindIndex(item=>x>=item.X&&y>=item.Y&&x<item.X+item.Size.Item1&&y<item.Y+item.Size.Item2);
-        var current=items[sourceIndex];var target=targetIndex>=0?items[targetIndex]:null;
+        var target=targetIndex>=0?items[targetIndex]:null;
         // Clicking the source herb itself cancels.
         if(targetIndex==sourceIndex){CancelMove();return;}
         // The mix request names the target first, then the carried herb.
-        if(CanMixHerbs(current,target)){CancelMove();Session.Request("mix",0,default,target.CaseId+"|"+current.CaseId);return;}
+        if(CanMixHerbs(source,target)){CancelMove();Session.Request("mix",0,default,target.CaseId+"|"+source.CaseId);return;}
         // In herb mode the ghost may land only on empty cells; swaps are refused.
-        if(target!=null||!InventoryActions.CanMoveOrSwap(c.State,current,moving.X,moving.Y,moving.Rotated,false)){UiAudio.Play("error");return;}
+        if(target!=null||!InventoryActions.CanMoveOrSwap(c.State,source,moving.X,moving.Y,moving.Rotated,false)){UiAudio.Play("error");return;}
         placementPending=true;placedAt=Time.unscaledTime+.15f;
-        Session.Request("move",sourceIndex,new Vector3(moving.X,moving.Y,moving.Rotated?1:0),"combineplace:"+current.CaseId);
+        Session.Request("move",sourceIndex,new Vector3(moving.X,moving.Y,moving.Rotated?1:0),"combineplace:"+source.CaseId);
     }
     private sealed class Offer{public int Index,Price;public bool Available,Discounted;public string Name="",Art="",Action="buy",Suffix="",Payload="";public int Count=1;}
     private List<Offer> Offers(Controller c)
@@ -813,15 +813,15 @@ public sealed class NativeMenus
             // Add-on items that are not weapons use their registered merchant price.
             foreach(var custom in GameApi.CustomItems)if(!GameApi.TryGetWeapon(custom.Id,out _)&&custom.PurchasePrice is int customPrice)
                 list.Add(new Offer{Name=custom.Id,Art=UiArt.Item(custom.Id)??"",Action="addonbuy",Payload=custom.Id,Price=customPrice,Available=merchantPlaced});
-            list.Add(new Offer{Name="Infrared scope",Action="buyscope",Price=20000,Art=UiArt.Item("Infrared scope")??"",Available=merchantPlaced});
+            list.Add(new Offer{Name=ThermalScopes.Kind,Action="buyscope",Price=ThermalScopes.Price,Art=UiArt.Item(ThermalScopes.Kind)??"",Available=merchantPlaced});
             list.Add(new Offer{Name="Yellow herb",Action="buyherb",Index=0,Price=MedallionRules.HerbPrice(s,0),Art=UiArt.Item("Yellow herb")??"",Available=merchantPlaced});
             // The blue herb is only sold when extra content is enabled.
             if(GameplaySettings.Current.NonRE4Content)list.Add(new Offer{Name="Blue herb",Action="buyherb",Index=1,Price=MedallionRules.HerbPrice(s,1),Art=UiArt.Item("Blue herb")??"",Available=merchantPlaced});
             list.Add(new Offer{Name="First aid spray",Action="buyspray",Count=1,Price=5000,Available=merchantPlaced&&NativeDropRules.SprayAvailable(s.SprayPurchasedDay,MerchantStock.Day),Art=UiArt.Item("First aid spray")??""});
-            if(!s.TacticalVest)list.Add(new Offer{Name="Tactical Vest",Action="vest",Price=60000,Available=merchantPlaced});
+            if(!s.TacticalVest)list.Add(new Offer{Name="Tactical Vest",Action="vest",Price=ShopRules.TacticalVestPrice,Available=merchantPlaced});
             foreach(var name in WeaponSpec.Supplies)if(ShopRules.SupplyAvailable(s,name))
                 list.Add(new Offer{Name=name,Count=ShopRules.SupplyCount(name),Art=UiArt.Item(name)??"",Index=Array.IndexOf(WeaponSpec.Supplies,name)+1000,Price=ShopRules.SupplyPrice(name),Available=merchantPlaced});
-            for(int i=0;i<WeaponSpec.All.Length;i++)if(ShopRules.CanRefillRocket(s,i))list.Add(new Offer{Name=WeaponSpec.All[i].Name,Suffix=" +1 rocket",Index=i,Price=5000,Action="refill",Available=merchantPlaced});
+            for(int i=0;i<WeaponSpec.All.Length;i++)if(ShopRules.CanRefillRocket(s,i))list.Add(new Offer{Name=WeaponSpec.All[i].Name,Suffix=" +1 rocket",Index=i,Price=ShopRules.RocketRefillPrice,Action="refill",Available=merchantPlaced});
             // The case name follows the current width; the offer is unavailable once the width
             // reaches 15.
             list.Add(new Offer{Name=s.CaseWidth<12?"Attache Case M":s.CaseWidth<14?"Attache Case L":"Attache Case XL",Index=0,Price=ShopRules.CasePrice(s.CaseWidth),Action="case",Available=merchantPlaced&&s.CaseWidth<15});
@@ -960,14 +960,14 @@ public sealed class NativeMenus
                 double current=category==2?s.ReloadTime(weapon):category==1?s.Interval(weapon):category==0?(weapon==15?s.BlastRadius(weapon):ShopDescriptions.Damage(s.PowerExact(weapon),2,4)):s.Capacity(weapon);
                 double next=category==2?WeaponTunes.Reload(weapon,level+1):category==1?WeaponTunes.Interval(weapon,level+1):category==0?(weapon==15?s.BlastRadius(weapon)+4:ShopDescriptions.Damage(WeaponTunes.Power(weapon,level+1),2,4)):WeaponTunes.Capacity(weapon,level+1);
                 Label(p,current.ToString("0.###")+(price>=0?" → "+next.ToString("0.###"):"")+(category==1||category==2?" s":category==0&&weapon==15?" m":""),425,y,172,18,16);
-            }int ex=MedallionRules.UpgradePrice(s,WeaponTunes.ExclusivePrice(weapon));
-            if(ex>=0){Button(p,s.HasExclusive(weapon)?"Exclusive purchased":"Exclusive",38,379,208,18,()=>Session.Request("exclusive",weapon),selectedOffer.Available&&s.CanExclusive(weapon));Label(p,s.HasExclusive(weapon)?"":ex.ToString("N0")+" PTAS",260,379,155,18,17);Label(p,WeaponTunes.ExclusiveDescription(weapon),425,379,172,18,12);}
+            }int exclusivePrice=MedallionRules.UpgradePrice(s,WeaponTunes.ExclusivePrice(weapon));
+            if(exclusivePrice>=0){Button(p,s.HasExclusive(weapon)?"Exclusive purchased":"Exclusive",38,379,208,18,()=>Session.Request("exclusive",weapon),selectedOffer.Available&&s.CanExclusive(weapon));Label(p,s.HasExclusive(weapon)?"":exclusivePrice.ToString("N0")+" PTAS",260,379,155,18,17);Label(p,WeaponTunes.ExclusiveDescription(weapon),425,379,172,18,12);}
             }
         }
         else Button(p,shopPage==2?"Sell":"Buy",30,318,175,35,()=>ConfirmOffer(c,selectedOffer),selectedOffer.Available);
-        int wi=Array.FindIndex(WeaponSpec.All,w=>w.Name==selectedOffer.Name);
+        int weaponIndex=Array.FindIndex(WeaponSpec.All,w=>w.Name==selectedOffer.Name);
         // Rocket refills carry the weapon's name but use the item description.
-        var desc=wi>=0&&selectedOffer.Action!="refill"?ShopDescriptions.Weapon(c.State,wi,DamageScale.GunMultiplier,DamageScale.DamageDivisor):ShopDescriptions.Item(selectedOffer.Name,selectedOffer.Action,selectedOffer.Count,c.State);
+        var desc=weaponIndex>=0&&selectedOffer.Action!="refill"?ShopDescriptions.Weapon(c.State,weaponIndex,DamageScale.GunMultiplier,DamageScale.DamageDivisor):ShopDescriptions.Item(selectedOffer.Name,selectedOffer.Action,selectedOffer.Count,c.State);
         // The tune page leaves the description empty; other pages show it beside the preview.
         var detail=Label(p,shopPage==1?"":desc,shopPage==1?40:260,shopPage==1?402:300,shopPage==1?550:335,shopPage==1?16:74,shopPage==1?12:14);
         detail.enableWordWrapping=true;detail.enableAutoSizing=true;detail.fontSizeMin=10;detail.fontSizeMax=14;detail.margin=new Vector4(8,5,8,5);detail.alignment=TextAlignmentOptions.TopLeft;

@@ -60,6 +60,6 @@ public static class OriginalGrenadeRules
 
     public static bool InHand(float frame, bool spare)
     {
-        return frame < ReleaseFrame || spare && frame >= 25;
+        return frame < ReleaseFrame || spare && frame >= RearmFrame;
     }
 }

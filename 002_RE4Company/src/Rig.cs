@@ -97,12 +97,12 @@ public static class HeldWeaponRules
         // The index is mapped to its template first; anything outside 0..23, the size of lengths,
         // throws.
         index = WeaponSpec.Template(index);
-        if (index is < 0 or >= 24) throw new System.ArgumentOutOfRangeException(nameof(index));
+        if (index is < 0 or >= WeaponSpec.BuiltinCount) throw new System.ArgumentOutOfRangeException(nameof(index));
         // Motion 0 picks one base offset set; indices 16 to 23 then override it.
-        bool right = WeaponSpec.All[index].Motion == 0;
-        var depth = right ? 0.075f : 0.055f;
-        var support = new System.Numerics.Vector3(-0.02f, right ? -0.025f : -0.035f, depth);
-        var grip = right
+        bool handgun = WeaponSpec.All[index].Motion == 0;
+        var depth = handgun ? 0.075f : 0.055f;
+        var support = new System.Numerics.Vector3(-0.02f, handgun ? -0.025f : -0.035f, depth);
+        var grip = handgun
             ? new System.Numerics.Vector3(-0.03f, -0.015f, 0.025f)
             : new System.Numerics.Vector3(index is 3 or 23 ? -0.025f : -0.025f,
                 index is 3 or 23 ? -0.02f : -0.02f, index is 3 or 23 ? 0.16f : 0.3f);

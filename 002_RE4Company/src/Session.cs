@@ -252,9 +252,9 @@ public sealed class Session {
                 var world = packet.Op == "world";
                 // Ceiling division into 24,000-character parts. A 50,001-character wire gives
                 // (50,001 + 23,999) / 24,000 = 3 parts, and the last part holds 2,001 characters.
-                var chunks = (wire.Length + 24_000 - 1)
-                    / 24_000;
-                if (chunks > 1024) {
+                var chunks = (wire.Length + WorldChunkBuffer.ChunkSize - 1)
+                    / WorldChunkBuffer.ChunkSize;
+                if (chunks > WorldChunkBuffer.MaximumChunks) {
                     Plugin.Log("RE4 snapshot exceeds the transport safety limit");
                     return;
                 }
@@ -267,8 +267,8 @@ public sealed class Session {
                 for (var i = 0; i < chunks; i++)
                     Send(channel, target, new Packet {
                         Op = op, Client = revision, Index = i, Amount = chunks,
-                        Text = wire.Substring(i * 24_000,
-                            Math.Min(24_000, wire.Length - i * 24_000))
+                        Text = wire.Substring(i * WorldChunkBuffer.ChunkSize,
+                            Math.Min(WorldChunkBuffer.ChunkSize, wire.Length - i * WorldChunkBuffer.ChunkSize))
                     });
                 return;
             }
@@ -330,8 +330,8 @@ public sealed class Session {
         // weapons (index 24 and up) or characters (index 9 and up). For pose packets the weapon
         // index is carried in Amount.
         if (!AddonBridge.PeerReady(client) &&
-            (packet.Op == "pose" && packet.Amount >= 24 ||
-             packet.Op is "shot" or "anim" or "weaponammo" && packet.Index >= 24 ||
+            (packet.Op == "pose" && packet.Amount >= WeaponSpec.BuiltinCount ||
+             packet.Op is "shot" or "anim" or "weaponammo" && packet.Index >= WeaponSpec.BuiltinCount ||
              packet.Op == "leonsuit" && packet.Index >= 9)) return;
         if (client == network.LocalClientId) Apply(packet);
         else Send(ReplyChannel, client, packet);
@@ -343,8 +343,8 @@ public sealed class Session {
         byte[] raw = null;
         foreach (var client in network.ConnectedClientsIds) {
             if (!AddonBridge.PeerReady(client) &&
-                (packet.Op == "pose" && packet.Amount >= 24 ||
-                 packet.Op is "shot" or "anim" or "weaponammo" && packet.Index >= 24 ||
+                (packet.Op == "pose" && packet.Amount >= WeaponSpec.BuiltinCount ||
+                 packet.Op is "shot" or "anim" or "weaponammo" && packet.Index >= WeaponSpec.BuiltinCount ||
                  packet.Op == "leonsuit" && packet.Index >= 9)) continue;
             if (client == network.LocalClientId) Apply(packet);
             else {
@@ -408,7 +408,7 @@ public sealed class Session {
         if (p.Op is "state" or "heal" or "reload" or "storage") replyChunks.DiscardPending();
         if (p.State != null) {
             // Locked non-native flashlights are stripped from every received state. The host does
-            // the same at 577.
+            // the same in Process.
             p.State.Items.RemoveAll(i => !i.IsNative && i.Kind == "Flashlight" && i.Locked);
             p.State.EnsureWeaponSlots();
             controller.State = p.State;
@@ -612,7 +612,7 @@ public sealed class Session {
             // Frames are counted at 30 per second. Release happens at 5 frames, about 0.167 s
             // after the wind-up starts.
             var frames = (Time.time - action.At) * 30f;
-            if (!action.Released && frames >= 5f) {
+            if (!action.Released && frames >= OriginalGrenadeRules.ReleaseFrame) {
                 // At release the grenade is found again by case id and kind, and the count must
                 // still be above zero. A stack sold, dropped or used during the wind-up cancels
                 // the throw.
@@ -630,7 +630,7 @@ public sealed class Session {
                 if (--item.Count == 0) state.Items.Remove(item);
                 Reply(entry.Key);
             }
-            if (frames >= (action.Spare ? 30 : 15)) {
+            if (frames >= (action.Spare ? OriginalGrenadeRules.RepeatEndFrame : OriginalGrenadeRules.LastEndFrame)) {
                 grenadeActions.Remove(entry.Key);
                 if (state.Count(action.Kind) == 0) SetGrenade(entry.Key, state, "");
                 Reply(entry.Key);
@@ -660,8 +660,8 @@ public sealed class Session {
         }
         // Resolve the lever once and avoid repeated scene searches for every peer.
         if (request.Op == "leverpose") {
-            if (nextLever.TryGetValue(client, out var lastLever) &&
-                Time.unscaledTime < lastLever) return;
+            if (nextLever.TryGetValue(client, out var leverReadyAt) &&
+                Time.unscaledTime < leverReadyAt) return;
             nextLever[client] = Time.unscaledTime + .25f;
             if (cachedLever == null) cachedLever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
             if (LeonSuit.IsLeon(player) && cachedLever != null &&
@@ -706,7 +706,7 @@ public sealed class Session {
             return;
         }
         // The handshake must never be dropped behind normal action throttling.
-        if (request.Op != "hello" && !InventoryActions.ThrottleExempt(request.Op) && nextMessage.TryGetValue(client, out var last) && Time.time < last) return;
+        if (request.Op != "hello" && !InventoryActions.ThrottleExempt(request.Op) && nextMessage.TryGetValue(client, out var nextAllowed) && Time.time < nextAllowed) return;
         nextMessage[client] = Time.time + .025f;
         // State is created on first use from saved data, after the throttle check.
         if (!Players.TryGetValue(client, out var state)) { state = MercSaves.RestorePlayer(client, player); Players.Add(client, state); }
@@ -716,7 +716,7 @@ public sealed class Session {
         // sync packet on the same sequenced channel.
         if (request.Op == "hello") {
             // Hello is throttled to once per second in unscaled time.
-            if (nextHello.TryGetValue(client, out var lastHello) && Time.unscaledTime < lastHello) return;
+            if (nextHello.TryGetValue(client, out var helloReadyAt) && Time.unscaledTime < helloReadyAt) return;
             nextHello[client] = Time.unscaledTime + 1f;
             AshleyCompanion.Send(client);
             AshleyCompanion.SendTurrets(client);
@@ -832,7 +832,7 @@ public sealed class Session {
             return;
         }
         // Add-on weapons (index 24 and up) can be equipped only when every peer is ready.
-        if (request.Op == "equip" && request.Index >= 24 && !AddonBridge.AllReady) return;
+        if (request.Op == "equip" && request.Index >= WeaponSpec.BuiltinCount && !AddonBridge.AllReady) return;
         if (request.Op == "equip") {
             if (state.Owns(request.Index) && !reloading.ContainsKey(client)) {
                 SetGrenade(client, state, "");
@@ -861,14 +861,14 @@ public sealed class Session {
             var item = state.Items.FirstOrDefault(i => i.CaseId == request.Text);
             // A native item counts as held only if it is the currently held object. A case item
             // counts if it is the selected grenade kind or the owned current weapon.
-            bool native = item != null && (item.IsNative ? player.currentlyHeldObjectServer != null &&
+            bool isHeld = item != null && (item.IsNative ? player.currentlyHeldObjectServer != null &&
                 player.currentlyHeldObjectServer.NetworkObjectId == item.NativeId : item.Kind == state.Grenade || item.Kind == WeaponSpec.All[state.Weapon].Name && state.Owns(state.Weapon));
-            if (native && !reloading.ContainsKey(client)) {
+            if (isHeld && !reloading.ContainsKey(client)) {
                 SetGrenade(client, state, "");
                 NativeInventory.HostHolster(client);
                 Deliver(client, new Packet { Op = "stow" });
             }
-            else if (native) Deliver(client, new Packet { Op = "dropresult", Text = "Wait for the reload to finish before unequipping" });
+            else if (isHeld) Deliver(client, new Packet { Op = "dropresult", Text = "Wait for the reload to finish before unequipping" });
             Reply(client);
             return;
         }
@@ -909,7 +909,7 @@ public sealed class Session {
         }
         // A reload that blocks this item wins over any drop. Only Leon can drop. After a drop, an
         // empty grenade selection is cleared and an unowned weapon disarms.
-        if (request.Op == "drop") { var id = request.Text.Length > 0 ? state.Items.FindIndex(i => i.CaseId == request.Text) : request.Index; string result = "Switch to an RE4 character before dropping RE4 items"; bool reloadBlocksDrop = reloading.ContainsKey(client) && reloadWeapon.TryGetValue(client, out int reloadWeaponIndex) && InventoryActions.ReloadBlocksDrop(state, id, reloadWeaponIndex); bool dropped = false; if (reloadBlocksDrop) result = "Wait for this weapon to finish reloading"; else if (LeonSuit.IsLeon(player)) dropped = Director.Instance.Drop(player, state, id, out result); if (dropped && state.Grenade.Length > 0 && state.Count(state.Grenade) == 0) SetGrenade(client, state, ""); if (dropped && !state.Owns(state.Weapon)) Deliver(client, new Packet { Op = "disarm" }); Reply(client); Deliver(client, new Packet { Op = "dropresult", Text = dropped ? "" : result }); Deliver(client, new Packet { Op = "uisound", Index = dropped ? 1 : 0 }); return; }
+        if (request.Op == "drop") { var index = request.Text.Length > 0 ? state.Items.FindIndex(i => i.CaseId == request.Text) : request.Index; string result = "Switch to an RE4 character before dropping RE4 items"; bool reloadBlocksDrop = reloading.ContainsKey(client) && reloadWeapon.TryGetValue(client, out int reloadWeaponIndex) && InventoryActions.ReloadBlocksDrop(state, index, reloadWeaponIndex); bool dropped = false; if (reloadBlocksDrop) result = "Wait for this weapon to finish reloading"; else if (LeonSuit.IsLeon(player)) dropped = Director.Instance.Drop(player, state, index, out result); if (dropped && state.Grenade.Length > 0 && state.Count(state.Grenade) == 0) SetGrenade(client, state, ""); if (dropped && !state.Owns(state.Weapon)) Deliver(client, new Packet { Op = "disarm" }); Reply(client); Deliver(client, new Packet { Op = "dropresult", Text = dropped ? "" : result }); Deliver(client, new Packet { Op = "uisound", Index = dropped ? 1 : 0 }); return; }
         if (request.Op == "pickup") { Director.Instance.Pickup(client, player, state, request.Index > 0 ? request.Index : -1); return; }
         if (request.Op == "move") {
             // Explicit operations let the client keep optimistic inventory edits
@@ -995,20 +995,20 @@ public sealed class Session {
         if (request.Op is "buyknife" or "knifetune" or "buy" or "power" or "capacity" or "speed" or "reloadupgrade" or "exclusive" or "case" or "sell" or "sellammo" or "refill" or "vest" or "buyherb" or "buyspray" or "sellfood" or "buyscope") { if (!MerchantWorld.CanTrade(player)) { Reply(client, "Interact with the Merchant at the Company"); return; } Merchant(client, state, request); return; }
         // Past this point nothing else is processed while a reload runs.
         if (reloading.ContainsKey(client)) return;
-        var held = state.Weapon;
-        if ((request.Op == "reload" || request.Op == "fire") && !state.Owns(held)) return;
-        if (held >= 24 && !AddonBridge.AllReady) return;
-        var spec = WeaponSpec.All[held];
+        var weapon = state.Weapon;
+        if ((request.Op == "reload" || request.Op == "fire") && !state.Owns(weapon)) return;
+        if (weapon >= WeaponSpec.BuiltinCount && !AddonBridge.AllReady) return;
+        var spec = WeaponSpec.All[weapon];
         if (request.Op == "reload") {
             bool manualReload = request.Index == 1;
             // Automatic reloads (Index not 1) need the player to be aiming. A selected grenade or
             // unlimited ammo rules out any reload.
             if (!manualReload && !Presentation.Get(client).Aiming ||
-                state.Grenade.Length > 0 || state.Unlimited(held)) return;
+                state.Grenade.Length > 0 || state.Unlimited(weapon)) return;
             if (nextAction.TryGetValue(client, out var reloadMinimum) && Time.time < reloadMinimum) return;
-            if (state.Loaded[held] >= state.Capacity(held) || state.UnlockedCount(spec.Ammo) == 0) { Reply(client, "No reload needed or no reserve ammo"); return; }
-            reloading[client] = Time.time + state.ReloadTime(held); reloadWeapon[client] = held; Reply(client, "Reloading", 0, state.ReloadTime(held));
-            Broadcast(new Packet { Op = "anim", Client = client, Text = "reload", Index = held, Loaded = state.Loaded[held], Amount = (int)(state.ReloadTime(held) * 1000) });
+            if (state.Loaded[weapon] >= state.Capacity(weapon) || state.UnlockedCount(spec.Ammo) == 0) { Reply(client, "No reload needed or no reserve ammo"); return; }
+            reloading[client] = Time.time + state.ReloadTime(weapon); reloadWeapon[client] = weapon; Reply(client, "Reloading", 0, state.ReloadTime(weapon));
+            Broadcast(new Packet { Op = "anim", Client = client, Text = "reload", Index = weapon, Loaded = state.Loaded[weapon], Amount = (int)(state.ReloadTime(weapon) * 1000) });
             return;
         }
         if (request.Op != "fire" && request.Op != "knife" && request.Op != "kick") return;
@@ -1024,14 +1024,14 @@ public sealed class Session {
                 return;
             }
             // Firing on empty sets a 0.25 s cooldown, so repeated clicks cannot flood replies.
-            if (state.Loaded[held] <= 0 && !state.Unlimited(held)) { Reply(client, "Empty — press R to reload"); nextAction[client] = Time.time + .25f; return; }
-            if (!state.Unlimited(held)) state.Loaded[held]--;
-            nextAction[client] = Time.time + state.Interval(held);
+            if (state.Loaded[weapon] <= 0 && !state.Unlimited(weapon)) { Reply(client, "Empty — press R to reload"); nextAction[client] = Time.time + .25f; return; }
+            if (!state.Unlimited(weapon)) state.Loaded[weapon]--;
+            nextAction[client] = Time.time + state.Interval(weapon);
             // A shot is logged once per client and weapon.
-            var firstShot = reportedShots.Add((client, held));
-            if (firstShot) Plugin.Log($"Shot accepted: {spec.Name}, sound {spec.Sound}_{spec.ShotSound:000}, magazine {state.Loaded[held]}.");
+            var firstShot = reportedShots.Add((client, weapon));
+            if (firstShot) Plugin.Log($"Shot accepted: {spec.Name}, sound {spec.Sound}_{spec.ShotSound:000}, magazine {state.Loaded[weapon]}.");
             // Point carries the muzzle origin, which is where peers play the shot sound.
-            Broadcast(new Packet { Op = "shot", Index = held, Point = origin, Client = client, Loaded = state.Loaded[held] });
+            Broadcast(new Packet { Op = "shot", Index = weapon, Point = origin, Client = client, Loaded = state.Loaded[weapon] });
             WeaponShot shot = null;
             // The loop runs pellets × burst times. A new shot is created only for the first pellet
             // of each burst group. With Pellets 6 and Burst 1, all 6 pellets share one shot. With
@@ -1044,19 +1044,19 @@ public sealed class Session {
                     // one.
                     var reaction = shot == null ? 0 : shot.ReactionId;
                     // Exclusive weapons use power level 6 in place of the bought level.
-                    shot = WeaponShots.Create(held, state.HasExclusive(held) ? 6 :
-                        state.PowerLevel[held], origin);
+                    shot = WeaponShots.Create(weapon, state.HasExclusive(weapon) ? 6 :
+                        state.PowerLevel[weapon], origin);
                     if (reaction != 0) shot.ReactionId = reaction;
-                    shot.Exclusive = state.HasExclusive(held);
-                    shot.NativePower = state.PowerExact(held);
-                    shot.NativeInterval = state.Interval(held);
-                    shot.BlastRadius = state.BlastRadius(held);
+                    shot.Exclusive = state.HasExclusive(weapon);
+                    shot.NativePower = state.PowerExact(weapon);
+                    shot.NativeInterval = state.Interval(weapon);
+                    shot.BlastRadius = state.BlastRadius(weapon);
                     if (spec.Addon != null) {
                         shot.ReferenceWeapon = spec.ReferenceIndex;
                         // Add-on damage is scaled against the reference weapon. An exact power of
                         // 3.0 against reference Power 2 gives 1.5. Max(1, …) keeps the divisor
                         // from being zero.
-                        shot.ReferenceDamageScale = (float)(state.PowerExact(held) /
+                        shot.ReferenceDamageScale = (float)(state.PowerExact(weapon) /
                             Math.Max(1, WeaponSpec.All[spec.ReferenceIndex].Power));
                     }
                 }
@@ -1064,18 +1064,18 @@ public sealed class Session {
                 // The first round was taken before the loop. Each later burst round costs one
                 // more, and the burst stops early when the magazine runs dry.
                 if (pellet > 0 && spec.Burst > 1 && pellet % spec.Pellets == 0) {
-                    if (!state.Unlimited(held) && state.Loaded[held] <= 0) break;
-                    if (!state.Unlimited(held)) state.Loaded[held]--;
+                    if (!state.Unlimited(weapon) && state.Loaded[weapon] <= 0) break;
+                    if (!state.Unlimited(weapon)) state.Loaded[weapon]--;
                 }
                 var dir = (direction + UnityEngine.Random.insideUnitSphere * spec.Spread).normalized;
-                if (ArsenalCombat.Fire(client, player, origin, dir, spec, state.Power(held)))
+                if (ArsenalCombat.Fire(client, player, origin, dir, spec, state.Power(weapon)))
                     Deliver(client, new Packet { Op = "hit" });
             }
             // Arrow and bolt weapons start an automatic reload after the last loaded round if
             // reserve ammo exists. It lasts the weapon's base interval.
-            if ((spec.Mode == "arrow" || spec.Mode == "bolt") && state.Loaded[held] == 0 && state.Count(spec.Ammo) > 0) { reloading[client] = Time.time + spec.Interval; reloadWeapon[client] = held; }
+            if ((spec.Mode == "arrow" || spec.Mode == "bolt") && state.Loaded[weapon] == 0 && state.Count(spec.Ammo) > 0) { reloading[client] = Time.time + spec.Interval; reloadWeapon[client] = weapon; }
             // Weapon index 3 uses a noise range of 35; all others use 55.
-            RoundManager.Instance?.PlayAudibleNoise(origin, held == 3 ? 35 : 55, 1, 0, player.isInHangarShipRoom);
+            RoundManager.Instance?.PlayAudibleNoise(origin, weapon == 3 ? 35 : 55, 1, 0, player.isInHangarShipRoom);
         }
         else {
             var kick = request.Op == "kick";
@@ -1094,7 +1094,7 @@ public sealed class Session {
         }
         // A finite rocket weapon is removed from the case once its load reaches zero, and the
         // client is disarmed.
-        if (request.Op == "fire" && spec.Mode == "rocket" && !spec.Infinite && state.Loaded[held] == 0) { state.Items.RemoveAll(i => !i.IsNative && i.Kind == spec.Name); Deliver(client, new Packet { Op = "disarm" }); }
+        if (request.Op == "fire" && spec.Mode == "rocket" && !spec.Infinite && state.Loaded[weapon] == 0) { state.Items.RemoveAll(i => !i.IsNative && i.Kind == spec.Name); Deliver(client, new Packet { Op = "disarm" }); }
         Reply(client);
     }
     static bool Finite(Vector3 v) => !float.IsNaN(v.x) && !float.IsInfinity(v.x) && !float.IsNaN(v.y) && !float.IsInfinity(v.y) && !float.IsNaN(v.z) && !float.IsInfinity(v.z);
@@ -1114,7 +1114,7 @@ public sealed class Session {
         if (r.Op == "buyknife" && r.Index >= 0 && r.Index < KnifeRules.All.Length) { var purchased = KnifeRules.All[r.Index].Name; quoted = MedallionRules.KnifePrice(s, purchased); success = MedallionRules.BuyKnife(s, purchased); }
         if (r.Op is "buy" or "power" or "exclusive" or "speed" or "reloadupgrade" or "capacity") {
             // Add-on weapons need both this peer and all peers ready.
-            if (r.Index >= 24 && r.Index < WeaponSpec.All.Length &&
+            if (r.Index >= WeaponSpec.BuiltinCount && r.Index < WeaponSpec.All.Length &&
                 (!AddonBridge.PeerReady(client) || !AddonBridge.AllReady)) {
                 Reply(client, "Add-on catalog mismatch");
                 Deliver(client, new Packet { Op = "uisound", Index = 0 });
@@ -1130,7 +1130,7 @@ public sealed class Session {
                         ShopRules.SupplyCount(supply));
             }
         }
-        if (r.Op == "buyscope") success = s.Purchase("Infrared scope", 20000, 1);
+        if (r.Op == "buyscope") success = s.Purchase(ThermalScopes.Kind, ThermalScopes.Price, 1);
         if (r.Op == "buyspray" && NativeDropRules.SprayAvailable(
                 s.SprayPurchasedDay, MerchantStock.Day) &&
             s.Purchase("First aid spray", 5000, 1)) { s.SprayPurchasedDay = MerchantStock.Day; success = true; }
@@ -1145,8 +1145,8 @@ public sealed class Session {
                 s.Pesetas += value; success = true;
             }
         }
-        if (r.Op == "vest" && !s.TacticalVest && s.Pesetas >= 60000) { s.Pesetas -= 60000; s.TacticalVest = true; success = true; }
-        if (r.Op == "refill" && ShopRules.CanRefillRocket(s, r.Index) && s.Pesetas >= 5000) { s.Pesetas -= 5000; s.Loaded[r.Index]++; success = true; }
+        if (r.Op == "vest" && !s.TacticalVest && s.Pesetas >= ShopRules.TacticalVestPrice) { s.Pesetas -= ShopRules.TacticalVestPrice; s.TacticalVest = true; success = true; }
+        if (r.Op == "refill" && ShopRules.CanRefillRocket(s, r.Index) && s.Pesetas >= ShopRules.RocketRefillPrice) { s.Pesetas -= ShopRules.RocketRefillPrice; s.Loaded[r.Index]++; success = true; }
         if (r.Op == "power" && r.Index >= 0 && r.Index < WeaponSpec.All.Length) success = s.Upgrade(r.Index, false);
         if (r.Op == "exclusive" && r.Index >= 0 && r.Index < WeaponSpec.All.Length) success = s.BuyExclusive(r.Index);
         if (r.Op == "speed" && r.Index >= 0 && r.Index < WeaponSpec.All.Length) success = s.UpgradeStat(r.Index, 1);

@@ -25,7 +25,7 @@ public static class WeaponTunes
     /// <summary>
     /// Retail weapons 0 to 15 are tunable except 14; 16 to 23 never are.
     /// </summary>
-    public static bool Tunable(int weapon) => Custom(weapon) is WeaponDefinition custom ? custom.Upgrades.Count > 0 : weapon is >= 0 and < 24 && weapon is not 14 and not (>= 16 and <= 23);
+    public static bool Tunable(int weapon) => Custom(weapon) is WeaponDefinition custom ? custom.Upgrades.Count > 0 : weapon is >= 0 and < WeaponSpec.BuiltinCount && weapon is not 14 and not (>= 16 and <= 23);
     /// <summary>
     /// For retail weapons the table maximum minus one, never below 0. For custom weapons, the step
     /// count of that category.
