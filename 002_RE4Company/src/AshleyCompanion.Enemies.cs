@@ -97,7 +97,7 @@ public static partial class AshleyCompanion
             // A ladder is kept only if its near end is within 1.3 m and its far end brings her
             // closer to the goal height. The far end must also map to nav mesh within 1.5 m and
             // 0.5 m vertically, with room for a 2.05 m body there.
-            if (Vector3.Distance(Position, near) > 1.3f || Mathf.Abs(far.y - goal.y) >= Mathf.Abs(Position.y - goal.y) || !NavMesh.SamplePosition(far, out var land, 1.5f, NavMesh.AllAreas) || Mathf.Abs(land.position.y - far.y) > 0.5f || !BodyClear(land.position, 2.05f, 0f)) continue;
+            if (Vector3.Distance(Position, near) > 1.3f || Mathf.Abs(far.y - goal.y) >= Mathf.Abs(Position.y - goal.y) || !NavMesh.SamplePosition(far, out var land, 1.5f, NavMesh.AllAreas) || Mathf.Abs(land.position.y - far.y) > 0.5f || !BodyClear(land.position, AshleyLocomotionRules.StandingHeight, 0f)) continue;
             Vector3 rail = t.transform.up;
             // A rail tilted more than about 60 degrees is treated as vertical, so the division by
             // rail.y below never uses a value under 0.5.
@@ -107,7 +107,7 @@ public static partial class AshleyCompanion
             // The trigger is selected before the clearance checks and is cleared again if either
             // check fails.
             ladder = t;
-            if (!BodyClear(start, 2.05f, 0f) || !CanSweep(Position, start - Position, 2.05f)) { ladder = null; continue; }
+            if (!BodyClear(start, AshleyLocomotionRules.StandingHeight, 0f) || !CanSweep(Position, start - Position, AshleyLocomotionRules.StandingHeight)) { ladder = null; continue; }
             ladderRetreating = false;
             // The ground spot is remembered as the landing for a retreat.
             Stop(); PauseGroundNavigation(); ladderStartLanding = Position;
@@ -277,9 +277,9 @@ public static partial class AshleyCompanion
     public static void NativeShotgun(Vector3 origin, Vector3 direction)
     {
         if (!Session.Host || !Vulnerable || direction.sqrMagnitude < .01f) return;
-        Vector3 target = Position + Vector3.up, distance = target - origin;
-        float range = distance.magnitude;
-        if (range >= 30f || Vector3.Angle(direction, distance) >= 30f || !Clear(origin, target)) return;
+        Vector3 target = Position + Vector3.up, toTarget = target - origin;
+        float range = toTarget.magnitude;
+        if (range >= 30f || Vector3.Angle(direction, toTarget) >= 30f || !Clear(origin, target)) return;
         // Damage falls off with distance: 100 under 15 m, 40 under 23 m, otherwise 20, up to the
         // 30 m and 30 degree cone limit.
         DamageNative(AshleyHealth.FromLethalDamage(range < 15f ? 100 : range < 23f ? 40 : 20), .2f);
@@ -340,7 +340,7 @@ public static partial class AshleyCompanion
         // The time step is capped at 0.05 s so a frame hitch cannot move or turn the body too far
         // at once.
         float dt = Mathf.Min(Time.deltaTime, .05f);
-        Vector3 delta = agent.velocity;
+        Vector3 velocity = agent.velocity;
         if (agent.isOnOffMeshLink)
         {
             if (agent.isStopped) { State.Speed = 0f; return; }
@@ -351,17 +351,17 @@ public static partial class AshleyCompanion
             Vector3 end = agent.currentOffMeshLinkData.endPos + Vector3.up * agent.baseOffset;
             StepBody(Vector3.MoveTowards(Position, end, agent.speed * Mathf.Min(Time.deltaTime, .05f)));
             Vector3 rest = Position - end; float height = Mathf.Abs(rest.y); rest.y = 0f;
-            delta = dt > 0f ? (Position - before) / dt : Vector3.zero;
+            velocity = dt > 0f ? (Position - before) / dt : Vector3.zero;
             // The link completes within 4 cm horizontally and 25 cm vertically of its end.
             if (rest.magnitude < .04f && height < .25f) { agent.CompleteOffMeshLink(); agent.updatePosition = true; ResetNavigationProgress(); }
         }
         AvoidPlayers();
-        delta.y = 0f;
-        State.Speed = agent.isStopped ? 0f : delta.magnitude;
-        if (delta.sqrMagnitude > .000001f)
+        velocity.y = 0f;
+        State.Speed = agent.isStopped ? 0f : velocity.magnitude;
+        if (velocity.sqrMagnitude > .000001f)
         {
             var pursuer = NearbyEnemies().OfType<SpringManAI>().FirstOrDefault(Watches);
-            Vector3 facing = pursuer ? pursuer.transform.position - Position : delta;
+            Vector3 facing = pursuer ? pursuer.transform.position - Position : velocity;
             facing.y = 0f;
             if (facing.sqrMagnitude > .000001f) hostRoot.transform.rotation = Quaternion.RotateTowards(hostRoot.transform.rotation, Quaternion.LookRotation(facing), 360f * dt);
         }

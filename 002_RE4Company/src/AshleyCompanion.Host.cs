@@ -48,7 +48,7 @@ namespace RE4Company
       wasLanded = landed;
       wasLeaving = sor.shipIsLeaving;
 
-      var playerSpace = sor.elevatorTransform;
+      var elevator = sor.elevatorTransform;
 
       if (!rolled && landed && !rm.dungeonIsGenerating && Time.unscaledTime >= rescueAt && sor.currentLevel)
       {
@@ -109,7 +109,7 @@ namespace RE4Company
         if (State.InShip)
         {
           PauseGroundNavigation();
-          hostRoot.transform.SetParent(playerSpace, true);
+          hostRoot.transform.SetParent(elevator, true);
           TickShipFollow();
           State.Position = Position;
         }
@@ -182,7 +182,7 @@ namespace RE4Company
       // follow or pickup.
       if (!leader || leader.isPlayerDead)
       {
-        State.Leader = ulong.MaxValue;
+        State.Leader = AshleyRules.NoLeader;
         State.FollowRequested = false;
         if (State.Mode != AshleyMode.Waiting) { State.Mode = AshleyMode.Waiting; waitPoint = Position; }
         collect = null;
@@ -268,8 +268,8 @@ namespace RE4Company
         SetMotion("cower");
         VisualTick();
         Broadcast();
-        var rendererCount = visual?.GetComponentsInChildren<Renderer>();
-        Plugin.Log($"Ashley rescue spawned: costume {costumes[State.Costume]}, position {Position}, on navmesh {agent?.isOnNavMesh}, renderers {(rendererCount == null ? 0 : rendererCount.Length)}, inside nodes {manager.insideAINodes.Length}, node {node.name}, entrance-connected path {rescuePath.status}, native HP {State.NativeHealth}, revision {State.Revision}.");
+        var renderers = visual?.GetComponentsInChildren<Renderer>();
+        Plugin.Log($"Ashley rescue spawned: costume {costumes[State.Costume]}, position {Position}, on navmesh {agent?.isOnNavMesh}, renderers {(renderers == null ? 0 : renderers.Length)}, inside nodes {manager.insideAINodes.Length}, node {node.name}, entrance-connected path {rescuePath.status}, native HP {State.NativeHealth}, revision {State.Revision}.");
         spawnFailure = "";
         return true;
       }

@@ -92,7 +92,7 @@ public static partial class AshleyCompanion {
 			var distance = horizontal.magnitude;
 			// Her agent radius .27 plus .025 skin: a player of radius .3 needs .595 m, and radii
 			// over 1.8 are treated as 1.8.
-			var required = Mathf.Min(1.8f, radius) + .27f + .025f;
+			var required = Mathf.Min(1.8f, radius) + AshleyLocomotionRules.Radius + .025f;
 			if (distance >= required) return;
 			// When the centres coincide she moves to her right, since no direction can be derived.
 			horizontal = distance < .001f ? hostRoot.transform.right : horizontal / distance;
@@ -216,8 +216,7 @@ public static partial class AshleyCompanion {
 				// ship.
 				return ship is not null ? ship.TransformPoint(State.ShipLocalPosition) : State.Position;
 			}
-			var transform = hostRoot.transform;
-			return transform.position;
+			return hostRoot.transform.position;
 		}
 	}
 	public static bool Active => State.Mode != AshleyMode.Absent && State.Mode != AshleyMode.Dead;
@@ -245,8 +244,8 @@ public static partial class AshleyCompanion {
 			agent.updatePosition = true;
 			// Rotation is turned by hand in CollisionTick.
 			agent.updateRotation = false;
-			agent.radius = .27f;
-			agent.height = 2.05f;
+			agent.radius = AshleyLocomotionRules.Radius;
+			agent.height = AshleyLocomotionRules.StandingHeight;
 			agent.angularSpeed = 360;
 			agent.acceleration = 22;
 			agent.stoppingDistance = .12f;
@@ -278,7 +277,7 @@ public static partial class AshleyCompanion {
 		var state = UiDataJson.Read<AshleyFrame>(json, "Ashley state");
 		// An equal revision is accepted; only older ones are dropped. Health must match the value
 		// derived from NativeHealth.
-		if (state.Version != 3 || !Enum.IsDefined(typeof(AshleyMode), state.Mode) || state.Costume < 0 || state.Costume > 2 || state.Revision < State.Revision || state.NativeHealth < 0 || state.NativeHealth > 2400 || state.Health != AshleyHealth.Display(state.NativeHealth) || !Finite(state.ReleasePoint) || state.ReleaseRevision < 0 || !Finite(state.Position) || !float.IsFinite(state.GroundVisualOffset) || Mathf.Abs(state.GroundVisualOffset) > .5f || state.ShipPositionValid && !Finite(state.ShipLocalPosition)
+		if (state.Version != 3 || !Enum.IsDefined(typeof(AshleyMode), state.Mode) || state.Costume < 0 || state.Costume > 2 || state.Revision < State.Revision || state.NativeHealth < 0 || state.NativeHealth > AshleyHealth.Initial || state.Health != AshleyHealth.Display(state.NativeHealth) || !Finite(state.ReleasePoint) || state.ReleaseRevision < 0 || !Finite(state.Position) || !float.IsFinite(state.GroundVisualOffset) || Mathf.Abs(state.GroundVisualOffset) > .5f || state.ShipPositionValid && !Finite(state.ShipLocalPosition)
 			|| !Enum.IsDefined(typeof(AshleyPairStage), state.PairStage) || !Finite(state.PairAdjustment) || !double.IsFinite(state.PairStarted) || !float.IsFinite(state.PairYaw) || !Finite(state.MotionAnchor) || !float.IsFinite(state.MotionHeading) || !double.IsFinite(state.MotionStarted)) return;
 		State = state;
 		Received();

@@ -295,9 +295,9 @@ namespace RE4Company
             {
                 // The gait advances by the distance moved this frame, capped at .15 m and divided
                 // by the model scale. The first crouched frame advances by nothing.
-                float previousDuration = wasCrouching ? Mathf.Min(.15f, Vector3.Distance(visual.transform.position, lastCrouchPoint)) : 0f;
-                crouchPhase = CrouchGait.Advance(crouchPhase, previousDuration / 1.3600353f);
-                Vector3 directionValue = rig.transform.InverseTransformDirection(visual.transform.forward);
+                float stepDistance = wasCrouching ? Mathf.Min(.15f, Vector3.Distance(visual.transform.position, lastCrouchPoint)) : 0f;
+                crouchPhase = CrouchGait.Advance(crouchPhase, stepDistance / 1.3600353f);
+                Vector3 localForward = rig.transform.InverseTransformDirection(visual.transform.forward);
                 for (int leg = 0; leg < 2; leg++)
                 {
                     Transform? thigh = rig.Bone(leg == 0 ? 18 : 22);
@@ -306,7 +306,7 @@ namespace RE4Company
                     if (thigh == null || shin == null || foot == null)
                         continue;
                     (float forward, float raise) step = CrouchGait.Step(crouchPhase + (leg == 0 ? 0f : Mathf.PI));
-                    Re4Rig.SolveLimb(thigh, shin, foot, foot.position + rig.transform.TransformVector(directionValue * step.forward + Vector3.up * step.raise), thigh.position - rig.transform.forward);
+                    Re4Rig.SolveLimb(thigh, shin, foot, foot.position + rig.transform.TransformVector(localForward * step.forward + Vector3.up * step.raise), thigh.position - rig.transform.forward);
                 }
             }
             // This is recorded every tick, even when standing, so the next crouch starts from a
@@ -324,7 +324,7 @@ namespace RE4Company
                 // If the named layer is missing, the collider falls back to the fixed layer 19.
                 visual.layer = layer >= 0 ? layer : 19;
                 clientBody = visual.AddComponent<CapsuleCollider>();
-                clientBody.radius = .27f;
+                clientBody.radius = AshleyLocomotionRules.Radius;
                 // The kinematic, gravity-free body lets the collider follow the synced visual
                 // without physics moving it.
                 Rigidbody body = visual.AddComponent<Rigidbody>();
@@ -332,7 +332,7 @@ namespace RE4Company
                 body.useGravity = false;
                 body.constraints = RigidbodyConstraints.FreezeRotation;
             }
-            float height = State.Crouching ? 1.3f : 2.05f;
+            float height = State.Crouching ? AshleyLocomotionRules.CrouchingHeight : AshleyLocomotionRules.StandingHeight;
             clientBody.height = height;
             // The capsule is centred at half its height, so its base sits at the feet for both the
             // 1.3 m crouched and 2.05 m standing heights.

@@ -164,14 +164,14 @@ namespace RE4Company
                     // The body must fit a 0.27 m radius capsule from 0.35 m to 1.7 m above the
                     // floor.
                     if (Physics.CheckCapsule(point + Vector3.up * 0.35f, point + Vector3.up * 1.7f,
-                            0.27f, Controller.WorldMask, QueryTriggerInteraction.Ignore)) continue;
+                            AshleyLocomotionRules.Radius, Controller.WorldMask, QueryTriggerInteraction.Ignore)) continue;
                     // Snaps to the NavMesh only when the snapped point stays within 0.2 m
                     // vertically, inside the room and clear. Otherwise the raw floor point is
                     // kept.
                     if (NavMesh.SamplePosition(point, out var nav, 0.6f, NavMesh.AllAreas) &&
                         Mathf.Abs(nav.position.y - point.y) < 0.2f && inner.bounds.Contains(nav.position + Vector3.up) &&
                         !Physics.CheckCapsule(nav.position + Vector3.up * 0.35f, nav.position + Vector3.up * 1.7f,
-                            0.27f, Controller.WorldMask, QueryTriggerInteraction.Ignore)) point = nav.position;
+                            AshleyLocomotionRules.Radius, Controller.WorldMask, QueryTriggerInteraction.Ignore)) point = nav.position;
                     CreateHost(point);
                     if (agent) agent.enabled = false;
                     // Parenting to the elevator keeps her world position and then carries her with
@@ -185,7 +185,7 @@ namespace RE4Company
                     State.Mode = AshleyMode.Waiting;
                     State.FollowRequested = false;
                     // ulong.MaxValue means no leader.
-                    State.Leader = ulong.MaxValue;
+                    State.Leader = AshleyRules.NoLeader;
                     waitPoint = Position;
                     pendingShipRestore = false;
                     motion = "";
@@ -234,7 +234,7 @@ namespace RE4Company
             if (State.FollowRequested && (!player || player.isPlayerDead || !player.isPlayerControlled))
             {
                 State.FollowRequested = false;
-                State.Leader = ulong.MaxValue;
+                State.Leader = AshleyRules.NoLeader;
                 State.Mode = AshleyMode.Waiting;
                 waitPoint = Position;
             }
@@ -367,10 +367,10 @@ namespace RE4Company
                 ClearShipPath();
             }
             Vector3 checkpoint = shipRouteStage == 1 ? shipRouteFirst : shipRouteSecond;
-            Vector3 distance = checkpoint - Position;
-            distance.y = 0f;
+            Vector3 toCheckpoint = checkpoint - Position;
+            toCheckpoint.y = 0f;
             // Checkpoint radii are 0.25 m for the first and 0.35 m for the second.
-            if (distance.magnitude < (shipRouteStage == 1 ? 0.25f : 0.35f))
+            if (toCheckpoint.magnitude < (shipRouteStage == 1 ? 0.25f : 0.35f))
             {
                 if (shipRouteStage == 1)
                 {
@@ -441,7 +441,7 @@ namespace RE4Company
                 if (direction.y < -0.5f)
                 {
                     // A ceiling is physical evidence that standing no longer fits.
-                    if (!State.Crouching && BodyClear(Position, 1.3f, 0f))
+                    if (!State.Crouching && BodyClear(Position, AshleyLocomotionRules.CrouchingHeight, 0f))
                     {
                         State.Crouching = true;
                         ResizeBody();

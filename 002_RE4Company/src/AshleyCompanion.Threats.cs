@@ -109,12 +109,12 @@ public static partial class AshleyCompanion
             goal = evadeGoal;
             return drive;
         }
-        float nearestAt = Vector3.Distance(nearest.transform.position, Position);
+        float nearestDistance = Vector3.Distance(nearest.transform.position, Position);
         var away = Position - nearest.transform.position; away.y = 0f;
         // If she stands on the enemy, she flees backward from her facing.
         if (away.sqrMagnitude < .01f) away = -hostRoot.transform.forward; away = away.normalized;
         var chosen = goal;
-        float gain = float.NegativeInfinity;
+        float bestScore = float.NegativeInfinity;
         bool found = false;
         // Try substantial steps first: a 3 m first sample can be blocked by an enemy standing nearby.
         foreach (float step in new[] { 6f, 3f })
@@ -136,17 +136,17 @@ public static partial class AshleyCompanion
                     || enemies.Any(e => Vector3.Distance(corner, e.transform.position) < Mathf.Min(2.5f, Vector3.Distance(Position, e.transform.position) - .2f))) { exposed = true; break; }
             }
             if (exposed) continue;
-            float at = Vector3.Distance(hit.position, nearest.transform.position);
+            float distance = Vector3.Distance(hit.position, nearest.transform.position);
             // The landing spot must be at least min(4 m, her current distance) from every enemy.
             if (enemies.Any(e => Vector3.Distance(hit.position, e.transform.position) < Mathf.Min(4f, Vector3.Distance(Position, e.transform.position)))) continue;
             // The score favours distance from the closest enemy, then from the nearest, then
             // staying near the goal. Example: 8 m clear, 8 m from nearest, 5 m off goal gives 8 +
             // 1.6 - 0.6 = 9.0.
-            float candidate = enemies.Min(e => Vector3.Distance(hit.position, e.transform.position)) + .2f * at - Vector3.Distance(hit.position, goal) * .12f;
+            float score = enemies.Min(e => Vector3.Distance(hit.position, e.transform.position)) + .2f * distance - Vector3.Distance(hit.position, goal) * .12f;
             // A candidate must gain more than 0.5 m on the nearest enemy and beat the best score
             // so far.
-            if (at <= nearestAt + .5f || candidate <= gain) continue;
-            gain = candidate; chosen = hit.position; found = true;
+            if (distance <= nearestDistance + .5f || score <= bestScore) continue;
+            bestScore = score; chosen = hit.position; found = true;
         }
         if (found)
         {
@@ -187,7 +187,7 @@ public static partial class AshleyCompanion
             if (!watchedCoils.ContainsKey(coil)) { watchedCoils[coil] = coil.agent.isStopped; coil.SetAnimationStopServerRpc(); }
             coil.agent.isStopped = true;
         }
-        else if (watchedCoils.TryGetValue(coil, out bool moving)) { watchedCoils.Remove(coil); coil.agent.isStopped = moving; }
+        else if (watchedCoils.TryGetValue(coil, out bool wasStopped)) { watchedCoils.Remove(coil); coil.agent.isStopped = wasStopped; }
     }
     public static bool EnemyHittable()
         => Vulnerable && !State.Captured && Time.time >= damageUntil;

@@ -99,7 +99,7 @@ namespace RE4Company {
                 target.thisController = targetRoot.AddComponent<CharacterController>();
                 target.thisController.enabled = false;
                 target.thisController.radius = .28f;
-                target.thisController.height = 2.05f;
+                target.thisController.height = AshleyLocomotionRules.StandingHeight;
                 target.thisController.center = Vector3.up * 1.025f;
                 var eye = new GameObject("Ashley vision");
                 eye.transform.SetParent(targetRoot.transform, false);
@@ -192,7 +192,7 @@ namespace RE4Company {
             // Trigger colliders are included so that lethal KillLocalPlayer volumes, those with
             // justDamage false, are found.
             return !Physics.OverlapCapsule(feet + Vector3.up * .3f,
-                feet + Vector3.up * (BodyHeight - .3f), .27f,
+                feet + Vector3.up * (BodyHeight - .3f), AshleyLocomotionRules.Radius,
                 ~0, QueryTriggerInteraction.Collide).Any(c =>
                     c.GetComponentInParent<KillLocalPlayer>() is { justDamage: false });
         }
@@ -221,7 +221,7 @@ namespace RE4Company {
 
         static bool TraversalHazard(Vector3 point) => Physics.OverlapCapsule(
             point + Vector3.up * .3f, point + Vector3.up * (BodyHeight - .3f),
-            .27f, ~0, QueryTriggerInteraction.Collide).Any(c =>
+            AshleyLocomotionRules.Radius, ~0, QueryTriggerInteraction.Collide).Any(c =>
                 c.GetComponentInParent<KillLocalPlayer>() is { justDamage: false });
 
         /// <summary>One continuous path: lift, glide, and settle, or step off and fall for a drop.</summary>
@@ -485,8 +485,8 @@ namespace RE4Company {
             if (!gameplayVoices.roles.TryGetValue(role, out var choices) || choices.Length == 0) return;
             // Casting to uint keeps the index non-negative after voiceVariation wraps past
             // int.MaxValue; for example, -1 becomes 4294967295, and 4294967295 % 3 is 0.
-            int motion = choices[(uint)variation % choices.Length];
-            if (!gameplayVoices.cues.TryGetValue(motion.ToString(), out var wave)) return;
+            int cue = choices[(uint)variation % choices.Length];
+            if (!gameplayVoices.cues.TryGetValue(cue.ToString(), out var wave)) return;
             PlayAshleyVoice(bank, wave, role == "rescue_call" ? 120 : 35);
         }
 
@@ -494,7 +494,7 @@ namespace RE4Company {
         /// Any MouthDogAI within 24 m silences her.
         /// </summary>
         static bool QuietNow() => State.Quiet || NearbyEnemies().OfType<MouthDogAI>().Any(e =>
-            Vector3.Distance(e.transform.position, Position) <= 24f);
+            Vector3.Distance(e.transform.position, Position) <= AshleyLocomotionRules.QuietRadius);
 
         static void PlayAshleyVoice(string bank, int wave, float range = 35f) {
             if (QuietNow()) return;
@@ -572,8 +572,8 @@ namespace RE4Company {
             if (State.Mode == AshleyMode.Waiting
                     && NearbyEnemies().Any(e => Vector3.Distance(e.transform.position, Position) < 10f &&
                         Clear(Position + Vector3.up, e.transform.position + Vector3.up))) {
-                var me = Session.FindPlayer(State.Leader);
-                if (Vector3.Distance(Position, me?.transform.position ?? Position) > 5f) { EmitVoice("help"); return; }
+                var leader = Session.FindPlayer(State.Leader);
+                if (Vector3.Distance(Position, leader?.transform.position ?? Position) > 5f) { EmitVoice("help"); return; }
             }
             if (AshleyHealth.Wounded(State.NativeHealth)) { EmitVoice("wounded_breath"); return; }
             if (State.Mode == AshleyMode.Climbing) { EmitVoice("ladder_effort"); return; }

@@ -266,7 +266,7 @@ public static partial class AshleyCompanion {
         (visual != null && c.transform.IsChildOf(visual.transform)) ||
         (ladder != null && c.transform.IsChildOf(ladder.transform));
     static int AshleyBodyMask => Controller.WorldMask | (1 << 28) | (1 << 24);
-    static float BodyHeight => State.Crouching ? 1.3f : 2.05f;
+    static float BodyHeight => State.Crouching ? AshleyLocomotionRules.CrouchingHeight : AshleyLocomotionRules.StandingHeight;
     static void ResizeBody() {
         if (body == null) return;
         body.height = BodyHeight;
@@ -355,8 +355,8 @@ public static partial class AshleyCompanion {
         var footClearance = !ShipPathActive && agent != null && agent.enabled &&
             agent.isOnNavMesh && Time.time >= directUntil ? 0.35f : 0f;
         State.Crouching = State.Mode != AshleyMode.Climbing && AshleyLocomotionRules.Crouch(
-            State.Quiet && !fleeing, !BodyClear(Position, 2.05f, footClearance), !BodyClear(probe, 2.05f, footClearance),
-            BodyClear(probe, 1.3f, footClearance));
+            State.Quiet && !fleeing, !BodyClear(Position, AshleyLocomotionRules.StandingHeight, footClearance), !BodyClear(probe, AshleyLocomotionRules.StandingHeight, footClearance),
+            BodyClear(probe, AshleyLocomotionRules.CrouchingHeight, footClearance));
         ResizeBody();
     }
     static void UpdateQuiet() =>
@@ -378,7 +378,7 @@ public static partial class AshleyCompanion {
         void Clip(Vector3 feet, float radius, float actorHeight) {
             if (feet.y >= Mathf.Max(position.y, position.y + step.y) + height || feet.y + actorHeight <= Mathf.Min(position.y, position.y + step.y)) return;
             var delta = position - feet;
-            if (Mathf.Abs(step.y) > 0.001f && delta.x * delta.x + delta.z * delta.z < (radius + 0.27f) * (radius + 0.27f)) {
+            if (Mathf.Abs(step.y) > 0.001f && delta.x * delta.x + delta.z * delta.z < (radius + AshleyLocomotionRules.Radius) * (radius + AshleyLocomotionRules.Radius)) {
                 var level = position.y + step.y;
                 // A vertical move into an actor standing directly above or below, within 0.1 of
                 // touching, is refused outright.
@@ -386,7 +386,7 @@ public static partial class AshleyCompanion {
             }
             // Kept distance is the actor radius (capped at 1.8) plus 0.27 for this body plus 0.025
             // margin; a player of radius 0.3 is kept 0.595 away.
-            limit = Mathf.Min(limit, AshleyLocomotionRules.ActorFraction(delta.x, delta.z, step.x, step.z, Mathf.Min(1.8f, radius) + 0.27f + 0.025f));
+            limit = Mathf.Min(limit, AshleyLocomotionRules.ActorFraction(delta.x, delta.z, step.x, step.z, Mathf.Min(1.8f, radius) + AshleyLocomotionRules.Radius + 0.025f));
         }
         foreach (var player in StartOfRound.Instance?.allPlayerScripts ?? Array.Empty<PlayerControllerB>())
             if (player != null && player.isPlayerControlled && !player.isPlayerDead) Clip(player.transform.position, player.thisController?.radius ?? 0.3f, player.thisController?.height ?? 2f);

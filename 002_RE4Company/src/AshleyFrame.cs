@@ -11,13 +11,13 @@ namespace RE4Company
     {
         public int Version = 3;
         public int Costume;
-        public int Health = 400;
-        public int NativeHealth = 2400;
+        public int Health = AshleyHealth.Maximum;
+        public int NativeHealth = AshleyHealth.Initial;
         public bool Rescued;
         /// <summary>
         /// Id fields default to ulong.MaxValue, not 0.
         /// </summary>
-        public ulong Leader = ulong.MaxValue;
+        public ulong Leader = AshleyRules.NoLeader;
         public ulong HudOwner = ulong.MaxValue;
         public ulong Item = ulong.MaxValue;
         public int Revision;
@@ -60,7 +60,7 @@ namespace RE4Company
         public int HealthVersion;
         public bool Rescued;
         public int Costume;
-        public int Health = 400;
+        public int Health = AshleyHealth.Maximum;
         /// <summary>
         /// This defaults to -1, unlike AshleyFrame's 2400.
         /// </summary>

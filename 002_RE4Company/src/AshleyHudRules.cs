@@ -10,7 +10,7 @@ public static class AshleyHudRules
     /// Halves native health, so a full 2400 becomes 1200 gauge units.
     /// </summary>
     public static float GaugeHealth(float native)
-        => Math.Clamp(native, 0f, 2400f) * 0.5f;
+        => Math.Clamp(native, 0f, AshleyHealth.Initial) * 0.5f;
 
     public static float FirstAngle(float native)
     {

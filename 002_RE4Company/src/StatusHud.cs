@@ -26,7 +26,7 @@ public sealed class StatusHud
     /// </summary>
     readonly HudVisibilityMask<Graphic> native = new HudVisibilityMask<Graphic>(g => g.enabled, (g, value) => g.enabled = value, g => g != null);
     bool healthy;
-    float shownHealth = 1, shownAshley = 2400, slide = 8;
+    float shownHealth = 1, shownAshley = AshleyHealth.Initial, slide = 8;
     public static void PickupFailure(string message)
     {
         pickupFailure = message;
@@ -155,20 +155,20 @@ public sealed class StatusHud
         border.Color = Color.Lerp(border.Color, OriginalUi.ColorOf(data.color), blend);
         border.Data.colorEnd = data.colorEnd;
         border.Data.curves[2] = data.curves[2];
-        float melter = PresentationFeedback.HealthPulse.Value
+        float pulsePhase = PresentationFeedback.HealthPulse.Value
             ? data.curves[2].At(Time.unscaledTime * 30, true)
             : 0;
-        Color pulse = Color.LerpUnclamped(border.Color, OriginalUi.ColorOf(data.colorEnd), melter);
+        Color pulse = Color.LerpUnclamped(border.Color, OriginalUi.ColorOf(data.colorEnd), pulsePhase);
         hud.Mark(19).Visible = condition == 1;
         hud.Mark(20).Visible = condition == 2;
-        Loadout l = c.State;
-        int w = l.Weapon;
+        Loadout state = c.State;
+        int w = state.Weapon;
         // Only three digit meters exist, so the count is capped at 999.
-        int shownLoad = Mathf.Clamp(l.Loaded[w], 0, 999);
+        int shownLoad = Mathf.Clamp(state.Loaded[w], 0, 999);
         reloadPrompt.text = c.Armed && c.Aiming && !c.InputOverlay && Time.time >= c.ReloadUntil &&
-            !l.Unlimited(w) && l.Loaded[w] < l.Capacity(w) && l.Count(WeaponSpec.All[w].Ammo) > 0
+            !state.Unlimited(w) && state.Loaded[w] < state.Capacity(w) && state.Count(WeaponSpec.All[w].Ammo) > 0
             ? "[" + ModBindings.Label("Reload") + "]" : "";
-        bool empty = !l.Unlimited(w) && shownLoad == 0 && l.Count(WeaponSpec.All[w].Ammo) == 0;
+        bool empty = !state.Unlimited(w) && shownLoad == 0 && state.Count(WeaponSpec.All[w].Ammo) == 0;
         int[] meters = { 11, 10, 23 };
         int n = shownLoad;
         // Digits go least significant first: mark 11 units, 10 tens, 23 hundreds. The hundreds
@@ -219,7 +219,7 @@ public sealed class StatusHud
         bool companion = AshleyHudRules.Visible(f, Controller.Player.actualClientId);
         hud.Mark(1).Visible = hud.Mark(3).Visible = companion;
         // Resetting lets the gauge ease in from the same start whenever the companion reappears.
-        if (!companion) { shownAshley = 2400; return; }
+        if (!companion) { shownAshley = AshleyHealth.Initial; return; }
         shownAshley = Mathf.Lerp(shownAshley, f.NativeHealth, smooth);
         hud.Mark(2).Rotation = new Vector3(0, 0, 90);
         var body = hud.Mark(4); var lit = hud.Mark(5);
