@@ -159,7 +159,7 @@ public sealed class GameHost
         Mouse.current.leftButton.Press(keys.Contains("MouseLeft"));
         Mouse.current.rightButton.Press(keys.Contains("MouseRight"));
         Mouse.current.scroll.Set(new Vector2(0, keys.Contains("WheelUp") ? 120 : keys.Contains("WheelDown") ? -120 : 0));
-        Mouse.current.delta.Set(keys.FirstOrDefault(k => k.StartsWith("Look:")) is { } look ? Point(look) : default);
+        Mouse.current.delta.Set(keys.FirstOrDefault(k => k.StartsWith("Look:")) is { } look ? LookDelta(look) : default);
         foreach (var name in keys)
             if (Enum.TryParse(name, true, out Key key) && key != Key.None) keyboard.Press(key, true);
         InputSystem.Update();
@@ -172,7 +172,7 @@ public sealed class GameHost
     }
 
     /// <summary>"Look:x,y" moves the mouse by (x, y) this frame.</summary>
-    static Vector2 Point(string key) { var xy = key.Substring(key.IndexOf(':') + 1).Split(','); return new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)); }
+    static Vector2 LookDelta(string key) { var xy = key.Substring(key.IndexOf(':') + 1).Split(','); return new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)); }
 
     public void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
 
