@@ -129,19 +129,19 @@ internal static class AddonBridge
         }
         if(packet.Op=="addoncommand")
         {
-            CommandWire d;
-            try{d=UiDataJson.Read<CommandWire>(packet.Text,"add-on command");}
+            CommandWire command;
+            try{command=UiDataJson.Read<CommandWire>(packet.Text,"add-on command");}
             catch{return true;}
             // Malformed or oversized commands are dropped with no reply. Limits: module and
             // command at most 96 characters, payload at most 2048, request exactly 32.
-            if(d.Module is null||d.Command is null||d.Payload is null||d.Request is null)return true;
-            if(d.Module.Length>96||d.Command.Length>96||
-               d.Payload.Length>2048||d.Request.Length!=32)return true;
+            if(command.Module is null||command.Command is null||command.Payload is null||command.Request is null)return true;
+            if(command.Module.Length>96||command.Command.Length>96||
+               command.Payload.Length>2048||command.Request.Length!=32)return true;
             var snapshot=Snapshot(client);
             if(snapshot is null)return true;
-            Result result=GameApi.RunCommand(d.Module,d.Command,new(snapshot,d.Payload,d.Request));
+            Result result=GameApi.RunCommand(command.Module,command.Command,new(snapshot,command.Payload,command.Request));
             Session.Instance.Deliver(client,new(){Op="addonreply",Text=UiDataJson.Write(new CommandWire{
-                Module=d.Module,Command=d.Command,Request=d.Request,
+                Module=command.Module,Command=command.Command,Request=command.Request,
                 Payload=result.Message.Length>2048?result.Message.Substring(0,2048):result.Message,
                 Success=result.Success})});
             return true;
@@ -239,10 +239,10 @@ internal static class AddonBridge
 
     internal static void AcceptReply(string text)
     {
-        CommandWire? d=UiDataJson.Read<CommandWire>(text,"add-on reply");
-        if(d.Module is null||d.Command is null||d.Request is null)return;
+        CommandWire? reply=UiDataJson.Read<CommandWire>(text,"add-on reply");
+        if(reply.Module is null||reply.Command is null||reply.Request is null)return;
         // A null payload becomes an empty message so handlers never see null.
-        GameApi.DispatchReply(new(d.Module,d.Command,d.Request,d.Success?Result.Ok(d.Payload??""):Result.Fail(d.Payload??"")));
+        GameApi.DispatchReply(new(reply.Module,reply.Command,reply.Request,reply.Success?Result.Ok(reply.Payload??""):Result.Fail(reply.Payload??"")));
     }
 
     internal static bool Damage(ulong client,EnemyAI enemy,int power,Vector3 direction,Vector3 point,string kind)

@@ -67,11 +67,11 @@ internal static class AddonContent
 		}
 		return value;
 	}
-	internal static Vector3 V(Position p) => new(p.X, p.Y, p.Z);
+	internal static Vector3 ToVector3(Position p) => new(p.X, p.Y, p.Z);
 
 	internal static void Transform(Transform target, ModelTransform pose)
 	{
-		target.localPosition = V(pose.Offset); target.localRotation = Quaternion.Euler(V(pose.EulerAngles));
+		target.localPosition = ToVector3(pose.Offset); target.localRotation = Quaternion.Euler(ToVector3(pose.EulerAngles));
 		target.localScale = Vector3.one * pose.Scale;
 	}
 

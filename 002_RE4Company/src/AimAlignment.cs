@@ -7,7 +7,7 @@ public static class AimAlignment
 {
 	public static void Apply(Re4Rig rig, GameObject weapon, Vector3 target, int weaponIndex = 0)
 	{
-		static System.Numerics.Vector3 N(Vector3 p) => new(p.x, p.y, p.z);
+		static System.Numerics.Vector3 ToNumerics(Vector3 p) => new(p.x, p.y, p.z);
 		// Grip bone 16 marks a left-hand weapon; bones 16 and 10 then swap roles as dominant wrist
 		// and support hand.
 		bool left = HeldWeaponRules.For(weaponIndex).GripBone == 16; Transform wrist = rig.Bone(left ? 16 : 10), opposite = rig.Bone(left ? 10 : 16);
@@ -19,7 +19,7 @@ public static class AimAlignment
 		Quaternion currentSupport = opposite != null ? Quaternion.Inverse(weapon.transform.rotation) * opposite.rotation : Quaternion.identity;
 		Vector3 muzzleLocal = AimLaser.MuzzleLocal(weapon); System.Numerics.Vector3 dominantWrist = HeldWeaponRules.Wrist(weaponIndex); Vector3 wristLocal = new(dominantWrist.X, dominantWrist.Y, dominantWrist.Z);
 		Quaternion current = weapon.transform.rotation;
-		System.Numerics.Quaternion desired = AimMath.Align(N(wrist.position), N(target), N(muzzleLocal), N(wristLocal), new System.Numerics.Quaternion(current.x, current.y, current.z, current.w),
+		System.Numerics.Quaternion desired = AimMath.Align(ToNumerics(wrist.position), ToNumerics(target), ToNumerics(muzzleLocal), ToNumerics(wristLocal), new System.Numerics.Quaternion(current.x, current.y, current.z, current.w),
 			weapon.transform.lossyScale.x);
 		Quaternion actual = new(desired.X, desired.Y, desired.Z, desired.W);
 		// A left wrist receives the same rotation delta as the weapon. A right wrist is set from

@@ -183,13 +183,13 @@ public sealed class AimLaser
 		bool show = player != null && controller.Ready && controller.Armed && controller.Aiming && !ScopeView.Active && !controller.InputOverlay
 			&& Time.time >= controller.ReloadUntil && weapon != null && weapon.activeInHierarchy && controller.State.Weapon >= 0 && controller.State.Weapon < WeaponSpec.All.Length;
 		// Hidden during knife and kick actions.
-		if (show && player != null) { ActorPose attack=Presentation.Get(player.actualClientId); show=!(attack.Acting&&attack.Action is "knife" or "kick"); }
+		if (show && player != null) { ActorPose pose=Presentation.Get(player.actualClientId); show=!(pose.Acting&&pose.Action is "knife" or "kick"); }
 		// Hide the laser while the weapon's fire animation plays.
-		if (show) { ActorPose muzzle=Presentation.Get(player.actualClientId); WeaponSpec spec=WeaponSpec.All[controller.State.Weapon];
+		if (show) { ActorPose pose=Presentation.Get(player.actualClientId); WeaponSpec spec=WeaponSpec.All[controller.State.Weapon];
 			// wep28 uses the fire interval; other banks use the fire clip length at 30 fps, so 15
 			// frames hide the laser for 0.5 s.
 			float duration = spec.AnimationBank == "wep28" ? spec.Interval : OriginalMotion.Clip(spec.AnimationBank + "_fire").MaxFrame / 30f;
-			if (Time.time - muzzle.ShotAt < duration) show=false; }
+			if (Time.time - pose.ShotAt < duration) show=false; }
 		if (!show)
 		{
 			if (root != null) root.SetActive(false);
@@ -214,10 +214,10 @@ public sealed class AimLaser
 		// Pulled 5 mm toward the muzzle so the sprite does not sit inside the surface.
 		dot.transform.position = end - delta.normalized * .005f;
 		// The dot grows with distance so it stays visible, capped at three times its base size.
-		float referencePixelSize = 1.3600353f;
+		float modelScale = 1.3600353f;
 		// Point-blank gives about 0.076 m. The 3x cap of about 0.286 m is reached near 23.9 m from
 		// the camera.
-		float diameter = .07f * referencePixelSize * Mathf.Min(3f, .8f + Vector3.Distance(camera.transform.position, end) / (8f * referencePixelSize));
+		float diameter = .07f * modelScale * Mathf.Min(3f, .8f + Vector3.Distance(camera.transform.position, end) / (8f * modelScale));
 		dot.transform.localScale = Vector3.one * diameter; dot.transform.rotation = camera.transform.rotation;
 	}
 

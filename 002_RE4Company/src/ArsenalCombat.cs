@@ -237,8 +237,8 @@ public static class ArsenalCombat
         };
         // If the 0.3 m launch offset would start inside a wall, the mine is pulled back to 4 cm
         // off the surface so its first sweep starts in open space.
-        if (Physics.Linecast(origin, mine.Position, out RaycastHit helmet, Controller.WorldMask, QueryTriggerInteraction.Ignore))
-            mine.Position = helmet.point + helmet.normal * 0.04f;
+        if (Physics.Linecast(origin, mine.Position, out RaycastHit wallHit, Controller.WorldMask, QueryTriggerInteraction.Ignore))
+            mine.Position = wallHit.point + wallHit.normal * 0.04f;
         shots.Add(mine);
         if (mine.Homing) FindMineTarget(mine, true);
         SyncMines(true);

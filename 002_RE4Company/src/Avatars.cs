@@ -136,30 +136,30 @@ public sealed class Avatars
             if(players.TryGetValue(player,out Avatar existing)&&existing.Character!=metadata.Key) { Restore(player,existing); players.Remove(player); if(player==Controller.Player) OriginalCamera.Reset(); }
             if(!players.TryGetValue(player,out Avatar avatar))
             {
-                GameObject prefab=Assets.Character(metadata);
+                GameObject model=Assets.Character(metadata);
                 // The model counts as external only when the add-on builds it and it has no Re4Rig
                 // of its own. Built-in characters are sized to 2.5 units instead.
-                bool external=metadata.Addon?.CreateModel!=null && prefab.GetComponentsInChildren<Re4Rig>().Length==0;
-                if(external) AddonContent.Transform(prefab.transform,metadata.Addon.ModelTransform);
-                else Assets.SizeCharacter(prefab,2.5f);
-                // GroundOffset is the prefab height after sizing. It is reused every frame as the
+                bool external=metadata.Addon?.CreateModel!=null && model.GetComponentsInChildren<Re4Rig>().Length==0;
+                if(external) AddonContent.Transform(model.transform,metadata.Addon.ModelTransform);
+                else Assets.SizeCharacter(model,MotionRules.StandingHeight);
+                // GroundOffset is the model height after sizing. It is reused every frame as the
                 // vertical offset above the player.
-                avatar=new(){Root=prefab,Character=metadata.Key,GroundOffset=prefab.transform.position.y,Rigs=prefab.GetComponentsInChildren<Re4Rig>()};
+                avatar=new(){Root=model,Character=metadata.Key,GroundOffset=model.transform.position.y,Rigs=model.GetComponentsInChildren<Re4Rig>()};
                 players.Add(player,avatar);
                 // The native culling mode is saved before being forced, so Restore can put it
                 // back. AlwaysAnimate keeps the native animator evaluating while its renderers are
                 // forced off.
                 avatar.NativeCulling=player.playerBodyAnimator.cullingMode;
                 player.playerBodyAnimator.cullingMode=AnimatorCullingMode.AlwaysAnimate;
-                avatar.Body=prefab.GetComponentsInChildren<Renderer>();
-                avatar.Head=[.. prefab.GetComponentsInChildren<Renderer>().Where(r=>r.name.StartsWith(metadata.Key+"_head")||r.name.StartsWith(metadata.Key+"_face")||r.name.StartsWith(metadata.Key+"_hair"))];
+                avatar.Body=model.GetComponentsInChildren<Renderer>();
+                avatar.Head=[.. model.GetComponentsInChildren<Renderer>().Where(r=>r.name.StartsWith(metadata.Key+"_head")||r.name.StartsWith(metadata.Key+"_face")||r.name.StartsWith(metadata.Key+"_hair"))];
                 avatar.External=external;
                 if(external)
                 {
                     var definition=metadata.Addon;
-                    avatar.CustomHand=AddonContent.Anchor(prefab,definition.RightHandPath);
-                    avatar.CustomHead=AddonContent.Anchor(prefab,definition.HeadPath);
-                    avatar.CustomChest=AddonContent.Anchor(prefab,definition.ChestPath);
+                    avatar.CustomHand=AddonContent.Anchor(model,definition.RightHandPath);
+                    avatar.CustomHead=AddonContent.Anchor(model,definition.HeadPath);
+                    avatar.CustomChest=AddonContent.Anchor(model,definition.ChestPath);
                     avatar.Head=avatar.CustomHead==null?Array.Empty<Renderer>():avatar.CustomHead.GetComponentsInChildren<Renderer>();
                 }
                 else if(metadata.ReferenceKind>=0)
@@ -167,7 +167,7 @@ public sealed class Avatars
                     string donor=PlayableCharacters.All[metadata.ReferenceKind].Key;
                     // Reference characters take their head, face and hair renderers from the
                     // donor's name prefix, replacing the list built above.
-                    avatar.Head=[.. prefab.GetComponentsInChildren<Renderer>().Where(r=>r.name.StartsWith(donor+"_head")||r.name.StartsWith(donor+"_face")||r.name.StartsWith(donor+"_hair"))];
+                    avatar.Head=[.. model.GetComponentsInChildren<Renderer>().Where(r=>r.name.StartsWith(donor+"_head")||r.name.StartsWith(donor+"_face")||r.name.StartsWith(donor+"_hair"))];
                 }
                 // The original forceRenderingOff value is recorded before hiding, so Restore
                 // returns the exact prior state rather than simply showing the model.
@@ -191,7 +191,6 @@ public sealed class Avatars
             if(rig!=null) bodies[player.actualClientId]=rig;
             bool local=player==Controller.Player;
             if(local){LocalBody=avatar.Body;LocalVisualRoot=avatar.Root;}
-            bool visible=true;
             // First-person presentation owns the local body.
             bool firstPerson=local;
             // Outside first person, each visor goes back to its recorded value instead of being
@@ -209,14 +208,14 @@ public sealed class Avatars
             // origin.
             bool localHead=local&&Vector3.Distance(player.gameplayCamera.transform.position,Controller.CombatOrigin(player))<0.65f;
             foreach(var head in avatar.Head) head.forceRenderingOff=localHead;
-            avatar.Root.SetActive(visible);
+            avatar.Root.SetActive(true);
             if(player.thisPlayerModelArms!=null&&local) player.thisPlayerModelArms.forceRenderingOff=true;
             // The add-on offset is rotated into the body's facing. Built-in models only rise by
             // GroundOffset and are turned 180 degrees.
             avatar.Root.transform.position=player.transform.position+(avatar.External
-                ?player.thisPlayerBody.TransformDirection(AddonContent.V(metadata.Addon.ModelTransform.Offset))
+                ?player.thisPlayerBody.TransformDirection(AddonContent.ToVector3(metadata.Addon.ModelTransform.Offset))
                 :Vector3.up*avatar.GroundOffset);
-            avatar.Root.transform.rotation=Quaternion.Euler(0f,player.thisPlayerBody.eulerAngles.y+(avatar.External?0:180),0f)*(avatar.External?Quaternion.Euler(AddonContent.V(metadata.Addon.ModelTransform.EulerAngles)):Quaternion.identity);
+            avatar.Root.transform.rotation=Quaternion.Euler(0f,player.thisPlayerBody.eulerAngles.y+(avatar.External?0:180),0f)*(avatar.External?Quaternion.Euler(AddonContent.ToVector3(metadata.Addon.ModelTransform.EulerAngles)):Quaternion.identity);
             var state=Presentation.Get(player.actualClientId);
             if(local)state.Climbing=player.isClimbingLadder;
             // Once set, Airborne stays latched until the controller is grounded or the player
@@ -252,10 +251,10 @@ public sealed class Avatars
                 avatar.WeaponIndex=state.Weapon;
             }
             if(!avatar.External)WeaponHands.Apply(avatar.Root,metadata.ReferenceKind>=0?PlayableCharacters.All[metadata.ReferenceKind].Key:metadata.Key,state,nativeInteraction.UpperPose);
-            bool meleeserving=!nativeInteraction.UpperPose&&state.Acting&&state.Action=="knife";
+            bool knifeActive=!nativeInteraction.UpperPose&&state.Acting&&state.Action=="knife";
             // The knife is created on first use and replaced only when its kind changes.
             // Afterwards it stays parented and is only deactivated.
-            if(meleeserving)
+            if(knifeActive)
             {
                 if(avatar.Knife==null||avatar.KnifeKind!=state.KnifeKind)
                 {
@@ -288,15 +287,15 @@ public sealed class Avatars
                     avatar.Knife.transform.localRotation=Quaternion.identity;
                 }
             }
-            avatar.Weapon.SetActive(visible&&state.Armed&&!meleeserving&&!state.Climbing&&!nativeInteraction.UpperPose);
-            if(avatar.Knife!=null) avatar.Knife.SetActive(visible&&meleeserving&&!levering);
+            avatar.Weapon.SetActive(state.Armed&&!knifeActive&&!state.Climbing&&!nativeInteraction.UpperPose);
+            if(avatar.Knife!=null) avatar.Knife.SetActive(knifeActive&&!levering);
             // The local body height is sampled immediately; remote heights ease toward it.
             avatar.BodyHeight=local?Controller.BodyHeight(player):Mathf.MoveTowards(avatar.BodyHeight,Controller.BodyHeight(player),Time.deltaTime*8f);
             float deltaHeight=MotionRules.CrouchDrop(avatar.BodyHeight,avatar.Root.transform.lossyScale.y);
-            if(visible)foreach(Re4Rig layered in avatar.Rigs) if(layered.SharedRig==null)
+            foreach(Re4Rig bodyRig in avatar.Rigs) if(bodyRig.SharedRig==null)
             {
-                layered.Player(state,meleeserving?avatar.Knife:avatar.Weapon,deltaHeight);
-                if(layered.WeaponAimReady)
+                bodyRig.Player(state,knifeActive?avatar.Knife:avatar.Weapon,deltaHeight);
+                if(bodyRig.WeaponAimReady)
                 {
                     // Remote clients animate only from networked Presentation, never from
                     // the local camera.
@@ -304,7 +303,7 @@ public sealed class Avatars
                     {
                         // The local player aims at the laser target and waits out reloads. Remote
                         // players aim 100 units along the networked direction.
-                        if(state.Armed&&state.Aiming&&!state.Acting&&!meleeserving&&!state.Climbing&&(!local||Time.time>=Controller.Instance.ReloadUntil)) SourceGripAim.Actor(layered,avatar.Weapon,local?AimLaser.Target(player.gameplayCamera,WeaponSpec.All[state.Weapon].Range):Controller.CombatOrigin(player)+state.Direction*100f,state);
+                        if(state.Armed&&state.Aiming&&!state.Acting&&!knifeActive&&!state.Climbing&&(!local||Time.time>=Controller.Instance.ReloadUntil)) SourceGripAim.Actor(bodyRig,avatar.Weapon,local?AimLaser.Target(player.gameplayCamera,WeaponSpec.All[state.Weapon].Range):Controller.CombatOrigin(player)+state.Direction*100f,state);
                     }
                 }
                 if(restrained)
@@ -315,35 +314,34 @@ public sealed class Avatars
                         // Held is multiplied by 30 to give a frame, capped at the clip's last
                         // frame.
                         float impactFrame=MercRestraints.Held(player.actualClientId)*30f;
-                        layered.Scene(impactClip,Mathf.Min(impactFrame,OriginalMotion.Clip(impactClip).MaxFrame));
+                        bodyRig.Scene(impactClip,Mathf.Min(impactFrame,OriginalMotion.Clip(impactClip).MaxFrame));
                     }
                     else if(!MercRestraints.Escaping(player.actualClientId))
                     {
-                        float frame=MercRestraints.Held(player.actualClientId);
+                        float heldSeconds=MercRestraints.Held(player.actualClientId);
                         // A floor of 1 keeps the looping modulo from dividing by zero.
                         float end=Mathf.Max(1,OriginalMotion.Clip("player_neck_hold").MaxFrame);
-                        layered.Scene("player_neck_hold",frame*30f%end);
+                        bodyRig.Scene("player_neck_hold",heldSeconds*30f%end);
                     }
                 }
-                if(levering) NativeLeverPose.Apply(player,layered);
-                if(nativeInteraction.UpperPose) NativePoseBridge.Apply(player,layered,nativeInteraction,false);
+                if(levering) NativeLeverPose.Apply(player,bodyRig);
+                if(nativeInteraction.UpperPose) NativePoseBridge.Apply(player,bodyRig,nativeInteraction,false);
                 // Arms reach toward the item holder only when nothing else owns them; key items
                 // are excluded. Two-handed items place the left hand 0.15 units to the right.
-                if(!nativeInteraction.UpperPose&&!meleeserving&&!levering&&!state.Armed&&!state.Climbing&&player.currentlyHeldObjectServer!=null&&player.currentlyHeldObjectServer is not KeyItem)
+                if(!nativeInteraction.UpperPose&&!knifeActive&&!levering&&!state.Armed&&!state.Climbing&&player.currentlyHeldObjectServer!=null&&player.currentlyHeldObjectServer is not KeyItem)
                 {
                     Transform source=local?player.localItemHolder:player.serverItemHolder;
-                    Vector3 source_bone=layered.transform.InverseTransformPoint(source.position);
-                    layered.Arm(true,source_bone,new Vector3(-0.65f,1.2f,0.1f),source.rotation);
-                    if(player.twoHanded) layered.Arm(false,source_bone+Vector3.right*0.15f,new Vector3(0.6f,1.2f,0.1f),source.rotation);
+                    Vector3 holderLocal=bodyRig.transform.InverseTransformPoint(source.position);
+                    bodyRig.Arm(true,holderLocal,new Vector3(-0.65f,1.2f,0.1f),source.rotation);
+                    if(player.twoHanded) bodyRig.Arm(false,holderLocal+Vector3.right*0.15f,new Vector3(0.6f,1.2f,0.1f),source.rotation);
                 }
             }
             if(local)
             {
                 OriginalCamera.ModelScale=1.3600353f;
-                Transform modeled_chest=avatar.CustomChest??avatar.Rigs.FirstOrDefault(candidate=>candidate.SharedRig==null)?.Bone(RigBones.Spine2)??avatar.Root.transform;
-                LocalLightAnchor=modeled_chest;
-                LocalWeaponVisible=visible&&state.Armed;
-                LocalWeapon=LocalWeaponVisible&&!meleeserving?avatar.Weapon:null;
+                LocalLightAnchor=avatar.CustomChest??avatar.Rigs.FirstOrDefault(candidate=>candidate.SharedRig==null)?.Bone(RigBones.Spine2)??avatar.Root.transform;
+                LocalWeaponVisible=state.Armed;
+                LocalWeapon=LocalWeaponVisible&&!knifeActive?avatar.Weapon:null;
             }
         }
         Controller.Instance.RefreshWeaponVisibility();
@@ -392,7 +390,7 @@ public sealed class Avatars
         /// -1 forces a weapon to be built on the first tick.
         /// </summary>
         public int WeaponIndex=-1;
-        public float BodyHeight=2.5f;
+        public float BodyHeight=MotionRules.StandingHeight;
         public Vector3 LastPosition;
         public bool PositionTracked,External;
         public Transform CustomHand,CustomHead,CustomChest;

@@ -54,10 +54,10 @@ public static class CaseSort
         var lc = SizeOrder(items.Where(i => i.IsNative).ToArray());
         // A necessary check only, used to skip impossible splits cheaply: the total area fits and
         // each item fits in some orientation.
-        bool Can(CaseItem[] items, int w, int j) =>
-            items.Sum(i => (long)i.Size.Item1 * i.Size.Item2) <= (long)w * j
-            && items.All(i => (i.Size.Item1 <= w && i.Size.Item2 <= j)
-                || (i.Size.Item2 <= w && i.Size.Item1 <= j));
+        bool Can(CaseItem[] items, int w, int h) =>
+            items.Sum(i => (long)i.Size.Item1 * i.Size.Item2) <= (long)w * h
+            && items.All(i => (i.Size.Item1 <= w && i.Size.Item2 <= h)
+                || (i.Size.Item2 <= w && i.Size.Item1 <= h));
         // Non-native items pack from the origin into rw x rh, and native items pack into the
         // region at (nx, ny). Both share one grid and one 12000-step budget.
         bool Try(int rw, int rh, int nx, int ny, int nw, int nh)
@@ -187,12 +187,12 @@ public static class CaseSort
                 {
                     // Native items in a reversed pack scan from the far edges. With width 8 and w
                     // 2, xx = 0 gives x = ox + 6.
-                    var area = oy + (nativeEdge ? height - h - yy : yy);
+                    var y = oy + (nativeEdge ? height - h - yy : yy);
                     var x = ox + (nativeEdge ? width - w - xx : xx);
                     var fits = true;
                     for (var i = x; i < x + w && fits; i++)
                     {
-                        for (var j = area; j < area + h; j++)
+                        for (var j = y; j < y + h; j++)
                         {
                             if (used[i, j])
                             {
@@ -207,13 +207,13 @@ public static class CaseSort
                     }
                     for (var i = x; i < x + w; i++)
                     {
-                        for (var j = area; j < area + h; j++)
+                        for (var j = y; j < y + h; j++)
                         {
                             used[i, j] = true;
                         }
                     }
                     item.X = x;
-                    item.Y = area;
+                    item.Y = y;
                     if (Pack(items, index + 1, ox, oy, width, height, used, ref budget,
                         reverseNative))
                     {
@@ -223,7 +223,7 @@ public static class CaseSort
                     // again.
                     for (var i = x; i < x + w; i++)
                     {
-                        for (var j = area; j < area + h; j++)
+                        for (var j = y; j < y + h; j++)
                         {
                             used[i, j] = false;
                         }

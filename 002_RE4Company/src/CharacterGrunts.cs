@@ -29,11 +29,11 @@ public static class CharacterGrunts
             return;
         }
         // A client with no entry starts at turn 0.
-        turns.TryGetValue(client, out var next);
-        turns[client] = next + 1;
+        turns.TryGetValue(client, out var turn);
+        turns[client] = turn + 1;
         // Alternates per action, and a kick shifts by one. Turn 3 gives 1, and 0 when kicking.
         Session.Instance.Broadcast(new Packet { Op = "actionvoice", Client = client,
-            Index = (next + (kick ? 1 : 0)) % 2 });
+            Index = (turn + (kick ? 1 : 0)) % 2 });
     }
 
     public static void Play(ulong client, int variant)

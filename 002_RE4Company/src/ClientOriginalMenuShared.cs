@@ -32,8 +32,8 @@ internal static class CaptureView // Third-person combat crossing.
         // once, on leaving capture, because owner goes back to the ulong.MaxValue sentinel.
         if (capture == null || capture.Length != 2) { if (owner != ulong.MaxValue) OriginalCamera.Reset(); owner = ulong.MaxValue; return false; }
         var combatOrigin = Controller.CombatOrigin(p);
-        var identity = Avatars.LocalVisualRoot;
-        var visualRig = identity == null ? null : identity.GetComponentInChildren<Re4Rig>();
+        var visualRoot = Avatars.LocalVisualRoot;
+        var visualRig = visualRoot == null ? null : visualRoot.GetComponentInChildren<Re4Rig>();
         var visualHead = visualRig == null ? null : visualRig.Bone(4);
         if (visualHead != null) combatOrigin = visualHead.position; // Hides the visible head without pan/crossing.
         var focus = (combatOrigin + capture[0]) * .5f;

@@ -44,11 +44,11 @@ public sealed class Director
         // example, 50 * unit is about 0.068 m and 6000 * unit is about 8.2 m.
         const float unit = 0.001f * visualScale;
         var origin = player.transform.position + Vector3.up * Controller.BodyHeight(player) * .5f;
-        var mouth = Avatars.HandPoint(player);
+        var throwPoint = Avatars.HandPoint(player);
         // If the hand is behind a wall from the body's centre, the grenade starts about 0.68 m off
         // the blocking surface instead.
-        if (Physics.Linecast(origin, mouth, out var block, Controller.WorldMask, QueryTriggerInteraction.Ignore))
-            mouth = block.point + block.normal * (500 * unit);
+        if (Physics.Linecast(origin, throwPoint, out var block, Controller.WorldMask, QueryTriggerInteraction.Ignore))
+            throwPoint = block.point + block.normal * (500 * unit);
         // Pitch is normalised so that 45° up maps to 1. For example, direction.y = 0.5 is 30°,
         // which gives 0.667. The result is clamped to -1..1.
         var nativeVelocity = OriginalGrenadeRules.Velocity(Mathf.Clamp(Mathf.Asin(Mathf.Clamp(direction.y, -1, 1)) / (Mathf.PI * .25f), -1, 1), Random.Range(-1f, 1f), OriginalPickupRules.Egg(kind));
@@ -61,7 +61,7 @@ public sealed class Director
         var spinRate = new Vector3(Random.Range(0.09817477f, 0.2945243f) * (Random.value < .5f ? -1f : 1f), 0f, Random.Range(0.09817477f, 0.19634955f) * (Random.value < .5f ? -1f : 1f));
         // Spin is stored in degrees per second: radians per tick × Rad2Deg × 30.
         var spin = spinRate * Mathf.Rad2Deg * 30f;
-        World.Grenades.Add(new GrenadeFrame { Id = ++nextId, Client = player.actualClientId, Kind = kind, Position = mouth,
+        World.Grenades.Add(new GrenadeFrame { Id = ++nextId, Client = player.actualClientId, Kind = kind, Position = throwPoint,
             Velocity = velocity, Scale = visualScale, Spin = spin, Rotation = new(0, Quaternion.LookRotation(horizontal).eulerAngles.y, 0), Detonate = Time.time + (OriginalGrenadeRules.Lifetime(kind) + 1) / 30f, LastTick = Time.time });
         Sync();
         return true;
@@ -261,8 +261,8 @@ public sealed class Director
             if (Random.value >= .5f)
                 continue;
             var point = available[i].transform.position;
-            var inside = ship.shipInnerRoomBounds;
-            if (inside != null && inside.bounds.Contains(point))
+            var shipRoom = ship.shipInnerRoomBounds;
+            if (shipRoom != null && shipRoom.bounds.Contains(point))
                 continue;
             AddExactLoot(Random.value < .5f ? "Chicken egg" : "Brown chicken egg", 1, point);
         }
@@ -495,30 +495,30 @@ public sealed class Director
         if (!Session.Host || index < 0 || index >= state.Items.Count) return false;
         var snapshot = EquipmentTransfer.Snapshot(state, index);
         if (snapshot == null) { failure = "That item cannot be dropped"; return false; }
-        var head = Avatars.HandPoint(player);
+        var hand = Avatars.HandPoint(player);
         // A hand point more than 3 m from the feet is treated as invalid.
-        if (Vector3.Distance(head, player.transform.position) > 3) head = player.transform.position + Vector3.up * .9f;
+        if (Vector3.Distance(hand, player.transform.position) > 3) hand = player.transform.position + Vector3.up * .9f;
         var forward = player.transform.forward; forward.y = 0; forward.Normalize();
-        var requested = head + forward * .65f;
-        if (Physics.Linecast(head, requested, out var wall, Controller.WorldMask, QueryTriggerInteraction.Ignore))
+        var requested = hand + forward * .65f;
+        if (Physics.Linecast(hand, requested, out var wall, Controller.WorldMask, QueryTriggerInteraction.Ignore))
             requested = wall.point - forward * .15f;
-        var inShip = StartOfRound.Instance.inShipPhase || StartOfRound.Instance.shipIsLeaving;
+        var inOrbit = StartOfRound.Instance.inShipPhase || StartOfRound.Instance.shipIsLeaving;
         bool ShipPoint(Vector3 p) => StartOfRound.Instance.shipInnerRoomBounds != null && StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(p + Vector3.up * .15f);
         var point = requested;
         var found = false;
         // Probes are tried in order: the aimed point, the hand, then slightly behind the hand.
-        foreach (var probe in new[] { requested, head, head - forward * .2f })
+        foreach (var probe in new[] { requested, hand, hand - forward * .2f })
         {
             if (!PickupGrounding.TryFloor(probe, out var floor)) continue;
             // In orbit, a drop must land inside the ship room.
-            if (inShip && !ShipPoint(floor)) continue;
+            if (inOrbit && !ShipPoint(floor)) continue;
             point = floor;
             found = true;
             break;
         }
         if (!found)
         {
-            failure = inShip ? "Move farther inside the ship to drop this item" : "No safe floor here; move slightly and try dropping again";
+            failure = inOrbit ? "Move farther inside the ship to drop this item" : "No safe floor here; move slightly and try dropping again";
             return false;
         }
         var onShip = ShipPoint(point);
@@ -713,8 +713,8 @@ public sealed class Director
         // The spawn point stands off the wall by 0.85 m for a crate and 0.32 m for a pickup.
         var surface = hit.point + hit.normal * (crate ? .85f : .32f);
         if (!PickupGrounding.TryFloor(surface, out point)) return false;
-        var inside = StartOfRound.Instance.shipInnerRoomBounds;
-        if (inside != null && inside.bounds.Contains(point + Vector3.up)) return false;
+        var shipRoom = StartOfRound.Instance.shipInnerRoomBounds;
+        if (shipRoom != null && shipRoom.bounds.Contains(point + Vector3.up)) return false;
         var boxHalf = crate ? new Vector3(.63f, .31f, .63f) : new Vector3(.22f, .2f, .22f);
         if (Physics.CheckBox(point + Vector3.up * (crate ? .36f : .22f), boxHalf, Quaternion.identity, Controller.WorldMask, QueryTriggerInteraction.Ignore))
             return false;
@@ -876,8 +876,8 @@ public sealed class Director
         if (!PickupGrounding.TryFloor(node, out point))
             return false;
         var candidate = point;
-        var inside = StartOfRound.Instance.shipInnerRoomBounds;
-        if (inside != null && inside.bounds.Contains(point + Vector3.up))
+        var shipRoom = StartOfRound.Instance.shipInnerRoomBounds;
+        if (shipRoom != null && shipRoom.bounds.Contains(point + Vector3.up))
             return false;
         var half = crate ? new Vector3(.63f, .31f, .63f) : new Vector3(.22f, .2f, .22f);
         if (Physics.CheckBox(point + Vector3.up * (crate ? .36f : .22f), half, Quaternion.identity, Controller.WorldMask, QueryTriggerInteraction.Ignore))
@@ -977,9 +977,9 @@ public sealed class Director
         ceiling = floor;
         // The search runs from 0.6 m up to 12 m for a downward-facing surface, and the treasure
         // hangs 6 cm below it.
-        foreach (var up in Physics.RaycastAll(floor + Vector3.up * .6f, Vector3.up, 12, Controller.WorldMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
-            if (up.normal.y <= -.45f && up.collider.GetComponentInParent<GrabbableObject>() == null && up.collider.GetComponentInParent<GameNetcodeStuff.PlayerControllerB>() == null)
-            { ceiling = up.point + up.normal * .06f; return true; }
+        foreach (var hit in Physics.RaycastAll(floor + Vector3.up * .6f, Vector3.up, 12, Controller.WorldMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+            if (hit.normal.y <= -.45f && hit.collider.GetComponentInParent<GrabbableObject>() == null && hit.collider.GetComponentInParent<GameNetcodeStuff.PlayerControllerB>() == null)
+            { ceiling = hit.point + hit.normal * .06f; return true; }
         return false;
     }
 

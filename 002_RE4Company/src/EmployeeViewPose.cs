@@ -15,27 +15,27 @@ internal sealed class EmployeeViewPose
     {
         // Finds the first bone whose name is listed for this id in NativeBoneNames; First throws
         // if the id has no entry in that table.
-        Transform I(int id) => bones.FirstOrDefault(t => t != null && NativeBoneNames.All.First(e => e.Item1 == id).Item2.Contains(t.name));
+        Transform BoneById(int id) => bones.FirstOrDefault(t => t != null && NativeBoneNames.All.First(e => e.Item1 == id).Item2.Contains(t.name));
         // Align needs the head, so without it the binding fails as a whole.
-        Transform head = I(4); if (head == null) return null;
+        Transform head = BoneById(4); if (head == null) return null;
         EmployeeViewPose result = new(head, camera);
         // Rest rotations are kept for every bone, so Reset restores the whole rig and not just the
         // arms.
         foreach (Transform t in bones) if (t != null) result.rest[t] = t.localRotation;
-        foreach (int[] e in new[] { new[] { 7, 8, 10 }, new[] { 13, 14, 16 } })
+        foreach (int[] chain in new[] { new[] { 7, 8, 10 }, new[] { 13, 14, 16 } })
         {
-            Transform upper = I(e[0]), middle = I(e[1]), end = I(e[2]);
+            Transform upper = BoneById(chain[0]), middle = BoneById(chain[1]), end = BoneById(chain[2]);
             // A missing bone in either arm fails the whole binding; a half-bound pose is never
             // returned.
             if (upper == null || middle == null || end == null) return null;
-            EmployeeFingerPose fingers = EmployeeFingerPose.Bind(end, bones, e[2] == 10, current => current.rotation);
+            EmployeeFingerPose fingers = EmployeeFingerPose.Bind(end, bones, chain[2] == 10, current => current.rotation);
             if (fingers == null) return null;
             // HandOffset turns the source palm into this rig's palm, so that End.rotation =
             // target.rotation * HandOffset lines the hands up.
             result.Limbs.Add(new()
             {
-                Upper = upper, Middle = middle, End = end, SourceUpper = e[0], SourceMiddle = e[1], SourceEnd = e[2],
-                Fingers = fingers, HandOffset = EmployeeFingerPose.SourcePalm(e[2] == 10) * Quaternion.Inverse(fingers.PalmLocal)
+                Upper = upper, Middle = middle, End = end, SourceUpper = chain[0], SourceMiddle = chain[1], SourceEnd = chain[2],
+                Fingers = fingers, HandOffset = EmployeeFingerPose.SourcePalm(chain[2] == 10) * Quaternion.Inverse(fingers.PalmLocal)
             });
         }
         return result;

@@ -94,11 +94,11 @@ public static class EquipmentTransfer
         // Disposable knives drop their power, level and exclusive flag, and must keep some
         // durability.
         bool disposable = KnifeRules.Disposable(stored.Kind);
-        int knifePower = disposable ? 0 : stored.PowerLevel, knifeDurability = disposable ? 0 : stored.CapacityLevel;
+        int knifePower = disposable ? 0 : stored.PowerLevel, knifeDurabilityLevel = disposable ? 0 : stored.CapacityLevel;
         bool knifeExclusive = !disposable && stored.Exclusive;
         if (disposable && stored.KnifeDurability <= 0) return false;
         if (KnifeRules.Get(stored.Kind) != null && !KnifeRules.Valid(new CaseItem(stored.Kind, stored.Count) {
-            KnifePower = knifePower, KnifeDurabilityLevel = knifeDurability,
+            KnifePower = knifePower, KnifeDurabilityLevel = knifeDurabilityLevel,
             KnifeDurability = stored.KnifeDurability, KnifeExclusive = knifeExclusive })) return false;
         // Pesetas go to the balance, not into the case.
         if (stored.Kind == "Pesetas")
@@ -114,7 +114,7 @@ public static class EquipmentTransfer
         if (KnifeRules.Get(stored.Kind) != null)
         {
             CaseItem knife = state.Items.Single(i => !priorIds.Contains(i.CaseId));
-            knife.KnifePower = knifePower; knife.KnifeDurabilityLevel = knifeDurability;
+            knife.KnifePower = knifePower; knife.KnifeDurabilityLevel = knifeDurabilityLevel;
             knife.KnifeDurability = stored.KnifeDurability; knife.KnifeExclusive = knifeExclusive;
         }
         if (weapon >= 0)

@@ -82,7 +82,7 @@ internal static class FirstPersonViewModel
     {
         root = Assets.Character(who);
         root.name = "RE4 invisible first-person motion driver";
-        Assets.SizeCharacter(root, 2.5f);
+        Assets.SizeCharacter(root, MotionRules.StandingHeight);
         root.transform.SetParent(player.gameplayCamera.transform, false);
         root.transform.localPosition = Vector3.zero;
         // The rig faces away from its parent, so it is yawed 180 degrees here and again on every
@@ -124,18 +124,18 @@ internal static class FirstPersonViewModel
             return;
         }
         Controller c = Controller.Instance;
-        PlayableCharacter mode = PlayableCharacters.For(player) ?? PlayableCharacters.All[0];
+        PlayableCharacter playable = PlayableCharacters.For(player) ?? PlayableCharacters.All[0];
         // Cross-cosmetics must preserve the underlying skeleton/rig contract.
-        if (mode.ReferenceKind >= 0) mode = PlayableCharacters.All[mode.ReferenceKind];
+        if (playable.ReferenceKind >= 0) playable = PlayableCharacters.All[playable.ReferenceKind];
         // Rebuild when the player, the character, the body mesh or the outfit mode changes. Suit
         // arms exist exactly when outfit mode is off, so a mismatch here means that mode flipped.
-        if (root == null || owner != player || character != mode.Key ||
+        if (root == null || owner != player || character != playable.Key ||
             nativeMesh != player.thisPlayerModel.sharedMesh ||
             mercArms == null != OutfitMode.Enabled(player))
         {
             ClearRig();
             owner = player;
-            Create(player, mode);
+            Create(player, playable);
         }
         Camera View = player.gameplayCamera;
         root.transform.SetParent(View.transform, false);
@@ -326,7 +326,6 @@ internal static class FirstPersonViewModel
             Renderer nativeRenderer = nativeArms?.Renderer;
             if (nativeRenderer != null) Set(nativeRenderer, false);
         }
-        int heldIndex = Controller.Instance.State.Weapon;
         foreach (GameObject heldObject in new[]
                  {
                      weapon,

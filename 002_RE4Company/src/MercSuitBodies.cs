@@ -156,8 +156,7 @@ internal static class MercSuitBodies
             {
                 // The 1000 bonus makes a skeleton fully under the animator win over raw bone
                 // count. For example, 12 animated bones score 1012 against 40 bones elsewhere.
-                int score = b.Count + (animator != null && b.Values.All(t => t.IsChildOf(animator.transform)) ? 1000 : 0);
-                return score;
+                return b.Count + (animator != null && b.Values.All(t => t.IsChildOf(animator.transform)) ? 1000 : 0);
             }
             if (sources == null || Score(renderer, map) > Score(skin, sources)) { skin = renderer; sources = map; }
         }
@@ -170,7 +169,7 @@ internal static class MercSuitBodies
         }
 
         var root = Assets.Character(character);
-        Assets.SizeCharacter(root, 2.5f);
+        Assets.SizeCharacter(root, MotionRules.StandingHeight);
         WeaponHands.Apply(root, character.Key, new ActorPose(), true);
         root.name = "RE4 suit body: " + character.Name;
         // The model faces opposite the native basis, so it gets a 180 degree yaw. Apply uses the
