@@ -161,7 +161,7 @@ internal struct ThermalToneLease
     private TonemappingMode mode;
     private Texture? texture;
     private float contribution;
-    private bool active, mOverride, tOverride, cOverride;
+    private bool active, modeOverride, lutOverride, contributionOverride;
 
     /// <summary>
     /// Captures every value and override flag before changing them. If it returns early, tone stays
@@ -178,9 +178,9 @@ internal struct ThermalToneLease
         texture = tone.lutTexture.value;
         contribution = tone.lutContribution.value;
         active = tone.active;
-        mOverride = tone.mode.overrideState;
-        tOverride = tone.lutTexture.overrideState;
-        cOverride = tone.lutContribution.overrideState;
+        modeOverride = tone.mode.overrideState;
+        lutOverride = tone.lutTexture.overrideState;
+        contributionOverride = tone.lutContribution.overrideState;
         tone.active = true;
         tone.mode.Override(TonemappingMode.External);
         tone.lutTexture.Override(InfraredView.Lookup);
@@ -195,9 +195,9 @@ internal struct ThermalToneLease
         tone.lutTexture.value = texture;
         tone.lutContribution.value = contribution;
         tone.active = active;
-        tone.mode.overrideState = mOverride;
-        tone.lutTexture.overrideState = tOverride;
-        tone.lutContribution.overrideState = cOverride;
+        tone.mode.overrideState = modeOverride;
+        tone.lutTexture.overrideState = lutOverride;
+        tone.lutContribution.overrideState = contributionOverride;
         // Clearing tone makes the second Restore, from the finalizer after the postfix, a no-op.
         tone = null;
     }

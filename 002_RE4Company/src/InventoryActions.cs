@@ -62,16 +62,16 @@ public static class InventoryActions
         // A swap needs exactly one blocker. Two or more, or swapping disabled, refuses the move.
         if (!allowSwap || blockers.Length != 1) return false;
 
-        CaseItem other1 = blockers[0];
+        CaseItem occupant = blockers[0];
         // The drop must cover the other item exactly: same corner and same footprint.
-        if (x != other1.X || y != other1.Y || size != other1.Size) return false;
+        if (x != occupant.X || y != occupant.Y || size != occupant.Size) return false;
         var oldSize = item.Size;
-        targetRotation = other1.Rotated;
+        targetRotation = occupant.Rotated;
         // The other item must fit item's old footprint as it is, or turned. A 1x2 occupant can
         // fill a 2x1 hole only by flipping.
-        if (other1.Size != oldSize)
+        if (occupant.Size != oldSize)
         {
-            var flipped = other1.Clone(); flipped.Rotated = !flipped.Rotated;
+            var flipped = occupant.Clone(); flipped.Rotated = !flipped.Rotated;
             if (flipped.Size != oldSize) return false;
             targetRotation = flipped.Rotated;
         }
@@ -79,9 +79,9 @@ public static class InventoryActions
         // collide after the swap.
         if (!InCase(item.X, item.Y, oldSize.Item1, oldSize.Item2) || Rect(x, y, size.Item1, size.Item2, item.X, item.Y, oldSize.Item1, oldSize.Item2))
             return false;
-        if (state.Items.Any(third => !ReferenceEquals(third, item) && !ReferenceEquals(third, other1) && Rect(item.X, item.Y, oldSize.Item1, oldSize.Item2, third.X, third.Y, third.Size.Item1, third.Size.Item2)))
+        if (state.Items.Any(third => !ReferenceEquals(third, item) && !ReferenceEquals(third, occupant) && Rect(item.X, item.Y, oldSize.Item1, oldSize.Item2, third.X, third.Y, third.Size.Item1, third.Size.Item2)))
             return false;
-        target = other1;
+        target = occupant;
         return true;
     }
 

@@ -62,16 +62,16 @@ public sealed class InventoryImage : IDisposable
     {
         // Native items prefer the wiki texture and fall back to the sprite. The placeholder shows
         // only when neither exists, and alpha 0 hides the empty quad.
-        Texture? wiki = item.IsNative ? WikiIcons.Get(item.Kind, true) : fallback;
-        if (wiki is null) wiki = fallback;
-        if (placeholder != null) placeholder.enabled = wiki == null;
-        renderer.SetAlpha(wiki != null ? 1 : 0);
+        Texture? texture = item.IsNative ? WikiIcons.Get(item.Kind, true) : fallback;
+        if (texture is null) texture = fallback;
+        if (placeholder != null) placeholder.enabled = texture == null;
+        renderer.SetAlpha(texture != null ? 1 : 0);
         // Texture and UVs are reassigned only when the texture actually changes.
-        if (wiki == current) return;
-        current = wiki; material.mainTexture = wiki; renderer.SetTexture(wiki);
+        if (texture == current) return;
+        current = texture; material.mainTexture = texture; renderer.SetTexture(texture);
         // Wiki textures are whole images, so they take full-range UVs. The fallback keeps its
         // atlas rectangle.
-        quad.uv = wiki == fallback ? baseUv : new[] { Vector2.up, Vector2.one, Vector2.right, Vector2.zero };
+        quad.uv = texture == fallback ? baseUv : new[] { Vector2.up, Vector2.one, Vector2.right, Vector2.zero };
     }
 
     public void DrawCase(CaseItem item, int caseWidth, int caseHeight, Vector2 origin)

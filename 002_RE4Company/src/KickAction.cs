@@ -28,13 +28,13 @@ public static class KickAction
 
     public static bool CanOffer(PlayerControllerB player)
     {
-        var meleeing = NativeMelee.Attached(player);
+        var attached = NativeMelee.Attached(player);
         // The animation checks block only when no native melee is attached. Because && binds
         // tighter than ||, they form one term.
         bool matchBlocked = NativeInteractions.For(player).BlocksCombat || !player.isPlayerControlled ||
                             player.inTerminalMenu || player.isTypingChat || player.isClimbingLadder ||
                             player.inSpecialMenu || player.quickMenuManager?.isMenuOpen == true ||
-                            meleeing == null && (
+                            attached == null && (
                             player.inSpecialInteractAnimation || player.inAnimationWithEnemy ||
                             player.isGrabbingObjectAnimation);
         var pose = Presentation.Get(player.actualClientId);

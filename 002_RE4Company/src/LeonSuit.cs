@@ -20,7 +20,7 @@ namespace RE4Company
         {
             if (round.unlockablesList == null) return;
             var unlockables = round.unlockablesList.unlockables;
-            var biohazard = unlockables.First(i => i.unlockableType == 0);
+            var templateSuit = unlockables.First(i => i.unlockableType == 0);
             foreach (var character in PlayableCharacters.All)
             {
                 character.SuitId = unlockables.FindIndex(i => i.unlockableName == character.SuitName);
@@ -28,7 +28,7 @@ namespace RE4Company
                 character.SuitId = unlockables.Count;
                 unlockables.Add(new UnlockableItem
                 {
-                    unlockableName = character.SuitName, unlockableType = 0, suitMaterial = biohazard.suitMaterial,
+                    unlockableName = character.SuitName, unlockableType = 0, suitMaterial = templateSuit.suitMaterial,
                     alreadyUnlocked = true, hasBeenUnlockedByPlayer = true, maxNumber = 1, spawnPrefab = true
                 });
                 Plugin.Log(character.Name + " suit registered at slot " + character.SuitId);
@@ -68,7 +68,7 @@ namespace RE4Company
     [HarmonyPatch(typeof(UnlockableSuit), "Update")]
     internal static class LeonRackDisplay
     {
-        static readonly System.Collections.Generic.Dictionary<UnlockableSuit, GameObject> jackets = new();
+        static readonly System.Collections.Generic.Dictionary<UnlockableSuit, GameObject> models = new();
 
         [HarmonyPostfix]
         static void Postfix(UnlockableSuit __instance)
@@ -81,14 +81,14 @@ namespace RE4Company
             if (interact != null) interact.hoverTip = "Change to " + character.Name + " : [E]";
             // One model per rack suit. Destroyed suits compare equal to null, so their keys are
             // pruned before a new model is added.
-            if (jackets.ContainsKey(__instance)) return;
-            foreach (var key in jackets.Keys.Where(k => k == null).ToArray()) jackets.Remove(key);
-            var jacket = Assets.Character(character);
-            jacket.transform.SetParent(__instance.transform, false);
-            Assets.SizeCharacter(jacket, 0.8f);
-            jacket.transform.localPosition += Vector3.down * 0.95f;
-            jacket.GetComponent<Re4Rig>()?.Walk(false, false);
-            jackets[__instance] = jacket;
+            if (models.ContainsKey(__instance)) return;
+            foreach (var key in models.Keys.Where(k => k == null).ToArray()) models.Remove(key);
+            var model = Assets.Character(character);
+            model.transform.SetParent(__instance.transform, false);
+            Assets.SizeCharacter(model, 0.8f);
+            model.transform.localPosition += Vector3.down * 0.95f;
+            model.GetComponent<Re4Rig>()?.Walk(false, false);
+            models[__instance] = model;
         }
     }
 

@@ -35,11 +35,11 @@ internal static class MercDamageReactions
         // Out-of-range sides and requests within 0.35 s of the last accepted one are dropped.
         if(side<0||side>=roles.Length||!Eligible(p)||(next.TryGetValue(client,out float blocked)&&Time.unscaledTime<blocked))return;
         next[client]=Time.unscaledTime+.35f;
-        string action=roles[side],bank=(PlayableCharacters.For(p)?.Bank??"pl00")+"_"+action;
+        string action=roles[side],clipName=(PlayableCharacters.For(p)?.Bank??"pl00")+"_"+action;
         // Falls back to the pl00 motion when this character has no file of its own.
-        if(!File.Exists(Path.Combine(Plugin.AssetPath,"motions",bank+".fcv")))bank="pl00_"+action;
+        if(!File.Exists(Path.Combine(Plugin.AssetPath,"motions",clipName+".fcv")))clipName="pl00_"+action;
         // Assumes 30 frames per second: a 45-frame clip gives 1.5 s, sent as 1500 ms.
-        float seconds=OriginalMotion.Clip(bank).MaxFrame/30f;
+        float seconds=OriginalMotion.Clip(clipName).MaxFrame/30f;
         Session.Instance.Broadcast(new Packet{Op="anim",Client=client,Text=action,Amount=(int)(seconds*1000f)});
     }
 

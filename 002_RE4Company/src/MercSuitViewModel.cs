@@ -51,7 +51,7 @@ namespace RE4Company
                         included = new HashSet<int>(handBones) { 9 };
                     // Either cut may be null: the mesh may not be readable, or no triangle may
                     // pass.
-                    meshes = (ExtractArms(source, skin.Ids, armBones), ExtractArms(source, skin.Ids, included));
+                    meshes = (ExtractBones(source, skin.Ids, armBones), ExtractBones(source, skin.Ids, included));
                     skins.Add(renderer, meshes);
                     // The renderer no longer draws on its own; Show passes it to the caller's
                     // callback instead. Shadows are off, and probes are sampled at the camera.
@@ -90,23 +90,23 @@ namespace RE4Company
 
         /// <summary>
         /// Collects bones 8 and 14 and their descendants. It also takes any sibling under bone id-1
-        /// that lies within half that parent-to-wrist offset of the wrist. With a wrist 0.3 away
-        /// from its parent, a sibling within 0.15 of the wrist counts.
+        /// that lies within half that parent-to-forearm offset of the forearm. With a forearm 0.3 away
+        /// from its parent, a sibling within 0.15 of the forearm counts.
         /// </summary>
         private static HashSet<int> ForearmBones(Re4Rig rig)
         {
             var result = new HashSet<int>();
             foreach (int id in new[] { 8, 14 })
             {
-                Transform wrist = rig.Bone(id);
-                Transform elbow = rig.Bone(id - 1);
-                if (wrist == null || elbow == null) continue;
+                Transform forearm = rig.Bone(id);
+                Transform upperArm = rig.Bone(id - 1);
+                if (forearm == null || upperArm == null) continue;
                 for (int i = 0; i < rig.Bones.Length; i++)
                 {
                     Transform bone = rig.Bones[i];
-                    bool short_twist = bone.parent == elbow && Vector3.Distance(
-                        bone.localPosition, wrist.localPosition) < wrist.localPosition.magnitude * 0.5f;
-                    if (bone == wrist || bone.IsChildOf(wrist) || short_twist) result.Add(rig.Ids[i]);
+                    bool short_twist = bone.parent == upperArm && Vector3.Distance(
+                        bone.localPosition, forearm.localPosition) < forearm.localPosition.magnitude * 0.5f;
+                    if (bone == forearm || bone.IsChildOf(forearm) || short_twist) result.Add(rig.Ids[i]);
                 }
             }
             return result;
@@ -116,12 +116,12 @@ namespace RE4Company
         /// Keeps only triangles whose vertex weights on the given bone ids pass
         /// ViewModelRules.Triangle. Returns null rather than an empty clone.
         /// </summary>
-        private static Mesh ExtractArms(Mesh source, int[] bones, HashSet<int> armBones)
+        private static Mesh ExtractBones(Mesh source, int[] bones, HashSet<int> keptBones)
         {
             if (source == null || !source.isReadable) return null;
             BoneWeight[] weights = source.boneWeights;
             // Bone slots index into the skin's Ids. Out-of-range slots count as excluded.
-            bool Included(int bone) => bone >= 0 && bone < bones.Length && armBones.Contains(bones[bone]);
+            bool Included(int bone) => bone >= 0 && bone < bones.Length && keptBones.Contains(bones[bone]);
             float Weight(int v)
             {
                 // A vertex without a bone weight counts as weight 0.

@@ -79,8 +79,8 @@ namespace RE4Company
         {
             get
             {
-                var edit = Controller.Instance?.State.Flashlight;
-                return edit == null ? null : NativeInventory.Resolve(edit.NativeId);
+                var flashlight = Controller.Instance?.State.Flashlight;
+                return flashlight == null ? null : NativeInventory.Resolve(flashlight.NativeId);
             }
         }
 
@@ -150,7 +150,7 @@ namespace RE4Company
             if (players == null) return;
             var local = Controller.Player;
             int playerLayer = PlayerLayer;
-            bool overhaul = Chainloader.PluginInfos.ContainsKey("com.fumiko.CullFactory");
+            bool cullFactory = Chainloader.PluginInfos.ContainsKey("com.fumiko.CullFactory");
             var camera = local != null && LeonSuit.IsLeon(local) && !local.isPlayerDead ? local.gameplayCamera : null;
             if (camera != litCamera)
             {
@@ -232,7 +232,7 @@ namespace RE4Company
                     if (beam.Light != null)
                     {
                         beam.Light.transform.SetPositionAndRotation(mount.Root.transform.position, mount.Root.transform.rotation);
-                        beam.Light.cullingMask = MercenaryLightMask.Resolve(beam.Mask, beam.Light.cullingMask, playerLayer, overhaul);
+                        beam.Light.cullingMask = MercenaryLightMask.Resolve(beam.Mask, beam.Light.cullingMask, playerLayer, cullFactory);
                         // The item's helmet-light mode is forced off every tick, and the beam
                         // shows only when the item itself reports being used.
                         if (item is FlashlightItem flashlight) { flashlight.usingPlayerHelmetLight = false; beam.Light.enabled = on && item.isBeingUsed; }
@@ -249,7 +249,7 @@ namespace RE4Company
                 // The built-in core and spill light up whenever the light is enabled but no
                 // charged item is bound, including when nothing is equipped.
                 bool fallback = equipped.Enabled && !charged; mount.Core.enabled = mount.Spill.enabled = fallback;
-                mount.Core.cullingMask = MercenaryLightMask.Resolve(-1, mount.Core.cullingMask, playerLayer, overhaul); mount.Spill.cullingMask = MercenaryLightMask.Resolve(-1, mount.Spill.cullingMask, playerLayer, overhaul);
+                mount.Core.cullingMask = MercenaryLightMask.Resolve(-1, mount.Core.cullingMask, playerLayer, cullFactory); mount.Spill.cullingMask = MercenaryLightMask.Resolve(-1, mount.Spill.cullingMask, playerLayer, cullFactory);
                 mount.Core.color = mount.Spill.color = MercenaryLightSettings.Tint;
                 // With intensity 120 and spill 0.16, the core gets 90 and the spill 14.4.
                 mount.Core.intensity = MercenaryLightSettings.Intensity.Value * 0.75f; mount.Spill.intensity = mount.Core.intensity * MercenaryLightSettings.Spill.Value;

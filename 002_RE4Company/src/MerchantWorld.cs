@@ -103,10 +103,10 @@ public static class MerchantWorld {
         StartOfRound s = StartOfRound.Instance;
         if (s == null) return;
         Preload();
-        Vector3 desk_ = desk.triggerCollider != null ? desk.triggerCollider.bounds.center : desk.transform.position;
+        Vector3 deskCenter = desk.triggerCollider != null ? desk.triggerCollider.bounds.center : desk.transform.position;
         // forward is the horizontal direction from the desk toward the ship elevator. If the two
         // are vertically aligned, it falls back to Vector3.back.
-        Vector3 forward = s.elevatorTransform.position - desk_;
+        Vector3 forward = s.elevatorTransform.position - deskCenter;
         forward.y = 0f;
         forward = forward.normalized;
         if (forward.sqrMagnitude < 0.1f) forward = Vector3.back;
@@ -117,7 +117,7 @@ public static class MerchantWorld {
         // within about 45 degrees of level and a clear 0.35 m capsule from 0.4 to 2.1 m. If no
         // spot qualifies, there is no vendor and the search repeats on a later tick.
         foreach (float side in new[] { 3.0f, -3.0f, 4.0f, -4.0f }) {
-            Vector3 origin = desk_ + forward * 1.8f + browseSide * side + Vector3.up * 4f;
+            Vector3 origin = deskCenter + forward * 1.8f + browseSide * side + Vector3.up * 4f;
             if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, 8f, Controller.WorldMask, QueryTriggerInteraction.Ignore)
                 && hit.normal.y >= 0.7f
                 && !Physics.CheckCapsule(hit.point + Vector3.up * 0.4f, hit.point + Vector3.up * 2.1f, 0.35f,

@@ -21,23 +21,23 @@ internal sealed class NativeArmRetarget
         List<NativeArmRetarget> arms = new();
         foreach (bool isRight in new[] { true, false })
         {
-            int id1 = isRight ? 7 : 13;
-            int id2 = isRight ? 8 : 14;
-            int id3 = isRight ? 10 : 16;
+            int upperId = isRight ? 7 : 13;
+            int elbowId = isRight ? 8 : 14;
+            int handId = isRight ? 10 : 16;
             Transform clavicle = rig.Bone(isRight ? 5 : 11);
-            Transform upper = rig.Bone(id1);
-            Transform elbow = rig.Bone(id2);
+            Transform upper = rig.Bone(upperId);
+            Transform elbow = rig.Bone(elbowId);
             Transform twist = rig.Bone(isRight ? 9 : 15);
-            Transform hand = rig.Bone(id3);
-            if (clavicle == null || upper == null || elbow == null || twist == null || hand == null || !sources.TryGetValue(id1, out Transform nativeUpper) || !sources.TryGetValue(id2, out Transform nativeElbow) || !sources.TryGetValue(id3, out Transform nativeHand)) continue;
-            float sourceLen1 = Vector3.Distance(upper.position, elbow.position);
-            float sourceLen2 = Vector3.Distance(elbow.position, hand.position);
+            Transform hand = rig.Bone(handId);
+            if (clavicle == null || upper == null || elbow == null || twist == null || hand == null || !sources.TryGetValue(upperId, out Transform nativeUpper) || !sources.TryGetValue(elbowId, out Transform nativeElbow) || !sources.TryGetValue(handId, out Transform nativeHand)) continue;
+            float rigUpperLength = Vector3.Distance(upper.position, elbow.position);
+            float rigLowerLength = Vector3.Distance(elbow.position, hand.position);
             // Guards the ratio division against a collapsed segment.
-            if (sourceLen1 < 0.01f || sourceLen2 < 0.01f) continue;
+            if (rigUpperLength < 0.01f || rigLowerLength < 0.01f) continue;
             // The shoulder gap is folded into the upper ratio. Example: native upper 0.30, gap
             // 0.05 and source 0.25 give 1.4.
-            float upperRatio = (Vector3.Distance(nativeUpper.position, nativeElbow.position) + Vector3.Distance(upper.position, nativeUpper.position)) / sourceLen1;
-            float lowerRatio = Vector3.Distance(nativeElbow.position, nativeHand.position) / sourceLen2;
+            float upperRatio = (Vector3.Distance(nativeUpper.position, nativeElbow.position) + Vector3.Distance(upper.position, nativeUpper.position)) / rigUpperLength;
+            float lowerRatio = Vector3.Distance(nativeElbow.position, nativeHand.position) / rigLowerLength;
             // Ratios outside 0.5 to 2 skip the arm, leaving that rig arm unscaled.
             if (upperRatio < 0.5f || upperRatio > 2f || lowerRatio < 0.5f || lowerRatio > 2f) continue;
             string suffix = isRight ? ".R" : ".L";

@@ -25,7 +25,7 @@ public static class NativeBindings
     /// </summary>
     private static int after, cancelledAt = -1;
     private static readonly Dictionary<Button, bool> buttons = new();
-    private static readonly System.Reflection.MethodInfo changed = HarmonyLib.AccessTools.Method(typeof(IngamePlayerSettings), "SetChangesNotAppliedTextVisible");
+    private static readonly System.Reflection.MethodInfo setChangesNotAppliedTextVisible = HarmonyLib.AccessTools.Method(typeof(IngamePlayerSettings), "SetChangesNotAppliedTextVisible");
 
     public static bool Capturing => capture != null;
     /// <summary>
@@ -39,7 +39,7 @@ public static class NativeBindings
         if (row == null) return;
         if (option.currentlyUsedKeyText != null) option.currentlyUsedKeyText.text = Label(row.Id);
     }
-    private static void Mark() => changed.Invoke(IngamePlayerSettings.Instance, new object[] { true });
+    private static void Mark() => setChangesNotAppliedTextVisible.Invoke(IngamePlayerSettings.Instance, new object[] { true });
     public static void Begin(NativeBindingRow row)
     {
         // Any capture already running, the mod's or the game's, is stopped so only one listens.

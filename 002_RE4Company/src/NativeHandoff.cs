@@ -75,7 +75,7 @@ namespace RE4Company
             // slot and wrapping. With previousSlot 2, slot 3 scores 1, slot 0 scores 47, and slot
             // 2 scores 49.
             var item = carried
-                .OrderByDescending(v => preferred.Length > 0 && v.Item1.itemProperties.itemName == preferred).ThenBy(v => v.Item2 > previousSlot ? v.Item2 - previousSlot : v.Item2 - previousSlot + 48 + 1).FirstOrDefault().Item1;
+                .OrderByDescending(v => preferred.Length > 0 && v.Item1.itemProperties.itemName == preferred).ThenBy(v => v.Item2 > previousSlot ? v.Item2 - previousSlot : v.Item2 - previousSlot + NativeInventory.Slots + 1).FirstOrDefault().Item1;
             if (item == null)
             {
                 removed = ulong.MaxValue;

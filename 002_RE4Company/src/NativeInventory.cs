@@ -36,9 +36,9 @@ namespace RE4Company
 
         public static GrabbableObject Resolve(ulong id)
         {
-            var spawn = NetworkManager.Singleton;
-            if (spawn != null && spawn.SpawnManager != null
-                && spawn.SpawnManager.SpawnedObjects.TryGetValue(id, out var net)
+            var network = NetworkManager.Singleton;
+            if (network != null && network.SpawnManager != null
+                && network.SpawnManager.SpawnedObjects.TryGetValue(id, out var net)
                 && net != null && net.IsSpawned) return net.GetComponent<GrabbableObject>();
             return null;
         }
@@ -50,9 +50,9 @@ namespace RE4Company
         {
             get
             {
-                var all = StartOfRound.Instance;
-                if (all == null) return null;
-                return all.allItemsList.itemsList.FirstOrDefault(i => i != null && i.itemName.ToLowerInvariant().Contains("flashlight"));
+                var round = StartOfRound.Instance;
+                if (round == null) return null;
+                return round.allItemsList.itemsList.FirstOrDefault(i => i != null && i.itemName.ToLowerInvariant().Contains("flashlight"));
             }
         }
 
@@ -136,8 +136,8 @@ namespace RE4Company
             // Reset when the local player cannot act as a suited player, so stale requests do not
             // fire after a death or reconnect.
             if (!Session.Connected || player == null || player.isPlayerDead || !LeonSuit.IsLeon(player)) { deferredSelection = null; deferredDrops.Clear(); return; }
-            var conversation = NativeInteractions.For(player);
-            if (player.isGrabbingObjectAnimation || conversation.BlocksActions) return;
+            var policy = NativeInteractions.For(player);
+            if (player.isGrabbingObjectAnimation || policy.BlocksActions) return;
             // Iterate a copy, because entries are removed from the set inside the loop.
             foreach (var id in deferredDrops.ToArray()) { deferredDrops.Remove(id); Drop(id); }
             if (!(deferredSelection is { } desired)) return;
@@ -173,9 +173,9 @@ namespace RE4Company
             Ensure(player);
             // Prefer the first empty regular slot, then slot 50. With no empty slot, nothing is
             // broadcast.
-            int big = Array.FindIndex(player.ItemSlots, i => i == null);
-            if (big < 0 && player.ItemOnlySlot == null) big = 50;
-            if (big >= 0) Session.Instance.Broadcast(new Packet { Op = "nativeslot", Client = client, Index = big });
+            int slot = Array.FindIndex(player.ItemSlots, i => i == null);
+            if (slot < 0 && player.ItemOnlySlot == null) slot = 50;
+            if (slot >= 0) Session.Instance.Broadcast(new Packet { Op = "nativeslot", Client = client, Index = slot });
         }
         public void Tick()
         {
@@ -191,8 +191,8 @@ namespace RE4Company
                 // ForgetPeer clears the entry so a reconnecting client gets it again.
                 if (Session.Host && autoSuits.Add(player.actualClientId))
                 {
-                    int which = MercSaves.SavedCharacter(player, out int old) ? old : 0;
-                    if (which >= 0) Session.Instance.Broadcast(new Packet { Op = "leonsuit", Client = player.actualClientId, Index = which });
+                    int character = MercSaves.SavedCharacter(player, out int saved) ? saved : 0;
+                    if (character >= 0) Session.Instance.Broadcast(new Packet { Op = "leonsuit", Client = player.actualClientId, Index = character });
                 }
                 if (slotStorage.TryGetValue(player, out var parkedState)) parkedState.Prune(item => IsCarried(player, item));
                 if (LeonSuit.IsLeon(player)) Ensure(player); else EmployeeSlots(player);
@@ -332,11 +332,11 @@ namespace RE4Company
                 // The local player's items hang from the local holder. Other players' items hang
                 // from the server holder.
                 item.parentObject = player == Controller.Player ? player.localItemHolder : player.serverItemHolder;
-                bool localTransform = item.NetworkObject.AutoObjectParentSync;
+                bool hadParentSync = item.NetworkObject.AutoObjectParentSync;
                 // Same parent-sync guard as in Drop, so a client can reparent locally.
                 if (!Session.Host) item.NetworkObject.AutoObjectParentSync = false;
                 try { item.transform.SetParent(StartOfRound.Instance.elevatorTransform, true); }
-                finally { item.NetworkObject.AutoObjectParentSync = localTransform; }
+                finally { item.NetworkObject.AutoObjectParentSync = hadParentSync; }
                 item.EnablePhysics(false); item.EnableItemMeshes(false);
                 restore.Remove(pending.Key);
             }

@@ -173,9 +173,9 @@ public static class NativeLeverPose {
                 // Moves a native-space offset into the player's body frame, then scales it by the
                 // arm-length ratio. Native 0.5 and suit 0.6 give ×1.2. The .01 floor avoids
                 // dividing by zero when the native bones coincide.
-                Vector3 TargetLength(Vector3 delta) => p.playerBodyAnimator.transform.TransformDirection(source.Root.transform.InverseTransformDirection(delta)) * mercLength / Mathf.Max(.01f, nativeLength);
-                mercHand = mercUpper.position + TargetLength(hand.position - upper.position);
-                mercElbow = mercUpper.position + TargetLength(elbow.position - upper.position);
+                Vector3 ToSuitSpace(Vector3 delta) => p.playerBodyAnimator.transform.TransformDirection(source.Root.transform.InverseTransformDirection(delta)) * mercLength / Mathf.Max(.01f, nativeLength);
+                mercHand = mercUpper.position + ToSuitSpace(hand.position - upper.position);
+                mercElbow = mercUpper.position + ToSuitSpace(elbow.position - upper.position);
                 var nativeRotation = p.playerBodyAnimator.transform.rotation * Quaternion.Inverse(source.Root.transform.rotation);
                 var nativeSwing = hand.rotation * Quaternion.Inverse(right ? source.RightRest : source.LeftRest);
                 // The native hand's swing away from its rest, re-expressed in the body frame and

@@ -12,10 +12,10 @@ namespace RE4Company
         /// method names.
         /// </summary>
         static readonly AccessTools.FieldRef<PlayerControllerB, bool> validated = AccessTools.FieldRefAccess<PlayerControllerB, bool>("grabbedObjectValidated");
-        static readonly AccessTools.FieldRef<PlayerControllerB, bool> invalid = AccessTools.FieldRefAccess<PlayerControllerB, bool>("grabInvalidated");
+        static readonly AccessTools.FieldRef<PlayerControllerB, bool> grabInvalidated = AccessTools.FieldRefAccess<PlayerControllerB, bool>("grabInvalidated");
         static readonly AccessTools.FieldRef<PlayerControllerB, GrabbableObject> grabbing = AccessTools.FieldRefAccess<PlayerControllerB, GrabbableObject>("currentlyGrabbingObject");
         static readonly AccessTools.FieldRef<PlayerControllerB, Coroutine> coroutine = AccessTools.FieldRefAccess<PlayerControllerB, Coroutine>("grabObjectCoroutine");
-        static readonly System.Reflection.MethodInfo animation = AccessTools.Method(typeof(PlayerControllerB), "SetSpecialGrabAnimationBool");
+        static readonly System.Reflection.MethodInfo setSpecialGrabAnimationBool = AccessTools.Method(typeof(PlayerControllerB), "SetSpecialGrabAnimationBool");
         static PlayerControllerB owner;
         /// <summary>
         /// invalidated is -1 while no cancellation has been requested.
@@ -58,7 +58,7 @@ namespace RE4Company
             // forced reset below runs only if the grab survives another second.
             if (invalidated < 0)
             {
-                invalid(p) = true;
+                grabInvalidated(p) = true;
                 invalidated = Time.unscaledTime;
                 Plugin.Log("Timed out a local RE4 native pickup handshake; requesting native grab cancellation.");
                 return;
@@ -72,14 +72,14 @@ namespace RE4Company
             // throws.
             try
             {
-                if (item != null) animation.Invoke(p, new object[] { false, item });
+                if (item != null) setSpecialGrabAnimationBool.Invoke(p, new object[] { false, item });
                 else p.playerBodyAnimator?.SetBool("Grab", false);
             }
             finally
             {
                 p.isGrabbingObjectAnimation = false;
                 grabbing(p) = null;
-                invalid(p) = false;
+                grabInvalidated(p) = false;
                 p.queueDiscardObject = false;
                 Clear();
             }

@@ -99,12 +99,12 @@ internal static class StorageFurniture
         template=new GameObject("RE4SharedStorage");
         template.transform.SetParent(templates.transform, false);
         template.layer=8;
-        var no=template.AddComponent<NetworkObject>();
+        var networkObject=template.AddComponent<NetworkObject>();
         // GlobalObjectIdHash is not public, so it is written through reflection.
-        typeof(NetworkObject).GetField("GlobalObjectIdHash", AccessTools.all).SetValue(no, Hash);
-        var root=template.AddComponent<AutoParentToShip>();
-        root.overrideOffset=true;
-        root.unlockableID=Id;
+        typeof(NetworkObject).GetField("GlobalObjectIdHash", AccessTools.all).SetValue(networkObject, Hash);
+        var autoParent=template.AddComponent<AutoParentToShip>();
+        autoParent.overrideOffset=true;
+        autoParent.unlockableID=Id;
         StorageVisuals.Build(template.transform);
         var collider=new GameObject("Typewriter physical bounds");
         collider.transform.SetParent(template.transform, false);
@@ -150,7 +150,7 @@ internal static class StorageFurniture
         audio.spatialBlend=1;
         var placeable=placeCollider.AddComponent<PlaceableShipObject>();
         placeable.unlockableID=Id;
-        placeable.parentObject=root;
+        placeable.parentObject=autoParent;
         placeable.mainMesh=filter;
         placeable.mainTransform=template.transform;
         placeable.placeObjectCollider=box;

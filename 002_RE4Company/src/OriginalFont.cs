@@ -195,8 +195,8 @@ public static class OriginalFont
                 created.characterTable.Add(new TMP_Character((uint)c.code, created, glyph));
             }
             // Glyph 17 also serves as the underscore character.
-            Glyph player = created.glyphTable.Find(g => g.index == 17);
-            if (player != null) created.characterTable.Add(new TMP_Character('_', created, player));
+            Glyph underscoreGlyph = created.glyphTable.Find(g => g.index == 17);
+            if (underscoreGlyph != null) created.characterTable.Add(new TMP_Character('_', created, underscoreGlyph));
             // Characters missing from the atlas fall back to the default TMP font.
             if (TMP_Settings.defaultFontAsset != null)
                 created.fallbackFontAssetTable = new List<TMP_FontAsset> { TMP_Settings.defaultFontAsset };

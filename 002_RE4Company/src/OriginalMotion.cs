@@ -230,12 +230,12 @@ public sealed class OriginalMotion
         Apply(motion, frame);
         // Look pitch blends toward the _up or _down variant by its size, only when that variant
         // exists.
-        float vertical2 = Mathf.Clamp(pose.Direction.y, -1f, 1f);
-        string forward = clip + (vertical2 < 0f ? "_down" : "_up");
+        float lookPitch = Mathf.Clamp(pose.Direction.y, -1f, 1f);
+        string pitchClip = clip + (lookPitch < 0f ? "_down" : "_up");
         if (!reaction
             && (timedMotion || (pose.Action == "knife" && pose.Acting))
-            && Mathf.Abs(vertical2) > .01f && Exists(forward))
-            BlendPose(Clip(forward), frame, Mathf.Abs(vertical2));
+            && Mathf.Abs(lookPitch) > .01f && Exists(pitchClip))
+            BlendPose(Clip(pitchClip), frame, Mathf.Abs(lookPitch));
         // Leg captures cover one cadence; the upper body keeps the timed action.
         if (!reaction && crouching && !pose.Climbing && timedMotion && pose.Action != "kick")
         {
@@ -272,19 +272,19 @@ public sealed class OriginalMotion
                 : pose.Aiming ? "aim" : "draw";
             // Throws follow the action age. The draw runs 0.53 s, then holds frame 15. Aim loops
             // 40 frames on the global clock, so every holder shares its phase.
-            float item = phase is "throw" or "last" ? pose.Age * 30f
+            float grenadeFrame = phase is "throw" or "last" ? pose.Age * 30f
                 : phase == "draw" ? (UnityEngine.Time.time - pose.GrenadeAt < .53334f
                     ? (UnityEngine.Time.time - pose.GrenadeAt) * 30f : 15f)
                     : UnityEngine.Time.time * 30f % 40f;
             // Clamp before sampling a held trailing channel.
             string holdClip = "wep19_" + phase;
-            float held = Mathf.Min(item, Clip(holdClip).MaxFrame);
+            float held = Mathf.Min(grenadeFrame, Clip(holdClip).MaxFrame);
             var before = bones.Select(b => (b.localPosition, b.localRotation)).ToArray();
             Apply(Clip(holdClip), held);
             if ((phase == "aim" || phase == "throw" || phase == "last")
-                && Mathf.Abs(vertical2) > .01f)
-                BlendPose(Clip("wep19_" + phase + (vertical2 < 0f ? "_down" : "_up")), item,
-                    Mathf.Abs(vertical2));
+                && Mathf.Abs(lookPitch) > .01f)
+                BlendPose(Clip("wep19_" + phase + (lookPitch < 0f ? "_down" : "_up")), grenadeFrame,
+                    Mathf.Abs(lookPitch));
             // The holding clip owns only the upper body.
             for (int i = 0; i < bones.Length; i++)
                 if (rig.Ids[i] >= 18) { bones[i].localPosition = before[i].localPosition; bones[i].localRotation = before[i].localRotation; }
@@ -300,7 +300,7 @@ public sealed class OriginalMotion
         if (weapon != null && (pose.Armed || (pose.Acting && pose.Action == "knife")) && !pose.Climbing)
         {
             // The knife rides bone 10 directly; weapons use their own grip bone and offsets.
-            var gripId = pose.Acting && pose.Action == "knife" ? 10 : HeldWeaponRules.For(pose.Weapon).GripBone;
+            var gripId = pose.Acting && pose.Action == "knife" ? RigBones.RightHand : HeldWeaponRules.For(pose.Weapon).GripBone;
             var hand = rig.Bone(gripId);
             if (hand != null)
             {

@@ -28,7 +28,7 @@ internal sealed class GrenadeHand : MonoBehaviour
             {
                 owner.model = Assets.Model(CampaignConsumables.Model(owner.kind));
                 // Falls back to the rig root when bone 10 is missing.
-                owner.model.transform.SetParent(rig.Bone(10) ?? rig.transform, false);
+                owner.model.transform.SetParent(rig.Bone(RigBones.RightHand) ?? rig.transform, false);
                 // Start at the carried fist. The bone's authored position is not its visible grip.
                 owner.model.transform.localPosition = new Vector3(-0.095f, -0.03f, -0.005f);
                 owner.model.transform.localRotation = Quaternion.AngleAxis(-90f, Vector3.right);
@@ -76,7 +76,7 @@ public readonly struct HeldWeaponProfile
     public readonly System.Numerics.Vector3 Support;
     public readonly float Yaw;
     public readonly int GripBone;
-    public HeldWeaponProfile(float length, System.Numerics.Vector3 grip, System.Numerics.Vector3 support, float yaw = 0f, int gripBone = 10) =>
+    public HeldWeaponProfile(float length, System.Numerics.Vector3 grip, System.Numerics.Vector3 support, float yaw = 0f, int gripBone = RigBones.RightHand) =>
         (Length, Grip, Support, Yaw, GripBone) = (length, grip, support, yaw, gripBone);
 }
 
