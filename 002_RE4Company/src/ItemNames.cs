@@ -14,9 +14,9 @@ public static class ItemNames
     {
         if (!RuntimeGameApi.TryGetCustomItem(name ?? "", out var item))
         {
-            var text = System.Globalization.CultureInfo.InvariantCulture.TextInfo;
-            var final = GemRules.Get(name ?? "")?.Name ?? name ?? "";
-            return text.ToTitleCase(final);
+            var textInfo = System.Globalization.CultureInfo.InvariantCulture.TextInfo;
+            var baseName = GemRules.Get(name ?? "")?.Name ?? name ?? "";
+            return textInfo.ToTitleCase(baseName);
         }
         return item.Name;
     }

@@ -69,8 +69,8 @@ namespace RE4Company
             else { int ch = string.IsNullOrEmpty(s.CharacterId) ? s.Character : (AddonContent.Character(s.CharacterId)?.Kind ?? 0); if (ch >= 0 && ch < PlayableCharacters.All.Length && PlayableCharacters.All[ch].SuitId >= 0) Session.Instance.Broadcast(new Packet { Op = "leonsuit", Client = client, Index = ch }); }
             // The same file can represent a different save instance. Keep its cost data, but require a
             // fresh native-object match before restoring any items or equipment to hands/backpack.
-            var loaded = UiDataJson.Read<Loadout>(UiDataJson.Write(s.Inventory), "saved Merc loadout");
-            foreach (var item in loaded.NativeItems())
+            var restored = UiDataJson.Read<Loadout>(UiDataJson.Write(s.Inventory), "saved Merc loadout");
+            foreach (var item in restored.NativeItems())
             {
                 // MaxValue and -1 mark the item as unbound. Only items with a Native record are
                 // queued; the rest stay unbound and are dropped at the next Write.
@@ -78,7 +78,7 @@ namespace RE4Company
                 item.NativeSlot = -1;
                 var record = s.Native.FirstOrDefault(n => n.CaseId == item.CaseId); if (record != null) waiting[item.CaseId] = record;
             }
-            return loaded;
+            return restored;
         }
         public static bool Pending(string id) { return waiting.ContainsKey(id); }
         public static void Tick()

@@ -222,8 +222,8 @@ public sealed class NativeMenus
     private void TickCore()
     {
         // A restrained or action-blocked player has the menu closed.
-        var s=Controller.Instance;if(s!=null){var mercPlayer=Controller.Player;if(mercPlayer!=null&&(MercRestraints.Held(mercPlayer.actualClientId)>=0||NativeInteractions.For(mercPlayer).BlocksActions)){if(s.MenuOpen)s.FinishMenuClose();}}
-        if(s==null || !LeonSuit.IsLeon(Controller.Player) || !s.MenuOpen)
+        var controller=Controller.Instance;if(controller!=null){var mercPlayer=Controller.Player;if(mercPlayer!=null&&(MercRestraints.Held(mercPlayer.actualClientId)>=0||NativeInteractions.For(mercPlayer).BlocksActions)){if(controller.MenuOpen)controller.FinishMenuClose();}}
+        if(controller==null || !LeonSuit.IsLeon(Controller.Player) || !controller.MenuOpen)
         {
             // Outside the open menu, all transient state and preview meshes are released.
             if(root!=null)root.SetActive(false); if(ownedEvents!=null&&ownedEvents.activeSelf)ownedEvents.SetActive(false); wasOpen=false; stamp=""; splitId=""; examineKind=""; CloseTreasure(); lightMenu=false; ClearTreasureArt(); examine?.Dispose(); examine=null; examineImage?.Dispose(); examineImage=null; CancelMove(); return;
@@ -239,48 +239,48 @@ public sealed class NativeMenus
         if(rootScaler==null)rootScaler=root.GetComponent<CanvasScaler>();
         if(rootBackdrop==null)rootBackdrop=root.GetComponent<CaseBackdrop>();
         // The case scales with Expand; the shop matches height only (matchWidthOrHeight 1).
-        rootScaler.referenceResolution=new Vector2(640,360);rootScaler.screenMatchMode=s.CaseOpen?CanvasScaler.ScreenMatchMode.Expand:CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;rootScaler.matchWidthOrHeight=1f;rootBackdrop.SetCase(s.CaseOpen);
+        rootScaler.referenceResolution=new Vector2(640,360);rootScaler.screenMatchMode=controller.CaseOpen?CanvasScaler.ScreenMatchMode.Expand:CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;rootScaler.matchWidthOrHeight=1f;rootBackdrop.SetCase(controller.CaseOpen);
         // The cursor is confined only while the game window has focus.
         if(Application.isFocused){Cursor.lockState=CursorLockMode.Confined;Cursor.visible=true;}
         // Opening, or switching between case and shop, drops every transient mode and selection.
-        bool rebuild=!wasOpen||lastCase!=s.CaseOpen;if(rebuild){lightMenu=false;CancelMove();lastClicked=-1;frame=0;pageFrame=0;commands=confirm=shortcuts=false;combineId="";splitId="";shopPage=-1;selected=-1;scroll=0;stamp="";lastCase=s.CaseOpen;wasOpen=true;}
+        bool rebuild=!wasOpen||lastCase!=controller.CaseOpen;if(rebuild){lightMenu=false;CancelMove();lastClicked=-1;frame=0;pageFrame=0;commands=confirm=shortcuts=false;combineId="";splitId="";shopPage=-1;selected=-1;scroll=0;stamp="";lastCase=controller.CaseOpen;wasOpen=true;}
         // frame runs between 0 and 15 at 30 per second, so opening and closing each take half a
         // second; pageFrame counts up without limit and drives the shop page transitions.
-        frame=Mathf.MoveTowards(frame,s.ClosingMenu?0:15,Time.unscaledDeltaTime*30); pageFrame+=Time.unscaledDeltaTime*30;
+        frame=Mathf.MoveTowards(frame,controller.ClosingMenu?0:15,Time.unscaledDeltaTime*30); pageFrame+=Time.unscaledDeltaTime*30;
         // Closing completes only once the fade reaches frame 0.
-        if(s.ClosingMenu && frame<=0){s.FinishMenuClose();root.SetActive(false);if(ownedEvents!=null)ownedEvents.SetActive(false);wasOpen=false;return;}
+        if(controller.ClosingMenu && frame<=0){controller.FinishMenuClose();root.SetActive(false);if(ownedEvents!=null)ownedEvents.SetActive(false);wasOpen=false;return;}
         // Alpha reaches 1 at frame 3 (0.1 s). Widgets accept input only from frame 12 (0.4 s) and
         // never while closing.
-        fade.alpha=Mathf.Clamp01(frame/3);fade.interactable=!s.ClosingMenu&&frame>=12;fade.blocksRaycasts=fade.interactable;
+        fade.alpha=Mathf.Clamp01(frame/3);fade.interactable=!controller.ClosingMenu&&frame>=12;fade.blocksRaycasts=fade.interactable;
         heading.Root.gameObject.SetActive(false);background.Root.gameObject.SetActive(false);
-        if(!s.CaseOpen)
+        if(!controller.CaseOpen)
         {
             // Writes the balance into eight digit marks, lowest digit first. Digit 1 always shows,
             // and a higher digit shows only while digits remain, so 1205 lights marks 1 to 4 as 5,
             // 0, 2, 1 and hides the rest. Digits beyond the eighth are not shown.
-            int remaining=s.State.Pesetas;for(int d=1;d<=8;d++){var node=currency.Mark(d);node.Frame=remaining%10;node.Visible=d==1||remaining>0;remaining/=10;}
+            int remaining=controller.State.Pesetas;for(int d=1;d<=8;d++){var node=currency.Mark(d);node.Frame=remaining%10;node.Visible=d==1||remaining>0;remaining/=10;}
             currency.Root.gameObject.SetActive(true);currency.Draw(0,false);
         }
         else if(currency.Root.gameObject.activeSelf)currency.Root.gameObject.SetActive(false);
         // The command menu follows its item by CaseId because indexes shift when the case changes;
         // the menu closes if the item is gone.
-        if(commands&&commandItemId.Length>0){selected=s.State.Items.FindIndex(i=>i.CaseId==commandItemId);if(selected<0){commands=shortcuts=false;commandItemId="";}}
+        if(commands&&commandItemId.Length>0){selected=controller.State.Items.FindIndex(i=>i.CaseId==commandItemId);if(selected<0){commands=shortcuts=false;commandItemId="";}}
         // Signature of everything the built widgets depend on. Build runs only when this differs
         // from stamp, so any new state the layout reads must be added here or must clear stamp
         // itself, or the screen stays stale.
-        string sig=herbSourceId+":"+moving?.CaseId+":"+treasures+":"+treasureChoice+":"+treasureCandidate+":"+treasureCombining+":"+treasureExamining+":"+GameplaySettings.Current.NonRE4Content+":"+SharedStorage.Open+":"+SharedStorage.Data.Revision+":"+storageScroll+":"+lightMenu+":"+movingFromLight+":"+combineId+":"+splitId+":"+ModBindings.Revision+":"+(s.CaseOpen?"case:":"shop:")+selected+":"+
+        string sig=herbSourceId+":"+moving?.CaseId+":"+treasures+":"+treasureChoice+":"+treasureCandidate+":"+treasureCombining+":"+treasureExamining+":"+GameplaySettings.Current.NonRE4Content+":"+SharedStorage.Open+":"+SharedStorage.Data.Revision+":"+storageScroll+":"+lightMenu+":"+movingFromLight+":"+combineId+":"+splitId+":"+ModBindings.Revision+":"+(controller.CaseOpen?"case:":"shop:")+selected+":"+
             commands+":"+confirm+":"+shortcuts+":"+shopPage+":"+shopItem+":"+scroll+":"+(Controller.Player?.health??0)+":"+MerchantStock.Day+":"+
-            (MercenaryLights.LocalItem!=null)+":"+(!s.CaseOpen&&Controller.Player!=null && MerchantWorld.CanTrade(Controller.Player))+":"+s.StateRevision+":"+
-            (s.State.Items.Count+":"+s.State.Pesetas+":"+s.State.Weapon+":"+s.State.Grenade+":"+s.Armed+":"+(Controller.Player?.currentlyHeldObjectServer?.NetworkObjectId??ulong.MaxValue)+":"+
-            (Controller.Player?.isInHangarShipRoom??false)+":"+(Time.unscaledTime<s.NoticeUntil?s.Notice:""));
+            (MercenaryLights.LocalItem!=null)+":"+(!controller.CaseOpen&&Controller.Player!=null && MerchantWorld.CanTrade(Controller.Player))+":"+controller.StateRevision+":"+
+            (controller.State.Items.Count+":"+controller.State.Pesetas+":"+controller.State.Weapon+":"+controller.State.Grenade+":"+controller.Armed+":"+(Controller.Player?.currentlyHeldObjectServer?.NetworkObjectId??ulong.MaxValue)+":"+
+            (Controller.Player?.isInHangarShipRoom??false)+":"+(Time.unscaledTime<controller.NoticeUntil?controller.Notice:""));
         var currentMouse=Mouse.current;
         bool pointerInput=currentMouse!=null&&(currentMouse.leftButton.isPressed||currentMouse.leftButton.wasReleasedThisFrame);
         // The rebuild is held back while the left button is down or was released this frame,
         // because Build destroys every button and a click in progress would lose its target. It
         // still runs when nothing is built yet, on an open or a case/shop switch, and while an
         // herb is dragged with the button held.
-        if(stamp!=sig && ((!pointerInput||content==null)||rebuild||(herbSourceId.Length>0&&moving!=null&&currentMouse.leftButton.isPressed))){ stamp=sig;Build(s); }
-        Animate(s);
+        if(stamp!=sig && ((!pointerInput||content==null)||rebuild||(herbSourceId.Length>0&&moving!=null&&currentMouse.leftButton.isPressed))){ stamp=sig;Build(controller); }
+        Animate(controller);
         if(examineKind.Length>0)
         {
             var mouse=Mouse.current;
@@ -289,13 +289,13 @@ public sealed class NativeMenus
             examine?.DrawPreview(500,280,examineYaw,1,examinePitch);
             return;
         }
-        if(treasures) { TickTreasure(s); return; }
+        if(treasures) { TickTreasure(controller); return; }
         // Board and keyboard input wait for the opening animation and stop during the split
         // dialog, whose buttons still work through Unity events.
-        if(!s.ClosingMenu&&frame>=12&&splitId.Length==0)
+        if(!controller.ClosingMenu&&frame>=12&&splitId.Length==0)
         {
-            if(s.CaseOpen){HoverName(s);PointerInput(s);}
-            KeyboardInput(s);
+            if(controller.CaseOpen){HoverName(controller);PointerInput(controller);}
+            KeyboardInput(controller);
         }
     }
     private void ReleaseContent()
@@ -322,7 +322,7 @@ public sealed class NativeMenus
     {
         var caseRoot=Center("Storage attache case",panel);caseRoot.localScale=Vector3.one*.65f;caseRoot.anchoredPosition=new Vector2(110,0);Case(caseRoot,c);
         var list=storagePanel=UiArt.Rect("Shared storage list",panel,4,77,205,330);UiArt.Image(list,null,0,0,205,330,new Color(.018f,.025f,.026f,.92f));
-        Label(list,"TYPEWRITER",8,7,190,28,20);Label(list,SharedStorage.Data.Items.Count+" / "+128+" entries",8,35,190,24,15);
+        Label(list,"TYPEWRITER",8,7,190,28,20);Label(list,SharedStorage.Data.Items.Count+" / "+SharedStorage.Limit+" entries",8,35,190,24,15);
         // Six rows are visible; the scroll top stays in 0..Count-6, and at 0 for short lists.
         storageScroll=Math.Clamp(storageScroll,0,Math.Max(0,SharedStorage.Data.Items.Count-6));
         for(int row=0;row<6&&row+storageScroll<SharedStorage.Data.Items.Count;row++)
@@ -408,15 +408,15 @@ public sealed class NativeMenus
         var overlay=commandBox=UiArt.Rect("Examine original item",panel,0,0,640,480);UiArt.Image(overlay,null,0,0,640,480,new Color(.004f,.006f,.008f,.97f)).raycastTarget=true;
         try
         {
-            var mesh=UiArt.Rect("Examine mesh",overlay,70,90,500,280);
+            var meshRect=UiArt.Rect("Examine mesh",overlay,70,90,500,280);
             if(GameApi.TryGetCustomItem(examineKind,out _))
             {
                 // Custom items provide fixed-camera 2D renders; present those
                 // instead of the 3D preview.
-                examineImage=new InventoryImage(mesh,new CaseItem(examineKind,1));
+                examineImage=new InventoryImage(meshRect,new CaseItem(examineKind,1));
                 examineImage.DrawPreview(500,280,0);
             }
-            else examine=new ItemMesh(mesh,examineKind,true);
+            else examine=new ItemMesh(meshRect,examineKind,true);
         }
         catch(Exception error)
         {
@@ -895,7 +895,7 @@ public sealed class NativeMenus
         shopRows=Center("Merchant list interaction",p);var rows=shopRows;
         var offers=Offers(c);
         // Sales also require that the price can be credited to the current pesetas.
-        foreach(var reward in offers)if(reward.Action=="sell"||reward.Action=="sellfood"||reward.Action=="sellammo")reward.Available&=ContentRules.CanCredit(c.State.Pesetas,reward.Price);
+        foreach(var offer in offers)if(offer.Action=="sell"||offer.Action=="sellfood"||offer.Action=="sellammo")offer.Available&=ContentRules.CanCredit(c.State.Pesetas,offer.Price);
         if(offers.Count==0)
         {
             Label(p,"No items available.",255,149,340,30,22);
@@ -971,8 +971,8 @@ public sealed class NativeMenus
         // The tune page leaves the description empty; other pages show it beside the preview.
         var detail=Label(p,shopPage==1?"":desc,shopPage==1?40:260,shopPage==1?402:300,shopPage==1?550:335,shopPage==1?16:74,shopPage==1?12:14);
         detail.enableWordWrapping=true;detail.enableAutoSizing=true;detail.fontSizeMin=10;detail.fontSizeMax=14;detail.margin=new Vector4(8,5,8,5);detail.alignment=TextAlignmentOptions.TopLeft;
-        var status=Controller.Player;
-        if(status!=null&&!MerchantWorld.CanTrade(status))detail.text="Visit the Merchant at the Company to trade.";
+        var player=Controller.Player;
+        if(player!=null&&!MerchantWorld.CanTrade(player))detail.text="Visit the Merchant at the Company to trade.";
         Button(p,"[Esc] Back",485,shopPage==1?447:382,130,30,()=>Back());
         if(confirm)
         {
@@ -1016,7 +1016,7 @@ public sealed class NativeMenus
             if(keyboard.upArrowKey.wasPressedThisFrame)SelectOffer(Math.Max(0,shopItem-1));
             if(keyboard.enterKey.wasPressedThisFrame){var offers=Offers(c);if(shopItem>=0&&shopItem<offers.Count)ConfirmOffer(c,offers[shopItem]);stamp="";}
             // Wheel up moves the selection up.
-            float scroll=Mouse.current?.scroll.ReadValue().y??0;if(scroll!=0)SelectOffer(Mathf.Clamp(shopItem+(scroll>0?-1:1),0,Math.Max(0,count-1)));
+            float wheelDelta=Mouse.current?.scroll.ReadValue().y??0;if(wheelDelta!=0)SelectOffer(Mathf.Clamp(shopItem+(wheelDelta>0?-1:1),0,Math.Max(0,count-1)));
         }
     }
     public void Dispose()
@@ -1156,26 +1156,26 @@ public sealed class NativeMenus
     {
         var viewport=UiArt.Rect("Owned treasures",wallet,16,73,205,TreasureListHeight);viewport.gameObject.AddComponent<RectMask2D>();
         viewport.gameObject.AddComponent<Image>().color=Color.clear;
-        var scroll=viewport.gameObject.AddComponent<ScrollRect>();scroll.viewport=viewport;scroll.horizontal=false;scroll.vertical=true;scroll.movementType=ScrollRect.MovementType.Clamped;scroll.inertia=false;scroll.scrollSensitivity=TreasureRowHeight;
+        var scrollRect=viewport.gameObject.AddComponent<ScrollRect>();scrollRect.viewport=viewport;scrollRect.horizontal=false;scrollRect.vertical=true;scrollRect.movementType=ScrollRect.MovementType.Clamped;scrollRect.inertia=false;scrollRect.scrollSensitivity=TreasureRowHeight;
         // Rows are 39 units apart and the list is at least as tall as the 224-unit viewport: 8
         // treasures give 312, so maxScroll is 88.
-        var rows=treasureRows=UiArt.Rect("Treasure rows",viewport,0,0,205,Mathf.Max(TreasureListHeight,owned.Length*TreasureRowHeight));scroll.content=rows;
+        var rows=treasureRows=UiArt.Rect("Treasure rows",viewport,0,0,205,Mathf.Max(TreasureListHeight,owned.Length*TreasureRowHeight));scrollRect.content=rows;
         float maxScroll=rows.rect.height-TreasureListHeight;
         if(owned.Length==0)Label(rows,"No treasures collected",4,4,195,25,16);
         Button focused=null;
         for(int i=0;i<owned.Length;i++)
         {
-            var gem=owned[i];bool selected=gem.Kind==treasureChoice,candidate=gem.Kind==treasureCandidate;bool valid=treasureCombining&&TreasureResult(state,gem.Kind).Length>0;
+            var gem=owned[i];bool isChosen=gem.Kind==treasureChoice,candidate=gem.Kind==treasureCandidate;bool valid=treasureCombining&&TreasureResult(state,gem.Kind).Length>0;
             var button=Button(rows,"",1,i*TreasureRowHeight+1,202,36,()=>ChooseTreasure(state,gem.Kind),!treasureCombining||valid);
             // Unity navigation and colour transitions are off: arrows are handled in TickTreasure
             // and the colours are set here.
             button.transition=Selectable.Transition.None;var nav=button.navigation;nav.mode=Navigation.Mode.None;button.navigation=nav;
-            button.targetGraphic.color=candidate?new Color(.31f,.25f,.14f):selected||valid?new Color(.20f,.17f,.12f):new Color(.08f,.09f,.09f);
-            Border((RectTransform)button.transform,selected||valid?TreasureGold:TreasureLine);
+            button.targetGraphic.color=candidate?new Color(.31f,.25f,.14f):isChosen||valid?new Color(.20f,.17f,.12f):new Color(.08f,.09f,.09f);
+            Border((RectTransform)button.transform,isChosen||valid?TreasureGold:TreasureLine);
             var icon=UiArt.Image(button.transform,gem.Icon,8,3,28,30);icon.preserveAspect=true;
             var name=Label(button.transform,ItemNames.Display(gem.Kind),41,3,129,30,16);
             var quantity=Label(button.transform,"x"+state.Count(gem.Kind),166,3,30,30,13);quantity.alignment=TextAlignmentOptions.Right;
-            if(treasureCombining&&!valid&&!selected){name.color=quantity.color=new Color(.43f,.42f,.37f);icon.color=new Color(.65f,.65f,.65f,.55f);}
+            if(treasureCombining&&!valid&&!isChosen){name.color=quantity.color=new Color(.43f,.42f,.37f);icon.color=new Color(.65f,.65f,.65f,.55f);}
             if(gem.Kind==treasureFocus&&button.interactable)
             {
                 focused=button;
@@ -1187,7 +1187,7 @@ public sealed class NativeMenus
         }
         // Final clamp to the scrollable range.
         rows.anchoredPosition=new Vector2(0,Mathf.Clamp(treasureScrollTop,0,maxScroll));
-        if(maxScroll>0)CreateTreasureScrollbar(wallet,scroll);
+        if(maxScroll>0)CreateTreasureScrollbar(wallet,scrollRect);
         if(focused!=null)UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(focused.gameObject);
         // A focus request applies to one build only.
         treasureFocus="";

@@ -143,7 +143,7 @@ namespace RE4Company
 
     public static class NativePickupIcons
     {
-        private static Sprite gear;
+        private static Sprite sharedIcon;
         private static AllItemsList source;
 
         public static bool HasDistinctIcon(GrabbableObject item)
@@ -152,22 +152,22 @@ namespace RE4Company
             AllItemsList current = StartOfRound.Instance?.allItemsList;
             // The shared icon is recomputed when the item list changes. When no icon is shared, it
             // is recomputed on every call.
-            if (current != source || gear == null)
+            if (current != source || sharedIcon == null)
             {
                 source = current;
                 // The shared default is the icon used by the most scrap items, counting only icons
                 // used more than once.
-                gear = current == null ? null : current.itemsList
+                sharedIcon = current == null ? null : current.itemsList
                     .Where(i => i != null && i.isScrap && i.itemIcon != null)
                     .GroupBy(i => i.itemIcon)
                     .Where(g => g.Count() > 1)
                     .OrderByDescending(g => g.Count())
                     .Select(g => g.Key)
                     .FirstOrDefault();
-                if (gear != null) Plugin.Log($"Default native scrap icon excluded from first-pickup previews: {gear.name}.");
+                if (sharedIcon != null) Plugin.Log($"Default native scrap icon excluded from first-pickup previews: {sharedIcon.name}.");
             }
             // Returns false when no shared icon exists, so no item is treated as distinct.
-            return gear != null && item.itemProperties.itemIcon != gear;
+            return sharedIcon != null && item.itemProperties.itemIcon != sharedIcon;
         }
     }
 
@@ -217,19 +217,19 @@ namespace RE4Company
             // Returns zero when any hip, knee, thigh or foot bone is missing on either side, so
             // the hips are aligned without an offset.
             if (!sources.TryGetValue(0, out var nativeHips) || !sources.TryGetValue(20, out var nativeLeft) || !sources.TryGetValue(24, out var nativeRight) || rig.Bone(0) == null || rig.Bone(20) == null || rig.Bone(24) == null) return Vector3.zero;
-            float mercLimb = 0f, nativeLimb = 0f;
+            float liveLegLength = 0f, restLegLength = 0f;
             foreach (int[] limb in new[] { new[] { 18, 19, 20 }, new[] { 22, 23, 24 } })
             {
                 for (int i = 0; i < 2; i++)
                 {
                     if (!sources.ContainsKey(limb[i]) || !sources.ContainsKey(limb[i + 1])) return Vector3.zero;
-                    mercLimb += Vector3.Distance(sources[limb[i]].position, sources[limb[i + 1]].position);
-                    nativeLimb += Vector3.Distance(RestPosition(native, sources[limb[i]]), RestPosition(native, sources[limb[i + 1]]));
+                    liveLegLength += Vector3.Distance(sources[limb[i]].position, sources[limb[i + 1]].position);
+                    restLegLength += Vector3.Distance(RestPosition(native, sources[limb[i]]), RestPosition(native, sources[limb[i + 1]]));
                 }
             }
             // The native rest drop from hips to mid-feet is scaled by the ratio of live to rest
             // leg length before it is compared with the rig's own drop.
-            float nativeDrop = Vector3.Distance(RestPosition(native, nativeHips), (RestPosition(native, nativeLeft) + RestPosition(native, nativeRight)) * .5f) * (nativeLimb > .0001f ? mercLimb / nativeLimb : 1f);
+            float nativeDrop = Vector3.Distance(RestPosition(native, nativeHips), (RestPosition(native, nativeLeft) + RestPosition(native, nativeRight)) * .5f) * (restLegLength > .0001f ? liveLegLength / restLegLength : 1f);
             float mercDrop = Vector3.Distance(RestPosition(merc, rig.Bone(0)), (RestPosition(merc, rig.Bone(20)) + RestPosition(merc, rig.Bone(24))) * .5f);
             // The offset is expressed in the rig hips' rest frame so that ApplyPose can rotate it
             // by the live hips rotation. It is clamped to ±0.5.
@@ -291,12 +291,12 @@ namespace RE4Company
             // Resets the rig before writing so rotations from an earlier frame do not accumulate.
             rig.ResetBindPose(!fullPose);
             if (fullPose) rig.transform.rotation = p.thisPlayerBody.rotation * Quaternion.Euler(0, 180, 0);
-            var native = p.playerBodyAnimator.transform.rotation;
+            var nativeRoot = p.playerBodyAnimator.transform.rotation;
             foreach (var pair in state.Pairs)
             {
                 // The upper pose copies only arm ids 7 to 17.
                 if (!fullPose && !(pair.Id >= 7 && pair.Id < 18)) continue;
-                pair.Merc.rotation = NativePoseMath.Rotation(native, rig.transform.rotation, pair.Native.rotation, pair.NativeRest, pair.MercRest);
+                pair.Merc.rotation = NativePoseMath.Rotation(nativeRoot, rig.transform.rotation, pair.Native.rotation, pair.NativeRest, pair.MercRest);
             }
             if (firstPerson)
             {

@@ -18,7 +18,7 @@ public sealed class PlayableCharacter
     /// set (0 or more), else Kind. For example, Leon (Tactical Vest), kind 6, gives 0, and Ada,
     /// kind 1 with ReferenceKind -1, gives 1.
     /// </summary>
-    public int Persona => Bank == "pl00" ? 0 : (ReferenceKind >= 0 ? ReferenceKind : Kind);
+    public int Persona => Bank == "pl00" ? PlayablePersona.LeonGC : (ReferenceKind >= 0 ? ReferenceKind : Kind);
     public PlayableCharacter(int kind, string key, string name, string bank, params string[] parts) { Kind = kind; Key = key; Name = name; Bank = bank; Parts = parts; }
 }
 

@@ -456,13 +456,13 @@ internal sealed class EmployeeViewModel : IDisposable
         if (pose == null) throw new InvalidOperationException("Native hand/head calibration missing");
 
         var skeletonHand = new[] { pose.Limbs[0].End, pose.Limbs[1].End };
-        var hand = new bool[bones.Length];
-        for (int i = 0; i < hand.Length; i++)
-            hand[i] = copiedBones[i] != null && skeletonHand.Any(w => copiedBones[i] == w || copiedBones[i].IsChildOf(w));
+        var isHandBone = new bool[bones.Length];
+        for (int i = 0; i < isHandBone.Length; i++)
+            isHandBone[i] = copiedBones[i] != null && skeletonHand.Any(w => copiedBones[i] == w || copiedBones[i].IsChildOf(w));
         var weights = sourceMesh.boneWeights;
         // Out-of-range bone indices contribute no hand weight.
-        float FromHand(int id, float weight) => id >= 0 && id < hand.Length && hand[id] ? weight : 0;
-        float Vertex(int v)
+        float FromHand(int id, float weight) => id >= 0 && id < isHandBone.Length && isHandBone[id] ? weight : 0;
+        float HandWeight(int v)
         {
             var w = weights[v];
             return FromHand(w.boneIndex0, w.weight0) + FromHand(w.boneIndex1, w.weight1) +
@@ -480,7 +480,7 @@ internal sealed class EmployeeViewModel : IDisposable
             var triangles = sourceMesh.GetTriangles(submesh);
             var keep = new List<int>();
             for (int i = 0; i < triangles.Length; i += 3)
-                if (ViewModelRules.Triangle(Vertex(triangles[i]), Vertex(triangles[i + 1]), Vertex(triangles[i + 2])))
+                if (ViewModelRules.Triangle(HandWeight(triangles[i]), HandWeight(triangles[i + 1]), HandWeight(triangles[i + 2])))
                 { keep.Add(triangles[i]); keep.Add(triangles[i + 1]); keep.Add(triangles[i + 2]); }
             mesh.SetTriangles(keep, submesh);
             kept += keep.Count;

@@ -172,10 +172,10 @@ public sealed class ItemMesh : IDisposable
             var mask = texture < data.Info.opacityMasks.Length ? data.Info.opacityMasks[texture] : "";
             var image = Assets.Texture(data.Info.textures[texture], mask);
             var material = new Material(Shader.Find("UI/Default")) { mainTexture = image };
-            var image_canvas = target.gameObject.AddComponent<CanvasRenderer>();
-            image_canvas.materialCount = 1; image_canvas.SetMaterial(material, 0); image_canvas.SetTexture(image);
+            var canvasRenderer = target.gameObject.AddComponent<CanvasRenderer>();
+            canvasRenderer.materialCount = 1; canvasRenderer.SetMaterial(material, 0); canvasRenderer.SetTexture(image);
             var mesh = new Mesh { name = "RE4 inventory item" }; mesh.MarkDynamic();
-            surfaces[s] = new() { Texture = texture, Triangles = built[s].Item2, Renderer = image_canvas, Mesh = mesh, Material = material };
+            surfaces[s] = new() { Texture = texture, Triangles = built[s].Item2, Renderer = canvasRenderer, Mesh = mesh, Material = material };
         }
     }
 

@@ -280,8 +280,8 @@ namespace RE4Company
             PlayerControllerB p = Session.FindPlayer(s.Killer);
             // Falls back to the nearest living controlled player when the recorded hitter is gone
             // or dead; p can still be null.
-            p = p != null && !p.isPlayerDead ? p : StartOfRound.Instance.allPlayerScripts.Where(p => p != null && p.isPlayerControlled && !p.isPlayerDead)
-                .OrderBy(p => (p.transform.position - enemy.transform.position).sqrMagnitude).FirstOrDefault();
+            p = p != null && !p.isPlayerDead ? p : StartOfRound.Instance.allPlayerScripts.Where(candidate => candidate != null && candidate.isPlayerControlled && !candidate.isPlayerDead)
+                .OrderBy(candidate => (candidate.transform.position - enemy.transform.position).sqrMagnitude).FirstOrDefault();
             Loadout inventory = p != null && Session.Instance.Players.TryGetValue(p.actualClientId, out Loadout mine) ? mine : null;
             string kind = NativeDropRules.Reward(enemy.enemyType.PowerLevel, UnityEngine.Random.value, UnityEngine.Random.Range(0, int.MaxValue));
             int count = 1;

@@ -25,7 +25,7 @@ namespace RE4Company
         public int Sequence { get; private set; }
         public bool Acknowledged { get; private set; }
         double next;
-        bool started, state, world;
+        bool started, stateReceived, worldReceived;
         string manifest = "";
         /// <summary>
         /// Returns true when a new attempt should be sent. A changed manifest restarts the
@@ -41,23 +41,23 @@ namespace RE4Company
                 Acknowledged = false; next = 0; manifest = current;
             }
             if (Acknowledged || now < next) return false;
-            started = true; state = world = false; next = now + 5;
+            started = true; stateReceived = worldReceived = false; next = now + 5;
             // Wraps to 1, never 0, so a sent sequence never matches the value Reset leaves.
             Sequence = Sequence == int.MaxValue ? 1 : Sequence + 1;
             sequence = Sequence;
             return true;
         }
-        public void StateReceived() { state = true; }
-        public void WorldReceived() { world = true; }
+        public void StateReceived() { stateReceived = true; }
+        public void WorldReceived() { worldReceived = true; }
         public void Acknowledge(int sequence)
         {
             // Stale sequences are ignored, and both state and world must arrive after the latest
             // attempt.
-            if (started && sequence == Sequence && state && world) Acknowledged = true;
+            if (started && sequence == Sequence && stateReceived && worldReceived) Acknowledged = true;
         }
         public void Reset()
         {
-            Sequence = 0; Acknowledged = started = state = world = false; manifest = ""; next = 0;
+            Sequence = 0; Acknowledged = started = stateReceived = worldReceived = false; manifest = ""; next = 0;
         }
     }
 }

@@ -11,7 +11,7 @@ public static class ShopDescriptions
     /// <summary>
     /// At most two decimals with the invariant culture, so the decimal separator is always '.'.
     /// </summary>
-    private static string N(double value) =>
+    private static string Format(double value) =>
         value.ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>
@@ -31,17 +31,17 @@ public static class ShopDescriptions
         // Launchers show "up to" damage and a blast radius instead of a range.
         bool launcher = weapon.Mode.Contains("rocket") || weapon.Mode is "mine" or "bolt";
         string damage = "Damage (shovel hits): " + (launcher ? "up to " : "") +
-            N(Damage(state.PowerExact(index), multiplier, divisor)) +
+            Format(Damage(state.PowerExact(index), multiplier, divisor)) +
             (weapon.Pellets > 1 ? " x " + weapon.Pellets + " pellets (close range)" : "");
         string magazine = "Magazine: " + (state.Unlimited(index) ? "Unlimited" :
             state.Capacity(index).ToString(CultureInfo.InvariantCulture));
         // Automatic takes precedence over burst; a burst of 1 or less reads as semi-auto.
         string fire = (weapon.Automatic ? "Auto" : weapon.Burst <= 1 ? "Semi-auto" :
-            weapon.Burst + "-round burst") + " | Interval: " + N(state.Interval(index)) + " s";
+            weapon.Burst + "-round burst") + " | Interval: " + Format(state.Interval(index)) + " s";
         string reload = state.Unlimited(index) ? "No reload" :
-            "Reload: " + N(state.ReloadTime(index)) + " s";
-        string range = launcher ? "Blast radius: " + N(state.BlastRadius(index)) + " m" :
-            weapon.Mode == "arrow" ? "Projectile speed: 38 m/s" : "Range: " + N(weapon.Range) + " m";
+            "Reload: " + Format(state.ReloadTime(index)) + " s";
+        string range = launcher ? "Blast radius: " + Format(state.BlastRadius(index)) + " m" :
+            weapon.Mode == "arrow" ? "Projectile speed: 38 m/s" : "Range: " + Format(weapon.Range) + " m";
         return damage + "\n" + magazine + "\n" + fire + "\n" + reload + " | " + range;
     }
 
@@ -53,13 +53,13 @@ public static class ShopDescriptions
     public static string Item(string kind, string action, int count, Loadout state)
     {
         if (KnifeRules.Disposable(kind))
-            return "Melee weapon | Damage: " + N(KnifeRules.DamageScale(new CaseItem(kind, 1))) +
-                " x Combat Knife | Durability used per hit: " + N(KnifeRules.Wear(new CaseItem(kind, 1))) +
+            return "Melee weapon | Damage: " + Format(KnifeRules.DamageScale(new CaseItem(kind, 1))) +
+                " x Combat Knife | Durability used per hit: " + Format(KnifeRules.Wear(new CaseItem(kind, 1))) +
                 ". Discarded when broken; cannot be upgraded or repaired.";
         var knife = KnifeRules.Get(kind);
-        if (knife != null) return "Knife | Power: " + N(knife.Power[0]) + " | Attack speed: " +
-            N(knife.Speed) + " | " + (knife.Unbreakable ? "Unbreakable" :
-            "Durability: " + N(knife.Durability[0]) + ". Repair and upgrade at the Merchant.");
+        if (knife != null) return "Knife | Power: " + Format(knife.Power[0]) + " | Attack speed: " +
+            Format(knife.Speed) + " | " + (knife.Unbreakable ? "Unbreakable" :
+            "Durability: " + Format(knife.Durability[0]) + ". Repair and upgrade at the Merchant.");
         if (GameApi.TryGetCustomItem(kind, out var custom)) return custom.Description;
         if (kind == "Infrared scope")
             return "Infrared attachment for the Rifle or Semi-auto Rifle. Attach from the attache case to reveal Regenerator parasites through the body while scoped. Remove it back into the case when space is available.";
@@ -73,7 +73,7 @@ public static class ShopDescriptions
             return "Reduces incoming damage by 30%. Saved with your progress; occupies no case space and does not change your appearance.";
         if (kind == "Blue herb")
             return "Use to permanently increase Merchant sale payouts by 5 percentage points, up to +100% (double). Current bonus: +" +
-                (Math.Clamp(state.SaleUpgrades, 0, 20) * 5) + "%. Custom content.";
+                (Math.Clamp(state.SaleUpgrades, 0, ContentRules.MaximumSaleUpgrades) * 5) + "%. Custom content.";
         if (kind == "Yellow herb")
             return "Combine with a Green Herb or Green + Red mixture. Using the mixture permanently adds 5 maximum HP for this save, up to 200 HP.";
         if (kind == "Red herb")

@@ -30,9 +30,9 @@ public static class ShopRules
 
     public static int Price(int weapon)
     {
-        var modern = WeaponSpec.All[weapon].Addon;
+        var addon = WeaponSpec.All[weapon].Addon;
         // Addon weapons use their item's purchase price, or -1 when none is set.
-        return modern == null ? prices[weapon] : modern.Item.PurchasePrice ?? -1;
+        return addon == null ? prices[weapon] : addon.Item.PurchasePrice ?? -1;
     }
 
     /// <summary>

@@ -31,12 +31,12 @@ public static class SourceGripAim
 
     private static Quaternion Correction(Re4Rig rig, GameObject weapon, Vector3 target)
     {
-        static System.Numerics.Vector3 N(Vector3 v) => new(v.x, v.y, v.z);
+        static System.Numerics.Vector3 ToNumerics(Vector3 v) => new(v.x, v.y, v.z);
         Transform chest = rig.Bone(RigBones.Spine2);
         Quaternion current = weapon.transform.rotation;
         Vector3 shoulder = weapon.transform.InverseTransformPoint(chest.position);
         System.Numerics.Quaternion q = AimMath.Align(
-            N(chest.position), N(target), N(AimLaser.MuzzleLocal(weapon)), N(shoulder),
+            ToNumerics(chest.position), ToNumerics(target), ToNumerics(AimLaser.MuzzleLocal(weapon)), ToNumerics(shoulder),
             new(current.x, current.y, current.z, current.w), weapon.transform.lossyScale.x);
         // Returned as a world-space delta from the current rotation, so it can be premultiplied
         // onto the chest.

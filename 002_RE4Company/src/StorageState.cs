@@ -120,23 +120,23 @@ namespace RE4Company
                 }
                 return;
             }
-            var object_ = NativeInventory.Resolve(entry.NativeId);
-            if (object_ == null || object_.isHeld || object_.heldByPlayerOnServer) { Error(client, "Waiting for the saved item to load"); return; }
+            var storedItem = NativeInventory.Resolve(entry.NativeId);
+            if (storedItem == null || storedItem.isHeld || storedItem.heldByPlayerOnServer) { Error(client, "Waiting for the saved item to load"); return; }
             NativeInventory.Ensure(player);
             int slot = Array.FindIndex(player.ItemSlots, i => i == null);
             if (slot < 0) { Error(client, "No free native item slot"); return; }
-            var native = NativeInventory.Record(object_, slot);
+            var native = NativeInventory.Record(storedItem, slot);
             if (!state.Place(native)) { Error(client, "No room in the attache case"); return; }
             // Both lists change only after the ownership transfer succeeds, so a failed transfer
             // leaves the entry stored.
-            try { object_.NetworkObject.ChangeOwnership(client); }
+            try { storedItem.NetworkObject.ChangeOwnership(client); }
             catch (Exception) { Error(client, "Could not transfer ownership; item remains stored"); return; }
             state.Items.Add(native);
             Data.Items.Remove(entry);
-            object_.grabbable = true;
-            object_.heldByPlayerOnServer = true;
-            Session.Instance.Broadcast(new Packet { Op = "restorecarry", Client = client, Index = slot, Text = object_.NetworkObjectId.ToString(CultureInfo.InvariantCulture) });
-            Session.Instance.Deliver(client, new Packet { Op = "storageequip", Client = object_.NetworkObjectId });
+            storedItem.grabbable = true;
+            storedItem.heldByPlayerOnServer = true;
+            Session.Instance.Broadcast(new Packet { Op = "restorecarry", Client = client, Index = slot, Text = storedItem.NetworkObjectId.ToString(CultureInfo.InvariantCulture) });
+            Session.Instance.Deliver(client, new Packet { Op = "storageequip", Client = storedItem.NetworkObjectId });
             Changed();
             Session.Instance.Reply(client, "");
         }

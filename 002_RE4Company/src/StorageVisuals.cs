@@ -20,12 +20,12 @@ namespace RE4Company
             // builds don't repeat the log.
             if (!diagnosed.Add(root.GetInstanceID())) return;
             foreach (BoxCollider c in root.GetComponentsInChildren<BoxCollider>(true)) {
-                var s=c.transform.lossyScale; var z=c.size;
+                var scale=c.transform.lossyScale; var size=c.size;
                 // A zero, negative, NaN or infinite scale or size on any axis is reported.
                 // Colliders that pass are skipped.
-                if (Valid(s.x)&&Valid(s.y)&&Valid(s.z)&&Valid(z.x)&&Valid(z.y)&&Valid(z.z)) continue;
+                if (Valid(scale.x)&&Valid(scale.y)&&Valid(scale.z)&&Valid(size.x)&&Valid(size.y)&&Valid(size.z)) continue;
                 string path=c.name; Transform p=c.transform.parent; while (p!=null){path=p.name+"/"+path;p=p.parent;}
-                Plugin.Log("Typewriter collider hierarchy requires investigation: "+path+"; size="+z+"; inherited scale="+s+". Native physics warnings have not been suppressed.");
+                Plugin.Log("Typewriter collider hierarchy requires investigation: "+path+"; size="+size+"; inherited scale="+scale+". Native physics warnings have not been suppressed.");
             }
         }
         static float Positive(float value,float fallback)
@@ -41,11 +41,11 @@ namespace RE4Company
             if (a.typewriter.size?.Length!=3) a.typewriter.size=new[]{.675f,.5f,.755f};
             if (a.placement.position?.Length!=3) a.placement.position=new[]{.25f,1.002f,.06f};
             var w=Positive(a.worldScale,1.3600354f); invalid |= w!=a.worldScale; a.worldScale=w;
-            float[] d={1.625f,.997f,1.06f},t={.675f,.5f,.755f},p={.25f,1.002f,.06f};
+            float[] defaultCabinet={1.625f,.997f,1.06f},defaultTypewriter={.675f,.5f,.755f},defaultPlacement={.25f,1.002f,.06f};
             for(int i=0;i<3;i++){
-                float c=Positive(a.cabinet.size[i],d[i]),x=Positive(a.typewriter.size[i],t[i]),q=Coordinate(a.placement.position[i],p[i]);
-                invalid |= c!=a.cabinet.size[i] || x!=a.typewriter.size[i] || q!=a.placement.position[i];
-                a.cabinet.size[i]=c; a.typewriter.size[i]=x; a.placement.position[i]=q;
+                float cabinet=Positive(a.cabinet.size[i],defaultCabinet[i]),typewriter=Positive(a.typewriter.size[i],defaultTypewriter[i]),coordinate=Coordinate(a.placement.position[i],defaultPlacement[i]);
+                invalid |= cabinet!=a.cabinet.size[i] || typewriter!=a.typewriter.size[i] || coordinate!=a.placement.position[i];
+                a.cabinet.size[i]=cabinet; a.typewriter.size[i]=typewriter; a.placement.position[i]=coordinate;
             }
             // The height must also be positive. A value under 0.01 puts the typewriter on the
             // cabinet top instead: 0.997 + 0.005 = 1.002 with the default sizes.

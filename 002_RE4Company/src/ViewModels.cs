@@ -39,37 +39,37 @@ public sealed class WaveData
     /// </summary>
     public static WaveData Read(byte[] file)
     {
-        using BinaryReader r = new(new MemoryStream(file), Encoding.ASCII);
-        if (file.Length < 12 || new string(r.ReadChars(4)) != "RIFF") throw new InvalidDataException("Missing RIFF header");
-        int size = r.ReadInt32();
+        using BinaryReader reader = new(new MemoryStream(file), Encoding.ASCII);
+        if (file.Length < 12 || new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("Missing RIFF header");
+        int size = reader.ReadInt32();
         // The RIFF size excludes the first 8 bytes, so size + 8 must fit inside the file.
-        if (size < 4 || size + 8L > file.Length || new string(r.ReadChars(4)) != "WAVE") throw new InvalidDataException("Invalid WAVE header");
+        if (size < 4 || size + 8L > file.Length || new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Invalid WAVE header");
         int channels = 0, rate = 0, bits = 0;
         byte[]? data = null;
-        while (r.BaseStream.Position + 8 <= size + 8L)
+        while (reader.BaseStream.Position + 8 <= size + 8L)
         {
-            string id = new(r.ReadChars(4));
-            int chunk = r.ReadInt32();
-            long next = r.BaseStream.Position + chunk;
+            string id = new(reader.ReadChars(4));
+            int chunk = reader.ReadInt32();
+            long next = reader.BaseStream.Position + chunk;
             if (chunk < 0 || next > size + 8L) throw new InvalidDataException("Truncated wave chunk");
             if (id == "fmt ")
             {
-                if (chunk < 16 || r.ReadInt16() != 1) throw new InvalidDataException("Only PCM WAV is supported");
-                channels = r.ReadInt16(); rate = r.ReadInt32(); r.ReadInt32(); r.ReadInt16(); bits = r.ReadInt16();
+                if (chunk < 16 || reader.ReadInt16() != 1) throw new InvalidDataException("Only PCM WAV is supported");
+                channels = reader.ReadInt16(); rate = reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt16(); bits = reader.ReadInt16();
             }
-            else if (id == "data") data = r.ReadBytes(chunk);
+            else if (id == "data") data = reader.ReadBytes(chunk);
             // Chunks are padded to an even length, so an odd chunk skips one extra byte.
-            r.BaseStream.Position = next + (chunk & 1);
+            reader.BaseStream.Position = next + (chunk & 1);
         }
         // The data must hold whole frames: stereo 16-bit needs a byte count that is a multiple of
         // 4.
         if (data == null || data.Length == 0 || channels is < 1 or > 8 || rate is < 8000 or > 192000 ||
             (bits != 8 && bits != 16) || data.Length % (channels * (bits / 8)) != 0) throw new InvalidDataException("Invalid PCM format/data");
         // Samples stay interleaved by channel.
-        float[] w = new float[data.Length / (bits / 8)];
-        for (int i = 0; i < w.Length; i++)
-            w[i] = bits == 16 ? (short)(data[i * 2] | data[i * 2 + 1] << 8) / 32768f : (data[i] - 128) / 128f;
-        return new() { Channels = channels, Rate = rate, Samples = w };
+        float[] samples = new float[data.Length / (bits / 8)];
+        for (int i = 0; i < samples.Length; i++)
+            samples[i] = bits == 16 ? (short)(data[i * 2] | data[i * 2 + 1] << 8) / 32768f : (data[i] - 128) / 128f;
+        return new() { Channels = channels, Rate = rate, Samples = samples };
     }
 }
 

@@ -49,7 +49,7 @@ public static class WeaponEffects
             // The prefab goes under the map props container only while it is active; otherwise it
             // goes to the scene root.
             GameObject visual = UnityEngine.Object.Instantiate(source, point, Quaternion.Euler(-90, 0, 0), map != null && map.activeInHierarchy ? map.transform : null);
-            foreach (AudioSource source0 in visual.GetComponentsInChildren<AudioSource>(true)) source0.volume *= .5f;
+            foreach (AudioSource audioSource in visual.GetComponentsInChildren<AudioSource>(true)) audioSource.volume *= .5f;
             visual.SetActive(true); UnityEngine.Object.Destroy(visual, 12);
             // Skips the fallback sound when the prefab already plays its own clip, so the blast is
             // not heard twice.

@@ -12,18 +12,18 @@ internal static class WeaponObjectMotion
         if (rig == null) return;
         // Only template 5 gets the full clip selection; every other weapon holds its bank's rest
         // pose at frame 0, if that clip exists.
-        if (WeaponSpec.Template(pose.Weapon) != 5) { string bank = WeaponSpec.All[pose.Weapon].AnimationBank + "_object_rest"; if (OriginalMotion.Exists(bank)) rig.Scene(bank, 0f); return; }
+        if (WeaponSpec.Template(pose.Weapon) != 5) { string restClip = WeaponSpec.All[pose.Weapon].AnimationBank + "_object_rest"; if (OriginalMotion.Exists(restClip)) rig.Scene(restClip, 0f); return; }
         bool visible = pose.Armed && !pose.Climbing;
         bool reload = pose.Acting && pose.Action == "reload";
         // Fire window is the clip length at 30 fps, e.g. 15 frames give 0.5 s.
-        float fire = OriginalMotion.Clip("wep03_fire").MaxFrame / 30f;
+        float fireWindow = OriginalMotion.Clip("wep03_fire").MaxFrame / 30f;
         // A shot stamped later than now does not count as firing.
-        bool firing = Time.time >= pose.ShotAt && Time.time - pose.ShotAt < fire;
+        bool firing = Time.time >= pose.ShotAt && Time.time - pose.ShotAt < fireWindow;
         string clip = WeaponObjectRules.Clip(visible, firing, reload, pose.Loaded == 0, pose.ReloadWasEmpty);
         var animation = OriginalMotion.Clip(clip);
         float frame = 0f;
         if (visible && reload) frame = WeaponObjectRules.Frame(pose.Age, pose.Duration, animation.MaxFrame);
-        else if (visible && firing) frame = WeaponObjectRules.Frame(Time.time - pose.ShotAt, fire, animation.MaxFrame);
+        else if (visible && firing) frame = WeaponObjectRules.Frame(Time.time - pose.ShotAt, fireWindow, animation.MaxFrame);
         rig.Scene(clip, frame);
     }
 }

@@ -92,9 +92,9 @@ public static class WikiIcons
                     foreach (var page in pages?.Properties() ?? Array.Empty<JProperty>()) source ??= (string)page.Value["thumbnail"]?["source"];
                     // Only https thumbnails on the listed wiki hosts are downloaded.
                     if (source == null || !Uri.TryCreate(source, UriKind.Absolute, out var thumbnail) || thumbnail.Scheme != "https" || !AllowedThumbnailHost(thumbnail.Host)) { Plugin.Log("Wiki page has no allowed item image: " + pending.Key); continue; }
-                    var image = UnityWebRequestTexture.GetTexture(source); image.timeout = 12;
+                    var imageRequest = UnityWebRequestTexture.GetTexture(source); imageRequest.timeout = 12;
                     // The image stage bypasses the 32-entry queue cap.
-                    queue.Enqueue(new Pending { Key = pending.Key, Path = pending.Path, Request = image, Image = true });
+                    queue.Enqueue(new Pending { Key = pending.Key, Path = pending.Path, Request = imageRequest, Image = true });
                 }
                 else
                 {
